@@ -37,7 +37,7 @@ public static class Brewing {
 
     // The only editor (slot -1 is the auto-sort of shift-click): ingredients into the ingredient slot, powder
     // into the fuel slot, any potion into the free bottle slots.
-    public static (string kept, int left) ServerPut(BlockKey k, int slot, string given, int n, bool swap) {
+    public static (string kept, int left) ServerPut(BlockKey k, int slot, string given, int n, bool swap = false) {
         var w = BlockWorld.Instance;
         if (w == null || w.DefAt(k) != Blocks.BrewingStand || given == null || n <= 0) return (given, n);
         string it = ItemData.TypeOf(given);

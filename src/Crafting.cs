@@ -329,7 +329,7 @@ namespace LethalMinecraft
             return key;
         }
 
-        public static (string key, int n) ServerPut(BlockKey k, int slot, string given, int n, bool swap)
+        public static (string key, int n) ServerPut(BlockKey k, int slot, string given, int n, bool swap = false)
         {
             var world = BlockWorld.Instance;
             if (world == null || world.DefAt(k) != Blocks.Furnace || given == null || n <= 0) return (given, n);

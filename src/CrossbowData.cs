@@ -25,7 +25,7 @@ namespace LethalMinecraft
         /// Wear is clamped to 0–1023. Example: wear 5 with Slowness gives 5 | 2&lt;&lt;11 = 4101,
         /// and with Rocket gives 5 | 1024 = 1029.
         /// </summary>
-        public static int Data(int wear, Load load, int ench) =>
+        public static int Data(int wear, Load load, int ench = 0) =>
             Enchants.Data((Math.Max(0, Math.Min(wear, MaxWear))) | (load == Load.Rocket ? RocketBit : (int)load << WearBits), ench);
 
         /// <summary>The ammunition item a dose is made of, as stored in a player's pouch.</summary>

@@ -45,7 +45,7 @@ namespace LethalMinecraft
             // When left-click places, the break tip is left as an empty string.
             string[] tips =
             {
-                Loaded == CrossbowData.Load.Empty ? $"Load : hold {side}" : $"Shoot : {side}",
+                Loaded == CrossbowData.Load.None ? $"Load : hold {side}" : $"Shoot : {side}",
                 Plugin.PlaceWithLeftClick.Value ? "" : "Break : hold [LMB]",
                 itemProperties.itemName
             };

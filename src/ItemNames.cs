@@ -225,7 +225,7 @@ namespace LethalMinecraft
     {
         ulong id;
         bool mob;
-        public static void On(GameObject go, ulong id, bool mob)
+        public static void On(GameObject go, ulong id, bool mob = false)
         {
             if (go == null) return;
             // One keeper per object. A later call overwrites its id and kind.

@@ -147,7 +147,9 @@ namespace LethalMinecraft
         /// Runs after the owner's movement each frame, so the shoulder position doesn't lag a frame
         /// behind.
         /// </summary>
-        private void LateUpdate()
+        private void LateUpdate() => OnShoulder();
+
+        public void OnShoulder()
         {
             if (!Perched || isEnemyDead) return;
             PlayerControllerB o = OwnerPlayer;

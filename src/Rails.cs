@@ -31,7 +31,7 @@ namespace LethalMinecraft
         static readonly Vector3Int N = new Vector3Int(0, 0, 1), S = new Vector3Int(0, 0, -1),
                                    E = new Vector3Int(1, 0, 0), W = new Vector3Int(-1, 0, 0);
 
-        public static (Vector3Int dir, int climb)[] Exits(int shape)
+        public static (Vector3Int dir, int up)[] Exits(int shape)
         {
             switch (shape)
             {
@@ -63,7 +63,7 @@ namespace LethalMinecraft
                 int s = inst.Data.State & 15;
                 // A rail found one block lower must climb back toward us. A rail on the same level
                 // must meet us with a flat exit.
-                if (Exits(s).Any(e => e.dir == -dir && e.climb == (dy < 0 ? 1 : 0))) { shape = s; return k; }
+                if (Exits(s).Any(e => e.dir == -dir && e.up == (dy < 0 ? 1 : 0))) { shape = s; return k; }
             }
             return null;
         }
@@ -209,7 +209,7 @@ namespace LethalMinecraft
             var c = w.LocalCenter(k) - Vector3.up * (BlockWorld.S * 0.5f - 0.02f);
             var ex = Exits(shape);
             Vector3 End(int i) => c + new Vector3(ex[i].dir.x, 0, ex[i].dir.z) * (BlockWorld.S * 0.5f) +
-                                  Vector3.up * (ex[i].climb * BlockWorld.S);
+                                  Vector3.up * (ex[i].up * BlockWorld.S);
             // slopes pass through the midpoint of their ends; other shapes through the centre
             Vector3 mid = shape >= AscE && shape <= AscS ? (End(0) + End(1)) * 0.5f : c;
             // t runs from exit 0 to exit 1. For AscE with S = 1: t=0 gives c+(0.5,1,0), t=0.5

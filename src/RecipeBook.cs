@@ -35,7 +35,7 @@ public static class RecipeBook
             var have = new Dictionary<string, int>();
             foreach (var k in grid) if (!string.IsNullOrEmpty(k)) have[k] = have.TryGetValue(k, out int c) ? c + 1 : 1;
             // Needs exact per-type counts and no extra types; alternatives are not consulted.
-            return have.Count == r.Needs.Length && r.Needs.All(n => have.TryGetValue(n.id, out int c) && c == n.count);
+            return have.Count == r.Needs.Length && r.Needs.All(n => have.TryGetValue(n.ingredient, out int c) && c == n.count);
         }
 
         int rows = r1 - r0 + 1, cols = c1 - c0 + 1;

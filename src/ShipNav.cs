@@ -245,7 +245,7 @@ namespace LethalMinecraft
         {
             if (w == null) return;
             foreach (var bi in w.Blocks.Values)
-                if (bi.Key.Frame == 1 && bi.Obstacle != null && bi.Data.Def.Shape == Shape.Block)
+                if (bi.Key.Frame == 1 && bi.Obstacle != null && bi.Data.Def.Shape == BlockShape.Block)
                 {
                     bi.Obstacle.center = low ? new Vector3(0, -0.425f, 0) : Vector3.zero;
                     bi.Obstacle.size = low ? new Vector3(1.02f, 0.65f, 1.02f) : Vector3.one * 1.02f;
