@@ -6,6 +6,9 @@ using UnityEngine;
 
 Chainloader.LoadPlugins(typeof(LethalMinecraft.Plugin).Assembly);
 var player = StandInGame.StartHost();
+for (int i = 0; i < 60; i++) StandIn.Step();
+// The host pulls the lever: the ship lands on the moon.
+StartOfRound.Instance.StartGame();
 for (int i = 0; i < 120; i++) StandIn.Step();
 Console.WriteLine($"session up: {player.playerUsername}, {Time.frameCount} frames, {BepInEx.Logging.Logger.Lines.Count} lines logged");
 StandInGame.StopHost();

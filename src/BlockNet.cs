@@ -237,6 +237,7 @@ namespace LethalMinecraft
                 Sounds.Play("explode", at, 1f, UnityEngine.Random.Range(0.8f, 1f), 64f);
                 BlastDamage.Apply(at, (float)a[1] / BlockWorld.S);   // the blast radius in blocks is its power
             },
+            ["ServerBows"] = (s, a) => Bow.ApplyHost((bool)a[0], true),
             ["ServerArrow"] = (s, a) => Arrow.Launch((Vector3)a[0], (Vector3)a[1], (ulong)a[2], (byte)a[3], (byte)a[4], (byte)a[5]),
             ["ServerSnowball"] = (s, a) => Snowball.Launch((Vector3)a[0], (Vector3)a[1], (ulong)a[2], (byte)a[3]),
             ["ServerXpBottle"] = (s, a) => ExperienceBottle.Launch((Vector3)a[0], (Vector3)a[1]),
@@ -258,6 +259,9 @@ namespace LethalMinecraft
                 m.RegisterNamedMessageHandler(Prefix + kv.Key, (sender, r) => h(sender, ReadArgs(ref r)));
             }
             m.RegisterNamedMessageHandler(Prefix + "ServerRoof", (sender, r) => ShipRoof.Read(ref r));
+            // The host's bow setting holds for the game: its own store at once, a client's on sync.
+            Bow.ResetSession();
+            if (IsServer) Bow.ApplyHost(Plugin.PlayerBows.Value, true);
         }
 
         public static void Unregister()
@@ -436,6 +440,7 @@ namespace LethalMinecraft
             HorseAI.ServerSyncAll(client);
             PetAI.ServerSyncAll(client);
             ServerSpectators(Spectator.All, client);
+            Send("ServerBows", client, Plugin.PlayerBows.Value);
             if (StartOfRound.Instance != null)
                 foreach (var p in StartOfRound.Instance.allPlayerScripts)
                     if (p != null && p.isPlayerControlled) ServerArmor(p.actualClientId, Armor.Of(p.actualClientId), client);

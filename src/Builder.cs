@@ -49,9 +49,6 @@ namespace LethalMinecraft
         private void Awake()
         {
             Instance = this;
-            // The anvil and loom screens live beside the others on the runtime object.
-            if (GetComponent<AnvilUI>() == null) gameObject.AddComponent<AnvilUI>();
-            if (GetComponent<LoomUI>() == null) gameObject.AddComponent<LoomUI>();
         }
 
         private void OnDestroy() { if (Instance == this) Instance = null; }
@@ -71,8 +68,11 @@ namespace LethalMinecraft
             k = default; face = 1;
             var cam = p.gameplayCamera.transform;
             int mask = StartOfRound.Instance.collidersAndRoomMaskAndDefault | (1 << BlockWorld.SolidLayer);
-            if (!Physics.Raycast(cam.position, cam.forward, out hit, Reach * BlockWorld.S, mask, QueryTriggerInteraction.Ignore))
-                return false;
+            // Blocks one walks through (levers, torches, plants, open doors) are triggers, but still aimed at.
+            var first = Physics.RaycastAll(cam.position, cam.forward, Reach * BlockWorld.S, mask, QueryTriggerInteraction.Collide)
+                .Where(h => Aimable(h.collider)).OrderBy(h => h.distance).Take(1).ToList();
+            hit = first.Count > 0 ? first[0] : default;
+            if (first.Count == 0) return false;
             var bw = BlockWorld.Instance;
             var r = hit.collider.GetComponentInParent<BlockRef>();
             if (r != null) k = r.Key;
@@ -85,6 +85,15 @@ namespace LethalMinecraft
             var n = bw.ToFrameLocalDir(k.Frame, hit.normal);
             face = FaceOf(n);
             return true;
+        }
+
+        // A solid collider, or a block's trigger other than a fluid's.
+        static bool Aimable(Collider c)
+        {
+            if (!c.isTrigger) return true;
+            var r = c.GetComponentInParent<BlockRef>();
+            var def = r != null ? BlockWorld.Instance.DefAt(r.Key) : null;
+            return def != null && def != Blocks.Water && def != Blocks.Lava;
         }
 
         static int FaceOf(Vector3 n)

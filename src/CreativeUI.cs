@@ -199,9 +199,10 @@ public class CreativeUI : SlotScreen
     protected override int DevArea(string name) =>
         name == "tab" ? AreaTab : name == "item" ? AreaItem : name == "scroll" ? AreaScroll : -1;
 
-    /// <summary>Sets the search text as if typed.</summary>
+    /// <summary>Sets the search text as if typed into the search tab.</summary>
     public string DevType(string s)
     {
+        tab = SearchTab;
         query = s ?? "";
         scroll = 0;
         Refresh();

@@ -125,9 +125,12 @@ namespace LethalMinecraft
             Check();
             var boxes = new List<Bounds>();
             foreach (var c in cells)
-                if (Dug.Add(c)) { boxes.Add(new Bounds(Center(c), Vector3.one * BlockWorld.S)); Geodes.Met(c); }
+                if (Dug.Add(c)) { boxes.Add(CutBox(c)); Geodes.Met(c); }
             if (boxes.Count > 0) TerrainCarver.CarveBoxes(boxes);
         }
+
+        /// <summary>The box dug out of a cell; a Nether cell's reaches a little past it, to meet the faces on its sides.</summary>
+        public static Bounds CutBox(Vector3Int c) => new Bounds(Center(c), Vector3.one * (BlockWorld.S * (InNether(c) ? 1.05f : 1f)));
 
         /// <summary>Whether the original level fills the cell (GroundRules over six probes).</summary>
         static bool Original(Vector3Int c)

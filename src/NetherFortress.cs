@@ -90,10 +90,8 @@ namespace LethalMinecraft
                     var side = dir.x != 0 ? new Vector3Int(0, 0, 1) : Vector3Int.right;
                     int len = 6 + rng.Next(7);
                     var next = RoomSize(rng);
-                    // The corridor's middle line starts at the middle of the room's wall.
-                    var mid = room.o + new Vector3Int(room.size.x / 2, 0, room.size.z / 2);
-                    var wall = Along(room.o, room.size, dir);
-                    var cStart = mid + side * -2 + Scale(dir, wall - mid);
+                    // The corridor, five wide, starts past the middle of the room's wall.
+                    var cStart = Along(room.o, room.size, dir) - side * 2;
                     var corridor = Box(cStart, dir, side, len, 5, 6);
                     var nStart = cStart + dir * len + side * (2 - Dot(next, side) / 2);
                     var nroom = Box(nStart, dir, side, Dot(next, Abs(dir)), Dot(next, side), next.y);
@@ -135,7 +133,7 @@ namespace LethalMinecraft
 
             // Cells dug before this peer had the Nether are carved out now.
             var dug = new List<Bounds>();
-            foreach (var c in Ground.Dug) if (Region.Contains(Ground.Center(c))) dug.Add(new Bounds(Ground.Center(c), Vector3.one * BlockWorld.S));
+            foreach (var c in Ground.Dug) if (Region.Contains(Ground.Center(c))) dug.Add(Ground.CutBox(c));
             if (dug.Count > 0) TerrainCarver.CarveBoxes(dug);
             Plugin.Log.LogInfo($"[nether] generated a {Kind} (seed {seed}): {Placed.Count} tiles, {Nodes.Length} rooms, region {Region.min}..{Region.max}");
         }
@@ -144,7 +142,6 @@ namespace LethalMinecraft
 
         static int Dot(Vector3Int a, Vector3Int b) => a.x * b.x + a.y * b.y + a.z * b.z;
         static Vector3Int Abs(Vector3Int a) => new Vector3Int(Mathf.Abs(a.x), Mathf.Abs(a.y), Mathf.Abs(a.z));
-        static Vector3Int Scale(Vector3Int dir, Vector3Int v) => Abs(dir) * Dot(v, Abs(dir));
 
         /// <summary>The first cell past the room's wall in a direction, on the room's middle lines.</summary>
         static Vector3Int Along(Vector3Int o, Vector3Int size, Vector3Int dir)
@@ -180,10 +177,9 @@ namespace LethalMinecraft
                 for (int y = 0; y < size.y; y++)
                     for (int z = 0; z < size.z; z++)
                     {
-                        bool side = x == 0 || z == 0 || x == size.x - 1 || z == size.z - 1;
-                        // Corridors are open at both ends, along their length.
-                        bool open = !isRoom && (size.x > size.z ? (z != 0 && z != size.z - 1) : (x != 0 && x != size.x - 1));
-                        if (!isRoom) side = !open;
+                        // A room is walled all round; a corridor along its sides only, its ends open.
+                        bool side = isRoom ? x == 0 || z == 0 || x == size.x - 1 || z == size.z - 1
+                            : size.x > size.z ? z == 0 || z == size.z - 1 : x == 0 || x == size.x - 1;
                         string label;
                         if (y == 0) label = fortress ? (rng.Next(12) == 0 ? "soul_sand" : "nether_bricks")
                             : rng.Next(10) == 0 ? "gilded_blackstone" : "polished_blackstone_bricks";
@@ -197,12 +193,12 @@ namespace LethalMinecraft
             // The four walls as boxes between floor and ceiling; their cells are left null in the plan.
             float s = BlockWorld.S;
             var c0 = Corner(o);
-            var wallsSize = new[]
+            var walls = new[]
             {
                 (new Vector3(0, 1, 0), new Vector3(1, size.y - 2, size.z)), (new Vector3(size.x - 1, 1, 0), new Vector3(1, size.y - 2, size.z)),
                 (new Vector3(0, 1, 0), new Vector3(size.x, size.y - 2, 1)), (new Vector3(0, 1, size.z - 1), new Vector3(size.x, size.y - 2, 1)),
             };
-            foreach (var (at, ext) in wallsSize)
+            foreach (var (at, ext) in walls)
                 t.Walls.Add(new Bounds(c0 + (at + ext / 2f) * s, ext * s));
             return t;
         }
@@ -221,14 +217,14 @@ namespace LethalMinecraft
                         if (NetherGround.LayoutAt(at) != "") continue;
                         foreach (var (n, r, u) in MeshBuilder.Sides)
                         {
-                            // The face belongs to the solid cell beside: a hair inside it, so digging that cell cuts it.
+                            // The face belongs to the solid cell beside, a hair inside it: digging that cell cuts it.
                             var cell = Ground.CellOf(at - n * s);
                             var nc = Ground.Center(cell);
                             if (NetherGround.LayoutAt(nc) == "") continue;
                             var def = NetherGround.Material(cell, nc);
                             string side = def.TileSide ?? def.TileTop, top = def.TileTop ?? side, bottom = def.TileBottom ?? top;
                             var uv = Atlas.Uv(n == Vector3.up ? top : n == Vector3.down ? bottom : side);
-                            var c = t.Tr.InverseTransformPoint(at) - n * (0.501f * s);
+                            var c = t.Tr.InverseTransformPoint(at) - n * (0.502f * s);
                             MeshBuilder.Face(l, def.LightIntensity > 0f ? 1 : 0, c, r * (0.5f * s), u * (0.5f * s), uv);
                         }
                     }

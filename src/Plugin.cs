@@ -38,6 +38,7 @@ namespace LethalMinecraft
             BindConfig();
             new Harmony(Guid).PatchAll(Assembly.GetExecutingAssembly());
             ModItems.Register();
+            MinecraftMobAI.Register();
             // A lasting object that creates the runtime whenever a session is up.
             var watch = new GameObject("LMC_RuntimeWatch");
             DontDestroyOnLoad(watch);

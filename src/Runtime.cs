@@ -43,6 +43,8 @@ namespace LethalMinecraft
             gameObject.AddComponent<BrewingUI>();
             gameObject.AddComponent<EnchantUI>();
             gameObject.AddComponent<SmithingUI>();
+            gameObject.AddComponent<AnvilUI>();
+            gameObject.AddComponent<LoomUI>();
             gameObject.AddComponent<TradeUI>();
             gameObject.AddComponent<BookUI>();
             gameObject.AddComponent<CreativeUI>();

@@ -228,14 +228,15 @@ public abstract class SlotScreen : MonoBehaviour
             if (key == null || have <= 0) return;
             int left = Usable(key) ? QuickMoveIn(key, have) : have;
             if (left < have) Inventory.Take(p, i, have - left);
-            if (left > 0 && WantsStorage && Inventory.Take(p, i, left) != null) BlockNet.RequestStoragePut(-1, key, left, false);
+            if (left > 0 && WantsStorage && Inventory.Take(p, i, left) is not null) BlockNet.RequestStoragePut(-1, key, left, false);
             return;
         }
         if (cursorKey == null)
         {
             if (key == null || have <= 0) return;
             int n = right ? (have + 1) / 2 : have;
-            if (Inventory.Take(p, i, n) != null) ToCursor(key, n);
+            // The item handed back may already be destroyed; only that one was taken counts.
+            if (Inventory.Take(p, i, n) is not null) ToCursor(key, n);
             return;
         }
         int put = right ? 1 : cursorCount;

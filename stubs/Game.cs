@@ -109,9 +109,15 @@ public class EnemyBehaviourState
     public string parameterString;
 }
 
-public class EnemyAICollisionDetect : MonoBehaviour
+public class EnemyAICollisionDetect : MonoBehaviour, IHittable
 {
     public EnemyAI mainScript;
+
+    public bool Hit(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+    {
+        if (mainScript != null) mainScript.HitEnemyOnLocalClient(force, hitDirection, playerWhoHit, playHitSFX, hitID);
+        return true;
+    }
 
     private void OnTriggerStay(Collider other)
     {

@@ -15,7 +15,6 @@ namespace TMPro
         MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100,
         CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196, Converted = 65535
     }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
     public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
 
     public class TMP_FontAsset : ScriptableObject

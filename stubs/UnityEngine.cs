@@ -805,7 +805,6 @@ namespace UnityEngine
         public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
     }
 
-
     public struct Rect : IEquatable<Rect>
     {
         float m_X, m_Y, m_W, m_H;
@@ -836,7 +835,6 @@ namespace UnityEngine
         public override string ToString() => $"(x:{m_X:F2}, y:{m_Y:F2}, width:{m_W:F2}, height:{m_H:F2})";
     }
 
-
     public struct Ray
     {
         Vector3 m_Origin, m_Direction;
@@ -846,7 +844,6 @@ namespace UnityEngine
         public Vector3 GetPoint(float d) => m_Origin + m_Direction * d;
         public override string ToString() => $"Origin: {m_Origin}, Dir: {m_Direction}";
     }
-
 
     public static class Random
     {
@@ -889,9 +886,6 @@ namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum Space { World = 0, Self = 1 }
-    public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
-    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
     public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
 
     public class Object
@@ -944,16 +938,10 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => (T)StandIn.FindAll(typeof(T), false).FirstOrDefault();
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)StandIn.FindAll(typeof(T), includeInactive).FirstOrDefault();
         public static Object FindObjectOfType(Type t) => StandIn.FindAll(t, false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive inc) where T : Object => FindObjectOfType<T>(inc == FindObjectsInactive.Include);
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive inc) where T : Object => FindObjectOfType<T>(inc == FindObjectsInactive.Include);
         public static T[] FindObjectsOfType<T>() where T : Object => StandIn.FindAll(typeof(T), false).Cast<T>().ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => StandIn.FindAll(typeof(T), includeInactive).Cast<T>().ToArray();
         public static Object[] FindObjectsOfType(Type t) => StandIn.FindAll(t, false).ToArray();
         public static Object[] FindObjectsOfType(Type t, bool includeInactive) => StandIn.FindAll(t, includeInactive).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsOfType<T>();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inc, FindObjectsSortMode mode) where T : Object => FindObjectsOfType<T>(inc == FindObjectsInactive.Include);
     }
 
     public sealed class GameObject : Object
@@ -979,7 +967,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy => m_ActiveSelf && !m_Destroyed && (m_Transform.m_Parent == null || m_Transform.m_Parent.gameObject.activeInHierarchy);
-        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
         public void SetActive(bool value)
         {
             if (m_ActiveSelf == value || m_Destroyed) return;
@@ -1025,16 +1012,6 @@ namespace UnityEngine
         public Component GetComponentInParent(Type t) => StandIn.InParent(this, t, false).FirstOrDefault();
         public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => StandIn.InParent(this, typeof(T), includeInactive).Cast<T>().ToArray();
-        public void SendMessage(string method) => SendMessage(method, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string method, object value) => SendMessage(method, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string method, object value, SendMessageOptions options)
-        {
-            foreach (var c in m_Components.ToArray()) if (c is MonoBehaviour mb) StandIn.CallNamed(mb, method, value);
-        }
-        public void BroadcastMessage(string method, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var c in StandIn.InChildren(this, typeof(MonoBehaviour), false).ToArray()) StandIn.CallNamed((MonoBehaviour)c, method, value);
-        }
         public static GameObject Find(string name)
         {
             if (name.Contains("/"))
@@ -1103,10 +1080,6 @@ namespace UnityEngine
         public Component GetComponentInParent(Type t) => m_GameObject.GetComponentInParent(t);
         public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string method) => m_GameObject.SendMessage(method);
-        public void SendMessage(string method, object value) => m_GameObject.SendMessage(method, value);
-        public void SendMessage(string method, object value, SendMessageOptions options) => m_GameObject.SendMessage(method, value, options);
-        public void BroadcastMessage(string method, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_GameObject.BroadcastMessage(method, value, options);
     }
 
     public class Behaviour : Component
@@ -1183,7 +1156,6 @@ namespace UnityEngine
     }
     public sealed class WaitForSeconds : YieldInstruction { internal float m_Seconds; public WaitForSeconds(float seconds) { m_Seconds = seconds; } }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -1736,7 +1708,13 @@ namespace UnityEngine
             co.m_Frame = Time.frameCount;
             while (!co.m_Done)
             {
-                if (co.m_Stack.Count == 0) { co.m_Done = true; return; }
+                if (co.m_Stack.Count == 0)
+                {
+                    co.m_Done = true;
+                    // A coroutine waiting on this one goes on at once.
+                    foreach (var waiting in s_Coroutines.ToArray()) if (!waiting.m_Done && waiting.m_Wait == (object)co) Advance(waiting);
+                    return;
+                }
                 IEnumerator top = co.m_Stack.Peek();
                 bool more;
                 try { more = top.MoveNext(); }
@@ -1753,11 +1731,12 @@ namespace UnityEngine
         {
             object w = co.m_Wait;
             if (w is WaitForEndOfFrame) return endOfFrame;
-            if (endOfFrame) return false;
+            // Anything else waits at least until the next frame.
+            if (endOfFrame || co.m_Frame == Time.frameCount) return false;
             if (w is WaitForSeconds) return Time.time >= co.m_ResumeAt;
             if (w is CustomYieldInstruction cy) return !cy.keepWaiting;
             if (w is Coroutine other) return other.m_Done;
-            return co.m_Frame != Time.frameCount;
+            return true;
         }
         static void RunCoroutines(bool endOfFrame)
         {
@@ -1870,8 +1849,6 @@ namespace UnityEngine
         public Collider collider => m_Collider;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
     }
-
-
 
     public class Collider : Component
     {
@@ -2017,7 +1994,16 @@ namespace UnityEngine
             }
             Vector3 lo = inv.MultiplyPoint3x4(origin), ld = inv.MultiplyVector(dir.normalized);
             if (!RayBox(lo, ld, c - h, c + h, out float t0, out float t1, out Vector3 ln)) return false;
-            if (t0 < 0f || t1 < 0f) return false;
+            if (t1 < 0f) return false;
+            if (t0 < 0f)
+            {
+                // From inside, only a mesh's back faces are hit, and only when queries ask for them.
+                if (!Physics.queriesHitBackfaces || !(col is MeshCollider) || radius > 0f) return false;
+                RayBox(lo + ld * (t1 + 1f), -ld, c - h, c + h, out _, out _, out ln);
+                dist = t1;
+                normal = inv.transpose.MultiplyVector(ln).normalized;
+                return true;
+            }
             dist = t0;
             normal = inv.transpose.MultiplyVector(ln).normalized;
             return true;
@@ -2222,7 +2208,6 @@ namespace UnityEngine
         public static T GetBuiltinResource<T>(string path) where T : Object => (T)GetBuiltinResource(typeof(T), path);
         public static Object GetBuiltinResource(Type t, string path)
         {
-            if (t == typeof(Font)) return new Font(System.IO.Path.GetFileNameWithoutExtension(path));
             if (t == typeof(Mesh))
             {
                 string n = System.IO.Path.GetFileNameWithoutExtension(path);
@@ -2232,14 +2217,6 @@ namespace UnityEngine
             o.name = path;
             return o;
         }
-    }
-
-
-    public class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { this.name = name; }
-        public int fontSize { get; set; } = 16;
     }
 
     // ---- audio ----
@@ -2479,9 +2456,8 @@ namespace UnityEngine
             tex.width = w; tex.height = h; tex.m_Pixels = px;
             return true;
         }
-        public static byte[] EncodeToPNG(this Texture2D tex) => Png.Encode(tex.width, tex.height, tex.m_Pixels);
     }
-    // PNG reader/writer (8-bit gray/RGB/RGBA/gray-alpha/palette and 16-bit; non-interlaced, as the decoder of the engine does for such files).
+    // PNG reader: all colour types and bit depths, interlaced or not.
     internal static class Png
     {
         internal static bool Decode(byte[] data, out int w, out int h, out Color32[] px)
@@ -2598,39 +2574,6 @@ namespace UnityEngine
                 default: return new Color32((byte)Sample(row, x * 4, depth), (byte)Sample(row, x * 4 + 1, depth), (byte)Sample(row, x * 4 + 2, depth), (byte)Sample(row, x * 4 + 3, depth));
             }
         }
-        internal static byte[] Encode(int w, int h, Color32[] px)
-        {
-            var raw = new System.IO.MemoryStream();
-            for (int y = h - 1; y >= 0; y--)
-            {
-                raw.WriteByte(0);
-                for (int x = 0; x < w; x++) { var c = px[y * w + x]; raw.WriteByte(c.r); raw.WriteByte(c.g); raw.WriteByte(c.b); raw.WriteByte(c.a); }
-            }
-            byte[] zdata;
-            using (var o = new System.IO.MemoryStream())
-            {
-                using (var z = new System.IO.Compression.ZLibStream(o, System.IO.Compression.CompressionLevel.Optimal, true)) raw.WriteTo(z);
-                zdata = o.ToArray();
-            }
-            var outp = new System.IO.MemoryStream();
-            outp.Write(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 }, 0, 8);
-            var ihdr = new byte[13];
-            Be(ihdr, 0, w); Be(ihdr, 4, h); ihdr[8] = 8; ihdr[9] = 6;
-            Chunk(outp, "IHDR", ihdr); Chunk(outp, "IDAT", zdata); Chunk(outp, "IEND", new byte[0]);
-            return outp.ToArray();
-        }
-        static void Be(byte[] b, int o, int v) { b[o] = (byte)(v >> 24); b[o + 1] = (byte)(v >> 16); b[o + 2] = (byte)(v >> 8); b[o + 3] = (byte)v; }
-        static void Chunk(System.IO.Stream s, string type, byte[] data)
-        {
-            var len = new byte[4]; Be(len, 0, data.Length); s.Write(len, 0, 4);
-            var td = new byte[4 + data.Length];
-            System.Text.Encoding.ASCII.GetBytes(type, 0, 4, td, 0); Array.Copy(data, 0, td, 4, data.Length);
-            s.Write(td, 0, td.Length);
-            uint crc = 0xFFFFFFFF;
-            foreach (byte b in td) { crc ^= b; for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1; }
-            crc ^= 0xFFFFFFFF;
-            var c = new byte[4]; Be(c, 0, (int)crc); s.Write(c, 0, 4);
-        }
     }
     public class RenderTexture : Texture
     {
@@ -2662,8 +2605,6 @@ namespace UnityEngine
             => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border, name = texture != null ? texture.name : "" };
     }
 
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-    public struct CombineInstance { public Mesh mesh; public int subMeshIndex; public Matrix4x4 transform; }
     public sealed class Mesh : Object
     {
         Vector3[] m_Vertices = new Vector3[0];
@@ -2697,9 +2638,6 @@ namespace UnityEngine
         public void SetTriangles(int[] t, int sub, bool calculateBounds) { subMeshCount = Math.Max(subMeshCount, sub + 1); m_Sub[sub] = (int[])t.Clone(); if (calculateBounds) RecalculateBounds(); }
         public void SetTriangles(List<int> t, int sub) => SetTriangles(t.ToArray(), sub, true);
         public void SetTriangles(List<int> t, int sub, bool calculateBounds) => SetTriangles(t.ToArray(), sub, calculateBounds);
-        public void SetIndices(int[] idx, MeshTopology topology, int sub) => SetTriangles(idx, sub, true);
-        public void SetIndices(int[] idx, MeshTopology topology, int sub, bool calculateBounds) => SetTriangles(idx, sub, calculateBounds);
-        public void SetIndices(List<int> idx, MeshTopology topology, int sub, bool calculateBounds = true) => SetTriangles(idx.ToArray(), sub, calculateBounds);
         public int[] GetTriangles(int sub) => (int[])m_Sub[sub].Clone();
         public void GetTriangles(List<int> t, int sub) { t.Clear(); t.AddRange(m_Sub[sub]); }
         public void Clear() => Clear(true);
@@ -2729,33 +2667,8 @@ namespace UnityEngine
             normals = n;
         }
         public void MarkDynamic() { }
-        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices = true)
-        {
-            var verts = new List<Vector3>(); var nrm = new List<Vector3>(); var uvs = new List<Vector2>(); var cols = new List<Color>();
-            var subs = new List<List<int>>();
-            foreach (var ci in combine)
-            {
-                if (ci.mesh == null) continue;
-                int baseV = verts.Count;
-                Matrix4x4 m = useMatrices ? ci.transform : Matrix4x4.identity;
-                verts.AddRange(ci.mesh.m_Vertices.Select(v => m.MultiplyPoint3x4(v)));
-                if (ci.mesh.normals.Length == ci.mesh.vertexCount) nrm.AddRange(ci.mesh.normals.Select(v => m.MultiplyVector(v).normalized));
-                if (ci.mesh.uv.Length == ci.mesh.vertexCount) uvs.AddRange(ci.mesh.uv);
-                if (ci.mesh.colors.Length == ci.mesh.vertexCount) cols.AddRange(ci.mesh.colors);
-                var tris = ci.mesh.m_Sub[Math.Min(ci.subMeshIndex, ci.mesh.m_Sub.Count - 1)].Select(i => i + baseV);
-                if (mergeSubMeshes) { if (subs.Count == 0) subs.Add(new List<int>()); subs[0].AddRange(tris); }
-                else subs.Add(tris.ToList());
-            }
-            Clear();
-            vertices = verts.ToArray();
-            if (nrm.Count == verts.Count) normals = nrm.ToArray();
-            if (uvs.Count == verts.Count) uv = uvs.ToArray();
-            if (cols.Count == verts.Count) colors = cols.ToArray();
-            m_Sub = subs.Count == 0 ? new List<int[]> { new int[0] } : subs.Select(s => s.ToArray()).ToList();
-            RecalculateBounds();
-        }
-        internal static Mesh Primitive(PrimitiveType type)
+        // Stand-in: the built-in primitive meshes (a box for the solids, a quad for Plane and Quad).
+        public static Mesh Primitive(PrimitiveType type)
         {
             var m = new Mesh { name = type.ToString() };
             var v = new List<Vector3>(); var t = new List<int>();
@@ -2803,8 +2716,8 @@ namespace UnityEngine
         {
             get
             {
-                var mf = m_GameObject.GetComponent<MeshFilter>();
-                Bounds lb = mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : localBounds;
+                Mesh mesh = this is SkinnedMeshRenderer sk ? sk.sharedMesh : m_GameObject.GetComponent<MeshFilter>()?.sharedMesh;
+                Bounds lb = mesh != null ? mesh.bounds : localBounds;
                 Matrix4x4 m = transform.localToWorldMatrix;
                 var b = new Bounds(m.MultiplyPoint3x4(lb.center), Vector3.zero);
                 foreach (var p in PhysicsMath.Corners(lb.center, lb.extents)) b.Encapsulate(m.MultiplyPoint3x4(p));
@@ -2850,8 +2763,6 @@ namespace UnityEngine
     }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
     public class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
@@ -2859,10 +2770,7 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public float colorTemperature { get; set; } = 6570f;
-        public LightShadows shadows { get; set; }
         public int cullingMask { get; set; } = -1;
-        public LightRenderMode renderMode { get; set; }
-        public Texture cookie { get; set; }
     }
 
     public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
@@ -2937,46 +2845,6 @@ namespace UnityEngine
     }
     public class CanvasRenderer : Component { }
 
-
-
-}
-
-
-namespace UnityEngine.SceneManagement
-{
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
-    public struct Scene
-    {
-        internal int m_Handle;
-        public string name => SceneManager.s_Names.TryGetValue(m_Handle, out var n) ? n : "";
-        public bool IsValid() => m_Handle != 0;
-        public int handle => m_Handle;
-        public string path => name;
-        public GameObject[] GetRootGameObjects() => UnityEngine.StandIn.s_Objects.Where(g => g.transform.parent == null).ToArray();
-        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
-        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
-        public override bool Equals(object o) => o is Scene s && s.m_Handle == m_Handle;
-        public override int GetHashCode() => m_Handle;
-    }
-    public static class SceneManager
-    {
-        internal static readonly Dictionary<int, string> s_Names = new Dictionary<int, string> { { 1, "SampleScene" } };
-        static int s_Active = 1;
-        public static event UnityEngine.Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityEngine.Events.UnityAction<Scene> sceneUnloaded;
-        public static event UnityEngine.Events.UnityAction<Scene, Scene> activeSceneChanged;
-        public static Scene GetActiveScene() => new Scene { m_Handle = s_Active };
-        public static Scene GetSceneByName(string name) { foreach (var kv in s_Names) if (kv.Value == name) return new Scene { m_Handle = kv.Key }; return default; }
-        // Loading a scene here only names it and fires the events; objects stay as they are.
-        public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
-        public static void LoadScene(string name, LoadSceneMode mode)
-        {
-            var s = GetSceneByName(name);
-            if (!s.IsValid()) { int h = s_Names.Count + 1; s_Names[h] = name; s = new Scene { m_Handle = h }; }
-            if (mode == LoadSceneMode.Single) { var old = GetActiveScene(); s_Active = s.m_Handle; activeSceneChanged?.Invoke(old, s); }
-            sceneLoaded?.Invoke(s, mode);
-        }
-    }
 }
 
 namespace UnityEngine.Profiling
@@ -3032,7 +2900,6 @@ namespace UnityEngine.Events
         public void Invoke(T0 a, T1 b, T2 c) { foreach (var f in m_Calls.ToArray()) f(a, b, c); }
     }
 }
-
 
 namespace UnityEngine
 {

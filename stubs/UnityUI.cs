@@ -49,9 +49,6 @@ namespace UnityEngine.UI
     {
         public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
         public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
-        public enum OriginHorizontal { Left = 0, Right = 1 }
-        public enum OriginVertical { Bottom = 0, Top = 1 }
-        public enum Origin360 { Bottom = 0, Right = 1, Top = 2, Left = 3 }
         float m_Fill = 1f;
         public Sprite sprite { get; set; }
         public Type type { get; set; }
