@@ -10,7 +10,7 @@ namespace LethalMinecraft;
 /// <summary>
 /// A container screen: a grey panel of slots over a dimmed screen, the player's hotbar at
 /// HotbarTop, the player's storage (the host-kept slots beyond the hotbar) in a panel below,
-/// and a cursor stack carried between them. Panel coordinates are Minecraft pixels from the
+/// and a cursor stack carried between them. Panel coordinates are block-game pixels from the
 /// panel's top-left, y negative going down; panels are scaled by McGui.Scale. Items on the
 /// cursor are held by the screen alone and go back to the inventory on close.
 /// </summary>
@@ -24,7 +24,6 @@ public abstract class SlotScreen : MonoBehaviour
         public PixelText Count;
         public Image Wear;
         public string Key;
-        public int N;
     }
 
     /// <summary>Relays pointer events on one area of a screen: left or right click, shift
@@ -78,7 +77,8 @@ public abstract class SlotScreen : MonoBehaviour
     protected virtual bool CapturesKeys => false;
     /// <summary>Whether the player's storage is shown with the screen.</summary>
     protected virtual bool WantsStorage => true;
-    /// <summary>Hotbar items the screen has no use for are drawn faded and can't be shift-moved.</summary>
+    /// <summary>Hotbar items the screen has no use for are drawn faded, and shift-clicking them
+    /// passes the screen by.</summary>
     protected virtual bool Usable(string key) => true;
     protected abstract void LayoutContent();
     protected abstract void RefreshContent();
@@ -312,7 +312,6 @@ public abstract class SlotScreen : MonoBehaviour
     {
         if (v == null) return;
         v.Key = count > 0 ? key : null;
-        v.N = count;
         v.Icon.sprite = icon;
         v.Icon.enabled = icon != null && count > 0;
         v.Icon.color = new Color(1, 1, 1, alpha);

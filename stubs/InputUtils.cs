@@ -1,4 +1,4 @@
-// Stand-in for LethalCompanyInputUtils (LethalCompanyInputUtils.Api): mod key bindings.
+// Stand-in for the input-utils library (its Api namespace): mod key bindings.
 using System;
 using System.Reflection;
 using UnityEngine.InputSystem;

@@ -1,8 +1,10 @@
-// Starts the plug-in once per test run, as the loader does, and one host session per test.
+// Starts the plug-in once per test run, as the loader does, and one host session per test, and
+// plays the local player's input as the game's input system would.
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
 using LethalMinecraft;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -11,6 +13,7 @@ public static class Session
 {
     static bool loaded;
 
+    /// <summary>Loads the plug-in (once), starts a host session and lets the runtime come up.</summary>
     public static PlayerControllerB Start()
     {
         if (!loaded)
@@ -23,13 +26,29 @@ public static class Session
         return p;
     }
 
+    /// <summary>Lands the ship on the current moon, as the game's start lever does.</summary>
+    public static void Land()
+    {
+        StartOfRound.Instance.StartGame();
+        Steps(3);
+    }
+
     public static void Steps(int n)
     {
         for (int i = 0; i < n; i++) StandIn.Step();
     }
 
+    /// <summary>Performs one of the game's input actions (Interact, ActivateItem, Jump...).</summary>
+    public static void Action(string name) =>
+        IngamePlayerSettings.Instance.playerInput.actions.FindAction(name).Perform();
+
+    /// <summary>Turns the player's camera toward a world point.</summary>
+    public static void LookAt(PlayerControllerB p, Vector3 at) =>
+        p.gameplayCamera.transform.rotation = Quaternion.LookRotation(at - p.gameplayCamera.transform.position);
+
     public static void Stop()
     {
+        foreach (var b in new[] { Mouse.current?.leftButton, Mouse.current?.rightButton }) b?.Release();
         StandInGame.StopHost();
         Steps(2);
     }
