@@ -216,6 +216,7 @@ namespace LethalMinecraft
             },
             ["ServerSlotLayout"] = (s, a) => { var p = PlayerAt((int)a[0]); if (p != null) SlotSync.ClientReceive(p, (int)a[1], (ulong[])a[2], (ulong)a[3], (bool)a[4]); },
             ["ServerSpectators"] = (s, a) => Spectator.Receive((ulong[])a[0]),
+            ["ServerGameMode"] = (s, a) => GameModes.Set((ulong)a[0], (bool)a[1]),
             ["ServerShown"] = (s, a) =>
             {
                 ulong who = (ulong)a[0]; uint swirl = (uint)a[2];
@@ -364,6 +365,7 @@ namespace LethalMinecraft
         public static void ServerSlotLayout(PlayerControllerB p, int cur, ulong[] ids, ulong belt, bool force) =>
             Send("ServerSlotLayout", null, (int)p.playerClientId, cur, ids, belt, force);
         public static void ServerSpectators(IEnumerable<ulong> ids, ulong? to = null) => Send("ServerSpectators", to, ids.ToArray());
+        public static void ServerGameMode(ulong client, bool creative, ulong? to = null) => Send("ServerGameMode", to, client, creative);
         public static void ServerRespawn(int playerIndex) => Send("ServerRespawn", null, playerIndex);
         public static void ServerAdvancement(int playerIndex, string id) => Send("ServerAdvancement", null, playerIndex, id);
         public static void ServerPetDeath(ulong owner, string text) => Send("ServerPetDeath", owner, text);
@@ -423,6 +425,9 @@ namespace LethalMinecraft
         static void SyncTo(ulong client)
         {
             var w = BlockWorld.Instance;
+            // The moon's dug cells first (a removal from undug ground digs it), then the blocks, some in those cells.
+            foreach (var part in Ground.Dug.Select(c => Op.Remove(Ground.KeyOf(c))).Chunk(2048))
+                ServerBroadcastOps(part.ToList(), client);
             if (w != null)
                 foreach (var part in w.Blocks.Values.Select(b => Op.Set(b.Key, b.Data)).Chunk(2048))
                     ServerBroadcastOps(part.ToList(), client);
@@ -443,7 +448,11 @@ namespace LethalMinecraft
             Send("ServerBows", client, Plugin.PlayerBows.Value);
             if (StartOfRound.Instance != null)
                 foreach (var p in StartOfRound.Instance.allPlayerScripts)
-                    if (p != null && p.isPlayerControlled) ServerArmor(p.actualClientId, Armor.Of(p.actualClientId), client);
+                    if (p != null && p.isPlayerControlled)
+                    {
+                        ServerArmor(p.actualClientId, Armor.Of(p.actualClientId), client);
+                        if (GameModes.IsCreative(p)) ServerGameMode(p.actualClientId, true, client);
+                    }
             var roof = Writer();
             ShipRoof.Write(ref roof);
             Post("ServerRoof", client, roof);

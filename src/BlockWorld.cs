@@ -28,6 +28,9 @@ namespace LethalMinecraft
         {
             if (Instance == this) Instance = null;
             if (worldRoot != null) Destroy(worldRoot.gameObject);
+            // The session is over: no storage or sign outlives it.
+            Chests.All.Clear();
+            Signs.Reset();
         }
 
         void Update()
@@ -50,6 +53,7 @@ namespace LethalMinecraft
                 Vines.ServerTick(this);
                 Crafting.ServerTick(dt);
                 Brewing.ServerTick(dt);
+                PhantomAI.ServerTick();
                 Composting.ServerRainTick();
                 EnemyBlockBreaking.Tick(dt);
                 Geodes.ServerOpenMet(cells => { var ops = new List<Op>(); foreach (var c in cells) ops.Add(Op.Remove(Ground.KeyOf(c))); BlockNet.ServerBroadcastOps(ops); });
@@ -214,7 +218,7 @@ namespace LethalMinecraft
             if (LethalMinecraft.Blocks.IsPillar(def))
                 q = f == 4 || f == 5 ? Quaternion.Euler(0f, 0f, 90f) : f == 2 || f == 3 ? Quaternion.Euler(90f, 0f, 0f) : q;
             else if (def.Shape == BlockShape.Cluster && f <= 5) q = Quaternion.FromToRotation(Vector3.up, Faces.Dir[f]);
-            else if (f == 1 && (def.Shape == BlockShape.Banner || def.Shape == BlockShape.Head)) q = Quaternion.Euler(0f, (d.State & 15) * 22.5f, 0f);
+            else if (f == 1 && (def.Shape == BlockShape.Banner || def.Shape == BlockShape.Head || def.Shape == BlockShape.Sign)) q = Quaternion.Euler(0f, (d.State & 15) * 22.5f, 0f);
             else if (f >= 2 && f <= 5) q = Quaternion.LookRotation(Faces.Dir[f]);
             else if (f <= 1 && def.Directional && def.FacingIncludesVertical && def.Solid) q = Quaternion.LookRotation(Faces.Dir[f], Vector3.forward);
             if ((def.Shape == BlockShape.Slab && (d.State & 3) == 1) || (def.Shape == BlockShape.Stairs && (d.State & 4) != 0))
@@ -292,6 +296,10 @@ namespace LethalMinecraft
             var gone = new List<BlockInstance>();
             foreach (var b in Blocks.Values) if (b.Key.Frame == frame) gone.Add(b);
             foreach (var b in gone) Unplace(b);
+            // What the frame's storages, signs and banners held goes with them; a block later set in the same cell starts blank.
+            foreach (var k in new List<BlockKey>(Chests.All.Keys)) if (k.Frame == frame) Chests.All.Remove(k);
+            Signs.ForgetFrame(frame);
+            BannerDesigns.ForgetFrame(frame);
             if (frame == 0 && worldRoot != null) { Destroy(worldRoot.gameObject); worldRoot = null; }
         }
 

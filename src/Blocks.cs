@@ -335,8 +335,8 @@ namespace LethalMinecraft
 
             // plants
             Vine = Add("vine", M.Plant, BlockShape.Ladder); Vine.Directional = true; Vine.Flammable = true; Vine.DropsNothing = true;
-            ShortGrass = Add("short_grass", M.Plant, BlockShape.Plant); ShortGrass.DropsNothing = true; ShortGrass.Flammable = true;
-            TallGrass = Add("tall_grass", M.Plant, BlockShape.Plant); TallGrass.DropsNothing = true; TallGrass.Flammable = true;
+            ShortGrass = Add("short_grass", M.Plant, BlockShape.Plant); ShortGrass.Flammable = true;
+            TallGrass = Add("tall_grass", M.Plant, BlockShape.Plant); TallGrass.Flammable = true;
             foreach (var p in new[] { "fern", "large_fern", "dead_bush", "bush", "red_shrub", "short_dry_grass", "tall_dry_grass" })
                 Add(p, M.Plant, BlockShape.Plant).Flammable = true;
             foreach (var f in Dyes.Flowers) Add(f, M.Plant, BlockShape.Plant).Flammable = true;

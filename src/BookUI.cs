@@ -8,7 +8,7 @@ namespace LethalMinecraft
 {
     // The book screen: reading a written book, writing in a book and quill (typed text, a new
     // page past the last, signing with a title), or reading the book on a lectern, where
-    // turning a page turns it for everyone. The held book opens with the use button.
+    // turning a page turns it for everyone.
     public class BookUI : MonoBehaviour
     {
         public static BookUI Instance;
@@ -166,17 +166,8 @@ namespace LethalMinecraft
                 Keyboard.current.onTextInput += OnText;
                 textHooked = true;
             }
+            if (!IsOpen) return;
             var p = Local;
-            if (!IsOpen)
-            {
-                // The use button opens the book in hand.
-                var m = Mouse.current;
-                bool left = Plugin.PlaceWithLeftClick != null && Plugin.PlaceWithLeftClick.Value;
-                if (m != null && p != null && p.currentlyHeldObjectServer is BookItem held
-                    && (left ? m.leftButton : m.rightButton).wasPressedThisFrame)
-                    Open(held);
-                return;
-            }
             var kb = Keyboard.current;
             if (kb != null && kb.escapeKey.wasPressedThisFrame) { Close(true); return; }
             if (p == null || p.isPlayerDead) { Close(true); return; }

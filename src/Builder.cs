@@ -107,8 +107,8 @@ namespace LethalMinecraft
         /// <summary>
         /// Where the held block def would be placed: the free cell in front of the aimed face,
         /// and its facing (the side toward the player for blocks that turn, else the face).
-        /// Logs lie along the face clicked, things hung on a block face away from it, and
-        /// banners and heads set on top take 16 plus the step (of 16) that turns them to the player.
+        /// Logs and lightning rods lie along the face clicked, things hung on a block face away from it, and
+        /// banners, heads and signs set on top take 16 plus the step (of 16) that turns them to the player.
         /// </summary>
         public bool ComputePlacement(PlayerControllerB p, BlockDef def, out BlockKey k, out byte facing)
         {
@@ -119,13 +119,16 @@ namespace LethalMinecraft
             k = at.Offset(face);
             if (bw.Has(k) || Ground.IsUndugGround(k)) return false;
             var look = bw.ToFrameLocalDir(k.Frame, p.gameplayCamera.transform.forward);
-            if (face == 1 && (def.Shape == BlockShape.Banner || def.Shape == BlockShape.Head))
+            if (face == 1 && (def.Shape == BlockShape.Banner || def.Shape == BlockShape.Head || def.Shape == BlockShape.Sign))
             {
-                float yaw = Mathf.Atan2(-look.x, -look.z) * Mathf.Rad2Deg;
+                // A standing sign stands too (its front is its -z side, so it is turned the other way round).
+                float yaw = Mathf.Atan2(-look.x, -look.z) * Mathf.Rad2Deg + (def.Shape == BlockShape.Sign ? 180f : 0f);
                 facing = (byte)(16 + (Mathf.RoundToInt(yaw / 22.5f) & 15));
                 return true;
             }
-            if (Blocks.IsPillar(def) || (def.Directional && !def.StandsAlone && Hangs(def.Shape)))
+            // A hopper feeds the block it was put against, or down when set on top of or under one.
+            if (def == Blocks.Hopper) { facing = face <= 1 ? (byte)0 : Faces.Opposite((byte)face); return true; }
+            if (Blocks.IsPillar(def) || def == Blocks.LightningRod || (def.Directional && !def.StandsAlone && Hangs(def.Shape)))
             {
                 if (def.Shape == BlockShape.Ladder && face < 2) return false;
                 facing = (byte)face;
@@ -156,6 +159,11 @@ namespace LethalMinecraft
             HoldItems(p, act ? held : null, useHeld, useDown);
             Break(p, breakHeld);
             if (useDown) Use(p, held);
+            if (act && ModKeys.Inventory.WasPressedThisFrame())
+            {
+                if (GameModes.LocalCreative) CreativeUI.Open();
+                else CraftingUI.Open(null);
+            }
         }
 
         /// <summary>Items used by holding the use button: drawn, charged or looked through while held.</summary>

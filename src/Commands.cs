@@ -42,7 +42,7 @@ namespace LethalMinecraft
                     return p.playerUsername + (on ? " is spectating." : " stopped spectating.");
                 case "gamemode":
                     bool creative = a.Length > 1 && a[1].ToLowerInvariant() == "creative";
-                    GameModes.Set(p.actualClientId, creative);
+                    BlockNet.ServerGameMode(p.actualClientId, creative);
                     return p.playerUsername + (creative ? " is in creative mode." : " is in survival mode.");
                 case "advancements":
                     return Advancements.Describe(p);

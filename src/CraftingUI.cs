@@ -5,9 +5,9 @@ namespace LethalMinecraft;
 
 /// <summary>
 /// The crafting grid: 3×3 at a crafting table, 2×2 from the inventory. What lies in the grid
-/// is matched by the same RecipeBook the crafter uses; taking the result uses one of every
-/// occupied cell (a bucket or bottle stays behind) and puts the result on the cursor. The grid
-/// empties back into the inventory on close.
+/// is matched by the same RecipeBook the crafter uses, and leather with dyes is dyed; taking
+/// the result uses one of every occupied cell (a bucket or bottle stays behind) and puts the
+/// result on the cursor. The grid empties back into the inventory on close.
 /// </summary>
 public class CraftingUI : SlotScreen
 {
@@ -63,7 +63,18 @@ public class CraftingUI : SlotScreen
     Recipe Match()
     {
         var grid = Enumerable.Range(0, size * size).Select(i => count[i] > 0 ? key[i] : null).ToArray();
-        return RecipeBook.Match(Crafting.Recipes.Where(Crafting.Allowed), grid, size);
+        return RecipeBook.Match(Crafting.Recipes.Where(Crafting.Allowed), grid, size) ?? Dyed(grid);
+    }
+
+    // One piece of leather and dyes, nothing else: the leather in its colour mixed with theirs.
+    static Recipe Dyed(string[] grid)
+    {
+        var items = grid.Where(k => k != null).ToList();
+        var leather = items.Where(LeatherDye.Dyeable).ToList();
+        var dyes = items.Select(Dyes.IndexOf).Where(i => i >= 0).ToList();
+        if (leather.Count != 1 || dyes.Count == 0 || dyes.Count + 1 != items.Count) return null;
+        string dyed = LeatherDye.With(leather[0], LeatherDye.Mix(LeatherDye.ColorOf(leather[0]), dyes));
+        return dyed != null ? new Recipe { Result = dyed, Count = 1 } : null;
     }
 
     protected override void ClickContent(int area, int index, bool right, bool shift)

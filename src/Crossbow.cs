@@ -121,7 +121,7 @@ namespace LethalMinecraft
             // A rocket takes priority over arrows, even in creative.
             if (rs >= 0)
             {
-                int id = ItemData.Of(((StackItem)p.ItemSlots[rs]).ItemKey);
+                int id = ItemData.Of(Crafting.KeyOf(p.ItemSlots[rs]));
                 if (!GameModes.IsCreative(p)) Inventory.Take(p, rs);
                 // On the host, ServerLoad sets Loaded itself. Setting it here first would make
                 // ServerLoad refuse, because it requires Loaded to be None.

@@ -14,6 +14,8 @@ public static class EnemyBlockBreaking
     /// </summary>
     private static readonly Dictionary<BlockKey, float> damage = new();
 
+    public static void Reset() => damage.Clear();
+
     public static void Tick(float dt)
     {
         if (!Plugin.EnemiesBreakBlocks.Value) return;

@@ -63,13 +63,16 @@ namespace LethalMinecraft
             return fill[c] = n / 8f;
         }
 
-        /// <summary>What an undug cell is made of: a geode's shell, an ore vein, or the layer its depth gives.</summary>
+        /// <summary>What an undug cell is made of: a geode's shell, the ship's plating, an ore vein, or the layer its depth gives.</summary>
         public static BlockDef MaterialOf(Vector3Int c)
         {
             Check();
             if (NetherGround.InRegion(Center(c))) return NetherGround.Material(c, Center(c));
             if (material.TryGetValue(c, out var m)) return m;
             m = Geodes.MaterialAt(c);
+            // The ship's own hull (or the hidden copy of it that TerrainCarver keeps once it is cut) is plating through and through.
+            if (m == null && Inside(Center(c), out _, out var over) && over.collider != null
+                && (ShipRoof.IsPart(over.collider.gameObject) || over.collider.name.EndsWith("ShipInside"))) m = Blocks.ShipPlating;
             if (m == null)
             {
                 Inside(Center(c), out var depthM);
@@ -158,16 +161,22 @@ namespace LethalMinecraft
             return any && !outside;
         }
 
-        /// <summary>Everything known about the ground belongs to one level; a new level starts over.</summary>
+        /// <summary>Everything known about the ground belongs to one landing; a new one starts over.</summary>
         static void Check()
         {
             var lv = StartOfRound.Instance != null && !StartOfRound.Instance.inShipPhase ? StartOfRound.Instance.currentLevel : null;
-            int id = lv != null ? lv.levelID : -1;
+            // Each landing loads the level afresh, so the map seed tells landings on the same moon apart.
+            int id = lv != null ? lv.levelID * 7919 + StartOfRound.Instance.randomMapSeed : -1;
             if (id == level) return;
             level = id;
             Dug.Clear(); solid.Clear(); fill.Clear(); material.Clear();
             TerrainCarver.Reset();
             Geodes.Reset();
+            // The holes dug in the ship's roof travel with it: on a moon they are dug cells again (ShipRoof carves them).
+            var ship = lv != null ? StartOfRound.Instance.elevatorTransform : null;
+            if (ship != null)
+                foreach (var boxes in ShipRoof.LocalCuts.Values)
+                    foreach (var (a, b) in boxes) Dug.Add(CellOf(ship.TransformPoint((a + b) * 0.5f)));
         }
     }
 }

@@ -56,6 +56,8 @@ namespace LethalMinecraft
             Object.DontDestroyOnLoad(holder);
             Crafting.Init();
             foreach (var f in FoodTable()) Foods[f.Key] = f;
+            // The head blocks join the registry (from id 1300); their items are the armor heads below.
+            HeadBlocks.Register();
 
             foreach (var b in Blocks.All.Where(b => b != null))
             {
@@ -125,7 +127,8 @@ namespace LethalMinecraft
         /// <summary>An item and its hidden prefab: the model, a collider to grab it by, and component T.</summary>
         private static T Make<T>(string key, string name, string tile, BlockDef block = null, bool scrap = false) where T : GrabbableObject
         {
-            var go = new GameObject("LMC_" + key) { hideFlags = HideFlags.HideAndDontSave };
+            // On the Props layer (6), as the game's own items are, where hoppers and pickups look for them.
+            var go = new GameObject("LMC_" + key) { hideFlags = HideFlags.HideAndDontSave, layer = 6 };
             go.transform.SetParent(holder.transform, false);
             go.AddComponent<NetworkObject>();
             string flat = block != null ? Atlas.FlatItemTile(block) : tile ?? Tile(key);

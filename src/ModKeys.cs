@@ -18,16 +18,18 @@ namespace LethalMinecraft
         [InputAction("<Keyboard>/7", Name = "Hotbar 7")] public InputAction Hotbar7 { get; set; }
         [InputAction("<Keyboard>/8", Name = "Hotbar 8")] public InputAction Hotbar8 { get; set; }
         [InputAction("<Keyboard>/9", Name = "Hotbar 9")] public InputAction Hotbar9 { get; set; }
+        [InputAction("<Keyboard>/tab", Name = "Inventory")] public InputAction InventoryKey { get; set; }
 
+        static ModKeys keys;
         static InputAction[] hotbar;
 
-        /// <summary>Hotbar slots 1-9; the bindings are made on first use.</summary>
-        public static InputAction[] Hotbar => hotbar ??= Make();
+        // The bindings are made on first use.
+        static ModKeys Keys => keys ??= new ModKeys();
 
-        static InputAction[] Make()
-        {
-            var k = new ModKeys();
-            return new[] { k.Hotbar1, k.Hotbar2, k.Hotbar3, k.Hotbar4, k.Hotbar5, k.Hotbar6, k.Hotbar7, k.Hotbar8, k.Hotbar9 };
-        }
+        /// <summary>Hotbar slots 1-9.</summary>
+        public static InputAction[] Hotbar => hotbar ??= new[] { Keys.Hotbar1, Keys.Hotbar2, Keys.Hotbar3, Keys.Hotbar4, Keys.Hotbar5, Keys.Hotbar6, Keys.Hotbar7, Keys.Hotbar8, Keys.Hotbar9 };
+
+        /// <summary>Opens the player's own screen: the 2x2 crafting grid, or the creative tabs.</summary>
+        public static InputAction Inventory => Keys.InventoryKey;
     }
 }

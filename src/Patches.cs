@@ -1,9 +1,27 @@
+using HarmonyLib;
 using UnityEngine;
 
 namespace LethalMinecraft
 {
+    [HarmonyPatch]
     public static class Patches
     {
+        static float looted = -100f;
+
+        /// <summary>Host: the mod's loot (a resin pile, trim templates, a name tag) joins the level's scrap spots once per landing.</summary>
+        [HarmonyPatch(typeof(RoundManager), "FinishGeneratingNewLevelClientRpc"), HarmonyPostfix]
+        static void SpawnLoot()
+        {
+            if (!BlockNet.IsServer || TerrainCarver.AtCompany || !Landing.Once(ref looted)) return;
+            Resin.ServerSpawnLoot();
+            ArmorTrims.ServerSpawnLoot();
+            NameTags.ServerSpawnLoot();
+        }
+
+        /// <summary>DevDespawnLog's window opens as each level is ready.</summary>
+        [HarmonyPatch(typeof(RoundManager), "FinishGeneratingNewLevelClientRpc"), HarmonyPostfix]
+        static void LevelLoaded() => DevDespawnLog.LevelLoadedAt = Time.time;
+
         /// <summary>
         /// Creates the runtime once the game's session is up with a local player, and removes it
         /// when the session is gone, so the next session gets a fresh one.

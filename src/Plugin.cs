@@ -44,6 +44,7 @@ namespace LethalMinecraft
             DontDestroyOnLoad(watch);
             watch.hideFlags = HideFlags.HideAndDontSave;
             watch.AddComponent<RuntimeWatch>();
+            watch.AddComponent<HitchLog>();
             Log.LogInfo("Blocks loaded");
         }
 

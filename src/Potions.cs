@@ -348,9 +348,9 @@ public class Potions : MonoBehaviour
 
         ApplyNightVision(p);
         // The base jump force is read once, and every frame multiplies from it, so the boost never
-        // compounds. Level 2 gives 1.5 times the base.
+        // compounds. Level 2 gives 1.5 times the base. Honey underfoot still holds the jump down.
         if (baseJump < 0f) baseJump = p.jumpForce;
-        p.jumpForce = baseJump * (1f + 0.25f * Level(Effect.JumpBoost));
+        p.jumpForce = baseJump * (1f + 0.25f * Level(Effect.JumpBoost)) * (HoneyFeet.On ? HoneyFeet.JumpFactor : 1f);
         if (Level(Effect.Poison) > 0)
         {
             poisonTick -= Time.deltaTime;

@@ -195,12 +195,13 @@ namespace LethalMinecraft
                     continue;
                 }
                 if (!def.IsRedstoneComponent && def.Shape != BlockShape.Door && def.Shape != BlockShape.Trapdoor
-                    && def.Shape != BlockShape.Gate && def != Blocks.Hopper && !Rails.IsRail(def)) continue;
+                    && def.Shape != BlockShape.Gate && def != Blocks.Hopper && !Rails.IsRail(def) && !WoodShelves.Is(def)) continue;
                 bool p = PowerIn(w, k) > 0;
                 bool rising = p && !wasPowered.Contains(k), falling = !p && wasPowered.Contains(k);
                 if (p) wasPowered.Add(k); else wasPowered.Remove(k);
                 byte s = d.State;
                 if (def == Blocks.RedstoneLamp || def == Blocks.Hopper) s = (byte)(p ? s | 1 : s & ~1);
+                else if (WoodShelves.Is(def)) s = (byte)(p ? s | WoodShelves.Powered : s & ~WoodShelves.Powered);
                 else if (def == Blocks.TNT) { if (p) tnt.Add(k); }
                 else if (def == Blocks.Dropper || def == Blocks.Dispenser || def == Blocks.Crafter) { if (rising) fire.Add(k); }
                 else if (def == Blocks.Rail) { if (rising || falling) rails.Add((k, p)); }

@@ -47,11 +47,13 @@ namespace LethalMinecraft
             gameObject.AddComponent<LoomUI>();
             gameObject.AddComponent<TradeUI>();
             gameObject.AddComponent<BookUI>();
+            gameObject.AddComponent<SignUI>();
             gameObject.AddComponent<CreativeUI>();
             gameObject.AddComponent<CreativeFlight>();
             gameObject.AddComponent<Elytra>();
             gameObject.AddComponent<NetherTravel>();
             gameObject.AddComponent<Potions>();
+            gameObject.AddComponent<NameLabels>();
             gameObject.AddComponent<Unwedge>();
             gameObject.AddComponent<Inventory>();
             // Static state from an earlier session is cleared each time the runtime is created.
@@ -66,6 +68,7 @@ namespace LethalMinecraft
             Crafting.Reset();
             Brewing.Reset();
             Fire.Reset();
+            EnemyBlockBreaking.Reset();
             Farming.Reset();
             Armor.Reset();
             Storage.Reset();

@@ -129,7 +129,8 @@ namespace LethalMinecraft
                 var nb = w.Get(n);
                 if (nb == null) continue;
                 var nd = nb.Data.Def;
-                if (Resin.ServerCheckFaces(n, nb.Data, ops)) continue;
+                // A clump loses the face that rested on this cell (the cell is still there until the ops go out).
+                if (Resin.ServerFaceGone(n, nb.Data, Faces.Opposite((byte)f), ops, drop)) continue;
                 if (nd.StandsAlone || nd.Shape == BlockShape.Water || (nd.Shape == BlockShape.Layer && f != 1)) continue;
                 int face = nb.Data.Facing;
                 var support = nd.Directional && face <= 5 ? n.Offset(Faces.Opposite((byte)face)) : n.Offset(0);

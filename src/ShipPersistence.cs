@@ -19,6 +19,9 @@ namespace LethalMinecraft
         const string BlocksKey = "LMC_ShipBlocks_v1";
         const string ChestsKey = "LMC_ShipChests_v1";
 
+        // The saved animals come back at the session's first landing; after that they ride along (ShipNav).
+        static bool mobsLoaded;
+
         static string File => GameNetworkManager.Instance != null ? GameNetworkManager.Instance.currentSaveFileName : null;
 
         public static void Save()
@@ -63,6 +66,7 @@ namespace LethalMinecraft
         {
             var w = BlockWorld.Instance;
             string file = File;
+            mobsLoaded = false;
             if (!BlockNet.IsServer || w == null || file == null) return;
             Try("ship blocks load", () =>
             {
@@ -130,7 +134,8 @@ namespace LethalMinecraft
         [HarmonyPatch(typeof(StartOfRound), "OnShipLandedMiscEvents"), HarmonyPostfix]
         static void OnShipLanded()
         {
-            if (BlockNet.IsServer && File != null) Try("ship mobs load", () => ShipMobs.Load(File));
+            if (BlockNet.IsServer && File != null && !mobsLoaded) Try("ship mobs load", () => ShipMobs.Load(File));
+            mobsLoaded = true;
         }
     }
 }

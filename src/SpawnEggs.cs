@@ -45,6 +45,8 @@ namespace LethalMinecraft
         {
             var t = ByHash(ItemData.Of(key));
             if (t == null || RoundManager.Instance == null) return false;
+            // A hatched mob is the one asked for: no light rule, no variant.
+            MobSpawns.DevSpawnUntil = Time.time + 1f;
             RoundManager.Instance.SpawnEnemyGameObject(at, Random.Range(0f, 360f), -1, t);
             return true;
         }

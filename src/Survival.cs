@@ -25,6 +25,13 @@ namespace LethalMinecraft
 
         private static PlayerControllerB Local => GameNetworkManager.Instance?.localPlayerController;
 
+        // Each session's runtime starts the player over: a full belly and no experience.
+        private void Awake()
+        {
+            Food = MaxFood; Saturation = 5f; Exhaustion = 0f; XpTotal = 0;
+            EatingNow = false; EatProgress = 0f;
+        }
+
         public static void AddExhaustion(float amount)
         {
             Exhaustion += amount;

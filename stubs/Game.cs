@@ -719,12 +719,12 @@ public class RoundManager : NetworkBehaviour
         if (StartOfRound.Instance != null) StartOfRound.Instance.OnShipLandedMiscEvents();
     }
 
-    // Enemies and loose items of the round are removed before the ship leaves the moon.
+    // Enemies of the round are removed before the ship leaves the moon: the active ones the scene holds.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UnloadSceneObjectsEarly()
     {
-        foreach (var e in SpawnedEnemies.ToArray())
-            if (e != null && e.NetworkObject != null && e.NetworkObject.IsSpawned) e.NetworkObject.Despawn(true);
+        foreach (var e in FindObjectsOfType<EnemyAI>())
+            if (e.NetworkObject != null && e.NetworkObject.IsSpawned) e.NetworkObject.Despawn(true);
         SpawnedEnemies.Clear();
     }
 
@@ -1000,7 +1000,7 @@ namespace GameNetcodeStuff
         public AudioReverbPreset reverbPreset;
 
         private readonly List<(InputAction action, Action<InputAction.CallbackContext> handler)> bound = new List<(InputAction, Action<InputAction.CallbackContext>)>();
-        private InputAction moveAction, sprintAction;
+        private InputAction moveAction, sprintAction, lookAction;
 
         private void Awake()
         {
@@ -1015,6 +1015,7 @@ namespace GameNetcodeStuff
             var actions = settings.playerInput.actions;
             moveAction = actions.FindAction("Move");
             sprintAction = actions.FindAction("Sprint");
+            lookAction = actions.FindAction("Look");
             Bind(actions, "Interact", Interact_performed);
             Bind(actions, "Jump", Jump_performed);
             Bind(actions, "Crouch", Crouch_performed);
@@ -1048,6 +1049,8 @@ namespace GameNetcodeStuff
             if (!IsOwner || !isPlayerControlled || isPlayerDead) return;
             if (moveAction != null) moveInputVector = moveAction.ReadValue<Vector2>();
             isSprinting = sprintAction != null && sprintAction.IsPressed();
+            // Looking: the look input turns the body and tilts the camera.
+            if (lookAction != null && lookAction.ReadValue<Vector2>() is var look && look != Vector2.zero) CalculateNormalLookingInput(look);
             // Walking: input, plus any external push, through the character controller.
             Vector3 move = disableMoveInput ? Vector3.zero : (transform.right * moveInputVector.x + transform.forward * moveInputVector.y) * (movementSpeed / carryWeight) * sprintMultiplier;
             walkForce = move;
@@ -1375,7 +1378,8 @@ public static class StandInGame
         foreach (var prefab in LethalLib.Modules.NetworkPrefabs.Registered) nm.AddNetworkPrefab(prefab);
         nm.StartHost();
         var gnm = Make<GameNetworkManager>("GameNetworkManager", false);
-        Make<IngamePlayerSettings>("IngamePlayerSettings", false);
+        // The player's settings (and their input actions) outlast a session, as the game's do.
+        if (IngamePlayerSettings.Instance == null) new GameObject("IngamePlayerSettings").AddComponent<IngamePlayerSettings>();
 
         var sor = Make<StartOfRound>("StartOfRound");
         sor.levels = new[]
@@ -1388,6 +1392,18 @@ public static class StandInGame
         LethalLib.Modules.Enemies.AddTo(sor.levels);
         sor.currentLevel = sor.levels[0];
         sor.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+        // The game's own belt bag, kept under a hidden holder as a prefab.
+        var vanilla = new GameObject("VanillaItems");
+        vanilla.SetActive(false);
+        made.Add(vanilla);
+        var bagGo = new GameObject("BeltBag");
+        bagGo.transform.SetParent(vanilla.transform, false);
+        bagGo.AddComponent<NetworkObject>();
+        var bag = ScriptableObject.CreateInstance<Item>();
+        bag.itemName = "Belt bag";
+        bag.spawnPrefab = bagGo;
+        bagGo.AddComponent<BeltBagItem>().itemProperties = bag;
+        sor.allItemsList.itemsList.Add(bag);
         var ship = new GameObject("HangarShip");
         ship.transform.SetParent(sor.transform, false);
         sor.elevatorTransform = ship.transform;
@@ -1423,24 +1439,47 @@ public static class StandInGame
         var hud = Make<HUDManager>("HUDManager");
         hud.chatText = new GameObject("ChatText").AddComponent<TextMeshProUGUI>();
         hud.chatText.transform.SetParent(hud.transform, false);
-        hud.chatTextField = new GameObject("ChatTextField").AddComponent<TMP_InputField>();
+        hud.chatTextField = new GameObject("ChatTextField", typeof(RectTransform)).AddComponent<TMP_InputField>();
         hud.chatTextField.transform.SetParent(hud.transform, false);
         for (int i = 0; i < 4; i++)
         {
             hud.itemSlotIcons[i] = new GameObject("Slot" + i).AddComponent<Image>();
             hud.itemSlotIcons[i].transform.SetParent(hud.transform, false);
         }
+        hud.gasHelmetAnimator = hud.gameObject.AddComponent<Animator>();
+        hud.audioListenerLowPass = hud.gameObject.AddComponent<AudioLowPassFilter>();
+        hud.spectatingPlayerText = new GameObject("SpectatingText").AddComponent<TextMeshProUGUI>();
+        hud.holdButtonToEndGameEarlyText = new GameObject("EndEarlyText").AddComponent<TextMeshProUGUI>();
+        hud.holdButtonToEndGameEarlyVotesText = new GameObject("EndEarlyVotes").AddComponent<TextMeshProUGUI>();
+        hud.holdButtonToEndGameEarlyMeter = new GameObject("EndEarlyMeter").AddComponent<Image>();
+        foreach (var c in new Component[] { hud.spectatingPlayerText, hud.holdButtonToEndGameEarlyText, hud.holdButtonToEndGameEarlyVotesText, hud.holdButtonToEndGameEarlyMeter })
+            c.transform.SetParent(hud.transform, false);
         Make<Terminal>("Terminal");
         var qm = Make<QuickMenuManager>("QuickMenuManager", false);
         qm.menuContainer = new GameObject("QuickMenu");
         qm.menuContainer.transform.SetParent(qm.transform, false);
         qm.mainButtonsPanel = new GameObject("MainButtons");
         qm.mainButtonsPanel.transform.SetParent(qm.menuContainer.transform, false);
+        // The pause menu's own buttons, top to bottom.
+        string[] labels = { "Resume", "Settings", "Quit" };
+        for (int i = 0; i < labels.Length; i++)
+        {
+            var b = new GameObject(labels[i], typeof(RectTransform));
+            b.transform.SetParent(qm.mainButtonsPanel.transform, false);
+            ((RectTransform)b.transform).anchoredPosition = new Vector2(0f, -40f * i);
+            b.AddComponent<Image>();
+            b.AddComponent<Button>();
+            var t = new GameObject("Text", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+            t.transform.SetParent(b.transform, false);
+            t.text = "> " + labels[i];
+        }
         qm.menuContainer.SetActive(false);
 
         var player = Make<PlayerControllerB>("Player");
         var pgo = player.gameObject;
         pgo.tag = "Player";
+        // The game keeps players on their own layer (3), outside the level masks.
+        pgo.layer = 3;
         player.thisController = pgo.AddComponent<CharacterController>();
         var cam = new GameObject("GameplayCamera");
         cam.transform.SetParent(pgo.transform, false);
@@ -1451,6 +1490,12 @@ public static class StandInGame
         holder.transform.localPosition = new Vector3(0.3f, -0.3f, 0.5f);
         player.serverItemHolder = holder.transform;
         player.itemAudio = pgo.AddComponent<AudioSource>();
+        player.statusEffectAudio = pgo.AddComponent<AudioSource>();
+        player.mapRadarDotAnimator = new GameObject("MapDot").AddComponent<Animator>();
+        player.nightVisionRadar = new GameObject("NightVision").AddComponent<Light>();
+        player.helmetLight = new GameObject("HelmetLight").AddComponent<Light>();
+        foreach (var c in new Component[] { player.mapRadarDotAnimator, player.nightVisionRadar, player.helmetLight })
+            c.transform.SetParent(c is Light ? cam.transform : pgo.transform, false);
         player.playerBodyAnimator = pgo.AddComponent<Animator>();
         player.quickMenuManager = qm;
         player.cursorTip = new GameObject("CursorTip").AddComponent<TextMeshProUGUI>();
@@ -1484,5 +1529,7 @@ public static class StandInGame
         foreach (var go in made)
             if (go != null) UnityEngine.Object.Destroy(go);
         made.Clear();
+        // Leaving the game unloads its scene.
+        StandIn.UnloadScene();
     }
 }

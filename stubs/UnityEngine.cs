@@ -919,12 +919,17 @@ namespace UnityEngine
         {
             if (!Alive(obj)) return;
             if (t > 0f) StandIn.s_Delayed.Add((Time.time + t, obj));
-            else if (StandIn.InStep) { if (!StandIn.s_Pending.Contains(obj)) StandIn.s_Pending.Add(obj); }
-            else StandIn.DestroyNow(obj);
+            // As in Unity, the object goes at the end of the frame (between frames: the next one's end).
+            else if (!StandIn.s_Pending.Contains(obj)) StandIn.s_Pending.Add(obj);
         }
         public static void DestroyImmediate(Object obj) => StandIn.DestroyNow(obj);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => StandIn.DestroyNow(obj);
-        public static void DontDestroyOnLoad(Object target) { }
+        // Marks the object's root to outlast the scene, as the engine does on a scene change.
+        public static void DontDestroyOnLoad(Object target)
+        {
+            var go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null) go.transform.root.gameObject.m_Lasting = true;
+        }
         public static T Instantiate<T>(T original) where T : Object => (T)StandIn.Clone(original, null, false, false, default, default);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)StandIn.Clone(original, parent, false, false, default, default);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)StandIn.Clone(original, parent, worldPositionStays, false, default, default);
@@ -949,6 +954,7 @@ namespace UnityEngine
         internal List<Component> m_Components = new List<Component>();
         internal Transform m_Transform;
         internal bool m_ActiveSelf = true;
+        internal bool m_Lasting;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool isStatic { get; set; }
@@ -1792,6 +1798,13 @@ namespace UnityEngine
             }
         }
         public static void Step(int frames, float dt) { for (int i = 0; i < frames; i++) Step(dt); }
+
+        /// <summary>A scene change: every root object goes but those kept by DontDestroyOnLoad or DontSave.</summary>
+        public static void UnloadScene()
+        {
+            foreach (var go in s_Objects.ToArray())
+                if (go != null && go.m_Transform.m_Parent == null && !go.m_Lasting && (go.hideFlags & HideFlags.DontSave) == 0) DestroyNow(go);
+        }
 
         public static void Reset()
         {

@@ -21,6 +21,7 @@ public static class Session
             Chainloader.LoadPlugins(typeof(Plugin).Assembly);
             loaded = true;
         }
+        StandIn.Errors.Clear();
         var p = StandInGame.StartHost();
         Steps(3);
         return p;
@@ -51,5 +52,7 @@ public static class Session
         foreach (var b in new[] { Mouse.current?.leftButton, Mouse.current?.rightButton }) b?.Release();
         StandInGame.StopHost();
         Steps(2);
+        // Like the engine, the stand-in logs what a frame's code throws and goes on; a test fails on it.
+        if (StandIn.Errors.Count > 0) throw new System.Exception("thrown during the session: " + StandIn.Errors[0]);
     }
 }
