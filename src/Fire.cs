@@ -234,6 +234,8 @@ namespace LethalMinecraft
             foreach (var k in fire)
             {
                 var bk = w.Get(k);
+                // A fire that went with a block burned earlier in this pass.
+                if (bk == null) continue;
                 var below = Below(w, k);
                 if (bk.Data.Def == Blocks.SoulFire) // soul fire is set deliberately: it just goes out if its soul base does
                 {

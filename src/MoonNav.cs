@@ -36,6 +36,9 @@ namespace LethalMinecraft
         private static float nextLook;
         private static bool building;
 
+        // A bake cut off with its session (its coroutine stopped with the world) must not keep later ones out.
+        public static void Reset() => building = false;
+
         // Every enemy may walk the baked block areas.
         [HarmonyPatch(typeof(EnemyAI), "Start"), HarmonyPostfix]
         private static void OntoBlocks(EnemyAI __instance)

@@ -69,6 +69,7 @@ namespace LethalMinecraft
             Brewing.Reset();
             Fire.Reset();
             EnemyBlockBreaking.Reset();
+            MoonNav.Reset();
             Farming.Reset();
             Armor.Reset();
             Storage.Reset();

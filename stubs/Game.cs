@@ -1379,7 +1379,12 @@ public static class StandInGame
         nm.StartHost();
         var gnm = Make<GameNetworkManager>("GameNetworkManager", false);
         // The player's settings (and their input actions) outlast a session, as the game's do.
-        if (IngamePlayerSettings.Instance == null) new GameObject("IngamePlayerSettings").AddComponent<IngamePlayerSettings>();
+        if (IngamePlayerSettings.Instance == null)
+        {
+            var settings = new GameObject("IngamePlayerSettings");
+            UnityEngine.Object.DontDestroyOnLoad(settings);
+            settings.AddComponent<IngamePlayerSettings>();
+        }
 
         var sor = Make<StartOfRound>("StartOfRound");
         sor.levels = new[]

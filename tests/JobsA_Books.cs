@@ -1,0 +1,63 @@
+using LethalMinecraft;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+// Job 18: a book and quill is written in its screen and kept by the host; a lectern holds a book and gives it back.
+public class JobsA_Books
+{
+    static void Esc()
+    {
+        Keyboard.current.escapeKey.Press();
+        Session.Steps(1);
+        Keyboard.current.escapeKey.Release();
+        Session.Steps(2);
+    }
+
+    [Fact]
+    public void WhatIsWrittenInABookIsKeptWithIt()
+    {
+        var p = WorldA.Moon();
+        try
+        {
+            WorldA.Hold(p, Books.Writable);
+            var book = (BookItem)p.currentlyHeldObjectServer;
+            WorldA.Use(p, p.gameplayCamera.transform.position + Vector3.up * 5f);
+            Assert.True(BookUI.IsOpen);
+            Keyboard.current.TypeText("Day one: dug a hole.");
+            Esc();
+            Assert.False(BookUI.IsOpen);
+            Assert.Equal("Day one: dug a hole.", Books.Of(book.BookId).Pages[0]);
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void ALecternTakesTheHeldBookAndGivesItBack()
+    {
+        var p = WorldA.Moon();
+        try
+        {
+            var k = WorldA.Place(p, "lectern");
+            // Nothing to lay on it: [E] goes on to the game.
+            WorldA.E(p, k);
+            Assert.Null(Lecterns.BookOn(k));
+
+            WorldA.Hold(p, Books.Writable);
+            WorldA.E(p, k);
+            Assert.Equal(Books.Writable, ItemData.TypeOf(Lecterns.BookOn(k)));
+            Assert.DoesNotContain(p.ItemSlots, g => g is BookItem);
+            // One page: a comparator reads it full.
+            Assert.Equal(15, Lecterns.ComparatorLevel(k, BlockWorld.Instance.Get(k)));
+
+            WorldA.E(p, k);
+            Assert.True(BookUI.IsOpen);
+            // The screen's "Take Book" request.
+            BlockNet.RequestLectern(k, 2, 0, null);
+            Esc();
+            Assert.Null(Lecterns.BookOn(k));
+            Assert.Contains(p.ItemSlots, g => g is BookItem);
+        }
+        finally { Session.Stop(); }
+    }
+}

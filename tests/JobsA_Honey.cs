@@ -1,0 +1,54 @@
+using Unity.Netcode;
+using LethalMinecraft;
+using UnityEngine;
+using Xunit;
+
+// Job 20: shears take three honeycomb from the game's hive, once; a honey block underfoot slows walking and jumping.
+public class JobsA_Honey
+{
+    [Fact]
+    public void ShearsCombAHiveOnce()
+    {
+        var p = WorldA.Moon();
+        var go = new GameObject("RedLocustHive") { layer = 6 };
+        try
+        {
+            go.AddComponent<NetworkObject>();
+            go.AddComponent<BoxCollider>();
+            var hive = go.AddComponent<GrabbableObject>();
+            hive.itemProperties = ScriptableObject.CreateInstance<Item>();
+            hive.itemProperties.itemName = Honeycomb.HiveName;
+            go.transform.position = p.gameplayCamera.transform.position + new Vector3(0f, -1.2f, 2f);
+            go.GetComponent<NetworkObject>().Spawn();
+
+            WorldA.Hold(p, "shears");
+            WorldA.Use(p, go.transform.position);
+            Assert.Equal(3, WorldA.Loose("honeycomb"));
+            WorldA.Use(p, go.transform.position);
+            Assert.Equal(3, WorldA.Loose("honeycomb"));
+        }
+        finally { Object.Destroy(go); Session.Stop(); }
+    }
+
+    [Fact]
+    public void HoneyUnderfootSlowsAndLetsGo()
+    {
+        var p = WorldA.Moon();
+        try
+        {
+            var k = WorldA.Place(p, "honey_block");
+            Assert.Equal(Blocks.Honey, WorldA.Def(k));
+            float speed = p.movementSpeed, jump = p.jumpForce;
+            var off = p.transform.position;
+            p.transform.position = WorldA.At(k) + Vector3.up * (WorldA.S * 0.5f);
+            Session.Steps(10);
+            Assert.Equal(speed * HoneyFeet.SpeedFactor, p.movementSpeed, 3);
+            Assert.Equal(jump * HoneyFeet.JumpFactor, p.jumpForce, 3);
+            p.transform.position = off;
+            Session.Steps(10);
+            Assert.Equal(speed, p.movementSpeed, 3);
+            Assert.Equal(jump, p.jumpForce, 3);
+        }
+        finally { Session.Stop(); }
+    }
+}

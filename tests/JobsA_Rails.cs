@@ -1,0 +1,54 @@
+using LethalMinecraft;
+using UnityEngine;
+using Xunit;
+
+// Job 11: rails join up and curve at corners; a cart goes on a rail, [E] gets in, crouching gets out.
+public class JobsA_Rails
+{
+    [Fact]
+    public void RailsCurveAtACorner()
+    {
+        var p = WorldA.Moon();
+        try
+        {
+            var a = WorldA.Place(p, "rail");
+            WorldA.Place(p, "rail", -1);
+            Assert.Equal(Rails.EW, BlockWorld.Instance.Get(a).Data.State & 15);
+            WorldA.Place(p, "rail", 0, -1);
+            // Links west and south: the corner rail bends from one to the other.
+            Assert.Equal(Rails.SW, BlockWorld.Instance.Get(a).Data.State & 15);
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void ACartGoesOnARailOnlyAndCanBeRidden()
+    {
+        var p = WorldA.Moon();
+        try
+        {
+            var cart = WorldA.Hold(p, "minecart");
+            WorldA.Use(p, WorldA.Top(WorldA.Spot(0, 0)));
+            Assert.Null(Object.FindObjectOfType<MinecartAI>());
+            Assert.Same(cart, p.currentlyHeldObjectServer);
+
+            var rail = WorldA.Place(p, "rail");
+            WorldA.Hold(p, "minecart");
+            WorldA.Use(p, WorldA.At(rail));
+            var mc = Object.FindObjectOfType<MinecartAI>();
+            Assert.NotNull(mc);
+            Session.Steps(5);
+
+            Session.LookAt(p, mc.transform.position + Vector3.up * 0.2f);
+            Session.Action("Interact");
+            Session.Steps(2);
+            Assert.Same(mc, CartRiding.Cart);
+            Assert.Equal(p.actualClientId, mc.Rider);
+            Session.Action("Crouch");
+            Session.Steps(2);
+            Assert.Null(CartRiding.Cart);
+            Assert.Equal(MinecartAI.NoRider, mc.Rider);
+        }
+        finally { Session.Stop(); }
+    }
+}

@@ -1,0 +1,91 @@
+using System.Linq;
+using LethalMinecraft;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using Xunit;
+
+// Job 48: `/gamemode creative` opens the creative screen on the inventory key (its tabs hand out full
+// stacks), keeps the player from harm except the void, and a double jump flies.
+public class JobsC_Creative
+{
+    [Fact]
+    public void TheInventoryKeyOpensTheCreativeTabsAndAShiftClickGivesAStack()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            JobsC.GameMode(p, "creative");
+            Session.Steps(15);   // a screen closed a moment ago (the last session's) keeps the key from opening another
+            ModKeys.Inventory.Perform();
+            Session.Steps(2);
+            Assert.Contains("open=True", CreativeUI.Instance.DevState());
+            // The first tab's first cell holds the first of its order that is an item.
+            string first = CreativeOrder.Tabs[0].Split(' ').Select(id => id.TrimStart('@'))
+                .Select(id => ModItems.ByKey.Keys.FirstOrDefault(k => k == id || CreativeAliases.Map.TryGetValue(k, out var a) && a.TrimStart('@') == id))
+                .First(k => k != null);
+            var cell = Object.FindObjectsOfType<SlotScreen.Handler>().First(h => h.name == "Slot 11:0");
+            Keyboard.current.shiftKey.Press();
+            cell.OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+            Keyboard.current.shiftKey.Release();
+            Session.Steps(2);
+            Assert.Equal(Inventory.MaxStackOf(first), JobsC.Count(p, first));
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void InSurvivalTheInventoryKeyOpensCrafting()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            Session.Steps(15);   // a screen closed a moment ago (the last session's) keeps the key from opening another
+            ModKeys.Inventory.Perform();
+            Session.Steps(2);
+            Assert.Contains("open=True", CraftingUI.Instance.DevState());
+            Assert.Contains("open=False", CreativeUI.Instance.DevState());
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void CreativePlayersTakeNoHarmButTheVoidStillKills()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            JobsC.GameMode(p, "creative");
+            p.DamagePlayer(90, causeOfDeath: CauseOfDeath.Mauling);
+            p.KillPlayer(Vector3.zero, true, CauseOfDeath.Mauling);
+            Assert.Equal(100, p.health);
+            Assert.False(p.isPlayerDead);
+            p.transform.position = new Vector3(0f, -400f, 0f);
+            p.KillPlayer(Vector3.zero, false, CauseOfDeath.Gravity);
+            Assert.True(p.isPlayerDead);
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void ADoubleJumpFliesOnlyInCreative()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            Session.Action("Jump");
+            Session.Steps(5);
+            Session.Action("Jump");
+            Session.Steps(2);
+            Assert.False(CreativeFlight.Flying);
+            JobsC.GameMode(p, "creative");
+            Session.Steps(30);
+            Session.Action("Jump");
+            Session.Steps(5);
+            Session.Action("Jump");
+            Session.Steps(2);
+            Assert.True(CreativeFlight.Flying);
+        }
+        finally { Session.Stop(); }
+    }
+}

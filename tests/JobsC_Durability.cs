@@ -1,0 +1,69 @@
+using LethalMinecraft;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+// Job 42: tools wear with each block broken and break at their last use; worn armour softens hits and
+// wears with them.
+public class JobsC_Durability
+{
+    // Holds the break button on a stone block ahead until it goes.
+    static void BreakStone(GameNetcodeStuff.PlayerControllerB p)
+    {
+        var k = JobsC.WallAhead(p, "stone", 2);
+        Mouse.current.leftButton.Press();
+        for (int i = 0; i < 60 * 10 && BlockWorld.Instance.Has(k); i++) Session.Steps(1);
+        Mouse.current.leftButton.Release();
+        Session.Steps(2);
+        Assert.False(BlockWorld.Instance.Has(k));
+    }
+
+    [Fact]
+    public void BreakingABlockWearsThePickaxeOneUse()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            var pick = (ToolItem)JobsC.Give(p, "wooden_pickaxe");
+            BreakStone(p);
+            Assert.Equal(1, pick.Used);
+            Assert.Equal((1, pick.MaxUses), Durability.Of(Crafting.KeyOf(pick)));
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void APickaxeBreaksAtItsLastUse()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            int max = ModItems.ByKey["wooden_pickaxe"].spawnPrefab.GetComponent<ToolItem>().MaxUses;
+            JobsC.Give(p, ItemData.With("wooden_pickaxe", Enchants.Data(max - 1, 0)));
+            Assert.Equal(1, JobsC.Count(p, "wooden_pickaxe"));
+            BreakStone(p);
+            Assert.Equal(0, JobsC.Count(p, "wooden_pickaxe"));
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void WornArmourSoftensHitsAndWears()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            var worn = new string[] { null, null, null, "leather_boots" };
+            BlockNet.RequestArmor(worn);
+            Session.Steps(1);
+            Assert.Equal("leather_boots", Armor.Of(p.actualClientId)[3]);
+            int hp = p.health;
+            p.DamagePlayer(50);
+            Assert.Equal(hp - Mathf.RoundToInt(50 * Enchants.ProtectionFactor(Armor.PointsOf(worn))), p.health);
+            // Each 50-point hit wears the boots by 2.5 / 65ths of their life, a sixteenth at a time.
+            for (int i = 0; i < 10; i++) { p.health = 100; p.DamagePlayer(50); }
+            Assert.True(ArmorWear.Damage(Armor.Of(p.actualClientId)[3]) > 0);
+        }
+        finally { Session.Stop(); }
+    }
+}

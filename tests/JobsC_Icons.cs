@@ -1,0 +1,52 @@
+using System.Linq;
+using LethalMinecraft;
+using UnityEngine;
+using Xunit;
+
+// Job 49: an item whose icon another item shares gets its own, rendered from its model off-screen when
+// a screen first shows it; what the store sells keeps its own icon.
+public class JobsC_Icons
+{
+    // An item (of the given store standing) whose icon another item also has.
+    static Item Shared(bool sold)
+    {
+        var store = Object.FindObjectOfType<Terminal>().buyableItemsList;
+        return ModItems.ByKey.Keys.OrderBy(k => k).Select(k => ModItems.ByKey[k])
+            .First(it => it.itemIcon != null && store.Contains(it) == sold
+                && ModItems.ByKey.Values.Any(o => o != it && o.itemIcon == it.itemIcon));
+    }
+
+    [Fact]
+    public void AScreenShowingAnItemGetsItAnIconOfItsOwnModel()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            var it = Shared(false);
+            string key = ModItems.ByKey.First(kv => kv.Value == it).Key;
+            JobsC.Give(p, key);
+            Session.Steps(15);
+            ModKeys.Inventory.Perform();
+            Session.Steps(30);
+            var icon = ModelIcons.IconOf(it);
+            Assert.NotNull(icon);
+            Assert.NotEqual(it.itemIcon, icon);
+            Assert.Same(icon, SlotScreen.IconOf(key));
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void AStoreItemKeepsItsOwnIcon()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            var it = Shared(true);
+            Assert.Same(it.itemIcon, ModelIcons.IconOf(it));
+            Session.Steps(30);
+            Assert.Same(it.itemIcon, ModelIcons.IconOf(it));
+        }
+        finally { Session.Stop(); }
+    }
+}

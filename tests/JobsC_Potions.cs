@@ -1,0 +1,114 @@
+using LethalMinecraft;
+using UnityEngine;
+using Xunit;
+using Effect = LethalMinecraft.Potions.Effect;
+
+// Jobs 36 and 37: potions drunk by holding use or thrown as splash potions, their effects on the player,
+// and effects on mobs (a splash, a Fire Aspect sword's hit).
+public class JobsC_Potions
+{
+    [Fact]
+    public void HoldingUseDrinksThePotionAndLeavesABottle()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            Potions.Clear();
+            JobsC.Give(p, "potion_swiftness");
+            JobsC.Use(Mathf.CeilToInt(Potions.DrinkSeconds * 60) + 5);
+            Assert.Equal(Potions.Defs["potion_swiftness"].Level, Potions.Level(Effect.Swiftness));
+            Assert.Equal(0, JobsC.Count(p, "potion_swiftness"));
+            Assert.Equal(1, JobsC.Count(p, "glass_bottle"));
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void LettingGoMidDrinkGivesNothing()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            Potions.Clear();
+            JobsC.Give(p, "potion_swiftness");
+            JobsC.Use(Mathf.FloorToInt(Potions.DrinkSeconds * 60) - 10);
+            Session.Steps(10);
+            Assert.Equal(0, Potions.Level(Effect.Swiftness));
+            Assert.Equal(1, JobsC.Count(p, "potion_swiftness"));
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void FireResistanceStopsBurningButNotOtherHarm()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            Potions.Clear();
+            JobsC.Give(p, "potion_fire_resistance");
+            JobsC.Use(Mathf.CeilToInt(Potions.DrinkSeconds * 60) + 5);
+            int hp = p.health;
+            p.DamagePlayer(10, causeOfDeath: CauseOfDeath.Burning);
+            Assert.Equal(hp, p.health);
+            p.DamagePlayer(10, causeOfDeath: CauseOfDeath.Bludgeoning);
+            Assert.Equal(hp - 10, p.health);
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void ASplashNearbyGivesAShareScaledByDistance()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            Potions.Clear();
+            JobsC.Give(p, "splash_potion_slowness");
+            JobsC.WallAhead(p, "stone", 2);
+            JobsC.Use(30);
+            float share = SplashPotion.LastShare;
+            Assert.InRange(share, 0.05f, 0.95f);
+            Assert.Equal(Potions.Defs["splash_potion_slowness"].Seconds * share, Potions.SecondsLeft(Effect.Slowness), 0);
+            Assert.Equal(0, JobsC.Count(p, "splash_potion_slowness"));
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void ASplashOfPoisonTakesOnAPigButNotTheUndead()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            var pig = JobsC.Mob(p, PigAI.Type, 4);
+            var zombie = JobsC.Mob(p, ZombieAI.Type, 4);
+            JobsC.Give(p, "splash_potion_poison");
+            JobsC.WallAhead(p, "stone", 5);
+            JobsC.Use(60);
+            Assert.True(MobEffects.Of(pig).Level(Effect.Poison) > 0);
+            Assert.Equal(0, MobEffects.Of(zombie).Level(Effect.Poison));
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void AFireAspectSwordSetsWhatItHitsBurningButNotTheFireproof()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            var pig = JobsC.Mob(p, PigAI.Type, 2);
+            var blaze = JobsC.Mob(p, BlazeAI.Type, 2);
+            int fire = Enchants.Pack(new[] { (EnchKind.FireAspect, 2) });
+            JobsC.Give(p, ItemData.With("iron_sword", Enchants.Data(0, fire)));
+            // The game's own hit on each, by the player holding the sword.
+            pig.HitEnemy(1, p, true);
+            blaze.HitEnemy(1, p, true);
+            Session.Steps(1);
+            Assert.True(MobEffects.Of(pig).Burning);
+            Assert.False(MobEffects.Of(blaze).Burning);
+        }
+        finally { Session.Stop(); }
+    }
+}

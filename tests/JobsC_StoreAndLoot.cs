@@ -1,0 +1,83 @@
+using System.Linq;
+using LethalMinecraft;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+// Job 44: a dye pack left lying opens into two belt bags of dyes; mining an ore block drops ore scrap
+// worth a roll in its range, and Q throws it.
+public class JobsC_StoreAndLoot
+{
+    [Fact]
+    public void ADroppedDyePackOpensIntoTwoBagsOfDyes()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            var old = Object.FindObjectsOfType<BeltBagItem>();
+            JobsC.Give(p, DyePack.Key);
+            Session.Action("Discard");
+            Session.Steps(60 * 2);
+            var bags = JobsC.Since(old);
+            Assert.Equal(2, bags.Length);
+            var dyes = bags.SelectMany(b => b.objectsInBag).Cast<StackItem>().ToList();
+            Assert.Equal(Dyes.Colors.Select(Dyes.Key).OrderBy(k => k), dyes.Select(d => d.ItemKey).OrderBy(k => k));
+            Assert.All(dyes, d => Assert.Equal(DyePack.PerColor, d.Count));
+            Assert.DoesNotContain(JobsC.Loose(DyePack.Key), g => !((StackItem)g).Despawning);
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void ADyePackInHandStaysShut()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            int opened = DyePack.Opened;
+            JobsC.Give(p, DyePack.Key);
+            Session.Steps(60 * 3);
+            Assert.Equal(opened, DyePack.Opened);
+            Assert.Equal(1, JobsC.Count(p, DyePack.Key));
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void MiningAnOreBlockDropsOreScrap()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            var ore = Blocks.All.First(b => b != null && b.DropsScrap);
+            JobsC.Give(p, "pickaxe");
+            var k = JobsC.WallAhead(p, ore.Key, 2);
+            var old = Object.FindObjectsOfType<OreScrapItem>();
+            Mouse.current.leftButton.Press();
+            for (int i = 0; i < 60 * 10 && BlockWorld.Instance.Has(k); i++) Session.Steps(1);
+            Mouse.current.leftButton.Release();
+            Session.Steps(3);
+            var scrap = Assert.Single(JobsC.Since(old));
+            Assert.Equal("scrap_" + ore.Key, ItemData.Base(Crafting.KeyOf(scrap)));
+            Assert.InRange(scrap.scrapValue, ore.ScrapValueMin, ore.ScrapValueMax);
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void QThrowsOreScrapInHand()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            var ore = Blocks.All.First(b => b != null && b.DropsScrap);
+            var scrap = JobsC.Give(p, "scrap_" + ore.Key);
+            Assert.True(p.equippedUsableItemQE);
+            IngamePlayerSettings.Instance.playerInput.actions.FindAction("ItemInteract").Perform(-1f);
+            Session.Steps(2);
+            Assert.False(scrap.isHeld);
+            Assert.DoesNotContain(scrap, p.ItemSlots);
+        }
+        finally { Session.Stop(); }
+    }
+}

@@ -1,0 +1,65 @@
+using System.Linq;
+using LethalMinecraft;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+// Job 67: boats: placed from the hand with the use button, [E] to get in, rowing with Move, crouch out, two hits break one.
+public class JobsD_Boats
+{
+    static BoatAI Place(GameNetcodeStuff.PlayerControllerB p, string key)
+    {
+        DMobs.Ground();
+        DMobs.Hold(p, key, 1);
+        Session.LookAt(p, p.transform.position + p.transform.forward * 2f + Vector3.down * 0.5f);
+        int placed = BoatAI.Placed;
+        Mouse.current.rightButton.Press();
+        Session.Steps(2);
+        Mouse.current.rightButton.Release();
+        Session.Steps(2);
+        Assert.Equal(placed + 1, BoatAI.Placed);
+        return RoundManager.Instance.SpawnedEnemies.OfType<BoatAI>().Single();
+    }
+
+    [Fact]
+    public void ABoatPlacedFromTheHandTakesARowerWhoRowsItAndCrouchesOut()
+    {
+        DMobs.OnMoon(p =>
+        {
+            var boat = Place(p, "oak_boat");
+            Assert.Null(p.currentlyHeldObjectServer);
+            DMobs.Use(p, boat);
+            Assert.Same(boat, BoatRiding.Boat);
+            Assert.Equal(p.actualClientId, boat.Seats[0]);
+            var from = boat.transform.position;
+            var move = IngamePlayerSettings.Instance.playerInput.actions.FindAction("Move");
+            move.Perform(new Vector2(0f, 1f));
+            Session.Steps(120);
+            move.Cancel();
+            Assert.True(Vector3.Distance(from, boat.transform.position) > 0.5f);
+            Session.Action("Crouch");
+            Session.Steps(2);
+            Assert.Null(BoatRiding.Boat);
+            Assert.Equal(BoatAI.Nobody, boat.Seats[0]);
+        });
+    }
+
+    [Fact]
+    public void TwoHitsBreakABoatIntoItsItemButNotFromItsRider()
+    {
+        DMobs.OnMoon(p =>
+        {
+            var boat = Place(p, "oak_boat");
+            DMobs.Use(p, boat);
+            DMobs.Hit(p, boat, 2);
+            Assert.False(boat.isEnemyDead);
+            Session.Action("Crouch");
+            Session.Steps(2);
+            DMobs.Hit(p, boat);
+            DMobs.Hit(p, boat);
+            Session.Steps(1);
+            Assert.True(boat == null || boat.isEnemyDead);
+            Assert.Equal(1, DMobs.Loose("oak_boat"));
+        });
+    }
+}

@@ -1,0 +1,78 @@
+using System.Linq;
+using LethalMinecraft;
+using UnityEngine;
+using Xunit;
+
+// Job 66: llamas: the trader's two on leads, taming by riding, a chest and a carpet, spitting back.
+public class JobsD_Llamas
+{
+    static int Traders(GameNetcodeStuff.PlayerControllerB p, float chance)
+    {
+        float was = Plugin.WanderingTraderChance.Value;
+        try
+        {
+            Plugin.WanderingTraderChance.Value = chance;
+            UnityEngine.StandIn.Step(61f);
+            Session.Land();
+            for (int i = 0; i < 14; i++) UnityEngine.StandIn.Step(1f);
+            return DMobs.Count<WanderingTraderAI>();
+        }
+        finally { Plugin.WanderingTraderChance.Value = was; }
+    }
+
+    [Fact]
+    public void ATraderComesWhenTheChanceAllowsWithTwoLlamasOnLeadsAndEUnleashesOne()
+    {
+        var p = DMobs.Start();
+        try
+        {
+            Assert.Equal(0, Traders(p, 0f));
+            StartOfRound.Instance.ShipLeave();
+            Assert.Equal(1, Traders(p, 1f));
+            var llamas = RoundManager.Instance.SpawnedEnemies.OfType<LlamaAI>().ToList();
+            Assert.Equal(2, llamas.Count);
+            Assert.All(llamas, l => Assert.Equal(MinecraftMobAI.TraderLeash, l.LeashedTo));
+            p.TeleportPlayer(llamas[0].transform.position - p.transform.forward * 2f);
+            DMobs.Use(p, llamas[0]);
+            Assert.Equal(MinecraftMobAI.NoLeash, llamas[0].LeashedTo);
+        }
+        finally { DMobs.Stop(); }
+    }
+
+    [Fact]
+    public void RidingTamesALlamaWhichThenTakesAChestAndACarpet()
+    {
+        DMobs.OnMoon(p =>
+        {
+            var l = DMobs.Spawn<LlamaAI>(p, LlamaAI.PlainType, 2f);
+            for (int i = 0; i < 30 && !l.Tamed; i++)
+            {
+                if (l.Rider == LlamaAI.NoRider) { p.TeleportPlayer(l.transform.position - p.transform.forward * 2f); DMobs.Use(p, l); }
+                Session.Steps(200);
+            }
+            Assert.True(l.Tamed);
+            Session.Action("Crouch");
+            Session.Steps(2);
+            Assert.Equal(LlamaAI.NoRider, l.Rider);
+            p.TeleportPlayer(l.transform.position - p.transform.forward * 2f);
+            DMobs.Hold(p, "chest", 1);
+            DMobs.Use(p, l);
+            Assert.True(l.HasChest);
+            DMobs.Hold(p, "white_carpet", 1);
+            DMobs.Use(p, l);
+            Assert.Equal(System.Array.IndexOf(Dyes.Colors, "white"), l.Carpet);
+        });
+    }
+
+    [Fact]
+    public void AHitLlamaSpitsAtTheHitter()
+    {
+        DMobs.OnMoon(p =>
+        {
+            var l = DMobs.Spawn<LlamaAI>(p, LlamaAI.PlainType, 3f);
+            int spits = LlamaAI.Spits;
+            DMobs.Hit(p, l);
+            Assert.Equal(spits + 1, LlamaAI.Spits);
+        });
+    }
+}

@@ -1,0 +1,66 @@
+using System.Linq;
+using LethalMinecraft;
+using UnityEngine;
+using Xunit;
+
+// Job 54: the skeleton family: arrows at a player in sight, the stray's slowing arrow, the spider jockey's rider.
+public class JobsD_Skeletons
+{
+    static void Shot(GameNetcodeStuff.PlayerControllerB p, EnemyType type, float seconds)
+    {
+        DMobs.Spawn<SkeletonAI>(p, type, 10f);
+        int hp = p.health;
+        for (int i = 0; i < seconds * 30 && p.health == hp; i++) Session.Steps(2);
+    }
+
+    [Fact]
+    public void ASkeletonShootsAPlayerInSightFromItsDistance()
+    {
+        DMobs.OnMoon(p =>
+        {
+            int hp = p.health, hits = Arrow.Hits;
+            Shot(p, SkeletonAI.Type, 20f);
+            Assert.True(p.health < hp);
+            Assert.True(Arrow.Hits > hits);
+            Assert.DoesNotContain(Potions.Active(), a => a.effect == Potions.Effect.Slowness);
+            var s = RoundManager.Instance.SpawnedEnemies.OfType<SkeletonAI>().Single();
+            Assert.True(Vector3.Distance(s.transform.position, p.transform.position) > 2f * BlockWorld.S);
+        });
+    }
+
+    [Fact]
+    public void AStraysArrowSlows()
+    {
+        DMobs.OnMoon(p =>
+        {
+            Shot(p, StrayAI.Type, 20f);
+            Assert.Contains(Potions.Active(), a => a.effect == Potions.Effect.Slowness);
+        });
+    }
+
+    [Fact]
+    public void ASkeletonOutOfSightRangeHoldsItsFire()
+    {
+        DMobs.OnMoon(p =>
+        {
+            int hp = p.health, hits = Arrow.Hits;
+            DMobs.Spawn<SkeletonAI>(p, SkeletonAI.Type, 30f);
+            Session.Steps(180);
+            Assert.Equal(hp, p.health);
+            Assert.Equal(hits, Arrow.Hits);
+        });
+    }
+
+    [Fact]
+    public void KillingASpiderJockeyLeavesItsSkeleton()
+    {
+        DMobs.OnMoon(p =>
+        {
+            var j = DMobs.Spawn<SpiderJockeyAI>(p, SpiderJockeyAI.Type, 2f);
+            int skeletons = DMobs.Count<SkeletonAI>();
+            while (!j.isEnemyDead) DMobs.Hit(p, j);
+            Session.Steps(1);
+            Assert.Equal(skeletons + 1, DMobs.Count<SkeletonAI>());
+        });
+    }
+}

@@ -1,0 +1,67 @@
+using System.Linq;
+using LethalMinecraft;
+using UnityEngine;
+using Xunit;
+
+// Job 53: the zombie family: husks on desert moons, the husk's hungry bite, the chicken jockey.
+public class JobsD_Zombies
+{
+    static void LandOn(string level)
+    {
+        StartOfRound.Instance.currentLevel = StartOfRound.Instance.levels.First(l => l.name == level);
+        Session.Land();
+    }
+
+    static int HusksOf(GameNetcodeStuff.PlayerControllerB p, int n)
+    {
+        var lvl = RoundManager.Instance.currentLevel;
+        int i = lvl.Enemies.FindIndex(e => e.enemyType == ZombieAI.Type);
+        for (int k = 0; k < n; k++)
+            RoundManager.Instance.SpawnEnemyGameObject(p.transform.position + new Vector3(k, 0f, 8f), 0f, i);
+        Session.Steps(2);
+        return RoundManager.Instance.SpawnedEnemies.Count(e => e is HuskAI && !e.isEnemyDead);
+    }
+
+    [Fact]
+    public void ZombiesOnAMoonOfTheDesertListComeMostlyAsHusksAndOffItStayZombies()
+    {
+        var p = DMobs.Start();
+        string list = Plugin.DesertMoons.Value;
+        try
+        {
+            LandOn("AssuranceLevel");
+            Assert.InRange(HusksOf(p, 20), 8, 20);
+            DMobs.Clear();
+            Plugin.DesertMoons.Value = "";
+            Assert.Equal(0, HusksOf(p, 10));
+        }
+        finally { Plugin.DesertMoons.Value = list; DMobs.Stop(); }
+    }
+
+    [Fact]
+    public void AHuskBiteHurtsAndMakesThePlayerHungry()
+    {
+        DMobs.OnMoon(p =>
+        {
+            var husk = DMobs.Spawn<HuskAI>(p, HuskAI.Type, 1f);
+            int hp = p.health;
+            DMobs.Touch(p, husk);
+            Assert.True(p.health < hp);
+            Assert.Contains(Potions.Active(), a => a.effect == Potions.Effect.Hunger);
+        });
+    }
+
+    [Fact]
+    public void AChickenJockeyKilledByThePlayerDropsTheDiscAndLeavesItsChicken()
+    {
+        DMobs.OnMoon(p =>
+        {
+            var jockey = DMobs.Spawn<ChickenJockeyAI>(p, ChickenJockeyAI.Type, 2f);
+            int chickens = DMobs.Count<ChickenAI>();
+            while (!jockey.isEnemyDead) DMobs.Hit(p, jockey);
+            Session.Steps(2);
+            Assert.Equal(chickens + 1, DMobs.Count<ChickenAI>());
+            Assert.Contains(Object.FindObjectsOfType<GrabbableObject>(), g => !g.isHeld && ItemData.Is(Crafting.KeyOf(g), "music_disc_lava_chicken"));
+        });
+    }
+}
