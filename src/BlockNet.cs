@@ -375,7 +375,11 @@ namespace LethalMinecraft
         public static void ServerFishHook(ulong client, ulong target) => Send("ServerFishHook", null, client, target);
         public static void ServerCrack(BlockKey k, sbyte stage) => Send("ServerCrack", null, k, stage);
         public static void ServerAnvilHit(Vector3 at, int damage) => Send("ServerAnvilHit", null, at, damage);
-        public static void ServerExplosion(Vector3 at, float radius) => Send("ServerExplosion", null, at, radius);
+        public static void ServerExplosion(Vector3 at, float radius)
+        {
+            ServerLogic.BlastMobs(at, radius);
+            Send("ServerExplosion", null, at, radius);
+        }
         public static void ServerArrow(Vector3 from, Vector3 vel, ulong shooter = ulong.MaxValue, byte effect = 0, byte flags = 0, byte ench = 0) =>
             Send("ServerArrow", null, from, vel, shooter, effect, flags, ench);
         public static void ServerSnowball(Vector3 from, Vector3 vel, ulong thrower, byte kind = Snowball.SnowballKind) => Send("ServerSnowball", null, from, vel, thrower, kind);

@@ -109,10 +109,12 @@ public class CreeperAI : MinecraftMobAI
         float r = (Charged ? 6f : 3f) * BlockWorld.S;
         Vector3 at = transform.position + Vector3.up * (0.5f * BlockWorld.S);
         if (Charged) MobHeads.ServerChargedBlast(at, r);
+        PetDeaths.BlastBy(enemyType.enemyName);
+        // Gone before its blast, which so spares it.
+        KillEnemyOnOwnerClient(true);
         ServerLogic.ExplodeBlocks(at, r, 0, true);
         BlockNet.ServerExplosion(at, r);
         ServerLogic.Noise(at, 40f, 1f);
-        KillEnemyOnOwnerClient(true);
     }
 
     public override void ReceiveState(byte kind, byte value)

@@ -161,6 +161,27 @@ namespace LethalMinecraft
         }
 
         /// <summary>
+        /// Host: an explosion's harm to the mobs in its reach, falling off with distance as a
+        /// player's does (BlastDamage), blamed on whoever set it off (PetDeaths.BlastBy).
+        /// </summary>
+        public static void BlastMobs(Vector3 center, float radius)
+        {
+            if (RoundManager.Instance == null) return;
+            float s = BlockWorld.S, reach = 2f * radius / s;
+            string by = PetDeaths.TakeBlastBy();
+            foreach (var e in RoundManager.Instance.SpawnedEnemies.ToArray())
+            {
+                if (e == null || e.isEnemyDead) continue;
+                var to = e.transform.position + Vector3.up * (0.5f * s) - center;
+                float f = 1f - to.magnitude / s / reach;
+                if (f <= 0f) continue;
+                PetDeaths.Context = by != null ? "explosion:" + by : "explosion";
+                try { e.HitEnemyOnLocalClient(Mathf.RoundToInt((f * f + f) / 2f * 7f * reach + 1f), to.normalized, null, true, -1); }
+                finally { PetDeaths.Context = null; }
+            }
+        }
+
+        /// <summary>
         /// Blows out every block and ground cell within the radius (of one frame, or of all with
         /// frame -1). Blast-proof blocks stay, TNT is set off, and each broken block drops with
         /// a chance that shrinks with the blast's size.

@@ -31,7 +31,7 @@ public class JobsC_Fishing
             int catches = Fishing.Catches, xp = Survival.XpTotal;
             JobsC.Use(1);
             Assert.Equal(catches + 1, Fishing.Catches);
-            Assert.NotEmpty(JobsC.Loose(Fishing.LastCatch));
+            Assert.NotEmpty(JobsC.Loose(ItemData.TypeOf(Fishing.LastCatch)));
             Assert.True(Survival.XpTotal > xp);
             Assert.False(Fishing.Out(p.actualClientId));
         }

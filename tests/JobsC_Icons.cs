@@ -27,7 +27,8 @@ public class JobsC_Icons
             JobsC.Give(p, key);
             Session.Steps(15);
             ModKeys.Inventory.Perform();
-            Session.Steps(30);
+            // Icons are drawn one at a time, after any still queued by earlier screens (earlier sessions' too).
+            for (int i = 0; i < 3600 && ModelIcons.IconOf(it) == it.itemIcon; i++) Session.Steps(1);
             var icon = ModelIcons.IconOf(it);
             Assert.NotNull(icon);
             Assert.NotEqual(it.itemIcon, icon);

@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 
 // Job 69: creepers: lit with flint and steel through [E], closing in on a player, kept off by a cat,
-// charged by lightning so what their blast kills drops its head.
+// charged by lightning so what their blast kills drops its head, and their blast kills mobs beside them.
 public class JobsD_Creepers
 {
     [Fact]
@@ -54,9 +54,9 @@ public class JobsD_Creepers
         DMobs.Use(p, c);
         int exploded = CreeperAI.Exploded;
         for (int i = 0; i < 300 && CreeperAI.Exploded == exploded; i++) Session.Steps(1);
-        p.DestroyItemInSlotAndSync(p.currentItemSlot);
-        while (!z.isEnemyDead) DMobs.Hit(p, z);
         Session.Steps(1);
+        // The blast itself kills the zombie beside the creeper.
+        Assert.True(z.isEnemyDead);
         return Object.FindObjectsOfType<GrabbableObject>().Any(g => !g.isHeld && ItemData.Is(Crafting.KeyOf(g), "zombie_head"));
     }
 
