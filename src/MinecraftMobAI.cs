@@ -452,11 +452,22 @@ public abstract class MinecraftMobAI : EnemyAI
             if (LeashedTo == me) return "Take the lead off";
             return Passive && LeashedTo == NoLeash ? "Put it on a lead" : null;
         }
+        if (heldKey != null && heldKey.StartsWith(AnimalCare.EggPrefix))
+            return heldKey == AnimalCare.EggPrefix + SpawnEggs.HashOf(enemyType) && AnimalCare.BabyOf.ContainsKey(enemyType) ? "Spawn a baby" : null;
         return heldKey != null && Foods.Contains(heldKey) && (IsBaby || !InLove) ? "Feed" : null;
     }
 
     public virtual void ServerUse(PlayerControllerB p, GrabbableObject held)
     {
+        // Its own kind's spawn egg brings out one of its young beside it.
+        if (held is SpawnEggItem egg)
+        {
+            if (egg.EnemyHash != SpawnEggs.HashOf(enemyType) || !AnimalCare.BabyOf.TryGetValue(enemyType, out EnemyType baby)) return;
+            MobSpawns.DevSpawnUntil = Time.time + 1f;
+            RoundManager.Instance.SpawnEnemyGameObject(transform.position, Random.Range(0f, 360f), -1, baby);
+            if (!GameModes.IsCreative(p)) BlockNet.ServerTakeHeld(egg);
+            return;
+        }
         StackItem s = held as StackItem;
         string key = s != null && s.Count > 0 ? s.ItemKey : null;
         if (key == "lead")

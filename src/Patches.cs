@@ -18,6 +18,19 @@ namespace LethalMinecraft
             NameTags.ServerSpawnLoot();
         }
 
+        /// <summary>
+        /// The crew is fired: the ship's blocks go on every peer, and the host lets its animals go
+        /// and saves the empty ship.
+        /// </summary>
+        [HarmonyPatch(typeof(StartOfRound), "ResetShip"), HarmonyPostfix]
+        static void Fired()
+        {
+            BlockWorld.Instance?.ClearFrame(1);
+            if (!BlockNet.IsServer) return;
+            ShipMobs.ServerFired();
+            ShipPersistence.Save();
+        }
+
         /// <summary>DevDespawnLog's window opens as each level is ready.</summary>
         [HarmonyPatch(typeof(RoundManager), "FinishGeneratingNewLevelClientRpc"), HarmonyPostfix]
         static void LevelLoaded() => DevDespawnLog.LevelLoadedAt = Time.time;

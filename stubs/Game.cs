@@ -860,6 +860,14 @@ public class StartOfRound : NetworkBehaviour
         shipHasLanded = true;
     }
 
+    // The crew is fired: the ship starts over without what it held.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ResetShip()
+    {
+        foreach (var g in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
+            if (g.isInShipRoom && !g.isHeld) UnityEngine.Object.Destroy(g.gameObject);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShipLeave()
     {

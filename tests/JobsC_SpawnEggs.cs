@@ -74,4 +74,27 @@ public class JobsC_SpawnEggs
         }
         finally { Session.Stop(); }
     }
+
+    [Fact]
+    public void ItsOwnKindsEggOnAMobBringsOutItsYoungAndAnotherKindsDoesNothing()
+    {
+        DMobs.OnMoon(p =>
+        {
+            var cow = DMobs.Spawn<CowAI>(p, CowAI.Type, 2f);
+            DMobs.Hold(p, ItemData.With("spawn_egg", SpawnEggs.HashOf(PigAI.Type)));
+            int mobs = RoundManager.Instance.SpawnedEnemies.Count;
+            DMobs.Use(p, cow);
+            Assert.Equal(mobs, RoundManager.Instance.SpawnedEnemies.Count);
+            Assert.Equal(1, JobsC.Count(p, "spawn_egg"));
+
+            p.DestroyItemInSlotAndSync(p.currentItemSlot);
+            Session.Steps(1);
+            DMobs.Hold(p, ItemData.With("spawn_egg", SpawnEggs.HashOf(CowAI.Type)));
+            DMobs.Use(p, cow);
+            Session.Steps(2);
+            var calf = RoundManager.Instance.SpawnedEnemies.Last();
+            Assert.Same(AnimalCare.BabyOf[CowAI.Type], calf.enemyType);
+            Assert.Equal(0, JobsC.Count(p, "spawn_egg"));
+        });
+    }
 }

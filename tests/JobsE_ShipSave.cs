@@ -45,6 +45,27 @@ public class JobsE_ShipSave
         finally { ES3.DeleteFile(File); Session.Stop(); }
     }
 
+    [Fact]
+    public void FiredTheShipStartsOverAndSoDoesItsSave()
+    {
+        Session.Start();
+        try
+        {
+            ES3.DeleteFile(File);
+            var stone = Ship(1, 0, 1);
+            BlockNet.ServerBroadcastOp(Op.Set(stone, new BlockData(Blocks.Stone.Id, 0, 0)));
+            GameNetworkManager.Instance.SaveGame();
+            StartOfRound.Instance.ResetShip();
+            Session.Steps(1);
+            Assert.False(BlockWorld.Instance.Has(stone));
+            Session.Stop();
+
+            Session.Start();
+            Assert.False(BlockWorld.Instance.Has(stone));
+        }
+        finally { ES3.DeleteFile(File); Session.Stop(); }
+    }
+
     static int Cows() => Object.FindObjectsOfType<CowAI>().Count(c => !c.isEnemyDead);
 
     [Fact]
