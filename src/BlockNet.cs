@@ -67,6 +67,7 @@ namespace LethalMinecraft
                 var (key, got) = Brewing.ServerTakeSlot((BlockKey)a[0], (int)a[1], (int)a[2]);
                 Send("ServerBrewGot", s, key, got, (bool)a[3]);
             },
+            ["RequestBoatInput"] = (s, a) => Find<BoatAI>(a[0])?.ServerInput(s, (byte)a[1]),
             ["RequestCartPush"] = (s, a) => Find<MinecartAI>(a[0])?.ServerRiderPush(ServerLogic.PlayerFor(s), (Vector3)a[1]),
             ["RequestChestOpen"] = (s, a) =>
             {
@@ -147,7 +148,11 @@ namespace LethalMinecraft
             ["ServerBroadcastOps"] = (s, a) => BlockWorld.Instance?.Apply((List<Op>)a[0]),
             ["ServerSound"] = (s, a) => Sounds.Play((string)a[1], (Vector3)a[0], (float)a[2], (float)a[3]),
             ["ServerToast"] = (s, a) => McHud.Toast((string)a[0]),
-            ["ServerMobState"] = (s, a) => Find<MinecraftMobAI>(a[0])?.ReceiveState((byte)a[1], (byte)a[2]),
+            ["ServerMobState"] = (s, a) =>
+            {
+                var m = Find<MinecraftMobAI>(a[0]);
+                if (m != null && !m.ReceiveCommon((byte)a[1], (byte)a[2])) m.ReceiveState((byte)a[1], (byte)a[2]);
+            },
             ["ServerMobInfo"] = (s, a) => ShipMobs.Receive(Find<EnemyAI>(a[0]), (ulong)a[1], (string)a[2]),
             ["ServerMobSwirl"] = (s, a) => { if ((uint)a[1] == 0) Swirls.Mobs.Remove((ulong)a[0]); else Swirls.Mobs[(ulong)a[0]] = (uint)a[1]; },
             ["ServerEndermanCarry"] = (s, a) => Find<EndermanAI>(a[0])?.ShowCarried((ushort)a[1]),
@@ -288,6 +293,7 @@ namespace LethalMinecraft
         public static void RequestBowShot(Vector3 from, Vector3 vel, byte effect) => Ask("RequestBowShot", from, vel, effect);
         public static void RequestBrewPut(BlockKey k, int slot, string key, int n, bool swap) => Ask("RequestBrewPut", k, slot, key, n, swap);
         public static void RequestBrewTake(BlockKey k, int slot, int n, bool toInventory) => Ask("RequestBrewTake", k, slot, n, toInventory);
+        public static void RequestBoatInput(ulong boatId, byte keys) => Ask("RequestBoatInput", boatId, keys);
         public static void RequestCartPush(ulong cartId, Vector3 dir) => Ask("RequestCartPush", cartId, dir);
         public static void RequestChestOpen(BlockKey k, bool open) => Ask("RequestChestOpen", k, open);
         public static void RequestChestPut(BlockKey k, int slot, string key, int n, bool swap) => Ask("RequestChestPut", k, slot, key, n, swap);

@@ -63,6 +63,6 @@ public static class BoatRiding
         if (keys == sentKeys && (keys == 0 || Time.time < nextSend)) return;
         sentKeys = keys;
         nextSend = Time.time + 0.25f;
-        if (BlockNet.IsServer) b.ServerInput(p.actualClientId, keys);
+        BlockNet.RequestBoatInput(b.NetworkObjectId, keys);
     }
 }

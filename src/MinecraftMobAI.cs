@@ -546,7 +546,13 @@ public abstract class MinecraftMobAI : EnemyAI
         return 15 + (int)((h >> 16) % 8) + (int)((h >> 40) % 9);
     }
 
-    public virtual void ReceiveState(byte kind, byte value)
+    public virtual void ReceiveState(byte kind, byte value) { }
+
+    /// <summary>
+    /// The states every mob shares (its lead, and its armor where it wears any), taken before
+    /// the kind's own; false for the kind's own states.
+    /// </summary>
+    public bool ReceiveCommon(byte kind, byte value)
     {
         if (kind == StateLeash)
         {
@@ -555,7 +561,9 @@ public abstract class MinecraftMobAI : EnemyAI
         }
         else if (kind == StateFence) LeashedTo = TiedToFence;
         else if (kind == StateTrader) LeashedTo = TraderLeash;
-        else if (kind >= MobArmor.StateBase && kind < MobArmor.StateBase + 4) MobArmor.Receive(this, kind - MobArmor.StateBase, value);
+        else if (ArmorRule != 0 && kind >= MobArmor.StateBase && kind < MobArmor.StateBase + 4) MobArmor.Receive(this, kind - MobArmor.StateBase, value);
+        else return false;
+        return true;
     }
 
     public virtual void ServerSyncTo(ulong client)

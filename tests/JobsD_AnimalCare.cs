@@ -49,22 +49,24 @@ public class JobsD_AnimalCare
     {
         DMobs.OnMoon(p =>
         {
-            var pig = DMobs.Spawn<PigAI>(p, PigAI.Type, 2f, 1f);
+            var sheep = DMobs.Spawn<SheepAI>(p, SheepAI.Type, 2f, 1f);
             DMobs.Hold(p, "lead", 2);
-            DMobs.Use(p, pig);
-            Assert.Equal(p.actualClientId, pig.LeashedTo);
+            DMobs.Use(p, sheep);
+            Assert.Equal(p.actualClientId, sheep.LeashedTo);
+            // The lead's state is the mob's shared one: a sheep does not read it as its wool.
+            Assert.False(sheep.Sheared);
             DMobs.Ground();
             var fence = Ground.KeyOf(Ground.CellOf(p.transform.position + p.transform.forward * 2f));
             DMobs.Place(p, "oak_fence", fence);
             Session.LookAt(p, BlockWorld.Instance.WorldCenter(fence));
             Session.Action("Interact");
             Session.Steps(1);
-            Assert.NotEqual(p.actualClientId, pig.LeashedTo);
-            Assert.Equal(fence, pig.TiedFence);
+            Assert.NotEqual(p.actualClientId, sheep.LeashedTo);
+            Assert.Equal(fence, sheep.TiedFence);
             Session.Action("Interact");
             Session.Steps(1);
-            Assert.Equal(p.actualClientId, pig.LeashedTo);
-            pig.KillEnemyOnOwnerClient(true);
+            Assert.Equal(p.actualClientId, sheep.LeashedTo);
+            sheep.KillEnemyOnOwnerClient(true);
             var zombie = DMobs.Spawn<ZombieAI>(p, ZombieAI.Type, 2f);
             DMobs.Use(p, zombie);
             Assert.Equal(MinecraftMobAI.NoLeash, zombie.LeashedTo);
