@@ -415,6 +415,7 @@ public abstract class MinecraftMobAI : EnemyAI
         if (server) ServerUnleash(!destroy);
         base.KillEnemy(destroy);
         if (destroy || !server) return;
+        (this as PetAI)?.ServerDeathTold();
         ModItems.LootingBonus = KilledByPlayer ? LootingOf(lastHitBy) : 0;
         ServerDrops(at);
         MobArmor.ServerDrops(this, at);

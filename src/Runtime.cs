@@ -63,6 +63,7 @@ namespace LethalMinecraft
             Advancements.ResetServer();
             PetAI.ResetSession();
             Fishing.ResetAll();
+            Potions.Clear();
             gameObject.AddComponent<EnderPearls>();
             Redstone.Reset();
             Crafting.Reset();

@@ -26,6 +26,36 @@ public class JobsE_ChatFeed
     }
 
     [Fact]
+    public void APetKilledByACreepersBlastIsToldToItsOwner()
+    {
+        var p = Session.Start();
+        try
+        {
+            Session.Land();
+            var wolf = TamedWolf(p);
+            // Told to sit, it stays by the creeper.
+            p.DestroyItemInSlotAndSync(p.currentItemSlot);
+            Session.Steps(1);
+            Session.Action("Interact");
+            Session.Steps(1);
+            Assert.True(wolf.Sitting);
+            RoundManager.Instance.SpawnEnemyGameObject(wolf.transform.position + Vector3.right, 0f, -1, CreeperAI.Type).TryGet(out NetworkObject no);
+            Session.Steps(1);
+            int told = PetDeaths.Told, exploded = CreeperAI.Exploded;
+            // The owner, unhurt in creative, lights the creeper with flint and steel.
+            E.Say(p, "/gamemode creative");
+            E.Hold(p, "flint_and_steel");
+            Session.LookAt(p, no.transform.position + Vector3.up * 0.5f);
+            Session.Action("Interact");
+            for (int i = 0; i < 600 && CreeperAI.Exploded == exploded; i++) Session.Steps(1);
+            Assert.True(wolf.isEnemyDead);
+            Assert.Equal(told + 1, PetDeaths.Told);
+            Assert.Equal((ShipMobs.NameOf(wolf) ?? wolf.enemyType.enemyName) + " was blown up by " + CreeperAI.Type.enemyName, PetDeaths.LastText);
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
     public void APetLeftBehindIsToldToItsOwner()
     {
         var p = Session.Start();
