@@ -847,7 +847,8 @@ namespace UnityEngine
 
     public static class Random
     {
-        static System.Random rng = new System.Random();
+        // A fixed first seed, so a run of the same frames rolls the same.
+        static System.Random rng = new System.Random(1);
         public static void InitState(int seed) { rng = new System.Random(seed); }
         public static int seed { set => InitState(value); }
         public struct State { internal int seed; }
@@ -2183,7 +2184,8 @@ namespace UnityEngine
         {
             get
             {
-                if (s_Data == null) { s_Data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "standin-" + Environment.ProcessId); System.IO.Directory.CreateDirectory(s_Data); }
+                // A new empty folder per process (process ids come round again, and an old folder keeps its saves).
+                if (s_Data == null) s_Data = System.IO.Directory.CreateTempSubdirectory("standin-" + Environment.ProcessId + "-").FullName;
                 return s_Data;
             }
             set { s_Data = value; System.IO.Directory.CreateDirectory(value); }

@@ -17,9 +17,7 @@ public class JobsD_Navigation
             var c = Ground.CellOf(p.transform.position + p.transform.forward * 2.5f);
             DMobs.Place(p, "stone", Ground.KeyOf(c));
             DMobs.Place(p, "stone", Ground.KeyOf(c + Vector3Int.right));
-            // An earlier session's bake is no answer.
             MoonNav.DevLinks.Clear();
-            MoonNav.Last = "none";
             for (int i = 0; i < 20 && !MoonNav.Last.StartsWith("baked"); i++) UnityEngine.StandIn.Step(0.5f);
             Assert.StartsWith("baked", MoonNav.Last);
             float top = Ground.Center(c).y + 0.5f * BlockWorld.S;

@@ -39,12 +39,14 @@ public class JobsE_ChatFeed
             Session.Action("Interact");
             Session.Steps(1);
             Assert.True(wolf.Sitting);
-            RoundManager.Instance.SpawnEnemyGameObject(wolf.transform.position + Vector3.right, 0f, -1, CreeperAI.Type).TryGet(out NetworkObject no);
+            RoundManager.Instance.SpawnEnemyGameObject(p.transform.position + p.transform.forward * 4f + p.transform.right * 8f, 0f, -1, CreeperAI.Type).TryGet(out NetworkObject no);
             Session.Steps(1);
+            wolf.transform.position = no.transform.position + Vector3.right * 1.5f;
             int told = PetDeaths.Told, exploded = CreeperAI.Exploded;
             // The owner, unhurt in creative, lights the creeper with flint and steel.
             E.Say(p, "/gamemode creative");
             E.Hold(p, "flint_and_steel");
+            p.TeleportPlayer(no.transform.position - Vector3.forward * 2f);
             Session.LookAt(p, no.transform.position + Vector3.up * 0.5f);
             Session.Action("Interact");
             for (int i = 0; i < 600 && CreeperAI.Exploded == exploded; i++) Session.Steps(1);
