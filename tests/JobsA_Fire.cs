@@ -13,8 +13,9 @@ public class JobsA_Fire
         {
             var planks = WorldA.Place(p, "oak_planks");
             WorldA.Hold(p, "flint_and_steel");
-            WorldA.Use(p, WorldA.Top(WorldA.Spot(-1, 0)));
-            var fire = WorldA.Spot(-1, 0).Offset(1);
+            // Lit on the planks, the fire has fuel under it and so never dies out before they burn.
+            WorldA.Use(p, WorldA.Top(planks));
+            var fire = planks.Offset(1);
             Assert.True(Blocks.IsFireDef(WorldA.Def(fire)));
 
             // Stepping into it hurts.
