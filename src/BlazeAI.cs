@@ -58,8 +58,8 @@ public class BlazeAI : MinecraftMobAI
     {
         // Only a player's kill drops rods: none or one, more with looting.
         if (!KilledByPlayer) return;
-        int n = Random.Range(0, 2 + ModItems.LootingBonus);
-        if (n > 0 && ModItems.ByKey.TryGetValue("blaze_rod", out Item rod)) ModItems.ServerSpawnStack(rod, n, at);
+        // ServerSpawnStack adds the looting bonus to the roll itself.
+        if (ModItems.ByKey.TryGetValue("blaze_rod", out Item rod)) ModItems.ServerSpawnStack(rod, Random.Range(0, 2), at);
     }
 
     public static void Register()
