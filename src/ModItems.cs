@@ -31,7 +31,7 @@ namespace LethalMinecraft
         private static readonly Dictionary<string, (int price, int stack)> ShopExtras = new Dictionary<string, (int, int)>
         {
             ["bow"] = (50, 1), ["arrow"] = (15, 16), ["fishing_rod"] = (30, 1), ["shears"] = (30, 1),
-            ["flint_and_steel"] = (20, 1), ["bucket"] = (25, 1),
+            ["flint_and_steel"] = (20, 1), ["bucket"] = (25, 1), ["dye_pack"] = (40, 1),
         };
         // Plain stackables that no recipe, furnace or block names but drops, loot and trades hand out.
         private static readonly string[] Materials =

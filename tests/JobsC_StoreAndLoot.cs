@@ -29,6 +29,23 @@ public class JobsC_StoreAndLoot
     }
 
     [Fact]
+    public void ABoughtDyePackOpensIntoTwoBags()
+    {
+        JobsC.Start();
+        try
+        {
+            var old = Object.FindObjectsOfType<BeltBagItem>();
+            var pack = Assert.Single(Object.FindObjectOfType<Terminal>().buyableItemsList, i => i == ModItems.ByKey[DyePack.Key]);
+            // Delivered as the dropship leaves a bought item: its prefab spawned in the ship.
+            var ship = StartOfRound.Instance.elevatorTransform;
+            Object.Instantiate(pack.spawnPrefab, ship.position, Quaternion.identity, ship).GetComponent<Unity.Netcode.NetworkObject>().Spawn();
+            Session.Steps(60 * 2);
+            Assert.Equal(2, JobsC.Since(old).Length);
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
     public void ADyePackInHandStaysShut()
     {
         var p = JobsC.Start();
