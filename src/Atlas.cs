@@ -27,8 +27,9 @@ namespace LethalMinecraft
 
         static Atlas()
         {
-            // Cell 0 is the blank placeholder for anything missing.
+            // Cell 0 is the blank placeholder for anything missing, tile "".
             var cells = new List<Color32[]> { Blank() };
+            Tiles[""] = new Tile { Cell = 0, Frames = 1 };
             void Add(string key, string path)
             {
                 if (key == null || Tiles.ContainsKey(key)) return;

@@ -146,7 +146,7 @@ namespace LethalMinecraft
             item.isScrap = scrap;
             item.weight = 1f;
             item.saveItemVariable = true;
-            item.itemIcon = Atlas.IconFor(flat ?? block?.IconName ?? block?.TileSide) ?? Atlas.IconFor(block?.TileTop);
+            item.itemIcon = Atlas.IconFor(flat ?? block?.IconName ?? block?.TileSide) ?? Atlas.IconFor(block?.TileTop) ?? Atlas.IconFor("");
 
             var g = go.AddComponent<T>();
             g.itemProperties = item;

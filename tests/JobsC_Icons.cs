@@ -50,4 +50,22 @@ public class JobsC_Icons
         }
         finally { Session.Stop(); }
     }
+
+    [Fact]
+    public void AStoreItemWithNoTextureShowsTheBlankIcon()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            // The tests' jar has no item textures.
+            Assert.Contains(ModItems.ByKey["shears"], Object.FindObjectOfType<Terminal>().buyableItemsList);
+            JobsC.Give(p, "shears");
+            ModKeys.Inventory.Perform();
+            Session.Steps(2);
+            var shown = Object.FindObjectsOfType<UnityEngine.UI.Image>()
+                .First(i => i.enabled && i.sprite != null && i.sprite == SlotScreen.IconOf("shears"));
+            Assert.Equal(Atlas.SpriteIconPx(Atlas.Pixels(null)).GetPixels32(), shown.sprite.texture.GetPixels32());
+        }
+        finally { Session.Stop(); }
+    }
 }
