@@ -118,6 +118,8 @@ namespace LethalMinecraft
             ["RequestLectern"] = (s, a) => Lecterns.ServerRequest(s, (BlockKey)a[0], (byte)a[1], (int)a[2], (string)a[3]),
             ["RequestLoom"] = (s, a) => LoomUI.ServerWove(s, (string)a[0], (int)a[1]),
             ["RequestNameMob"] = (s, a) => NameTags.ServerName(s, (ulong)a[0]),
+            ["RequestParrotOptOut"] = (s, a) =>   // the list without the sender, and with it if it opts out, to everyone
+                Send("ServerParrotOptOuts", null, ParrotVoices.OptOuts.Where(i => i != s).Concat((bool)a[0] ? new[] { s } : new ulong[0]).ToArray()),
             ["RequestPet"] = (s, a) => Find<PetAI>(a[0])?.ServerInteract(s),
             ["RequestPlace"] = (s, a) => Builder.ServerPlace(s, (BlockKey)a[0], (byte)a[1], (byte)a[2]),
             ["RequestProvoke"] = (s, a) => Find<EndermanAI>(a[0])?.ServerProvoke(s),
@@ -157,6 +159,8 @@ namespace LethalMinecraft
             ["ServerMobSwirl"] = (s, a) => { if ((uint)a[1] == 0) Swirls.Mobs.Remove((ulong)a[0]); else Swirls.Mobs[(ulong)a[0]] = (uint)a[1]; },
             ["ServerEndermanCarry"] = (s, a) => Find<EndermanAI>(a[0])?.ShowCarried((ushort)a[1]),
             ["ServerParrotMimic"] = (s, a) => Find<ParrotAI>(a[0])?.Mimic((byte)a[1], (ulong)a[2]),
+            ["ServerParrotVoices"] = (s, a) => ParrotVoices.HostAllows = (bool)a[0],
+            ["ServerParrotOptOuts"] = (s, a) => ParrotVoices.ReceiveOptOuts((ulong[])a[0]),
             ["ServerPet"] = (s, a) => Find<PetAI>(a[0])?.Receive((bool)a[1], (ulong)a[2], (bool)a[3]),
             ["ServerHorse"] = (s, a) => Find<HorseAI>(a[0])?.Receive((bool)a[1], (bool)a[2], (ulong)a[3], (bool)a[4], (byte)a[5], (int)a[6]),
             ["ServerChest"] = (s, a) =>
@@ -244,6 +248,7 @@ namespace LethalMinecraft
                 BlastDamage.Apply(at, (float)a[1] / BlockWorld.S);   // the blast radius in blocks is its power
             },
             ["ServerBows"] = (s, a) => Bow.ApplyHost((bool)a[0], true),
+            ["ServerDigRoof"] = (s, a) => ShipRoof.HostAllows = (bool)a[0],
             ["ServerArrow"] = (s, a) => Arrow.Launch((Vector3)a[0], (Vector3)a[1], (ulong)a[2], (byte)a[3], (byte)a[4], (byte)a[5]),
             ["ServerSnowball"] = (s, a) => Snowball.Launch((Vector3)a[0], (Vector3)a[1], (ulong)a[2], (byte)a[3]),
             ["ServerXpBottle"] = (s, a) => ExperienceBottle.Launch((Vector3)a[0], (Vector3)a[1]),
@@ -265,9 +270,11 @@ namespace LethalMinecraft
                 m.RegisterNamedMessageHandler(Prefix + kv.Key, (sender, r) => h(sender, ReadArgs(ref r)));
             }
             m.RegisterNamedMessageHandler(Prefix + "ServerRoof", (sender, r) => ShipRoof.Read(ref r));
-            // The host's bow setting holds for the game: its own store at once, a client's on sync.
+            // The host's bow and parrot settings hold for the game: its own at once, a client's on sync.
             Bow.ResetSession();
             if (IsServer) Bow.ApplyHost(Plugin.PlayerBows.Value, true);
+            ParrotVoices.Reset();
+            ParrotVoices.HostAllows = IsServer && Plugin.ParrotMimicVoices.Value;
         }
 
         public static void Unregister()
@@ -317,6 +324,7 @@ namespace LethalMinecraft
         public static void RequestLectern(BlockKey k, byte op, int arg, string bookKey) => Ask("RequestLectern", k, op, arg, bookKey);
         public static void RequestLoom(string spec, int nameId) => Ask("RequestLoom", spec, nameId);
         public static void RequestNameMob(ulong mobId) => Ask("RequestNameMob", mobId);
+        public static void RequestParrotOptOut(bool optOut) => Ask("RequestParrotOptOut", optOut);
         public static void RequestPet(PetAI pet) => Ask("RequestPet", pet.NetworkObjectId);
         public static void RequestPlace(BlockKey k, byte facing, byte state) => Ask("RequestPlace", k, facing, state);
         public static void RequestProvoke(ulong endermanId) => Ask("RequestProvoke", endermanId);
@@ -456,6 +464,8 @@ namespace LethalMinecraft
             PetAI.ServerSyncAll(client);
             ServerSpectators(Spectator.All, client);
             Send("ServerBows", client, Plugin.PlayerBows.Value);
+            Send("ServerDigRoof", client, Plugin.DigShipRoof.Value);
+            Send("ServerParrotVoices", client, Plugin.ParrotMimicVoices.Value);
             if (StartOfRound.Instance != null)
                 foreach (var p in StartOfRound.Instance.allPlayerScripts)
                     if (p != null && p.isPlayerControlled)

@@ -46,6 +46,20 @@ namespace LethalMinecraft
                     return p.playerUsername + (creative ? " is in creative mode." : " is in survival mode.");
                 case "advancements":
                     return Advancements.Describe(p);
+                // The dev tools' switches, known only with DevMode on.
+                case "god" when Plugin.DevMode.Value:
+                    DevDeathLog.God = !DevDeathLog.God;
+                    return "God " + (DevDeathLog.God ? "on." : "off.");
+                case "soundlog" when Plugin.DevMode.Value:
+                    DevSoundLog.On = !DevSoundLog.On;
+                    return "Sound log " + (DevSoundLog.On ? "on." : "off.");
+                case "interior" when Plugin.DevMode.Value:
+                    DevInterior.Force = a.Length > 1 && int.TryParse(a[1], out int n) && n >= 0 ? n : -1;
+                    return DevInterior.Force < 0 ? "Interior not forced." : "Interior " + DevInterior.Force + " on the next floor.";
+                case "obtainable" when Plugin.DevMode.Value:
+                    string report = Obtainable.Report();
+                    Plugin.Log.LogInfo("[dev] obtainable: " + report);
+                    return report.Split(" | ")[0];
                 default:
                     return "Unknown command: /" + a[0];
             }

@@ -23,7 +23,7 @@ namespace LethalMinecraft
 
         public static ConfigEntry<bool> PlaceWithLeftClick, MinecraftScroll, PlayerBows, ArrowsRecoverable,
             EnemiesBreakBlocks, DigShipRoof, Golems, Endermites, Phantoms, Squid, NetherGhasts, NetherHoglins,
-            NetherMagmaCubes, NetherPiglins, NetherZombifiedPiglins, DevMode;
+            NetherMagmaCubes, NetherPiglins, NetherZombifiedPiglins, ParrotMimicVoices, ParrotVoiceOptOut, DevMode;
         public static ConfigEntry<int> ZombieRarity, SkeletonRarity, SpiderRarity, EndermanRarity, WitchRarity,
             PillagerRarity, SlimeRarity, CowRarity, PigRarity, SheepRarity, ChickenRarity, RabbitRarity, HorseRarity,
             WolfRarity, CatRarity, ParrotRarity;
@@ -74,6 +74,8 @@ namespace LethalMinecraft
             WolfRarity = Config.Bind("Mobs", "WolfRarity", 10, "Spawn weight; 0 or less turns the mob off.");
             CatRarity = Config.Bind("Mobs", "CatRarity", 10, "Spawn weight; 0 or less turns the mob off.");
             ParrotRarity = Config.Bind("Mobs", "ParrotRarity", 10, "Spawn weight; 0 or less turns the mob off.");
+            ParrotMimicVoices = Config.Bind("Mobs", "ParrotMimicVoices", true, "Parrots may repeat the players' voices (the host's setting holds).");
+            ParrotVoiceOptOut = Config.Bind("Mobs", "ParrotVoiceOptOut", false, "Parrots never repeat your own voice.");
             Golems = Config.Bind("Mobs", "Golems", true, "Iron and snow golems can be built.");
             Endermites = Config.Bind("Mobs", "Endermites", true, "Thrown ender pearls can leave an endermite.");
             Phantoms = Config.Bind("Mobs", "Phantoms", true, "Phantoms hunt players at night.");

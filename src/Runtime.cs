@@ -89,6 +89,8 @@ namespace LethalMinecraft
             // Clients wait another second before asking the host for a sync.
             if (BlockNet.IsServer) ShipPersistence.Load();
             else { yield return new WaitForSeconds(1f); BlockNet.RequestSync(); }
+            // Every player, the host too, tells the host whether parrots may repeat its voice.
+            BlockNet.RequestParrotOptOut(Plugin.ParrotVoiceOptOut.Value);
         }
 
         private void OnDestroy()

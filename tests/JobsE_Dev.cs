@@ -99,4 +99,46 @@ public class JobsE_Dev
         }
         finally { Session.Stop(); }
     }
+
+    [Fact]
+    public void DevCommandsSwitchGodTheSoundLogTheInteriorAndReportOnlyInDevMode()
+    {
+        var p = Session.Start();
+        Sounds.Clips["ignite"] = AudioClip.Create("ignite", 4800, 1, 48000, false);
+        try
+        {
+            foreach (var c in new[] { "god", "soundlog", "interior", "obtainable" })
+                Assert.EndsWith("Unknown command: /" + c, E.Say(p, "/" + c + " 1"));
+            Plugin.DevMode.Value = true;
+            E.Say(p, "/god");
+            p.DamagePlayer(30);
+            p.KillPlayer(Vector3.zero);
+            Assert.Equal(100, p.health);
+            Assert.False(p.isPlayerDead);
+
+            int sounds = Lines("[dev] sound ignite");
+            E.Say(p, "/soundlog");
+            E.Hold(p, "flint_and_steel");
+            E.Use(p, p.gameplayCamera.transform.position + Vector3.up * 50f);
+            Assert.True(Lines("[dev] sound ignite") > sounds);
+
+            StartOfRound.Instance.currentLevel.dungeonFlowTypes = new[] { new IntWithRarity(0, 1) };
+            E.Say(p, "/interior 1");
+            Session.Land();
+            Assert.Equal(1, RoundManager.Instance.currentDungeonType);
+
+            int reports = Lines("[dev] obtainable: items");
+            var reply = E.Say(p, "/obtainable");
+            Assert.StartsWith("items " + ModItems.ByKey.Count + ": no source for ", reply);
+            Assert.DoesNotContain(" | mobs: ", reply);
+            Assert.Equal(reports + 1, Lines("[dev] obtainable: items"));
+        }
+        finally
+        {
+            Plugin.DevMode.Value = DevDeathLog.God = DevSoundLog.On = false;
+            DevInterior.Force = -1;
+            Sounds.Clips.Remove("ignite");
+            Session.Stop();
+        }
+    }
 }

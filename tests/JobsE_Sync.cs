@@ -65,4 +65,27 @@ public class JobsE_Sync
         }
         finally { Plugin.PlayerBows.Value = bows; Session.Stop(); }
     }
+
+    [Fact]
+    public void AJoinerGetsTheHostsRoofAndParrotSettingsAndEveryoneGetsAPlayersOptOut()
+    {
+        Session.Start();
+        Session.Stop();
+        // This player's config keeps parrots from its voice; it says so on starting the game.
+        Plugin.ParrotVoiceOptOut.Value = true;
+        var p = Session.Start();
+        try
+        {
+            Assert.Contains(p.actualClientId, ParrotVoices.OptOuts);
+            Assert.False(ParrotVoices.Allowed(p.actualClientId));
+            foreach (bool on in new[] { false, true })
+            {
+                Plugin.DigShipRoof.Value = Plugin.ParrotMimicVoices.Value = on;
+                Sync();
+                Assert.Equal(on, ShipRoof.HostAllows);
+                Assert.Equal(on, ParrotVoices.HostAllows);
+            }
+        }
+        finally { Plugin.DigShipRoof.Value = Plugin.ParrotVoiceOptOut.Value = false; Plugin.ParrotMimicVoices.Value = true; Session.Stop(); }
+    }
 }
