@@ -142,7 +142,20 @@ namespace LethalMinecraft
             if (changed) SetOwn(__instance, next);
         }
 
-        /// <summary>The local player's own armour changed (wear): the host sets it, a client asks.</summary>
+        /// <summary>The local player puts on the piece in hand; the piece worn there before goes to the hand.</summary>
+        public static void Wear(PlayerControllerB p, GrabbableObject held)
+        {
+            string key = Crafting.KeyOf(held);
+            var next = (string[])Of(p.actualClientId).Clone();
+            int slot = Get(key).Slot;
+            string was = next[slot];
+            if (Inventory.Take(p, p.currentItemSlot, 1) == null) return;
+            next[slot] = key;
+            SetOwn(p, next);
+            Inventory.Give(was, 1);
+        }
+
+        /// <summary>The local player's own armour changed (wear, or a piece put on): the host sets it, a client asks.</summary>
         public static void SetOwn(PlayerControllerB p, string[] next)
         {
             if (BlockNet.IsServer) ServerSet(p.actualClientId, next, true, p.transform.position);

@@ -233,6 +233,8 @@ namespace LethalMinecraft
                 case BookItem book: BookUI.Open(book); return;
             }
             if (HeadBlocks.TryPlace(p, held, this, aimed)) return;
+            // A piece to wear goes on; a pumpkin only when it isn't set on a block.
+            if (Armor.Get(key) != null && (!aimed || !(held is StackItem))) { Armor.Wear(p, held); return; }
             if (type == "snowball" || type == "egg") { Snowball.Throw(p, type == "egg" ? Snowball.EggKind : Snowball.SnowballKind); return; }
             if (type == ExperienceBottle.Key) { ExperienceBottle.Throw(p); return; }
             if (Potions.IsSplash(key)) { SplashPotion.Throw(p, key); return; }

@@ -1,5 +1,5 @@
 // A tiny block-game jar of the tests' own, put beside the mod's dll as the player would before
-// anything reads it, with one mob skin and one language entry.
+// anything reads it, with one mob skin, the pumpkin overlay and one language entry.
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -20,6 +20,8 @@ public class AssetTests
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
         using (var s = zip.CreateEntry("assets/minecraft/textures/entity/zombie/zombie.png").Open())
             s.Write(Png(64, 64, Skin));
+        using (var s = zip.CreateEntry("assets/minecraft/textures/misc/pumpkinblur.png").Open())
+            s.Write(Png(16, 16, Skin));
         using (var w = new StreamWriter(zip.CreateEntry("assets/minecraft/lang/en_us.json").Open()))
             w.Write("{\"item.minecraft.stick\": \"Test Stick\"}");
     }

@@ -1,3 +1,4 @@
+using System.Linq;
 using LethalMinecraft;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -63,6 +64,31 @@ public class JobsC_Durability
             // Each 50-point hit wears the boots by 2.5 / 65ths of their life, a sixteenth at a time.
             for (int i = 0; i < 10; i++) { p.health = 100; p.DamagePlayer(50); }
             Assert.True(ArmorWear.Damage(Armor.Of(p.actualClientId)[3]) > 0);
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void UsingAPieceInHandPutsItOnAndSwapsThePieceWornThere()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            Session.LookAt(p, p.gameplayCamera.transform.position + Vector3.up);
+            JobsC.Give(p, "carved_pumpkin");
+            JobsC.Use(1);
+            Assert.True(PumpkinBlur.Showing);
+            JobsC.Give(p, "iron_chestplate");
+            JobsC.Use(1);
+            Assert.Equal(new[] { "carved_pumpkin", "iron_chestplate", null, null }, Armor.Local.Select(ItemData.Base));
+            Assert.Equal(0, JobsC.Count(p, "carved_pumpkin") + JobsC.Count(p, "iron_chestplate"));
+            int hp = p.health;
+            p.DamagePlayer(50);
+            Assert.Equal(hp - Mathf.RoundToInt(50 * Enchants.ProtectionFactor(Armor.Defs["iron_chestplate"].Points)), p.health);
+            JobsC.Give(p, "diamond_chestplate");
+            JobsC.Use(1);
+            Assert.Equal("diamond_chestplate", ItemData.Base(Armor.Local[1]));
+            Assert.Equal("iron_chestplate", ItemData.Base(Crafting.KeyOf(p.currentlyHeldObjectServer)));
         }
         finally { Session.Stop(); }
     }
