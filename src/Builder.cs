@@ -31,7 +31,7 @@ namespace LethalMinecraft
         BlockKey? breaking;
         // How far into breaking that block the player is (0..1).
         float progress, nextBreak;
-        bool wasUse, drawing, charging, scoping;
+        bool wasUse, wasBreak, drawing, charging, scoping;
 
         // Seeds and the crop block they plant.
         static readonly Dictionary<string, string> Planted = new Dictionary<string, string>
@@ -153,11 +153,15 @@ namespace LethalMinecraft
             bool left = Plugin.PlaceWithLeftClick.Value;
             bool useHeld = act && (left ? DevServer.LmbHeld : RmbHeld);
             bool breakHeld = act && (left ? RmbHeld : DevServer.LmbHeld);
-            bool useDown = useHeld && !wasUse;
+            bool useDown = useHeld && !wasUse, breakDown = breakHeld && !wasBreak;
             wasUse = useHeld;
+            wasBreak = breakHeld;
             var held = p.isHoldingObject ? p.currentlyHeldObjectServer : null;
             HoldItems(p, act ? held : null, useHeld, useDown);
-            Break(p, breakHeld);
+            // A sword swings at a mob it aims at (a hit per press), and breaks blocks where it aims at none.
+            bool atMob = breakHeld && held is ToolItem { Kind: ToolKind.Sword } sword
+                && sword.Swing(p, breakDown, Aim(p, out _, out _, out var at) ? at.distance : Reach * BlockWorld.S);
+            Break(p, breakHeld && !atMob);
             if (useDown) Use(p, held);
             if (act && ModKeys.Inventory.WasPressedThisFrame())
             {

@@ -1,3 +1,6 @@
+using System.Linq;
+using GameNetcodeStuff;
+using HarmonyLib;
 using UnityEngine;
 
 namespace LethalMinecraft
@@ -6,6 +9,7 @@ namespace LethalMinecraft
     /// A tool with durability: its kind and tier, its uses spent and its packed enchantments, both
     /// kept in the one save integer.
     /// </summary>
+    [HarmonyPatch]
     public class ToolItem : GrabbableObject
     {
         public string ItemKey;
@@ -29,6 +33,25 @@ namespace LethalMinecraft
             Used = Enchants.UsesOf(saveData);
             Ench = Enchants.EnchOf(saveData);
             Glint.ApplyModel(this);
+        }
+
+        /// <summary>The holder's swing at the live mob it aims at (on the enemy layer) nearer than max: a
+        /// press hits it as the game's own melee weapons do. False when it aims at none.</summary>
+        public bool Swing(PlayerControllerB p, bool press, float max)
+        {
+            var cam = p.gameplayCamera.transform;
+            var mob = Physics.RaycastAll(cam.position, cam.forward, max, 1 << 19, QueryTriggerInteraction.Collide).OrderBy(h => h.distance)
+                .Select(h => h.collider.GetComponent<EnemyAICollisionDetect>()).FirstOrDefault(c => c != null && c.mainScript != null && !c.mainScript.isEnemyDead);
+            if (mob != null && press) ((IHittable)mob).Hit(1, cam.forward, p, true, 1);
+            return mob != null;
+        }
+
+        // Server: a sword wears a use for each hit its holder's swing deals (the swing's hit id).
+        [HarmonyPatch(typeof(EnemyAI), "HitEnemy"), HarmonyPostfix]
+        static void Hit(int force, PlayerControllerB playerWhoHit, int hitID)
+        {
+            if (BlockNet.IsServer && force > 0 && hitID == 1 && playerWhoHit != null && !GameModes.IsCreative(playerWhoHit)
+                && playerWhoHit.currentlyHeldObjectServer is ToolItem { Kind: ToolKind.Sword } t) t.ServerUse();
         }
 
         /// <summary>Server: the tool is used n times. Unbreaking spares each use by chance; at its

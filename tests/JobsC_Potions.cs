@@ -1,5 +1,6 @@
 using LethalMinecraft;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 using Effect = LethalMinecraft.Potions.Effect;
 
@@ -110,5 +111,35 @@ public class JobsC_Potions
             Assert.False(MobEffects.Of(blaze).Burning);
         }
         finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void ASwordHitsTheMobItAimsAtAPressAUseAndItsEnchantmentsTakeHold()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            var sword = (ToolItem)JobsC.Give(p, "iron_sword");
+            var zombie = JobsC.Mob(p, ZombieAI.Type, 1.5f);
+            int hp = zombie.enemyHP, hits = 0;
+            for (; hits < 20 && !zombie.isEnemyDead; hits++) Swing(p, zombie);
+            Assert.Equal(hp, hits);
+            Assert.Equal(hits, sword.Used);
+            JobsC.Give(p, ItemData.With("iron_sword", Enchants.Data(0, Enchants.Pack(new[] { (EnchKind.FireAspect, 1) }))));
+            var next = JobsC.Mob(p, ZombieAI.Type, 1.5f);
+            Swing(p, next);
+            Assert.True(MobEffects.Of(next).Burning);
+        }
+        finally { Session.Stop(); }
+    }
+
+    // One press of the break button at the mob's body.
+    static void Swing(GameNetcodeStuff.PlayerControllerB p, EnemyAI mob)
+    {
+        Session.LookAt(p, mob.transform.position + Vector3.up * 0.5f);
+        Mouse.current.leftButton.Press();
+        Session.Steps(1);
+        Mouse.current.leftButton.Release();
+        Session.Steps(1);
     }
 }
