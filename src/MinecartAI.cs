@@ -137,6 +137,49 @@ namespace LethalMinecraft
             cell = k; onTrack = true; t = 0.5f; speed = 0f; sign = 1;
         }
 
+        public override void Update()
+        {
+            base.Update();
+            if (IsServer && !isEnemyDead && onTrack) ServerStep(Time.deltaTime);
+        }
+
+        // the host's roll each frame: the rail's doings and the pushes, then on along the path by t
+        void ServerStep(float dt)
+        {
+            var w = BlockWorld.Instance;
+            var rail = w?.Get(cell);
+            if (rail == null || !Rails.IsRail(rail.Data.Def)) return;
+            int shape = rail.Data.State & 15;
+            ServerKind(w, rail, dt);
+            if (isEnemyDead) return;              // a TNT cart went off
+            ServerPushes(w, shape);
+            var mid = Rails.PathPoint(w, cell, shape, 0.5f);
+            float len = Vector3.Distance(Rails.PathPoint(w, cell, shape, 0f), mid)
+                + Vector3.Distance(mid, Rails.PathPoint(w, cell, shape, 1f));
+            t += sign * speed * dt / len;
+            if (t < 0f || t > 1f)
+            {
+                var e = Rails.Exits(shape)[t > 1f ? 1 : 0];
+                float over = t > 1f ? t - 1f : -t;
+                var next = FindNext(w, cell, e.dir, e.up, out int nextShape, out bool fromStart);
+                if (next.HasValue)
+                {
+                    // on into the next rail, from whichever of its ends joins this one
+                    cell = next.Value; shape = nextShape;
+                    sign = fromStart ? 1 : -1; t = fromStart ? over : 1f - over;
+                }
+                else { t = Mathf.Clamp01(t); KickOff(w, shape); speed = 0f; }   // end of the line
+            }
+            speed = Mathf.Clamp(speed - Friction * dt, 0f, MaxSpeed);
+            var at = Rails.PathPoint(w, cell, shape, t) - w.LocalCenter(cell);
+            transform.position = w.WorldCenter(cell) + w.FrameDirToWorld(cell.Frame, at);
+            var along = Rails.PathPoint(w, cell, shape, t + 0.01f) - Rails.PathPoint(w, cell, shape, t - 0.01f);
+            transform.rotation = Quaternion.LookRotation(w.FrameDirToWorld(cell.Frame, along));
+            SyncPositionToClients();
+            ServerCarryMob(dt);
+            ServerDetector(w);
+        }
+
         void ServerKind(BlockWorld w, BlockInstance rail, float dt)
         {
             // Bit 16 of the rail state is its powered flag. The low four bits are the shape, as in

@@ -2,7 +2,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 11: rails join up and curve at corners; a cart goes on a rail, [E] gets in, crouching gets out.
+// Job 11: rails join up and curve at corners; a cart goes on a rail, [E] gets in, crouching gets out, the rider pushes it along.
 public class JobsA_Rails
 {
     [Fact]
@@ -48,6 +48,37 @@ public class JobsA_Rails
             Session.Steps(2);
             Assert.Null(CartRiding.Cart);
             Assert.Equal(MinecartAI.NoRider, mc.Rider);
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void ARiddenCartRollsRoundACurveAsTheRiderPushesAndStopsAtTheEnd()
+    {
+        var p = WorldA.Moon();
+        try
+        {
+            // A line running east that bends south at its end, toward the player.
+            for (int x = -2; x <= 1; x++) WorldA.Place(p, "rail", x);
+            WorldA.Place(p, "rail", 1, -1);
+            var end = WorldA.Place(p, "rail", 1, -2);
+            WorldA.Hold(p, "minecart");
+            WorldA.Use(p, WorldA.At(WorldA.Spot(-1, 0).Offset(1)));
+            var mc = Object.FindObjectOfType<MinecartAI>();
+            Session.LookAt(p, mc.transform.position + Vector3.up * 0.2f);
+            Session.Action("Interact");
+            Session.Steps(2);
+
+            // W held for 1.5 s while looking east along the track, then let go.
+            Session.LookAt(p, p.gameplayCamera.transform.position + Vector3.right);
+            var move = IngamePlayerSettings.Instance.playerInput.actions.FindAction("Move");
+            move.Perform(new Vector2(0f, 1f));
+            Session.Steps(90);
+            move.Cancel();
+            Session.Steps(240);
+            Assert.Equal(end, mc.cell);
+            Assert.Equal(0f, mc.Speed);
+            Assert.True(Vector3.Distance(mc.transform.position + Vector3.up * 0.25f, p.transform.position) < 0.01f);
         }
         finally { Session.Stop(); }
     }
