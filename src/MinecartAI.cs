@@ -40,6 +40,7 @@ namespace LethalMinecraft
             ? (BlockKey?)StorageKey : null;
 
         public const float MaxSpeed = 8f;
+        static BlockDef PoweredRail => Blocks.Get("powered_rail");
         public const float Friction = 0.25f, SlopeAccel = 3.2f, PoweredAccel = 24f, Brake = 20f;
         // the rail cell this cart runs on, and how far along it: 0 from its start end to 1 at the other
         internal BlockKey cell;
@@ -153,6 +154,15 @@ namespace LethalMinecraft
             ServerKind(w, rail, dt);
             if (isEnemyDead) return;              // a TNT cart went off
             ServerPushes(w, shape);
+            // a slope pulls the cart down toward its low end (exit 1); a powered rail kicks a resting
+            // cart off and speeds it on, an unpowered one brakes it
+            if (shape >= Rails.AscE && shape <= Rails.AscS)
+            { float v = sign * speed + SlopeAccel * dt; sign = v < 0f ? -1 : 1; speed = Mathf.Abs(v); }
+            if (rail.Data.Def == PoweredRail)
+            {
+                if ((rail.Data.State & Rails.Powered) == 0) speed = Mathf.Max(0f, speed - Brake * dt);
+                else speed = (speed < 0.05f ? KickOff(w, shape) : speed) + PoweredAccel * dt;
+            }
             var mid = Rails.PathPoint(w, cell, shape, 0.5f);
             float len = Vector3.Distance(Rails.PathPoint(w, cell, shape, 0f), mid)
                 + Vector3.Distance(mid, Rails.PathPoint(w, cell, shape, 1f));

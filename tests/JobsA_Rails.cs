@@ -82,4 +82,26 @@ public class JobsA_Rails
         }
         finally { Session.Stop(); }
     }
+
+    [Fact]
+    public void APoweredRailKicksACartOffAwayFromTheBlockBesideIt()
+    {
+        var p = WorldA.Moon();
+        try
+        {
+            WorldA.Place(p, "stone", -3);
+            var powered = WorldA.Place(p, "powered_rail", -2);
+            for (int x = -1; x <= 1; x++) WorldA.Place(p, "rail", x);
+            WorldA.Hold(p, "minecart");
+            WorldA.Use(p, WorldA.At(powered));
+            var mc = Object.FindObjectOfType<MinecartAI>();
+            Session.Steps(30);
+            Assert.Equal(powered, mc.cell);
+            // A redstone block beside it powers the rail: the cart goes off east, away from the stone.
+            WorldA.Place(p, "redstone_block", -2, -1);
+            Session.Steps(30);
+            Assert.True(mc.cell.Pos.x > powered.Pos.x);
+        }
+        finally { Session.Stop(); }
+    }
 }
