@@ -72,7 +72,8 @@ public class CreativeUI : SlotScreen
             return at;
         }).ToArray();
         var found = places.Select(_ => new List<(int pos, string key)>()).ToArray();
-        foreach (var key in allItems)
+        // Spawn eggs take their places by the egg keys SpawnEggs gave aliases.
+        foreach (var key in allItems.Concat(CreativeAliases.Map.Keys.Where(k => ItemData.Is(k, "spawn_egg"))))
         {
             string id = CreativeAliases.Map.TryGetValue(key, out var alias) ? alias.TrimStart('@') : key;
             for (int t = 0; t < places.Length; t++)

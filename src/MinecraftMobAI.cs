@@ -765,6 +765,7 @@ public abstract class MinecraftMobAI : EnemyAI
         };
 
         NetworkPrefabs.RegisterNetworkPrefab(go);
+        SpawnEggs.Know(type);
         if (rarity > 0)
         {
             Enemies.RegisterEnemy(type, rarity, Levels.LevelTypes.All, outside ? Enemies.SpawnType.Outside : Enemies.SpawnType.Default);

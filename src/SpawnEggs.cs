@@ -33,6 +33,13 @@ namespace LethalMinecraft
             return byHash.TryGetValue(hash, out e) ? e : null;
         }
 
+        /// <summary>A type made is known by its hash (a name's first type keeps it), and its egg takes
+        /// the creative tab's place of its id there, as chicken_spawn_egg.</summary>
+        public static void Know(EnemyType e)
+        {
+            if (byHash.TryAdd(HashOf(e), e)) CreativeAliases.Map[ItemData.With("spawn_egg", HashOf(e))] = TileFor(e).Substring(5);
+        }
+
         public static string TileFor(EnemyType e)
             => "item_" + (e == null ? "" : e.enemyName.ToLowerInvariant().Replace(' ', '_') + "_") + "spawn_egg";
 

@@ -35,6 +35,38 @@ public class JobsC_Creative
     }
 
     [Fact]
+    public void TheSpawnEggTabListsEggsAndOneTakenHatchesItsMob()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            JobsC.GameMode(p, "creative");
+            Session.Steps(15);
+            ModKeys.Inventory.Perform();
+            Session.Steps(2);
+            var cells = Object.FindObjectsOfType<SlotScreen.Handler>();
+            cells.First(h => h.name == "Slot 10:9").OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+            Session.Steps(2);
+            string state = CreativeUI.Instance.DevState();
+            var shown = state.Substring(state.IndexOf("shown=[") + 7).TrimEnd(']').Split(',').ToList();
+            int egg = shown.FindIndex(k => ItemData.Is(k, "spawn_egg"));
+            Keyboard.current.shiftKey.Press();
+            cells.First(h => h.name == "Slot 11:" + egg).OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+            Keyboard.current.shiftKey.Release();
+            Keyboard.current.escapeKey.Press();
+            Session.Steps(2);
+            Keyboard.current.escapeKey.Release();
+            JobsC.WallAhead(p, "stone", 3);
+            var old = Object.FindObjectsOfType<EnemyAI>();
+            JobsC.Use(2);
+            // The tab's first egg is the first mob its order lists.
+            var mob = Assert.Single(JobsC.Since(old));
+            Assert.Equal(CreativeOrder.Tabs[9].Split(' ').First(id => id.EndsWith("_spawn_egg")), SpawnEggs.TileFor(mob.enemyType).Substring(5));
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
     public void InSurvivalTheInventoryKeyOpensCrafting()
     {
         var p = JobsC.Start();

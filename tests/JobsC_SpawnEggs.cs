@@ -25,6 +25,24 @@ public class JobsC_SpawnEggs
     }
 
     [Fact]
+    public void EggsOfMobsKeptOutOfTheLevelsListsHatchToo()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            foreach (var type in new[] { CreeperAI.Type, HuskAI.Type, PhantomAI.Type })
+            {
+                JobsC.Give(p, ItemData.With("spawn_egg", SpawnEggs.HashOf(type)));
+                JobsC.WallAhead(p, "stone", 3);
+                var old = Object.FindObjectsOfType<EnemyAI>();
+                JobsC.Use(2);
+                Assert.Same(type, Assert.Single(JobsC.Since(old)).enemyType);
+            }
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
     public void AZombieEggHatchesAZombieEvenBesideATorch()
     {
         var p = JobsC.Start();
