@@ -149,7 +149,7 @@ public class CreeperAI : MinecraftMobAI
 
     public static void Register()
     {
-        Type = Register<CreeperAI>("Creeper", "Creeper", "Sneaks up and explodes. Cats scare it", 0, 4, 2.2f, 3, 1.6f, BuildModel);
+        Type = Register<CreeperAI>("Creeper", "Creeper", "Sneaks up and explodes. Cats scare it", (int)Plugin.ZombieRarity.DefaultValue, 4, 2.2f, 3, 1.6f, BuildModel);
     }
 
     private static void BuildModel(Transform parent)

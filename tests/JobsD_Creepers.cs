@@ -8,6 +8,18 @@ using Xunit;
 public class JobsD_Creepers
 {
     [Fact]
+    public void CreepersComeWithTheLevelsOwnSpawning()
+    {
+        DMobs.OnMoon(p =>
+        {
+            int i = RoundManager.Instance.currentLevel.Enemies.FindIndex(e => e.enemyType == CreeperAI.Type);
+            RoundManager.Instance.SpawnEnemyGameObject(p.transform.position + p.transform.forward * 8f, 0f, i);
+            Session.Steps(2);
+            Assert.Equal(1, DMobs.Count<CreeperAI>());
+        });
+    }
+
+    [Fact]
     public void FlintAndSteelThroughELightsACreeperThatBlowsUp()
     {
         DMobs.OnMoon(p =>
