@@ -185,14 +185,15 @@ public abstract class MinecraftMobAI : EnemyAI
         if (isEnemyDead || RidingCart != null) return;
         if (Swims) { SwimAI(); return; }
         bool walks = agent != null && agent.enabled && agent.isOnNavMesh;
-        bool busy = (walks && Leashed()) || BusyAI();
-        if (!busy && walks && !Flee() && !FightFoe() && !Chase() && !FollowTempter()) Wander();
-        // The agent gets a new destination only when one was set, so a path a subclass reset stays reset.
-        if ((movingTowardsTargetPlayer || destination != sentDestination) && walks && agent.enabled)
+        // The agent gets the destination the last interval ended on, so a subclass's own step after
+        // this one stands; and only when one was set, so a path a subclass reset stays reset.
+        if ((movingTowardsTargetPlayer || destination != sentDestination) && walks)
         {
             sentDestination = destination;
             base.DoAIInterval();
         }
+        bool busy = (walks && Leashed()) || BusyAI();
+        if (!busy && walks && !Flee() && !FightFoe() && !Chase() && !FollowTempter()) Wander();
     }
 
     private void Housekeeping()

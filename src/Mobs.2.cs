@@ -115,7 +115,7 @@ namespace LethalMinecraft
             return true;
         }
 
-        // keeps its distance, circles and shoots; backs off when the target is closer than 12
+        // keeps its distance, circles and shoots; backs off when the target is closer than Keep
         public override void DoAIInterval()
         {
             base.DoAIInterval();
@@ -139,9 +139,9 @@ namespace LethalMinecraft
                 // Cross(up, to) is horizontal and perpendicular to the target line; strafeDir
                 // picks the side.
                 Vector3 side = Vector3.Cross(Vector3.up, to.normalized) * this.strafeDir;
-                // Within 12 units the retreat is added to the sidestep, giving a diagonal.
+                // Within Keep the retreat is added to the sidestep, giving a diagonal.
                 // Example: side (1,0,0) plus back (0,0,-1) moves at 45° away.
-                Vector3 back = (dist < 12f ? -to.normalized : Vector3.zero);
+                Vector3 back = (dist < Keep ? -to.normalized : Vector3.zero);
                 if (NavMesh.SamplePosition(base.transform.position + (side + back).normalized * (2f * BlockWorld.S), out NavMeshHit nh, 2f, this.agent.areaMask))
                 {
                     this.movingTowardsTargetPlayer = false;

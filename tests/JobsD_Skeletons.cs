@@ -19,12 +19,13 @@ public class JobsD_Skeletons
         DMobs.OnMoon(p =>
         {
             int hp = p.health, hits = Arrow.Hits;
-            Shot(p, SkeletonAI.Type, 20f);
+            // Spawned close, it backs off to about its distance and shoots from there.
+            var s = DMobs.Spawn<SkeletonAI>(p, SkeletonAI.Type, 2f);
+            Session.Steps(300);
             Assert.True(p.health < hp);
             Assert.True(Arrow.Hits > hits);
             Assert.DoesNotContain(Potions.Active(), a => a.effect == Potions.Effect.Slowness);
-            var s = RoundManager.Instance.SpawnedEnemies.OfType<SkeletonAI>().Single();
-            Assert.True(Vector3.Distance(s.transform.position, p.transform.position) > 2f * BlockWorld.S);
+            Assert.InRange(Vector3.Distance(s.transform.position, p.transform.position), SkeletonAI.Keep, SkeletonAI.Keep + 3f);
         });
     }
 
