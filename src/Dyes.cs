@@ -35,11 +35,11 @@ public static class Dyes
     /// <summary>Where a plant can rest and is free to grow into.</summary>
     static bool Growable(BlockKey below)
     {
-        // A placed block decides. Terrain material counts only at frame 0 and at the ground grid
-        // offset.
+        // A placed block decides. Terrain material counts only for undug ground, never for the
+        // air over it.
         var b = W.DefAt(below);
         if (b != null) return b == Blocks.Grass || b == Blocks.Dirt;
-        if (below.Frame == 0 && below.YOff == Ground.GridYOff)
+        if (Ground.IsUndugGround(below))
         {
             var gm = Ground.MaterialOf(below.Pos);
             return gm == Blocks.Dirt || gm == Blocks.Grass;

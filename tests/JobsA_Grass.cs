@@ -21,7 +21,8 @@ public class JobsA_Grass
             WorldA.Use(p, WorldA.Top(WorldA.Spot(1, 0)));
             var grown = BlockWorld.Instance.Blocks.Values.Where(b => b.Data.Def == Blocks.ShortGrass || Dyes.Flowers.Contains(b.Data.Def.Key)).ToList();
             Assert.NotEmpty(grown);
-            Assert.All(grown, b => Assert.Equal(Blocks.Grass, Ground.MaterialOf(b.Key.Offset(0).Pos)));
+            // Each on the grass surface itself, none over open air.
+            Assert.All(grown, b => Assert.True(Ground.IsUndugGround(b.Key.Offset(0)) && Ground.MaterialOf(b.Key.Offset(0).Pos) == Blocks.Grass));
             Assert.Equal(6, meal.Count);
         }
         finally { Session.Stop(); }
