@@ -127,10 +127,11 @@ namespace LethalMinecraft
         void Sign()
         {
             if (title.Trim().Length == 0) return;
-            BlockNet.RequestBook(id, pages, true, title);
-            // The host gives a written book for the signed one.
+            // The book and quill goes first: on the host the written book comes at once, into the hand.
             var p = Local;
             if (p != null && p.currentlyHeldObjectServer is BookItem) Inventory.Take(p, p.currentItemSlot, 1);
+            // The host gives a written book for the signed one.
+            BlockNet.RequestBook(id, pages, true, title);
             edited = false;
             Close(false);
         }

@@ -1,6 +1,9 @@
+using System.Linq;
 using LethalMinecraft;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
+using UnityEngine.UI;
 using Xunit;
 
 // Job 18: a book and quill is written in its screen and kept by the host; a lectern holds a book and gives it back.
@@ -28,6 +31,33 @@ public class JobsA_Books
             Esc();
             Assert.False(BookUI.IsOpen);
             Assert.Equal("Day one: dug a hole.", Books.Of(book.BookId).Pages[0]);
+        }
+        finally { Session.Stop(); }
+    }
+
+    // A click on one of the open book screen's buttons.
+    static void Click(string label)
+    {
+        Object.FindObjectsOfType<Button>().First(b => b.name == "Button " + label).OnPointerClick(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+        Session.Steps(2);
+    }
+
+    [Fact]
+    public void SigningUsesUpTheBookAndQuillForAWrittenBook()
+    {
+        var p = WorldA.Moon();
+        try
+        {
+            WorldA.Hold(p, Books.Writable);
+            WorldA.Use(p, p.gameplayCamera.transform.position + Vector3.up * 5f);
+            Keyboard.current.TypeText("The end.");
+            Click("Sign");
+            Keyboard.current.TypeText("Diary");
+            Click("Sign and Close");
+            Assert.False(BookUI.IsOpen);
+            Assert.DoesNotContain(p.ItemSlots, g => WorldA.Type(g) == Books.Writable);
+            var written = Assert.Single(p.ItemSlots, g => WorldA.Type(g) == Books.Written);
+            Assert.Equal("Diary", Books.Of(((BookItem)written).BookId).Title);
         }
         finally { Session.Stop(); }
     }
