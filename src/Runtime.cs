@@ -75,6 +75,7 @@ namespace LethalMinecraft
             Armor.Reset();
             Storage.Reset();
             Books.Reset();
+            Honeycomb.Reset();
             Hardcore.Reset();
             McHud.Revealed = false;
             McHud.ServerRevealed = false;

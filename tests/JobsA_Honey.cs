@@ -6,24 +6,43 @@ using Xunit;
 // Job 20: shears take three honeycomb from the game's hive, once; a honey block underfoot slows walking and jumping.
 public class JobsA_Honey
 {
+    // A round's hive: the game's own Hive item in front of the player.
+    static GameObject Hive(GameNetcodeStuff.PlayerControllerB p)
+    {
+        var go = new GameObject("RedLocustHive") { layer = 6 };
+        go.AddComponent<NetworkObject>();
+        go.AddComponent<BoxCollider>();
+        var hive = go.AddComponent<GrabbableObject>();
+        hive.itemProperties = ScriptableObject.CreateInstance<Item>();
+        hive.itemProperties.itemName = Honeycomb.HiveName;
+        go.transform.position = p.gameplayCamera.transform.position + new Vector3(0f, -1.2f, 2f);
+        go.GetComponent<NetworkObject>().Spawn();
+        return go;
+    }
+
     [Fact]
     public void ShearsCombAHiveOnce()
     {
         var p = WorldA.Moon();
-        var go = new GameObject("RedLocustHive") { layer = 6 };
+        var go = Hive(p);
+        ulong id = go.GetComponent<NetworkObject>().NetworkObjectId;
         try
         {
-            go.AddComponent<NetworkObject>();
-            go.AddComponent<BoxCollider>();
-            var hive = go.AddComponent<GrabbableObject>();
-            hive.itemProperties = ScriptableObject.CreateInstance<Item>();
-            hive.itemProperties.itemName = Honeycomb.HiveName;
-            go.transform.position = p.gameplayCamera.transform.position + new Vector3(0f, -1.2f, 2f);
-            go.GetComponent<NetworkObject>().Spawn();
-
             WorldA.Hold(p, "shears");
             WorldA.Use(p, go.transform.position);
             Assert.Equal(3, WorldA.Loose("honeycomb"));
+            WorldA.Use(p, go.transform.position);
+            Assert.Equal(3, WorldA.Loose("honeycomb"));
+        }
+        finally { Object.Destroy(go); Session.Stop(); }
+
+        // A new session's hive (its network id used again) is full.
+        p = WorldA.Moon();
+        go = Hive(p);
+        try
+        {
+            Assert.Equal(id, go.GetComponent<NetworkObject>().NetworkObjectId);
+            WorldA.Hold(p, "shears");
             WorldA.Use(p, go.transform.position);
             Assert.Equal(3, WorldA.Loose("honeycomb"));
         }
