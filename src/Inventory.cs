@@ -80,7 +80,8 @@ namespace LethalMinecraft
         }
 
         /// <summary>Server: count of an item for a player. Matching stacks are topped up first (the
-        /// given slot's before the rest), then new ones are made and grabbed into free slots.</summary>
+        /// given slot's before the rest), then new ones are made and grabbed into free slots (the given one
+        /// first when it is free).</summary>
         public static void ServerSpawnFor(ulong clientId, string key, int count, bool silent = false, int slot = -1)
         {
             var p = ServerLogic.PlayerFor(clientId);
@@ -112,7 +113,7 @@ namespace LethalMinecraft
                     if (g == null) break;
                     left -= ((StackItem)g).Count;
                     ItemNames.ServerApply(g, key);
-                    Grab(p, g);
+                    Grab(p, g, slot);
                 }
             }
             else
@@ -121,10 +122,12 @@ namespace LethalMinecraft
         }
 
         // Into a free slot through the game's own grab, so every machine sees it; with none free it
-        // stays on the ground under them.
-        private static void Grab(PlayerControllerB p, GrabbableObject g)
+        // stays on the ground under them. The grab fills the current slot first, so a free slot
+        // asked for is made the current one.
+        private static void Grab(PlayerControllerB p, GrabbableObject g, int slot = -1)
         {
             if (g == null || !p.ItemSlots.Any(x => x == null)) return;
+            if (slot >= 0 && slot < p.ItemSlots.Length && p.ItemSlots[slot] == null) p.SwitchToItemSlot(slot);
             p.GrabObjectClientRpc(true, g.NetworkObject);
         }
     }

@@ -57,10 +57,14 @@ public class JobsA_Shelves
             for (int i = 0; i < n - 1; i++) WorldA.Hold(p, new[] { "dirt", "stone", "sand", "gravel", "glass" }[i], 1 + i);
             WorldA.Hold(p, "cobblestone", 4);
             Assert.Equal("cobblestone", WorldA.Type(p.ItemSlots[n - 1]));
+            var before = p.ItemSlots.Select(WorldA.Type).ToList();
             E(p, Front(k));
             // The last hotbar slot trades with the shelf's last slot.
             Assert.Equal("cobblestone", ItemData.TypeOf(Chests.Of(k).Key[2]));
             Assert.DoesNotContain(p.ItemSlots, g => WorldA.Type(g) == "cobblestone");
+            // Swapped back, each stack goes into the slot it came from.
+            E(p, Front(k));
+            Assert.Equal(before, p.ItemSlots.Select(WorldA.Type));
         }
         finally { Session.Stop(); }
     }
