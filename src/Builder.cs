@@ -454,7 +454,8 @@ namespace LethalMinecraft
             if (!GameModes.IsCreative(p)) held.ServerUseUp(p);
             BlockNet.ServerSound(w.WorldCenter(k), def.Sound, 1f, 0.8f);
             if (Rails.IsRail(def)) Rails.ServerReshape(k);
-            if (def == Blocks.CarvedPumpkin || def == Blocks.JackOLantern) Golems.ServerTryBuild(k, def);
+            // A golem built takes its head with it.
+            if ((def == Blocks.CarvedPumpkin || def == Blocks.JackOLantern) && Golems.ServerTryBuild(k, def)) BlockNet.ServerBroadcastOp(Op.Remove(k, false));
             Changed(k);
         }
 

@@ -25,6 +25,7 @@ public class JobsD_Golems
             Put(p, "carved_pumpkin", c + Vector3Int.up * 2);
             var g = RoundManager.Instance.SpawnedEnemies.OfType<SnowGolemAI>().Single();
             Assert.False(BlockWorld.Instance.Has(Ground.KeyOf(c)));
+            Assert.False(BlockWorld.Instance.Has(Ground.KeyOf(c + Vector3Int.up * 2)));
             Assert.True(g.Pumpkin);
             DMobs.Hold(p, "shears");
             DMobs.Use(p, g);
@@ -67,6 +68,7 @@ public class JobsD_Golems
             Put(p, "carved_pumpkin", c + Vector3Int.up * 2);
             var g = RoundManager.Instance.SpawnedEnemies.OfType<IronGolemAI>().Single();
             Assert.Equal(0, BlockWorld.Instance.Blocks.Values.Count(b => b.Data.Def == Blocks.IronBlock));
+            Assert.False(BlockWorld.Instance.Has(Ground.KeyOf(c + Vector3Int.up * 2)));
             DMobs.Hit(p, g, 6);
             int hp = g.enemyHP;
             var ingots = (StackItem)DMobs.Hold(p, "iron_ingot", 2);
