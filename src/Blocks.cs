@@ -486,9 +486,10 @@ namespace LethalMinecraft
                     var waxed = Add("waxed_" + line[i], M.Metal, shape, name: "Waxed " + d.Name, tile: d.TileSide);
                     waxed.HarvestTier = 2; waxed.HandTime = 15f; waxed.PickTime = 1.15f;
                     waxed.LightIntensity = d.LightIntensity; waxed.LightRange = d.LightRange; waxed.IsRedstoneComponent = d.IsRedstoneComponent;
-                    Copper.AddWaxed(line[i], waxed.Key);
+                    if (stem != "lightning_rod") Copper.AddWaxed(line[i], waxed.Key);
                 }
-                Copper.AddLine(line);
+                // The rod is only ever the plain lightning_rod, the one Copper sends strikes to: it neither ages nor takes wax.
+                if (stem != "lightning_rod") Copper.AddLine(line);
             }
             LightningRod = Get("lightning_rod");
 

@@ -18,10 +18,18 @@ public class JobsA_Copper
             WorldA.Use(p, WorldA.At(waxed));
             Assert.Equal("waxed_copper_block", WorldA.Def(waxed).Key);
             Assert.Equal(1, comb.Count);
+            WorldA.Hold(p, "lightning_rod");
+            WorldA.Use(p, WorldA.Top(bare));
             // A stage every 13 minutes or so: 100 minutes leave it clean only by a freak of chance.
             for (int i = 0; i < 6000; i++) StandIn.Step(1f);
             Assert.True(Copper.StageOf(WorldA.Def(bare)) > 0);
             Assert.Equal("waxed_copper_block", WorldA.Def(waxed).Key);
+            // The rod on the aged copper is still a rod and still draws the strike.
+            Assert.Equal(Blocks.LightningRod, WorldA.Def(bare.Offset(1)));
+            p.transform.position += new Vector3(-8f, 0f, 0f);
+            int strikes = Copper.RodStrikes;
+            Object.FindObjectOfType<StormyWeather>().LightningStrike(WorldA.At(bare) + new Vector3(40f, 0f, 30f), true);
+            Assert.Equal(strikes + 1, Copper.RodStrikes);
         }
         finally { Session.Stop(); }
     }
