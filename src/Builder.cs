@@ -312,7 +312,12 @@ namespace LethalMinecraft
             if (Resin.IsClump(def))
             {
                 byte dir = Faces.Opposite((byte)face);
-                BlockNet.RequestPlace(at.Offset(face), dir, (byte)(1 << dir));
+                // Aimed at a clump, the face is the one aimed at behind it: where the ray leaves its cell.
+                var fwd = p.gameplayCamera.transform.forward;
+                bool into = old != null && Resin.IsClump(old.Data.Def);
+                if (into && hit.collider.Raycast(new Ray(hit.point + fwd * (2f * BlockWorld.S), -fwd), out var exit, 2f * BlockWorld.S))
+                    dir = (byte)FaceOf(w.ToFrameLocalDir(at.Frame, exit.normal));
+                BlockNet.RequestPlace(into ? at : at.Offset(face), dir, (byte)(1 << dir));
                 return;
             }
             if (!ComputePlacement(p, def, out var k, out var facing)) return;
@@ -450,6 +455,10 @@ namespace LethalMinecraft
                 if (!whole && (old != null || Ground.IsUndugGround(k) || (def.Collides && ServerLogic.Obstructed(k, 0.6f)) || !Stands(w, k, def, facing, state)))
                     return;
                 BlockNet.ServerBroadcastOp(Op.Set(k, new BlockData(def.Id, facing, state)));
+                // A clump beside that held on where this block now is sheds that face.
+                var shed = new List<Op>();
+                for (int f = 0; f < 6; f++) if (w.Get(k.Offset(f)) is BlockInstance n) Resin.ServerCheckFaces(n.Key, n.Data, shed);
+                if (shed.Count > 0) BlockNet.ServerBroadcastOps(shed);
             }
             if (!GameModes.IsCreative(p)) held.ServerUseUp(p);
             BlockNet.ServerSound(w.WorldCenter(k), def.Sound, 1f, 0.8f);
