@@ -147,8 +147,8 @@ public static class Geodes
         }
     }
 
-    // server: met geodes open their undug hollow cells, and buds whose
-    // budding block still stands become block data.
+    // server: met geodes open their undug hollow cells, their budding shell
+    // stands as blocks, and buds whose budding block still stands become block data.
     public static void ServerOpenMet(System.Action<List<Vector3Int>> open)
     {
         if (met.Count == 0)
@@ -169,6 +169,14 @@ public static class Geodes
                 continue;
             }
             open(cells);
+            // Its budding shell beside the hollow stands as blocks, the way dug-to ore does, to bear and grow buds.
+            var shell = g.Hollow.SelectMany(h => Enumerable.Range(0, 6).Select(f => Ground.KeyOf(new Vector3Int(h.Item1, h.Item2, h.Item3)).Offset(f)))
+                .Distinct().Where(k => LayerAt(k.Pos) == GeodeGen.Layer.Budding && !world.Has(k) && Ground.IsUndugGround(k))
+                .Select(k => Op.Set(k, new BlockData(Blocks.BuddingAmethyst.Id, 1, 0))).ToList();
+            if (shell.Count > 0)
+            {
+                BlockNet.ServerBroadcastOps(shell);
+            }
             var buds = new List<Op>();
             foreach (var b in g.Buds)
             {

@@ -1,11 +1,42 @@
+using System.Linq;
 using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 3: budding amethyst grows buds into clusters; a pickaxed cluster gives four shards.
-// (A geode opening as it is dug into needs a tunnel 24 blocks down; the stand-in's box colliders can't be tunnelled.)
+// Job 3: a geode dug into opens with its budding shell and buds; budding amethyst grows buds into clusters;
+// a pickaxed cluster gives four shards.
 public class JobsA_Amethyst
 {
+    [Fact]
+    public void ADugIntoGeodeOpensItsBuddingShellWithItsBudsToGrow()
+    {
+        var p = WorldA.Moon();
+        var rock = new GameObject("Rock") { layer = 11 };
+        try
+        {
+            // A geode 37 blocks down in the level's rock, whose side is met at its hollow cell furthest to -x.
+            float S = WorldA.S;
+            var g = Enumerable.Range(0, 9).Select(i => GeodeGen.InRegion(i % 3, -2, i / 3, Geodes.Salt)).First(x => x != null && x.Buds.Count > 0);
+            var h = g.Hollow.Select(c => new Vector3Int(c.Item1, c.Item2, c.Item3)).OrderBy(c => c.x).First();
+            rock.AddComponent<MeshCollider>().sharedMesh = Mesh.Primitive(PrimitiveType.Cube);
+            rock.transform.localScale = new Vector3(40f, 60f * S, 40f);
+            rock.transform.position = new Vector3(h.x * S + 20f, (g.CY + 5) * S, g.CZ * S);
+            p.transform.position = new Vector3((h.x - 2.5f) * S, (h.y - 1) * S, (h.z + 0.5f) * S);
+            WorldA.Hold(p, "iron_pickaxe");
+            WorldA.Break(p, new Vector3(h.x * S, (h.y + 0.5f) * S, (h.z + 0.5f) * S), 8f);
+            Session.Steps(2);
+            Assert.True(Ground.IsDug(h));
+            Assert.Contains(BlockWorld.Instance.Blocks.Values, b => b.Data.Def == Blocks.BuddingAmethyst);
+            Assert.All(g.Buds, b => Assert.True(Amethyst.StageOf(WorldA.Def(Ground.KeyOf(new Vector3Int(b.X, b.Y, b.Z)))) >= 0));
+            // Twenty minutes on, the shell has grown more.
+            int Grown() => BlockWorld.Instance.Blocks.Values.Sum(b => Amethyst.StageOf(b.Data.Def) + 1);
+            int before = Grown();
+            for (int i = 0; i < 1200; i++) StandIn.Step(1f);
+            Assert.True(Grown() > before);
+        }
+        finally { Object.Destroy(rock); Session.Stop(); }
+    }
+
     [Fact]
     public void BuddingAmethystGrowsBudsOverTime()
     {
