@@ -910,7 +910,7 @@ public class StartOfRound : NetworkBehaviour
 
 namespace GameNetcodeStuff
 {
-    public class PlayerControllerB : NetworkBehaviour
+    public class PlayerControllerB : NetworkBehaviour, IHittable
     {
         public string playerUsername = "Player";
         public ulong playerClientId;
@@ -1059,10 +1059,9 @@ namespace GameNetcodeStuff
             isSprinting = sprintAction != null && sprintAction.IsPressed();
             // Looking: the look input turns the body and tilts the camera.
             if (lookAction != null && lookAction.ReadValue<Vector2>() is var look && look != Vector2.zero) CalculateNormalLookingInput(look);
-            // Walking: input, plus any external push, through the character controller.
-            Vector3 move = disableMoveInput ? Vector3.zero : (transform.right * moveInputVector.x + transform.forward * moveInputVector.y) * (movementSpeed / carryWeight) * sprintMultiplier;
-            walkForce = move;
-            Vector3 step = (move + externalForces) * Time.deltaTime;
+            // Walking: the input direction, scaled by the speed, plus any external push, through the character controller.
+            walkForce = disableMoveInput ? Vector3.zero : transform.right * moveInputVector.x + transform.forward * moveInputVector.y;
+            Vector3 step = (walkForce * (movementSpeed / carryWeight) * sprintMultiplier + externalForces) * Time.deltaTime;
             if (thisController != null && thisController.enabled) thisController.Move(step);
             else transform.position += step;
             externalForces = Vector3.zero;
@@ -1088,6 +1087,13 @@ namespace GameNetcodeStuff
             }
             health -= damageNumber;
             criticallyInjured = health < 10;
+        }
+
+        // A hit from another player hurts by its force.
+        public bool Hit(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+        {
+            DamagePlayer(force, playHitSFX, true, CauseOfDeath.Bludgeoning, 0, false, hitDirection);
+            return true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1130,6 +1136,7 @@ namespace GameNetcodeStuff
             g.parentObject = null;
             if (placeObject) g.transform.position = placePosition;
             g.DiscardItem();
+            g.EnablePhysics(true);
             if (!placeObject) g.FallToGround();
             g.isInShipRoom = isInHangarShipRoom;
             currentlyHeldObjectServer = currentlyHeldObject = null;
@@ -1427,6 +1434,11 @@ public static class StandInGame
         box.size = new Vector3(12f, 6f, 8f);
         box.center = new Vector3(1.4f, 2.3f, -6.7f);
         sor.shipInnerRoomBounds = box;
+        // The ship's floor, under the room, its top at the ship's y = 0.
+        var floor = new GameObject("ShipFloor") { layer = 8 };
+        floor.transform.SetParent(ship.transform, false);
+        floor.AddComponent<BoxCollider>().size = new Vector3(12f, 0.5f, 8f);
+        floor.transform.localPosition = new Vector3(1.4f, -0.25f, -6.7f);
         var spawn = new GameObject("PlayerSpawn");
         spawn.transform.SetParent(ship.transform, false);
         spawn.transform.localPosition = new Vector3(0f, 0.5f, -6f);

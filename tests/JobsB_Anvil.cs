@@ -72,6 +72,22 @@ public class JobsB_Anvil
     }
 
     [Fact]
+    public void AnAnvilFallingInTheShipRestsOnItsFloor()
+    {
+        Session.Start();
+        try
+        {
+            var k = new BlockKey(1, 0, new Vector3Int(4, 6, -12));    // in the room, clear of the player
+            BlockNet.ServerBroadcastOp(Op.Set(k, new BlockData(Blocks.Anvil.Id, 0)));
+            Gravity.MarkDirty();
+            Session.Steps(3);
+            // The floor's top is the ship's y = 0: the anvil stands in the cell just above it.
+            Assert.Equal(0, BlockWorld.Instance.Blocks.Values.Single(b => Blocks.IsAnvil(b.Data.Def)).Key.Pos.y);
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
     public void AnvilRenamesTheItemToWhatIsTypedAndTheNameOutlivesASave()
     {
         var p = Session.Start();

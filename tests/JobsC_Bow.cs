@@ -1,5 +1,6 @@
 using LethalMinecraft;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 // Job 32: the bow, drawn with the use button and released, shoots an arrow that uses one from the inventory.
@@ -17,6 +18,22 @@ public class JobsC_Bow
             JobsC.Use(60);
             Assert.Single(JobsC.Since(old));
             Assert.Equal(4, JobsC.Count(p, "arrow"));
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
+    public void DrawingTheBowSlowsWalking()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            JobsC.Give(p, "bow");
+            float free = JobsC.Walk(p);
+            Mouse.current.rightButton.Press();
+            float drawing = JobsC.Walk(p);
+            Mouse.current.rightButton.Release();
+            Assert.Equal(1f - 0.8f, drawing / free, 2);
         }
         finally { Session.Stop(); }
     }

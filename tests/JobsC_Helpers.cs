@@ -80,6 +80,18 @@ public static class JobsC
         return no.TryGet(out var o) ? o.GetComponent<EnemyAI>() : null;
     }
 
+    /// <summary>Holds the forward key; how far the player walks in a second once under way.</summary>
+    public static float Walk(PlayerControllerB p)
+    {
+        var move = IngamePlayerSettings.Instance.playerInput.actions.FindAction("Move");
+        move.SetValue(Vector2.up);
+        Session.Steps(2);
+        var from = p.transform.position;
+        Session.Steps(60);
+        move.SetValue(Vector2.zero);
+        return Vector3.Distance(from, p.transform.position);
+    }
+
     /// <summary>The player's game mode, switched with the host's chat command.</summary>
     public static void GameMode(PlayerControllerB p, string mode)
     {

@@ -93,6 +93,25 @@ public class JobsC_Inventory
     }
 
     [Fact]
+    public void ADroppedStackIsPickedUpAgainWithE()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            JobsC.Give(p, "cobblestone", 5);
+            Session.Action("Discard");
+            Session.Steps(60);
+            var dropped = Assert.Single(JobsC.Loose("cobblestone"));
+            Session.LookAt(p, dropped.transform.position);
+            Session.Action("Interact");
+            Session.Steps(2);
+            Assert.Empty(JobsC.Loose("cobblestone"));
+            Assert.Equal(new[] { 5 }, Counts(p, "cobblestone"));
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
     public void AStacksDataOutlivesTheSessionOnTheShip()
     {
         var p = JobsC.Start();

@@ -24,6 +24,21 @@ public class JobsC_Potions
     }
 
     [Fact]
+    public void SwiftnessSpeedsWalkingUp()
+    {
+        var p = JobsC.Start();
+        try
+        {
+            Potions.Clear();
+            float plain = JobsC.Walk(p);
+            JobsC.Give(p, "potion_swiftness");
+            JobsC.Use(Mathf.CeilToInt(Potions.DrinkSeconds * 60) + 5);
+            Assert.Equal(1f + 0.2f * Potions.Level(Effect.Swiftness), JobsC.Walk(p) / plain, 2);
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
     public void LettingGoMidDrinkGivesNothing()
     {
         var p = JobsC.Start();

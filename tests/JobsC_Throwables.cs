@@ -23,6 +23,27 @@ public class JobsC_Throwables
     }
 
     [Fact]
+    public void ASnowballKnocksThePlayerBack()
+    {
+        var p = WorldA.Moon();
+        try
+        {
+            // A dispenser set down facing the player, a snowball in it, and a lever beside it.
+            var dispenser = WorldA.Place(p, "dispenser");
+            BlockNet.RequestChestPut(dispenser, -1, "snowball", 1, false);
+            var lever = WorldA.Place(p, "lever", -1);
+            Session.Steps(30);
+            int tosses = Knockback.Tosses;
+            var at = p.transform.position;
+            WorldA.E(p, lever);
+            Session.Steps(30);
+            Assert.Equal(tosses + 1, Knockback.Tosses);
+            Assert.True(Vector3.Distance(p.transform.position, WorldA.At(dispenser)) > Vector3.Distance(at, WorldA.At(dispenser)));
+        }
+        finally { Session.Stop(); }
+    }
+
+    [Fact]
     public void CreativeThrowsWithoutSpending()
     {
         var p = JobsC.Start();
