@@ -1870,7 +1870,9 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => m_GameObject.GetComponentInParent<Rigidbody>(true);
         internal virtual void LocalBox(out Vector3 center, out Vector3 size) { center = Vector3.zero; size = Vector3.zero; }
-        internal bool Queryable => enabled && !m_Destroyed && m_GameObject.activeInHierarchy;
+        // One removed with Object.Destroy answers no more: made, moved and removed within a frame (a spark's box),
+        // it never stands in the engine's physics where the code put it.
+        internal bool Queryable => enabled && !m_Destroyed && m_GameObject.activeInHierarchy && !StandIn.s_Pending.Contains(this);
         public Bounds bounds
         {
             get

@@ -69,10 +69,15 @@ public class JobsD_Llamas
     {
         DMobs.OnMoon(p =>
         {
-            var l = DMobs.Spawn<LlamaAI>(p, LlamaAI.PlainType, 3f);
+            var l = DMobs.Spawn<LlamaAI>(p, LlamaAI.PlainType, 10f);
             int spits = LlamaAI.Spits;
+            int hp = p.health, hits = Snowball.SpitHits;
             DMobs.Hit(p, l);
             Assert.Equal(spits + 1, LlamaAI.Spits);
+            // The spit flies all the way, past the puffs it trails, and hurts the hitter.
+            Session.Steps(60);
+            Assert.Equal(hits + 1, Snowball.SpitHits);
+            Assert.True(p.health < hp);
         });
     }
 }
