@@ -1,6 +1,9 @@
 // Stand-in for the BepInEx plug-in loader: plugin base, config, logging and the chainloader.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -199,10 +202,12 @@ namespace BepInEx.Configuration
         public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
     }
 
-    // Keeps the entries in memory, each starting at its default.
+    // Keeps the entries in the plug-in's .cfg file: a value found there is taken at Bind, and the file is
+    // written on each bind and change as `[Section]` and `Key = Value` lines (values no entry binds yet stay).
     public class ConfigFile
     {
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
+        private readonly Dictionary<ConfigDefinition, string> inFile = new Dictionary<ConfigDefinition, string>();
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
@@ -211,13 +216,28 @@ namespace BepInEx.Configuration
         public ICollection<ConfigDefinition> Keys => entries.Keys;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata) { ConfigFilePath = configPath; }
+        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        {
+            ConfigFilePath = configPath;
+            if (!File.Exists(configPath)) return;
+            string section = "";
+            foreach (var raw in File.ReadAllLines(configPath))
+            {
+                string line = raw.Trim();
+                int eq = line.IndexOf('=');
+                if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
+                else if (!line.StartsWith("#") && eq > 0) inFile[new ConfigDefinition(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
+            }
+        }
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
             if (entries.TryGetValue(configDefinition, out var existing)) return (ConfigEntry<T>)existing;
             var entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
             entries[configDefinition] = entry;
+            if (inFile.TryGetValue(configDefinition, out string text))
+                entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+            if (SaveOnConfigSet) Save();
             return entry;
         }
 
@@ -227,9 +247,25 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
 
-        public void Save() { }
+        public void Save()
+        {
+            foreach (var e in entries.Values) inFile[e.Definition] = e.BoxedValue is bool b ? (b ? "true" : "false") : Convert.ToString(e.BoxedValue, CultureInfo.InvariantCulture);
+            var text = new System.Text.StringBuilder();
+            foreach (var section in inFile.Keys.GroupBy(d => d.Section))
+            {
+                text.Append('[').Append(section.Key).Append("]\n");
+                foreach (var d in section) text.Append(d.Key).Append(" = ").Append(inFile[d]).Append('\n');
+                text.Append('\n');
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
+            File.WriteAllText(ConfigFilePath, text.ToString());
+        }
 
-        internal void OnSettingChanged(object sender, ConfigEntryBase changed) => SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changed));
+        internal void OnSettingChanged(object sender, ConfigEntryBase changed)
+        {
+            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changed));
+            if (SaveOnConfigSet) Save();
+        }
     }
 }
 

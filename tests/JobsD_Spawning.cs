@@ -65,6 +65,17 @@ public class JobsD_Spawning
         finally { Plugin.MobLightRadius.Value = radius; DMobs.Stop(); }
     }
 
+    [Fact]
+    public void ZombieRarityZeroInTheCfgFileBeforeTheStartKeepsZombiesOut()
+    {
+        JobsC.Loaded();
+        // The player turns zombies off in the plug-in's .cfg file and starts the game again.
+        System.IO.File.WriteAllText(Plugin.Instance.Config.ConfigFilePath, "[Mobs]\nZombieRarity = 0\n");
+        var mod = Session.NewStart();
+        Assert.Null(mod.GetType("LethalMinecraft.ZombieAI").GetField("Type").GetValue(null));
+        Assert.NotNull(mod.GetType("LethalMinecraft.SkeletonAI").GetField("Type").GetValue(null));
+    }
+
     // Each mob's switch: on at the start (the defaults) it is registered; off, its registration adds nothing.
     static readonly System.Collections.Generic.Dictionary<string, (System.Action Register, System.Func<EnemyType> Type)> Switches = new()
     {

@@ -27,6 +27,22 @@ public class JobsE_SoundOptions
         finally { Session.Stop(); }
     }
 
+    [Fact]
+    public void ASoundVolumeIsThereAfterANewStart()
+    {
+        Session.Start();
+        var master = Plugin.Instance.Config.Bind("Sound", "MasterVolume", 100);
+        master.Value = 40;
+        Session.Stop();
+        try
+        {
+            var sound = Session.NewStart().GetType("LethalMinecraft.SoundOptions");
+            var cat = System.Enum.Parse(sound.GetNestedType("Cat"), "Master");
+            Assert.Equal(0.4f, (float)sound.GetMethod("Get").Invoke(null, new[] { cat }), 3);
+        }
+        finally { master.Value = 100; }
+    }
+
     /// <summary>Strikes flint and steel at nothing (it still sounds); the volume the mod's sound played at, or null.</summary>
     static float? Ignite(GameNetcodeStuff.PlayerControllerB p)
     {

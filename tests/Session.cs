@@ -1,5 +1,7 @@
 // Starts the plug-in once per test run, as the loader does, and one host session per test, and
 // plays the local player's input as the game's input system would.
+using System.Reflection;
+using System.Runtime.Loader;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
 using LethalMinecraft;
@@ -46,6 +48,27 @@ public static class Session
     /// <summary>Turns the player's camera toward a world point.</summary>
     public static void LookAt(PlayerControllerB p, Vector3 at) =>
         p.gameplayCamera.transform.rotation = Quaternion.LookRotation(at - p.gameplayCamera.transform.position);
+
+    /// <summary>
+    /// A new start of the game on this machine: a fresh copy of the game and the plug-in, loaded as the loader
+    /// does, with this run's data folder (and so its config file). Gives the new copy of the plug-in's assembly.
+    /// </summary>
+    public static Assembly NewStart()
+    {
+        var copy = new NewCopy();
+        var mod = copy.LoadFromAssemblyName(new AssemblyName("Mod"));
+        var stubs = copy.LoadFromAssemblyName(new AssemblyName("Stubs"));
+        stubs.GetType("UnityEngine.Application").GetProperty("persistentDataPath").SetValue(null, Application.persistentDataPath);
+        stubs.GetType("BepInEx.Bootstrap.Chainloader").GetMethod("LoadPlugins").Invoke(null, new object[] { mod });
+        return mod;
+    }
+
+    class NewCopy : AssemblyLoadContext
+    {
+        protected override Assembly Load(AssemblyName n) =>
+            n.Name == "Stubs" ? LoadFromAssemblyPath(typeof(StandIn).Assembly.Location)
+            : n.Name == "Mod" ? LoadFromAssemblyPath(typeof(Plugin).Assembly.Location) : null;
+    }
 
     public static void Stop()
     {
