@@ -1117,6 +1117,7 @@ namespace GameNetcodeStuff
                 if (g == null) continue;
                 if (itemsFall) { g.parentObject = null; g.FallToGround(); }
                 g.DiscardItem();
+                g.EnablePhysics(true);
                 g.isInShipRoom = isInHangarShipRoom;
                 ItemSlots[i] = null;
             }
