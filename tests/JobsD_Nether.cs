@@ -35,7 +35,7 @@ public class JobsD_Nether
         DMobs.OnMoon(p =>
         {
             var hit = DMobs.Spawn<ZombifiedPiglinAI>(p, ZombifiedPiglinAI.Type, 3f);
-            var near = DMobs.Spawn<ZombifiedPiglinAI>(p, ZombifiedPiglinAI.Type, 3f, 10f);
+            var near = DMobs.Spawn<ZombifiedPiglinAI>(p, ZombifiedPiglinAI.Type, 3f, 6f);
             var far = DMobs.Spawn<ZombifiedPiglinAI>(p, ZombifiedPiglinAI.Type, 3f, ZombifiedPiglinAI.AlertRange + 10f);
             Session.Steps(20);
             Assert.Null(near.targetPlayer);

@@ -1,5 +1,8 @@
 // Starts the plug-in once per test run, as the loader does, and one host session per test, and
 // plays the local player's input as the game's input system would.
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.Loader;
 using BepInEx.Bootstrap;
@@ -8,8 +11,21 @@ using LethalMinecraft;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("ByName", "Mod.Tests")]
+[assembly: TestCaseOrderer("ByName", "Mod.Tests")]
+
+// Sessions share one process (the plug-in, the random rolls), so the tests run in one fixed order, by name.
+public class ByName : ITestCollectionOrderer, ITestCaseOrderer
+{
+    public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> c) =>
+        c.OrderBy(x => x.DisplayName, StringComparer.Ordinal);
+    public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> c) where T : ITestCase =>
+        c.OrderBy(x => x.DisplayName, StringComparer.Ordinal);
+}
 
 public static class Session
 {
