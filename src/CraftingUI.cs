@@ -81,16 +81,7 @@ public class CraftingUI : SlotScreen
     {
         if (area == AreaOut) { Take(shift); return; }
         if (area != AreaGrid || index < 0 || index >= size * size) return;
-        if (cursorKey == null)
-        {
-            if (count[index] <= 0) return;
-            if (shift) { Inventory.Give(key[index], count[index]); key[index] = null; count[index] = 0; return; }
-            int take = right ? (count[index] + 1) / 2 : count[index];
-            ToCursor(key[index], take);
-            count[index] -= take;
-            if (count[index] <= 0) { key[index] = null; count[index] = 0; }
-            return;
-        }
+        if (cursorKey == null) { TakeFrom(key, count, index, right, shift); return; }
         if (count[index] <= 0 || key[index] == cursorKey)
         {
             int put = Mathf.Min(right ? 1 : cursorCount, MaxStackOf(cursorKey) - count[index]);

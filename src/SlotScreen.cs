@@ -274,6 +274,18 @@ public abstract class SlotScreen : MonoBehaviour
         else Inventory.Give(key, n);
     }
 
+    /// <summary>A click with an empty cursor on a screen's own slot: shift sends the stack to the inventory,
+    /// else it goes to the cursor, all of it or (right click) half, rounded up: 5 gives 3 and leaves 2.</summary>
+    protected void TakeFrom(string[] key, int[] count, int index, bool right, bool shift)
+    {
+        if (count[index] <= 0) return;
+        if (shift) { Inventory.Give(key[index], count[index]); key[index] = null; count[index] = 0; return; }
+        int take = right ? (count[index] + 1) / 2 : count[index];
+        ToCursor(key[index], take);
+        count[index] -= take;
+        if (count[index] <= 0) { key[index] = null; count[index] = 0; }
+    }
+
     protected void TakeCursor(int n)
     {
         cursorCount -= n;

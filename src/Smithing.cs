@@ -91,17 +91,7 @@ namespace LethalMinecraft
             // The output goes straight to the inventory; the cursor is not used.
             if (area == AreaOut) { Upgrade(); return; }
             if (area != AreaSlots || index < 0 || index > 2) return;
-            if (cursorKey == null)
-            {
-                if (count[index] <= 0) return;
-                if (shift) { Inventory.Give(key[index], count[index]); key[index] = null; count[index] = 0; return; }
-                // Right click takes half, rounded up: a stack of 5 gives 3 and leaves 2.
-                int take = right ? (count[index] + 1) / 2 : count[index];
-                ToCursor(key[index], take);
-                count[index] -= take;
-                if (count[index] <= 0) { key[index] = null; count[index] = 0; }
-                return;
-            }
+            if (cursorKey == null) { TakeFrom(key, count, index, right, shift); return; }
             if (SlotFor(cursorKey) != index) return;
             if (count[index] <= 0 || key[index] == cursorKey)
             {
