@@ -34,6 +34,10 @@ public static class Books
     {
         ServerLoad();
         var p = ServerLogic.PlayerFor(sender); if (p == null) return;
+        // A signed book is never rewritten; an unsigned one only from the hand. Signing comes after
+        // the book and quill has left the hand, so it skips the hand check.
+        if (id > 0 && All.TryGetValue(id, out var cur)
+            && (!string.IsNullOrEmpty(cur.Author) || !sign && !(p.currentlyHeldObjectServer is BookItem hb && hb.BookId == id))) return;
         if (id <= 0 || !All.ContainsKey(id)) id = All.Count == 0 ? 1 : All.Keys.Max() + 1;
         var b = All.TryGetValue(id, out var old) ? old : (All[id] = new());
         b.Pages = pages.Take(MaxPages).Select(t => t.Length > PageChars ? t.Substring(0, PageChars) : t).ToList();
