@@ -52,7 +52,12 @@ namespace LethalMinecraft
         {
             base.DoAIInterval();
             // Any state but chasing drops the lookout so a later chase starts a fresh search.
-            if (isEnemyDead || !IsServer || targetPlayer == null || currentBehaviourStateIndex != 1) { lookout = null; return; }
+            if (isEnemyDead || !IsServer || targetPlayer == null || currentBehaviourStateIndex != 1)
+            {
+                if (lookout.HasValue && agent != null) agent.stoppingDistance = 9;
+                lookout = null;
+                return;
+            }
 
             var head = targetPlayer.gameplayCamera.transform.position;
             var seen = ClearLine(eye.position, head);
