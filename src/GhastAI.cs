@@ -81,6 +81,7 @@ namespace LethalMinecraft
             if (isEnemyDead || !IsServer) return;
             if (targetPlayer == null || currentBehaviourStateIndex != 1)
             {
+                if (lookout != null) agent.stoppingDistance = 9f;
                 lookout = null;
                 if (flying && !landing) StartLanding();        // heads back down while nothing is being chased
                 return;
@@ -93,7 +94,7 @@ namespace LethalMinecraft
             unseenFor = seen ? 0f : unseenFor + AIIntervalTime;
 
             // A lookout drops the stopping distance to 0.5 so it walks onto the spot, and it goes
-            // back to 9 only here.
+            // back to 9 whenever the lookout is dropped.
             if (seen) { if (lookout != null) { lookout = null; agent.stoppingDistance = 9f; } }
             // out of sight for a while: find a place to fire from, in the air or on foot
             else if (unseenFor > 1.5f && flying)               // already in the air, so pick another spot up there
@@ -126,7 +127,7 @@ namespace LethalMinecraft
                 {
                     flyPickAt = Time.time + 3f;
                     Vector3? air = FindAirSpot(head);
-                    if (air.HasValue) { lookout = null; StartFlying(air.Value); Repositions++; }
+                    if (air.HasValue) { lookout = null; agent.stoppingDistance = 9f; StartFlying(air.Value); Repositions++; }
                 }
             }
 
