@@ -41,8 +41,8 @@ namespace LethalMinecraft
                 if (got != null)
                 {
                     // If the hopper cannot hold the pulled item, it goes back to its source as a
-                    // put-back.
-                    if (Chests.PutInto(box, -1, got, 1).Item2 > 0) Insert(world, above, got, 0, putBack: true); else { changed = true; Moved++; }
+                    // put-back, or lands as a loose item there when the source refuses it.
+                    if (Chests.PutInto(box, -1, got, 1).Item2 > 0) PutBack(world, above, got); else { changed = true; Moved++; }
                 }
                 else if (Vacuum(world, key, box)) changed = true;    // loose floor items above it
                 // The chest is synced only when something moved, not on every tick.
@@ -71,6 +71,13 @@ namespace LethalMinecraft
             // passes -1 so any slot will do.
             if (d == Blocks.Furnace) { int slot = dir != 0 ? 1 : 0; return Crafting.ServerPut(k, putBack ? -1 : slot, key, 1).Item2 == 0; }
             return false;
+        }
+
+        private static void PutBack(BlockWorld world, BlockKey k, string key)
+        {
+            if (Insert(world, k, key, 0, putBack: true)) return;
+            if (ModItems.ByKey.TryGetValue(ItemData.Base(key) ?? key, out Item proto))
+                ModItems.ServerSpawnStack(proto, 1, world.WorldCenter(k));
         }
 
         private static string Extract(BlockWorld world, BlockKey k)
@@ -113,7 +120,7 @@ namespace LethalMinecraft
             if (got != null)
             {
                 // Unlike the hopper tick, a handed-back item still lets the sweep below run.
-                if (Chests.PutInto(c, -1, got, 1).Item2 > 0) Insert(w, above, got, 0, putBack: true);
+                if (Chests.PutInto(c, -1, got, 1).Item2 > 0) PutBack(w, above, got);
                 else return true;
             }
             bool changed = false;
@@ -254,7 +261,12 @@ namespace LethalMinecraft
                 BlockDef df = world.DefAt(front); BlockInstance fi = world.Get(front);
                 // Only liquid whose low four state bits are zero can be scooped up.
                 if ((df == Blocks.Water || df == Blocks.Lava) && fi != null && (fi.Data.State & 15) == 0)
-                { BlockNet.ServerBroadcastOp(Op.Remove(front, false)); c.Key[slot] = df == Blocks.Water ? "water_bucket" : "lava_bucket"; return true; }
+                {
+                    BlockNet.ServerBroadcastOp(Op.Remove(front, false)); string full = df == Blocks.Water ? "water_bucket" : "lava_bucket";
+                    if (c.Count[slot] <= 1) c.Key[slot] = full;
+                    else if (Chests.PutInto(c, -1, full, 1).Item2 > 0 && ModItems.ByKey.TryGetValue(full, out Item proto)) ModItems.ServerSpawnStack(proto, 1, outAt);
+                    return true;
+                }
                 return false;
             }
             // A failed bone meal or egg hatch falls through to popping the item out.
