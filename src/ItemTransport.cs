@@ -71,9 +71,12 @@ namespace LethalMinecraft
                     // PutInto's second value is what did not fit. Anything above zero means the
                     // pulled item is offered back to its source with putBack set.
                     if (Chests.PutInto(here, -1, key, 1).Item2 > 0)
+                    {
                         // MC: an item the hopper couldn't SWALLOW goes back where it was taken,
-                        // not into the world and not destroyed.
-                        Insert(world, above, key, Down, true);
+                        // and is dropped on that cell only when the source refuses it; never destroyed.
+                        if (!Insert(world, above, key, Down, true))
+                            ModItems.ServerSpawnPlainKeyedOrStack(key, world.WorldCenter(above));
+                    }
                     else
                     {
                         changed = true;
@@ -297,7 +300,11 @@ namespace LethalMinecraft
             var key = Extract(w, above);
             if (key != null)
             {
-                if (Chests.PutInto(c, -1, key, 1).Item2 > 0) Insert(w, above, key, Down, true); // no drop-eat
+                if (Chests.PutInto(c, -1, key, 1).Item2 > 0)
+                {
+                    // no drop-eat: what the source refuses back lands on its cell
+                    if (!Insert(w, above, key, Down, true)) ModItems.ServerSpawnPlainKeyedOrStack(key, w.WorldCenter(above));
+                }
                 else return true; // one pass per call; dirty flows out through the caller's net push
             }
             var changed = false;

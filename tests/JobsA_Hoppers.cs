@@ -52,4 +52,28 @@ public class JobsA_Hoppers
         }
         finally { Session.Stop(); }
     }
+
+    [Fact]
+    public void AFullHopperUnderARipeComposterLeavesTheBoneMealOnIt()
+    {
+        var p = WorldA.Moon();
+        try
+        {
+            var hopper = WorldA.Place(p, "hopper");
+            BlockNet.RequestChestPut(hopper, -1, "cobblestone", 64 * Chests.Ensure(hopper).Slots, false);
+            WorldA.Hold(p, "composter");
+            p.isCrouching = true;
+            WorldA.Use(p, WorldA.Top(hopper));
+            p.isCrouching = false;
+            var composter = hopper.Offset(1);
+            WorldA.Hold(p, "pumpkin_pie", 7);
+            for (int i = 0; i < 7; i++) WorldA.E(p, composter);
+            Session.Steps(120);
+            // The full hopper takes the bone meal out but cannot hold it, and the composter takes
+            // nothing back: it lands there rather than being lost.
+            Assert.Equal(0, BlockWorld.Instance.Get(composter).Data.State & 15);
+            Assert.Equal(1, WorldA.Loose("bone_meal"));
+        }
+        finally { Session.Stop(); }
+    }
 }
