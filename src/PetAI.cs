@@ -374,7 +374,7 @@ public abstract class PetAI : MinecraftMobAI
     // Tamed pets and iron golems in the ship as it leaves are taken out before it flies off,
     // and put back when it lands. A tamed pet remembers who owns it.
 
-    private struct Passenger { public EnemyType Type; public ulong Owner; public bool Sitting; }
+    private struct Passenger { public EnemyType Type; public ulong Owner; public bool Sitting; public byte Collar; public string OwnerIdentity; }
     private static readonly List<Passenger> aboard = new();
 
     [HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.ShipLeave)), HarmonyPrefix]
@@ -387,7 +387,7 @@ public abstract class PetAI : MinecraftMobAI
         foreach (var e in RoundManager.Instance.SpawnedEnemies)
         {
             if (e is PetAI pet && pet.Tamed && !pet.isEnemyDead && BlockWorld.InShip(pet.transform.position))
-                aboard.Add(new Passenger { Type = pet.enemyType, Owner = pet.Owner, Sitting = pet.Sitting });
+                aboard.Add(new Passenger { Type = pet.enemyType, Owner = pet.Owner, Sitting = pet.Sitting, Collar = pet.Collar, OwnerIdentity = pet.OwnerIdentity });
             else if (e is GolemAI g && !g.isEnemyDead && BlockWorld.InShip(g.transform.position))
                 aboard.Add(new Passenger { Type = g.enemyType, Owner = NoOwner }); // an iron golem: no tamer
         }
@@ -426,6 +426,8 @@ public abstract class PetAI : MinecraftMobAI
                     // Taming clears the sitting flag, so it is put back afterwards and sent again.
                     pet.ServerTame(t.Owner, quiet: true);
                     pet.Sitting = t.Sitting;
+                    pet.Collar = t.Collar;
+                    if (t.OwnerIdentity != null) pet.OwnerIdentity = t.OwnerIdentity;
                     BlockNet.ServerPet(pet);
                 }
             }
