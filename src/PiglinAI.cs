@@ -407,7 +407,7 @@ namespace LethalMinecraft
         {
             // State code 3 is the one sent when admiring starts; an index past the end of
             // LovedList shows the gold ingot.
-            if (s == 3) ShowAdmired(v < LovedList.Length ? LovedList[v] : "gold_ingot");
+            if (s == 3) { admireUntil = Time.time + AdmireSeconds; ShowAdmired(v < LovedList.Length ? LovedList[v] : "gold_ingot"); }
         }
 
         public static void Register()
