@@ -338,14 +338,18 @@ namespace LethalMinecraft
         [HarmonyPostfix]
         private static void Landed(RoundManager __instance)
         {
-            if (Type == null || !BlockNet.IsServer || TerrainCarver.AtCompany) return;
+            if (Type == null || !BlockNet.IsServer || TerrainCarver.AtCompany || populatePending) return;
+            populatePending = true;
             __instance.StartCoroutine(SpawnLater());
         }
+
+        private static bool populatePending;
 
         private static System.Collections.IEnumerator SpawnLater()
         {
             // The wait is measured from when the level is generated.
             yield return new WaitForSeconds(8f);   // let the level's water volumes initialise first
+            populatePending = false;
             int n = ServerPopulate();
             if (n > 0) Plugin.Log.LogInfo($"[squid] {n} in the moon's water");
         }
