@@ -73,7 +73,7 @@ public static class Resin
                 // With no faces left, the remove op is already queued.
                 if (d.State == 0) break;
             }
-        return true;
+        return d.State != 0;
     }
 
     // A pile of clumps lands on one random scrap spot, on half of the maps.
