@@ -40,7 +40,7 @@ public static class Respawn
             // The ragdoll is dropped first, so no holder is left carrying an object that is
             // despawned.
             if (rag.isHeld && rag.playerHeldBy != null)
-                rag.playerHeldBy.DropAllHeldItems(true, false, false, false, Vector3.zero, Vector3.zero, Vector3.zero, Vector3.zero, Vector3.zero);
+                DropOnly(rag.playerHeldBy, rag);
             // Only the server despawns network objects; clients just let go.
             if (round.IsServer && rag.NetworkObject != null && rag.NetworkObject.IsSpawned) rag.NetworkObject.Despawn();
         }
@@ -137,6 +137,34 @@ public static class Respawn
         // Every client that runs Apply posts this line in its own chat.
         HUDManager.Instance?.AddChatMessage(p.playerUsername + " is back in the ship.", "");
         Plugin.Log.LogInfo($"[respawn] {p.playerUsername} revived (living {round.livingPlayers})");
+    }
+
+    /// <summary>The holder lets go of this one item locally; the rest of their inventory stays.</summary>
+    private static void DropOnly(GameNetcodeStuff.PlayerControllerB holder, GrabbableObject item)
+    {
+        for (int s = 0; s < holder.ItemSlots.Length; s++)
+        {
+            if (holder.ItemSlots[s] != item) continue;
+            holder.ItemSlots[s] = null;
+            if (holder.IsOwner && HUDManager.Instance != null) HUDManager.Instance.itemSlotIcons[s].enabled = false;
+        }
+        if (holder.currentlyHeldObjectServer == item)
+        {
+            holder.currentlyHeldObjectServer = null;
+            holder.currentlyHeldObject = null;
+            holder.isHoldingObject = false;
+            holder.twoHanded = false;
+            holder.twoHandedAnimation = false;
+            if (holder.IsOwner && HUDManager.Instance != null) HUDManager.Instance.holdingTwoHandedItem.enabled = false;
+        }
+        holder.carryWeight = Mathf.Clamp(holder.carryWeight - (item.itemProperties.weight - 1f), 1f, 10f);
+        item.parentObject = null;
+        item.heldByPlayerOnServer = false;
+        item.EnablePhysics(true);
+        item.DiscardItem();
+        item.playerHeldBy = null;
+        item.isHeld = false;
+        item.isPocketed = false;
     }
 
 }

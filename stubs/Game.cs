@@ -587,6 +587,7 @@ public class HUDManager : NetworkBehaviour
     public TextMeshProUGUI chatText;
     public TMP_InputField chatTextField;
     public Image[] itemSlotIcons = new Image[4];
+    public Image holdingTwoHandedItem;
     public List<string> ChatMessageHistory = new List<string>();
     public readonly List<string> Tips = new List<string>();
     public string[] ControlTips = new string[0];
@@ -926,6 +927,7 @@ namespace GameNetcodeStuff
         public GrabbableObject currentlyGrabbingObject;
         public bool isHoldingObject;
         public bool twoHanded;
+        public bool twoHandedAnimation;
         public bool activatingItem;
         public bool throwingObject;
         public bool isGrabbingObjectAnimation;
@@ -1472,6 +1474,7 @@ public static class StandInGame
             hud.itemSlotIcons[i] = new GameObject("Slot" + i).AddComponent<Image>();
             hud.itemSlotIcons[i].transform.SetParent(hud.transform, false);
         }
+        hud.holdingTwoHandedItem = new GameObject("TwoHanded").AddComponent<Image>();
         hud.gasHelmetAnimator = hud.gameObject.AddComponent<Animator>();
         hud.audioListenerLowPass = hud.gameObject.AddComponent<AudioLowPassFilter>();
         hud.spectatingPlayerText = new GameObject("SpectatingText").AddComponent<TextMeshProUGUI>();
