@@ -144,7 +144,7 @@ namespace LethalMinecraft
             int heightSize = height + 2;
             // Example: height 10 gives heightSize 12, heightLimit 7, so leaves start from layer 7.
             int heightLimit = (int)Math.Floor(heightSize * 0.618);
-            int numBranches = Math.Min(1, (int)Math.Floor(1.382 + Math.Pow(heightSize / 13.0, 2)));
+            int numBranches = Math.Max(1, (int)Math.Floor(1.382 + Math.Pow(heightSize / 13.0, 2)));
             int trunkEnd = o.y + heightLimit;
             int leafSpaceBottom = heightSize - 5;
 
