@@ -32,7 +32,7 @@ public static class Variants
         {
             // Each entry is trimmed and matched as a case-insensitive substring of the planet
             // name, so a partial name matches every planet containing it.
-            if (level.PlanetName.IndexOf(moon.Trim(), System.StringComparison.OrdinalIgnoreCase) >= 0)
+            if (moon.Trim().Length > 0 && level.PlanetName.IndexOf(moon.Trim(), System.StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return true;
             }

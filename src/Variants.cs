@@ -25,7 +25,7 @@ public static class Variants
         var lvl = RoundManager.Instance != null ? RoundManager.Instance.currentLevel : null;
         if (lvl == null || lvl.PlanetName == null) return false;
         foreach (var m in Moons(list))
-            if (lvl.PlanetName.IndexOf(m.Trim(), StringComparison.OrdinalIgnoreCase) >= 0) return true;
+            if (m.Trim().Length > 0 && lvl.PlanetName.IndexOf(m.Trim(), StringComparison.OrdinalIgnoreCase) >= 0) return true;
         return false;
     }
 

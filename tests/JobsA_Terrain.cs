@@ -55,4 +55,15 @@ public class JobsA_Terrain
         try { Assert.Equal(Blocks.Snow, At(-1)); }
         finally { Session.Stop(); Plugin.SnowyMoons.Value = was; }
     }
+
+    // A list ending in a separator and a space names no other moon.
+    [Fact]
+    public void AMoonListWithATrailingSeparatorLeavesOtherMoonsAlone()
+    {
+        string was = Plugin.SnowyMoons.Value;
+        Plugin.SnowyMoons.Value = "Rend, ";
+        WorldA.Moon();
+        try { Assert.Equal(Blocks.Grass, At(-1)); }
+        finally { Session.Stop(); Plugin.SnowyMoons.Value = was; }
+    }
 }
