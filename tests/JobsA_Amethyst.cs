@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 3: a geode dug into opens with its budding shell and buds; budding amethyst grows buds into clusters;
+// A geode dug into opens with its budding shell and buds; budding amethyst grows buds into clusters;
 // a pickaxed cluster gives four shards.
 public class JobsA_Amethyst
 {

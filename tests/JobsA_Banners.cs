@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 17: the loom weaves a patterned banner (at most six layers); it stands with its design and gives it back when broken.
+// The loom weaves a patterned banner (at most six layers); it stands with its design and gives it back when broken.
 public class JobsA_Banners
 {
     [Fact]

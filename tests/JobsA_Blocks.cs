@@ -90,7 +90,7 @@ static class WorldA
     public static int Loose(string type) => Object.FindObjectsOfType<GrabbableObject>().Where(g => !g.isHeld && Type(g) == type).Sum(Crafting.CountOf);
 }
 
-// Job 1: break and place blocks and dig the moon's ground through the player's buttons.
+// Break and place blocks and dig the moon's ground through the player's buttons.
 public class JobsA_Blocks
 {
     [Fact]

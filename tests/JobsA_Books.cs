@@ -6,7 +6,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
 
-// Job 18: a book and quill is written in its screen and kept by the host; a lectern holds a book and gives it back.
+// A book and quill is written in its screen and kept by the host; a lectern holds a book and gives it back.
 public class JobsA_Books
 {
     static void Esc()

@@ -1,7 +1,7 @@
 using LethalMinecraft;
 using Xunit;
 
-// Job 13: a composter fills from plant matter to 7, ripens and gives bone meal; a cauldron trades water with bottles.
+// A composter fills from plant matter to 7, ripens and gives bone meal; a cauldron trades water with bottles.
 public class JobsA_Composter
 {
     static int State(BlockKey k) => BlockWorld.Instance.Get(k).Data.State;

@@ -2,7 +2,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 7: copper ages over time; honeycomb waxes it (and stops the ageing); an axe scrapes a stage or the wax off;
+// Copper ages over time; honeycomb waxes it (and stops the ageing); an axe scrapes a stage or the wax off;
 // lightning goes to a rod that sees the sky and cleans the copper it stands on.
 public class JobsA_Copper
 {

@@ -2,7 +2,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 9: flint and steel lights a fire that burns flammable blocks away and hurts whoever stands in it.
+// Flint and steel lights a fire that burns flammable blocks away and hurts whoever stands in it.
 public class JobsA_Fire
 {
     [Fact]

@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.AI;
 using Xunit;
 
-// Job 23: a hostile with a player behind a block chews the block away; obsidian holds it much longer; the config turns it off.
+// A hostile with a player behind a block chews the block away; obsidian holds it much longer; the config turns it off.
 public class JobsA_Gnawing
 {
     static GameObject enemy;

@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 6: bone meal on grass spreads grass and flowers; short grass grows tall; cut grass drops seeds or, to shears, itself.
+// Bone meal on grass spreads grass and flowers; short grass grows tall; cut grass drops seeds or, to shears, itself.
 public class JobsA_Grass
 {
     [Fact]

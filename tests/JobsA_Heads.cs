@@ -2,7 +2,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 19: mob heads lie on floors (turned to the player) and hang on walls; lightning charges the creepers it lands by.
+// Mob heads lie on floors (turned to the player) and hang on walls; lightning charges the creepers it lands by.
 public class JobsA_Heads
 {
     [Fact]

@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 20: shears take three honeycomb from the game's hive, once; a honey block underfoot slows walking and jumping.
+// Shears take three honeycomb from the game's hive, once; a honey block underfoot slows walking and jumping.
 public class JobsA_Honey
 {
     // A round's hive: the game's own Hive item in front of the player.

@@ -2,7 +2,7 @@ using System.Linq;
 using LethalMinecraft;
 using Xunit;
 
-// Job 12: a hopper swallows items dropped on it and feeds the chest it points into; a dropper fires on a redstone pulse.
+// A hopper swallows items dropped on it and feeds the chest it points into; a dropper fires on a redstone pulse.
 public class JobsA_Hoppers
 {
     static int In(BlockKey k, string type) => Chests.Of(k) is { } c ? Enumerable.Range(0, c.Slots).Where(i => ItemData.TypeOf(c.Key[i]) == type).Sum(i => c.Count[i]) : 0;

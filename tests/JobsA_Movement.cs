@@ -2,7 +2,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 21: stairs and slabs ahead raise the step height; a player stuck in blocks is set free; the moon's water has depth (a bucket fills there).
+// Stairs and slabs ahead raise the step height; a player stuck in blocks is set free; the moon's water has depth (a bucket fills there).
 public class JobsA_Movement
 {
     [Fact]

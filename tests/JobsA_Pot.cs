@@ -1,7 +1,7 @@
 using LethalMinecraft;
 using Xunit;
 
-// Job 14: [E] puts the held item into a decorated pot, one kind only; breaking it spills the lot and four bricks.
+// [E] puts the held item into a decorated pot, one kind only; breaking it spills the lot and four bricks.
 public class JobsA_Pot
 {
     [Fact]

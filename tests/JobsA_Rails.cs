@@ -2,7 +2,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 11: rails join up and curve at corners; a cart goes on a rail, [E] gets in, crouching gets out, the rider pushes it along.
+// Rails join up and curve at corners; a cart goes on a rail, [E] gets in, crouching gets out, the rider pushes it along.
 public class JobsA_Rails
 {
     [Fact]

@@ -2,7 +2,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 8: resin clumps sit on block faces and drop when a face loses its support; a seeded pile is loot on half the maps.
+// Resin clumps sit on block faces and drop when a face loses its support; a seeded pile is loot on half the maps.
 public class JobsA_Resin
 {
     [Fact]

@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 15: [E] swaps the held stack with the shelf slot aimed at; a powered shelf swaps its three slots with the hotbar's right end.
+// [E] swaps the held stack with the shelf slot aimed at; a powered shelf swaps its three slots with the hotbar's right end.
 public class JobsA_Shelves
 {
     static void E(GameNetcodeStuff.PlayerControllerB p, Vector3 at)

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
-// Job 22: with DigShipRoof, the landed ship's roof digs out as plating, and the hole is kept ship-local when the ship leaves.
+// With DigShipRoof, the landed ship's roof digs out as plating, and the hole is kept ship-local when the ship leaves.
 public class JobsA_ShipRoof
 {
     static (GameNetcodeStuff.PlayerControllerB, Vector3Int) OnTheRoof()

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
-// Job 16: [E] on a sign opens the editor; what is typed is written on the side faced; dye colours it, wax locks it.
+// [E] on a sign opens the editor; what is typed is written on the side faced; dye colours it, wax locks it.
 public class JobsA_Signs
 {
     [Fact]

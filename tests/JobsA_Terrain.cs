@@ -2,7 +2,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 2: the moon's ground in layers: the surface's own top, soil under it, stone (and ore) deeper.
+// The moon's ground in layers: the surface's own top, soil under it, stone (and ore) deeper.
 public class JobsA_Terrain
 {
     static BlockDef At(int y) => Ground.MaterialOf(WorldA.Spot(0, 0).Pos + new Vector3Int(0, y + 1, 0));

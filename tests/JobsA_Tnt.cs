@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 10: lit TNT blows a crater after its fuse and hurts players by how much of them the blast sees.
+// Lit TNT blows a crater after its fuse and hurts players by how much of them the blast sees.
 public class JobsA_Tnt
 {
     static BlockKey LightTnt(GameNetcodeStuff.PlayerControllerB p)

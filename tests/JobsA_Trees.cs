@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 4: a planted sapling grows into a tree with bone meal; only a tree's own leaves decay.
+// A planted sapling grows into a tree with bone meal; only a tree's own leaves decay.
 public class JobsA_Trees
 {
     [Fact]

@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 5: the moon's trees get hanging vines after landing, vines grow down, a felled tree takes its vines.
+// The moon's trees get hanging vines after landing, vines grow down, a felled tree takes its vines.
 public class JobsA_Vines
 {
     static int Vines() => BlockWorld.Instance.Blocks.Values.Count(b => b.Data.Def == Blocks.Vine);

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
-/// <summary>Job 28: the anvil's repair and rename, and falling anvils.</summary>
+/// <summary>The anvil's repair and rename, and falling anvils.</summary>
 public class JobsB_Anvil
 {
     [Fact]

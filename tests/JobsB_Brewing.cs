@@ -1,7 +1,7 @@
 using LethalMinecraft;
 using Xunit;
 
-/// <summary>Job 26: brewing potions at a stand.</summary>
+/// <summary>Brewing potions at a stand.</summary>
 public class JobsB_Brewing
 {
     [Fact]

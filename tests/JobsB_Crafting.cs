@@ -2,7 +2,7 @@ using System.Linq;
 using LethalMinecraft;
 using Xunit;
 
-/// <summary>Job 24: the crafting table's 3×3 grid and the crafter.</summary>
+/// <summary>The crafting table's 3×3 grid and the crafter.</summary>
 public class JobsB_Crafting
 {
     [Fact]

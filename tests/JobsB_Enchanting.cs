@@ -1,7 +1,7 @@
 using LethalMinecraft;
 using Xunit;
 
-/// <summary>Job 27: the enchanting table.</summary>
+/// <summary>The enchanting table.</summary>
 public class JobsB_Enchanting
 {
     [Fact]

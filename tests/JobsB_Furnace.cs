@@ -2,7 +2,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Job 25: furnace smelting, and ship furnaces kept in the save.</summary>
+/// <summary>Furnace smelting, and ship furnaces kept in the save.</summary>
 public class JobsB_Furnace
 {
     [Fact]

@@ -1,7 +1,7 @@
 using LethalMinecraft;
 using Xunit;
 
-/// <summary>Job 30: dyeing leather in the crafting grid and washing it in a cauldron.</summary>
+/// <summary>Dyeing leather in the crafting grid and washing it in a cauldron.</summary>
 public class JobsB_Leather
 {
     [Fact]

@@ -1,7 +1,7 @@
 using LethalMinecraft;
 using Xunit;
 
-/// <summary>Job 29: smithing, the netherite upgrade and armor trims.</summary>
+/// <summary>Smithing, the netherite upgrade and armor trims.</summary>
 public class JobsB_Smithing
 {
     // Template, piece and addition into the three slots, then the result taken.

@@ -4,7 +4,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Job 31: the wandering trader and the trading screen.</summary>
+/// <summary>The wandering trader and the trading screen.</summary>
 public class JobsB_Trader
 {
     // A session whose moon brings a trader at the given chance; landed a while after any

@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
-// Job 32: the bow, drawn with the use button and released, shoots an arrow that uses one from the inventory.
+// The bow, drawn with the use button and released, shoots an arrow that uses one from the inventory.
 public class JobsC_Bow
 {
     [Fact]

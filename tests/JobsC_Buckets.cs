@@ -2,7 +2,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 43: an empty bucket takes up a water source, a full one pours it against a block, and [E] with
+// An empty bucket takes up a water source, a full one pours it against a block, and [E] with
 // an empty bucket on a cow milks it.
 public class JobsC_Buckets
 {

@@ -5,7 +5,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using Xunit;
 
-// Job 48: `/gamemode creative` opens the creative screen on the inventory key (its tabs hand out full
+// `/gamemode creative` opens the creative screen on the inventory key (its tabs hand out full
 // stacks), keeps the player from harm except the void, and a double jump flies.
 public class JobsC_Creative
 {

@@ -2,7 +2,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 33: the crossbow charges and loads an arrow while use is held, and a fresh press fires it.
+// The crossbow charges and loads an arrow while use is held, and a fresh press fires it.
 public class JobsC_Crossbow
 {
     [Fact]

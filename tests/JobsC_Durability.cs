@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
-// Job 42: tools wear with each block broken and break at their last use; worn armour softens hits and
+// Tools wear with each block broken and break at their last use; worn armour softens hits and
 // wears with them.
 public class JobsC_Durability
 {

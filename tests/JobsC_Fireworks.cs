@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 41: a firework rocket, fired from a crossbow with the rocket in the slot to its right, bursts
+// A firework rocket, fired from a crossbow with the rocket in the slot to its right, bursts
 // into its stars as a spark cloud that burns out.
 public class JobsC_Fireworks
 {

@@ -2,7 +2,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 34: a rod cast into water waits for a bite; reeling in during it lands a catch and XP.
+// A rod cast into water waits for a bite; reeling in during it lands a catch and XP.
 public class JobsC_Fishing
 {
     // A pool of water on the ship floor three blocks ahead, looked at.

@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 49: an item whose icon another item shares gets its own, rendered from its model off-screen when
+// An item whose icon another item shares gets its own, rendered from its model off-screen when
 // a screen first shows it; what the store sells keeps its own icon.
 public class JobsC_Icons
 {

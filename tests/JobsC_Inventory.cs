@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
-// Job 47: items given fill stacks before slots; number keys and the wheel pick the slot; loose stacks
+// Items given fill stacks before slots; number keys and the wheel pick the slot; loose stacks
 // merge on the ground and are scooped up by a player standing by.
 public class JobsC_Inventory
 {

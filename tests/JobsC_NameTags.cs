@@ -2,7 +2,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 46: [E] on a mob with a named tag names it and spends the tag; a joke name turns its model over.
+// [E] on a mob with a named tag names it and spends the tag; a joke name turns its model over.
 public class JobsC_NameTags
 {
     static EnemyAI PigAimedAt(GameNetcodeStuff.PlayerControllerB p)

@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 45: a spawn egg used on a block hatches its creature against the face aimed at, and is used up.
+// A spawn egg used on a block hatches its creature against the face aimed at, and is used up.
 public class JobsC_SpawnEggs
 {
     [Fact]

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
-// Job 44: a dye pack left lying opens into two belt bags of dyes; mining an ore block drops ore scrap
+// A dye pack left lying opens into two belt bags of dyes; mining an ore block drops ore scrap
 // worth a roll in its range, and Q throws it.
 public class JobsC_StoreAndLoot
 {

@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 63: [E] on an aimed animal feeds it, breeds it, puts it on a lead.
+// [E] on an aimed animal feeds it, breeds it, puts it on a lead.
 public class JobsD_AnimalCare
 {
     [Fact]

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
-// Job 67: boats: placed from the hand with the use button, [E] to get in, rowing with Move, crouch out, two hits break one.
+// Boats: placed from the hand with the use button, [E] to get in, rowing with Move, crouch out, two hits break one.
 public class JobsD_Boats
 {
     static BoatAI Place(GameNetcodeStuff.PlayerControllerB p, string key)

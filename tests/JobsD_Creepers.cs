@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 69: creepers: lit with flint and steel through [E], closing in on a player, kept off by a cat,
+// Creepers: lit with flint and steel through [E], closing in on a player, kept off by a cat,
 // charged by lightning so what their blast kills drops its head, and their blast kills mobs beside them.
 public class JobsD_Creepers
 {

@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 52: armor rolled at a level spawn, the death fall and puff, the drops and XP.
+// Armor rolled at a level spawn, the death fall and puff, the drops and XP.
 public class JobsD_Drops
 {
     [Fact]

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
-// Job 56: the enderman (provoked by a stare, carries a block and drops it) and the endermite left by a pearl.
+// The enderman (provoked by a stare, carries a block and drops it) and the endermite left by a pearl.
 public class JobsD_Endermen
 {
     static Vector3 Head(EndermanAI e) => e.eye.position;

@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 62: the passive farm animals: shearing, milking, eggs, squid in the moon's water.
+// The passive farm animals: shearing, milking, eggs, squid in the moon's water.
 public class JobsD_FarmAnimals
 {
     [Fact]

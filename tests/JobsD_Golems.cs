@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 68: golems built by a pumpkin put on their blocks; the iron golem repaired with an ingot, the snow golem sheared.
+// Golems built by a pumpkin put on their blocks; the iron golem repaired with an ingot, the snow golem sheared.
 public class JobsD_Golems
 {
     static Vector3Int Column(GameNetcodeStuff.PlayerControllerB p)

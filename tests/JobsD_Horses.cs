@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 65: horses: mounting until tamed, saddle via [E], crouch to get off, foals from golden carrots.
+// Horses: mounting until tamed, saddle via [E], crouch to get off, foals from golden carrots.
 public class JobsD_Horses
 {
     static HorseAI Tame(GameNetcodeStuff.PlayerControllerB p, HorseAI h)

@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 66: llamas: the trader's two on leads, taming by riding, a chest and a carpet, spitting back.
+// Llamas: the trader's two on leads, taming by riding, a chest and a carpet, spitting back.
 public class JobsD_Llamas
 {
     static int Traders(GameNetcodeStuff.PlayerControllerB p, float chance)

@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 51: navigation over player-built blocks: the bake with its step links, mobs given the block
+// Navigation over player-built blocks: the bake with its step links, mobs given the block
 // areas, the bake dropped as the ship leaves, and agents kept off for a mob off the mesh.
 public class JobsD_Navigation
 {

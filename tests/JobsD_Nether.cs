@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 61: nether mobs: piglin barter, zombified piglins' shared anger, the ghast's fireballs.
+// Nether mobs: piglin barter, zombified piglins' shared anger, the ghast's fireballs.
 public class JobsD_Nether
 {
     [Fact]

@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 64: pets: taming with food, [E] to sit and stand, fighting what the owner hits, riding with the ship.
+// Pets: taming with food, [E] to sit and stand, fighting what the owner hits, riding with the ship.
 public class JobsD_Pets
 {
     static WolfAI TamedWolf(GameNetcodeStuff.PlayerControllerB p) => DMobs.Tamed<WolfAI>(p, WolfAI.Type, "bone");

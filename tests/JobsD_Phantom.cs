@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 58: phantoms come over a player outdoors at night, circle, screech and dive; a cat scares them off.
+// Phantoms come over a player outdoors at night, circle, screech and dive; a cat scares them off.
 public class JobsD_Phantom
 {
     static void NightOutside(GameNetcodeStuff.PlayerControllerB p)

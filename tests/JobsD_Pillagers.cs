@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 60: pillager patrols (a captain with 2-4 followers, the captain's banner) and outposts.
+// Pillager patrols (a captain with 2-4 followers, the captain's banner) and outposts.
 public class JobsD_Pillagers
 {
     [Fact]

@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 54: the skeleton family: arrows at a player in sight, the stray's slowing arrow, the spider jockey's rider.
+// The skeleton family: arrows at a player in sight, the stray's slowing arrow, the spider jockey's rider.
 public class JobsD_Skeletons
 {
     static void Shot(GameNetcodeStuff.PlayerControllerB p, EnemyType type, float seconds)

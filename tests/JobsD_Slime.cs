@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 59: slimes split big to medium to small, and weigh more on March.
+// Slimes split big to medium to small, and weigh more on March.
 public class JobsD_Slime
 {
     [Fact]

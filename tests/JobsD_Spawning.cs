@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 50: registration into the levels' lists, the level's own spawn, the light rule.
+// Registration into the levels' lists, the level's own spawn, the light rule.
 public class JobsD_Spawning
 {
     static void PlaceTorch(GameNetcodeStuff.PlayerControllerB p, Vector3 at)

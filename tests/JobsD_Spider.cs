@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 55: the spider: neutral outdoors by day until hit, hostile at night, climbs up to a player on blocks.
+// The spider: neutral outdoors by day until hit, hostile at night, climbs up to a player on blocks.
 public class JobsD_Spider
 {
     static SpiderAI Outdoors(GameNetcodeStuff.PlayerControllerB p, float time)

@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 57: the witch throws potions from her distance and drinks to heal.
+// The witch throws potions from her distance and drinks to heal.
 public class JobsD_Witch
 {
     [Fact]

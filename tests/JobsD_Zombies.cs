@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 53: the zombie family: husks on desert moons, the husk's hungry bite, the chicken jockey.
+// The zombie family: husks on desert moons, the husk's hungry bite, the chicken jockey.
 public class JobsD_Zombies
 {
     static void LandOn(string level)

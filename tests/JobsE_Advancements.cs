@@ -2,7 +2,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 71: advancements, watched on the local player, granted by the host, shown as a card and kept in the save.
+// Advancements, watched on the local player, granted by the host, shown as a card and kept in the save.
 public class JobsE_Advancements
 {
     [Fact]

@@ -4,7 +4,7 @@ using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
-// Job 74: the block-game chat feed, as pet news reaches it. Its lines are drawn in the block game's font,
+// The block-game chat feed, as pet news reaches it. Its lines are drawn in the block game's font,
 // which comes from the block game's jar; the stand-in has none, so what can be seen is the line handed to it.
 public class JobsE_ChatFeed
 {

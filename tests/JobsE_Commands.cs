@@ -4,7 +4,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Issue 9 and job 72: chat commands reach their handlers; respawn, spectator, game mode, dead chat.
+// Chat commands reach their handlers; respawn, spectator, game mode, dead chat.
 public class JobsE_Commands
 {
     [Fact]

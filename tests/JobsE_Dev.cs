@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 77: the DevMode diagnostics, switched by the [Dev] DevMode config entry.
+// The DevMode diagnostics, switched by the [Dev] DevMode config entry.
 public class JobsE_Dev
 {
     static int Lines(string part) => BepInEx.Logging.Logger.Lines.Count(l => l.Contains(part));

@@ -5,7 +5,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 70: an obsidian frame lit with flint and steel makes a portal; standing in it takes the player to the Nether and back.
+// An obsidian frame lit with flint and steel makes a portal; standing in it takes the player to the Nether and back.
 public class JobsE_Nether
 {
     const float S = BlockWorld.S;

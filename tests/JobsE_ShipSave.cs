@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 75 and issue 9: the ship's state is saved with the game's save and loaded back when the next session starts.
+// The ship's state is saved with the game's save and loaded back when the next session starts.
 public class JobsE_ShipSave
 {
     static string File => GameNetworkManager.Instance.currentSaveFileName;

@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// Job 73: the pause menu's sounds button, and the [Sound] volumes that scale only this mod's sounds.
+// The pause menu's sounds button, and the [Sound] volumes that scale only this mod's sounds.
 public class JobsE_SoundOptions
 {
     [Fact]

@@ -5,7 +5,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Job 76: what the host sends a client that asks for a sync on joining. The stand-in runs one host,
+// What the host sends a client that asks for a sync on joining. The stand-in runs one host,
 // so the joiner is the host's own client (id 0): the messages are caught as the host sends them.
 public class JobsE_Sync
 {
