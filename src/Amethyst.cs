@@ -117,7 +117,7 @@ public static class Amethyst
         foreach (var p in world.Blocks)
         {
             if (p.Value.Data.Def == Blocks.BuddingAmethyst
-                && Random.value < dt / 68.26667f)
+                && Random.value < dt / GeodeGen.RandomTickSeconds)
             {
                 ticked.Add(p.Key);
             }
@@ -132,7 +132,7 @@ public static class Amethyst
     static void RandomTick(BlockKey k)
     {
         var world = BlockWorld.Instance;
-        if (Random.Range(0, 5) != 0)
+        if (Random.Range(0, GeodeGen.GrowthChance) != 0)
         {
             return;
         }
