@@ -30,18 +30,18 @@ namespace LethalMinecraft
             // Returns null whenever there is nothing the anvil can make.
             if (left == null || leftCount <= 0) return null;
             bool tool = items.HasData(left);
-            int le = tool ? Enchants.EnchOf(ItemData.Of(left)) : 0;
-            int cost = Enchants.WorkOf(le);
-            int ranR = 0, maxD = items.MaxUses(left), d = tool ? items.Damage(left) : 0;
-            var ench = Enchants.Unpack(le).ToDictionary(e => e.Item1, e => e.Item2);
-            int levels = 0, rename = 0, all = 0;
+            int leftEnch = tool ? Enchants.EnchOf(ItemData.Of(left)) : 0;
+            int leftWork = Enchants.WorkOf(leftEnch);
+            int rightWork = 0, maxD = items.MaxUses(left), d = tool ? items.Damage(left) : 0;
+            var ench = Enchants.Unpack(leftEnch).ToDictionary(e => e.Item1, e => e.Item2);
+            int levels = 0, rename = 0, rightUsed = 0;
             // The prior-work penalty of both inputs is charged on top of the recipe levels.
-            int flag = Enchants.RepairCost(cost);
+            int penalty = Enchants.RepairCost(leftWork);
             if (right != null && rightCount > 0)
             {
-                int re0 = items.HasData(right) ? Enchants.EnchOf(ItemData.Of(right)) : 0;
-                ranR = Enchants.WorkOf(re0);
-                flag += Enchants.RepairCost(ranR);
+                int rightEnch = items.HasData(right) ? Enchants.EnchOf(ItemData.Of(right)) : 0;
+                rightWork = Enchants.WorkOf(rightEnch);
+                penalty += Enchants.RepairCost(rightWork);
                 if (maxD > 0 && items.RepairsWith(left, ItemData.TypeOf(right)))    // actual material repair
                 {
                     // Each material item restores up to a quarter of maxD and costs 1 level.
@@ -51,7 +51,7 @@ namespace LethalMinecraft
                     if (per <= 0) return null;                                      // full: nothing to do
                     int n = 0;
                     while (per > 0 && n < rightCount) { d -= per; levels += 1; per = System.Math.Min(d, maxD / 4); n++; }
-                    all = n;
+                    rightUsed = n;
                 }
                 else
                 {
@@ -60,7 +60,7 @@ namespace LethalMinecraft
                     // durability or an enchant target.
                     if (!book && (ItemData.TypeOf(right) != ItemData.TypeOf(left) || !tool || maxD <= 0 && items.Target(left) == EnchTarget.None)) return null;
                     if (book && (!tool || items.Target(left) == EnchTarget.None)) return null;
-                    all = 1;
+                    rightUsed = 1;
                     if (maxD > 0 && !book)                                          // combine damage, +12% bonus below max
                     {
                         // Example: maxD 100, left damage 70, right damage 40. That gives 30 + 60 +
@@ -71,7 +71,7 @@ namespace LethalMinecraft
                     }
                     var fits = Enchants.For(items.Target(left)).ToList();
                     bool any = false, refused = false;
-                    foreach (var (k, l2) in Enchants.Unpack(re0))
+                    foreach (var (k, l2) in Enchants.Unpack(rightEnch))
                     {
                         int mine = ench.TryGetValue(k, out int have) ? have : 0;
                         // Equal levels merge to one higher, otherwise the higher level is kept.
@@ -93,7 +93,7 @@ namespace LethalMinecraft
                     if (refused && !any) return null;
                 }
             }
-            var r = new AnvilResult { Count = leftCount, RightUsed = all };
+            var r = new AnvilResult { Count = leftCount, RightUsed = rightUsed };
             if (typed != null)
             {
                 string t = typed.Trim();
@@ -106,18 +106,18 @@ namespace LethalMinecraft
             }
             // Returns null when there is nothing to charge.
             if (levels <= 0) return null;
-            int totalC = flag + levels;
+            int totalC = penalty + levels;
             // rename == levels means the rename is the only charge.
             if (rename == levels && rename > 0 && totalC >= TooExpensive) totalC = 39;  // vanilla caps a rename at 39
             r.Cost = totalC;
             // Key is left null here, so callers must check TooExpensive first.
             if (totalC >= TooExpensive && !creative) { r.TooExpensive = true; return r; }
-            int newCost = Math.Max(cost, right != null ? ranR : 0);
+            int newWork = Math.Max(leftWork, right != null ? rightWork : 0);
             // The work count grows by one, except for a rename on its own.
-            if (rename != levels || rename == 0) newCost++;
+            if (rename != levels || rename == 0) newWork++;
             if (tool)
             {
-                int packed = Enchants.Pack(ench.Select(kv => (kv.Key, kv.Value)), newCost, Enchants.ColorOf(le));
+                int packed = Enchants.Pack(ench.Select(kv => (kv.Key, kv.Value)), newWork, Enchants.ColorOf(leftEnch));
                 if (packed < 0) return null;
                 r.Key = items.Make(left, d, packed);
             }
