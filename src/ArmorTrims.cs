@@ -251,8 +251,7 @@ public static class ArmorTrims {
         // their width as pixels-per-unit, so the sprite is one unit wide.
         if (w == 16 && h == 16) return icons[id] = Sprite.Create(Atlas.SpriteIconPx(px),
             new Rect(0, 0, 128, 128), new Vector2(0.5f, 0.5f), 100f);
-        var lifted = new Texture2D(w, h, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point };
-        var t = lifted;
+        var t = new Texture2D(w, h, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point };
         t.SetPixels32(px); t.Apply();
         return icons[id] = Sprite.Create(t, new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f), w);
     }
