@@ -35,7 +35,7 @@ namespace LethalMinecraft
             if (d == null || !Balance.ToolDurability || ItemData.Is(key, "elytra"))
                 return 0;
             int m = Multiplier(d.Material);
-            return m <= 0 ? 0 : Mathf.Max(1, Mathf.RoundToInt(BaseOf[(int)d.Slot] * m
+            return m <= 0 ? 0 : Mathf.Max(1, Mathf.RoundToInt(BaseOf[d.Slot] * m
                 * Balance.DurabilityMultiplier));
         }
 
