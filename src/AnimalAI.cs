@@ -440,27 +440,26 @@ public class LlamaAI : MinecraftMobAI
     }
     private static void Build(Transform parent, float k, Material mat)
     {
-        Vector3 G(Vector3 v) => v;
         Transform head = new GameObject("Head").transform;
         head.SetParent(parent, false);
         head.localPosition = new Vector3(0, 17, 6) * k;
-        EntityModels.Part(head, "Snout", new Vector3(0, 12, 5.5f), G(new Vector3(4, 4, 9)), 0, 0, k, mat);
-        EntityModels.Part(head, "Neck", new Vector3(0, 7, 3), G(new Vector3(8, 18, 6)), 0, 14, k, mat);
-        EntityModels.Part(head, "EarL", new Vector3(2.5f, 17.5f, 3), G(new Vector3(3, 3, 2)), 17, 0, k, mat);
-        EntityModels.Part(head, "EarR", new Vector3(-2.5f, 17.5f, 3), G(new Vector3(3, 3, 2)), 17, 0, k, mat);
+        EntityModels.Part(head, "Snout", new Vector3(0, 12, 5.5f), new Vector3(4, 4, 9), 0, 0, k, mat);
+        EntityModels.Part(head, "Neck", new Vector3(0, 7, 3), new Vector3(8, 18, 6), 0, 14, k, mat);
+        EntityModels.Part(head, "EarL", new Vector3(2.5f, 17.5f, 3), new Vector3(3, 3, 2), 17, 0, k, mat);
+        EntityModels.Part(head, "EarR", new Vector3(-2.5f, 17.5f, 3), new Vector3(3, 3, 2), 17, 0, k, mat);
         Transform bp = new GameObject("BodyPivot").transform;
         bp.SetParent(parent, false);
         bp.localPosition = new Vector3(0, 19, -2) * k;
         // The body is tipped 90° so that its 18-unit side runs along the llama.
         bp.localRotation = Quaternion.Euler(90, 0, 0);
-        EntityModels.Part(bp, "Body", new Vector3(0, 1, 2), G(new Vector3(12, 18, 10)), 29, 0, k, mat);
+        EntityModels.Part(bp, "Body", new Vector3(0, 1, 2), new Vector3(12, 18, 10), 29, 0, k, mat);
         foreach ((string n, float x, float z) in new[] { ("LegL", 3.5f, 5f), ("LegR", -3.5f, 5f),
             ("LegBL", 3.5f, -6f), ("LegBR", -3.5f, -6f) })
         {
             Transform leg = new GameObject(n).transform;
             leg.SetParent(parent, false);
             leg.localPosition = new Vector3(x, 14, z) * k;
-            EntityModels.Part(leg, "Leg", new Vector3(0, -7, 0), G(new Vector3(4, 14, 4)), 29, 29, k, mat);
+            EntityModels.Part(leg, "Leg", new Vector3(0, -7, 0), new Vector3(4, 14, 4), 29, 29, k, mat);
         }
     }
 }
