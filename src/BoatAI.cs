@@ -398,11 +398,9 @@ public class BoatAI : MinecraftMobAI
         foreach (var w in Blocks.Woods.Where(x => !x.Nether))
         foreach (bool chest in new[] { false, true })
         {
-            var capturedW = w;
-            bool capturedChest = chest;
             var type = Register<BoatAI>($"{(chest ? "ChestBoat_" : "Boat_")}{w.Key}", $"{w.Name}{(chest ? " Boat with Chest" : " Boat")}", chest ? "A boat with a chest" : "A boat for two",
-                0, 2, 0.6f, 20, 0f, m => BoatModel.Build(m, capturedW.Key, capturedChest), true, 1.4f, false);
-            if (type != null) Kinds[type] = (capturedW, capturedChest);
+                0, 2, 0.6f, 20, 0f, m => BoatModel.Build(m, w.Key, chest), true, 1.4f, false);
+            if (type != null) Kinds[type] = (w, chest);
         }
     }
 }
