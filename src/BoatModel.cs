@@ -25,11 +25,11 @@ public static class BoatModel
         model.localRotation = Quaternion.AngleAxis(180f, Vector3.up) * Quaternion.AngleAxis(180f, Vector3.forward) * Quaternion.AngleAxis(90f, Vector3.up);
 
         // Hull: bottom and four sides.
-        aat("bottom", new Vector3(0f, 3f, 1f), new Vector3(Mathf.PI / 2, 0, 0), new Vector3(-14, -9, -3), new Vector3(28, 16, 3), 0, 0);
-        aat("back", new Vector3(-15f, 4f, 4f), new Vector3(0f, 3f * Mathf.PI / 2, 0f), new Vector3(-13f, -7f, -1f), new Vector3(18f, 6f, 2f), 0, 19);
-        aat("front", new Vector3(15f, 4f, 0f), new Vector3(0f, Mathf.PI / 2, 0f), new Vector3(-8f, -7f, -1f), new Vector3(16f, 6f, 2f), 0, 27);
-        aat("right", new Vector3(0f, 4f, -9f), new Vector3(0f, Mathf.PI, 0f), new Vector3(-14f, -7f, -1f), new Vector3(28f, 6f, 2f), 0, 35);
-        aat("left", new Vector3(0f, 4f, 9f), new Vector3(0f, 0f, 0f), new Vector3(-14f, -7f, -1f), new Vector3(28f, 6f, 2f), 0, 43);
+        AddBox("bottom", new Vector3(0f, 3f, 1f), new Vector3(Mathf.PI / 2, 0, 0), new Vector3(-14, -9, -3), new Vector3(28, 16, 3), 0, 0);
+        AddBox("back", new Vector3(-15f, 4f, 4f), new Vector3(0f, 3f * Mathf.PI / 2, 0f), new Vector3(-13f, -7f, -1f), new Vector3(18f, 6f, 2f), 0, 19);
+        AddBox("front", new Vector3(15f, 4f, 0f), new Vector3(0f, Mathf.PI / 2, 0f), new Vector3(-8f, -7f, -1f), new Vector3(16f, 6f, 2f), 0, 27);
+        AddBox("right", new Vector3(0f, 4f, -9f), new Vector3(0f, Mathf.PI, 0f), new Vector3(-14f, -7f, -1f), new Vector3(28f, 6f, 2f), 0, 35);
+        AddBox("left", new Vector3(0f, 4f, 9f), new Vector3(0f, 0f, 0f), new Vector3(-14f, -7f, -1f), new Vector3(28f, 6f, 2f), 0, 43);
 
         // Paddles: a 2x2x18 shaft at (3,-5,±9) plus the 1x6x7 blade, whose offset is mirrored per side.
         foreach (var (name, z, u, v, tilt, off) in new[] { ("left_paddle", 9f, 62, 0, 0f, -1.001f), ("right_paddle", -9f, 62, 20, Mathf.PI, 0.001f) })
@@ -47,12 +47,12 @@ public static class BoatModel
         // chest_bottom (12,8,12) y=-5, chest_lid (12,4,12) y=-9, chest_lock (2,4,1) z=-1; rot (0,-pi/2,0).
         if (chest)
         {
-            aat("chest_bottom", new Vector3(-2f, -5f, -6f), new Vector3(0f, -Mathf.PI / 2, 0f), Vector3.zero, new Vector3(12, 8, 12), 0, 76);
-            aat("chest_lid", new Vector3(-2f, -9f, -6f), new Vector3(0f, -Mathf.PI / 2, 0f), Vector3.zero, new Vector3(12, 4, 12), 0, 59);
-            aat("chest_lock", new Vector3(-1f, -6f, -1f), new Vector3(0f, -Mathf.PI / 2, 0f), Vector3.zero, new Vector3(2, 4, 1), 0, 59);
+            AddBox("chest_bottom", new Vector3(-2f, -5f, -6f), new Vector3(0f, -Mathf.PI / 2, 0f), Vector3.zero, new Vector3(12, 8, 12), 0, 76);
+            AddBox("chest_lid", new Vector3(-2f, -9f, -6f), new Vector3(0f, -Mathf.PI / 2, 0f), Vector3.zero, new Vector3(12, 4, 12), 0, 59);
+            AddBox("chest_lock", new Vector3(-1f, -6f, -1f), new Vector3(0f, -Mathf.PI / 2, 0f), Vector3.zero, new Vector3(2, 4, 1), 0, 59);
         }
 
-        void aat(string name, Vector3 offset, Vector3 rot, Vector3 min, Vector3 size, int u, int v)
+        void AddBox(string name, Vector3 offset, Vector3 rot, Vector3 min, Vector3 size, int u, int v)
         {
             var t = new GameObject(name) { layer = model.gameObject.layer }.transform;
             t.SetParent(model, false);
