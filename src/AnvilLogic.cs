@@ -65,9 +65,9 @@ namespace LethalMinecraft
                     {
                         // Example: maxD 100, left damage 70, right damage 40. That gives 30 + 60 +
                         // 12 = 102, so the new damage is 0 and the cost is 2 levels.
-                        int used0 = maxD - d, give = maxD - items.Damage(right) + maxD * 12 / 100, after = used0 + give;
-                        int left0 = System.Math.Max(0, maxD - after);
-                        if (left0 < d) { d = left0; levels += 2; }
+                        int remaining = maxD - d, give = maxD - items.Damage(right) + maxD * 12 / 100, after = remaining + give;
+                        int newDamage = System.Math.Max(0, maxD - after);
+                        if (newDamage < d) { d = newDamage; levels += 2; }
                     }
                     var fits = Enchants.For(items.Target(left)).ToList();
                     bool any = false, refused = false;
