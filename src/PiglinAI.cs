@@ -145,7 +145,7 @@ namespace LethalMinecraft
                     BlockNet.ServerMobState(NetworkObjectId, 3, (byte)Mathf.Max(0, Array.IndexOf(LovedList, ItemData.TypeOf(key))));
                     if (currentSearch.inProgress) StopSearch(currentSearch);
                     targetPlayer = null; movingTowardsTargetPlayer = false;
-                    admireUntil = Time.time + 6f; agent.speed = 0f;
+                    admireUntil = Time.time + AdmireSeconds; agent.speed = 0f;
                     SwitchToBehaviourState(2);
                 }
                 return true;
