@@ -92,7 +92,7 @@ namespace LethalMinecraft
         protected override bool BusyAI()
         {
             // ADMIRING: hold the ingot up, watch it, then do what it would normally do with it.
-            if (currentBehaviourStateIndex == 2)
+            if (currentBehaviourStateIndex == Admire)
             {
                 agent.speed = 0f;
                 // Speed is forced to 0 each tick so nothing else moves it while admiring.
@@ -146,7 +146,7 @@ namespace LethalMinecraft
                     if (currentSearch.inProgress) StopSearch(currentSearch);
                     targetPlayer = null; movingTowardsTargetPlayer = false;
                     admireUntil = Time.time + AdmireSeconds; agent.speed = 0f;
-                    SwitchToBehaviourState(2);
+                    SwitchToBehaviourState(Admire);
                 }
                 return true;
             }
@@ -321,7 +321,7 @@ namespace LethalMinecraft
             // piglin.
             angry.Add(p.actualClientId);
             // Admiring is cancelled first so the held item is dropped instead of lost.
-            if (currentBehaviourStateIndex == 2) ServerCancelAdmiring();
+            if (currentBehaviourStateIndex == Admire) ServerCancelAdmiring();
             if (currentSearch.inProgress) StopSearch(currentSearch);
             targetPlayer = p; agent.speed = ChaseSpeed;
             SwitchToBehaviourState(1);
@@ -383,10 +383,10 @@ namespace LethalMinecraft
             if (IsServer && !isEnemyDead && playerWhoHit != null && IsBabyPiglin)
             {
                 // A baby hit while admiring drops the item before running.
-                if (currentBehaviourStateIndex == 2) { ServerCancelAdmiring(); SwitchToBehaviourState(0); }
+                if (currentBehaviourStateIndex == Admire) { ServerCancelAdmiring(); SwitchToBehaviourState(0); }
                 fleeFrom = playerWhoHit.transform.position; fleeUntil = Time.time + 5f;
             }
-            else if (IsOwner && !isEnemyDead && currentBehaviourStateIndex == 2 && playerWhoHit != null)
+            else if (IsOwner && !isEnemyDead && currentBehaviourStateIndex == Admire && playerWhoHit != null)
             { if (IsServer) ServerCancelAdmiring(); agent.speed = ChaseSpeed; targetPlayer = playerWhoHit; SwitchToBehaviourState(1); }
             // The base hit runs last, after state and grudge are updated.
             base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
@@ -396,7 +396,7 @@ namespace LethalMinecraft
         {
             base.Update();
             if (isEnemyDead) return;
-            var hold = currentBehaviourStateIndex == 2;
+            var hold = currentBehaviourStateIndex == Admire;
             // SetActive only runs when the state actually changes.
             if (ingot != null && ingot.gameObject.activeSelf != hold) ingot.gameObject.SetActive(hold);
             // ARM-STUCK WHILE ADMIRING - restored every frame
@@ -490,7 +490,7 @@ namespace LethalMinecraft
             var all = RoundManager.Instance != null
                 ? RoundManager.Instance.SpawnedEnemies.OfType<PiglinAI>().Where(e => !e.isEnemyDead).ToList()
                 : new List<PiglinAI>();
-            return string.Format("piglins={0} admiring={1} barters={2} ", all.Count, all.Count(e => e.currentBehaviourStateIndex == 2), Barters)
+            return string.Format("piglins={0} admiring={1} barters={2} ", all.Count, all.Count(e => e.currentBehaviourStateIndex == Admire), Barters)
                 + string.Join(" ; ", all.Select(e => string.Format("{0:F1},{1:F1},{2:F1} state={3} target={4} angry={5}",
                     e.transform.position.x, e.transform.position.y, e.transform.position.z, e.currentBehaviourStateIndex,
                     e.targetPlayer != null ? e.targetPlayer.playerUsername : "-", e.angry.Count)));
