@@ -350,8 +350,8 @@ public static class Obtainable
         var levels = StartOfRound.Instance != null ? StartOfRound.Instance.levels : new SelectableLevel[0];
         // the mod's own enemy types, by name
         var present = Resources.FindObjectsOfTypeAll<EnemyType>()
-            .Where(t => t != null && ((UnityEngine.Object)t).name.StartsWith("LMC_"))
-            .OrderBy(t => ((UnityEngine.Object)t).name).ToList();
+            .Where(t => t != null && t.name.StartsWith("LMC_"))
+            .OrderBy(t => t.name).ToList();
         var lines = new List<string>();
         foreach (var t in present)
         {
@@ -372,7 +372,7 @@ public static class Obtainable
             // Asset names containing "Outside" get " (outside)", since the enemyName shown may be
             // shared. The line reads "NOTHING SPAWNS IT" only when no pool, Nether tag or "how"
             // text applies.
-            lines.Add(t.enemyName + (((UnityEngine.Object)t).name.Contains("Outside") ? " (outside)" : "") +
+            lines.Add(t.enemyName + (t.name.Contains("Outside") ? " (outside)" : "") +
                 ": " + (places.Count > 0 ? string.Join(", ", places) : "NOTHING SPAWNS IT"));
         }
         return string.Join("; ", lines);
