@@ -362,10 +362,10 @@ public static class Obtainable
                 levels.Count(l => l != null && f(l) != null && f(l).Any(e => e.enemyType == t && e.rarity > 0));
             // The three pools are counted separately, so a moon that has the mob both inside and
             // outside adds to both counts.
-            var swarm = In(l => l.Enemies); var out_ = In(l => l.OutsideEnemies); var day = In(l => l.DaytimeEnemies);
+            var inside = In(l => l.Enemies); var outside = In(l => l.OutsideEnemies); var day = In(l => l.DaytimeEnemies);
             var places = new List<string>();
-            if (swarm > 0) places.Add($"inside on {swarm} moons");
-            if (out_ > 0) places.Add($"outside on {out_}");
+            if (inside > 0) places.Add($"inside on {inside} moons");
+            if (outside > 0) places.Add($"outside on {outside}");
             if (day > 0) places.Add($"by day on {day}");
             if (nether.Contains(t)) places.Add("the Nether");
             if (how.TryGetValue(t, out var h)) places.Add(h);
