@@ -62,7 +62,7 @@ namespace LethalMinecraft
         {
             base.Start();
             crossbow = transform.Find("Model/ArmR/Crossbow");
-            crossbowMesh = (Object)crossbow != (Object)null ? crossbow.GetComponentInChildren<MeshFilter>() : null;
+            crossbowMesh = crossbow != null ? crossbow.GetComponentInChildren<MeshFilter>() : null;
             if (agent != null) agent.stoppingDistance = 0.5f;
             // Only the server rolls captaincy; clients learn it through state kind 1. Restored
             // mobs don't roll a new patrol.
@@ -151,7 +151,7 @@ namespace LethalMinecraft
                 // bx * 0.9 matches the model's pixel size p, so the banner fits the head.
                 float bx = 0.0625f * BlockWorld.S;
                 var head = transform.Find("Model/Head");
-                if ((Object)head != (Object)null)
+                if (head != null)
                     banner = Banners.BuildOnHead(head, bx * 0.9f);
             }
 
@@ -169,7 +169,7 @@ namespace LethalMinecraft
 
         private bool Sees(PlayerControllerB p)
         {
-            if ((Object)p == (Object)null) return false;
+            if (p == null) return false;
             // Eye against the player's camera.
             return !Physics.Linecast(eye.position, p.gameplayCamera.transform.position,
                 StartOfRound.Instance.collidersAndRoomMaskAndDefault | (1 << BlockWorld.SolidLayer),
@@ -441,7 +441,7 @@ namespace LethalMinecraft
         {
             // The mesh is rebuilt only when the frame changes. shownFrame starts at -2, so even
             // the -1 standby frame gets built once.
-            if ((Object)crossbowMesh == (Object)null || f == shownFrame) return;
+            if (crossbowMesh == null || f == shownFrame) return;
             shownFrame = f;
             string tile = f == 3 ? "item_crossbow_arrow"
                 : f >= 0 ? "item_crossbow_pulling_" + f : "item_crossbow_standby";
