@@ -250,9 +250,9 @@ namespace LethalMinecraft
             // The path bends sideways toward a point beside the target, offset by 0.4 of the
             // remaining distance. At 100 blocks out that is 40 blocks aside. Each 10-block step
             // leans that way, and the lean shrinks as the patrol closes in.
-            Vector3 away = patrolTarget.Value, here = transform.position;
-            Vector3 back = here - away;
-            Vector3 strafe = away + (Quaternion.Euler(0f, -90f, 0f) * back * 0.4f);
+            Vector3 goal = patrolTarget.Value, here = transform.position;
+            Vector3 back = here - goal;
+            Vector3 strafe = goal + (Quaternion.Euler(0f, -90f, 0f) * back * 0.4f);
             if (NavMesh.SamplePosition(here + (strafe - here).normalized * 10f * BlockWorld.S,
                 out NavMeshHit hit, 4f * BlockWorld.S, agent.areaMask)
                 && SetDestinationToPosition(hit.position, true))
