@@ -391,9 +391,9 @@ namespace LethalMinecraft
         private static float Gauss()
         {
             // Box–Muller: each call returns one standard normal sample.
-            float u = 1f - Random.value, v = Random.value, n = Mathf.Sqrt(-2 * Mathf.Log(u))
+            float u = 1f - Random.value, v = Random.value;
+            return Mathf.Sqrt(-2 * Mathf.Log(u))
                 * Mathf.Cos(6.2831855f * v);
-            return n;
         }
 
         public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null,
