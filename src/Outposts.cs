@@ -71,8 +71,8 @@ namespace LethalMinecraft
 
         public static bool ServerBuild(Vector3? near = null)
         {
-            var val = BlockWorld.Instance;
-            if (val == null || !val.WorldFrameAvailable || !Load()) return false;
+            var bw = BlockWorld.Instance;
+            if (bw == null || !bw.WorldFrameAvailable || !Load()) return false;
             if (!FindSite(near, out Vector3Int origin, out var heights)) { Plugin.Log.LogInfo("[outposts] no room for one: " + LastWhy); return false; }
 
             var ops = new List<Op>();
@@ -102,7 +102,7 @@ namespace LethalMinecraft
                     var at = new Vector3Int(xz.x, y, xz.y);
                     // Dirt never replaces a plan block, an existing block or untouched ground, so
                     // it only fills the gaps.
-                    if (placed.ContainsKey(at) || val.Has(Ground.KeyOf(at)) || Ground.IsUndugGround(Ground.KeyOf(at))) continue;
+                    if (placed.ContainsKey(at) || bw.Has(Ground.KeyOf(at)) || Ground.IsUndugGround(Ground.KeyOf(at))) continue;
                     placed[at] = new BlockData(Blocks.Dirt.Id, 1, 0);
                 }
             // Everything goes out in one broadcast, and the chest is filled only after its block
