@@ -160,13 +160,13 @@ namespace LethalMinecraft
             var floor = post.Go.transform.position - post.Go.transform.up * (0.5f * s);
             var far = floor + n * s;
             var near = floor - n * s;
-            bool InFile(Vector3 p) => Physics.CheckCapsule(
+            bool Blocked(Vector3 p) => Physics.CheckCapsule(
                 p + Vector3.up * 0.4f, p + Vector3.up * 1.8f, 0.3f,
                 StartOfRound.Instance.collidersAndRoomMaskAndDefault,
                 QueryTriggerInteraction.Ignore);
             // The far side is preferred; when something blocks it the near side is used without
             // checking it.
-            var spot = InFile(far) ? near : far;
+            var spot = Blocked(far) ? near : far;
 
             at = spot + Vector3.up * 0.05f;
             facing = (spot - floor).normalized;
