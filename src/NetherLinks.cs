@@ -108,10 +108,10 @@ namespace LethalMinecraft
                 if (lit != null && FrontOf(lit, out at, out facing)) return true;
 
                 // The search starts at the node's own cell and is skipped if that cell is filled.
-                var go = Ground.CellOf(node.transform.position);
-                if (!Free(go)) continue;
+                var cell = Ground.CellOf(node.transform.position);
+                if (!Free(cell)) continue;
                 // Drops at most four cells through air so the ring search starts near the floor.
-                for (int j = 0; j < 4 && Free(go + Vector3Int.down); j++) go += Vector3Int.down;
+                for (int j = 0; j < 4 && Free(cell + Vector3Int.down); j++) cell += Vector3Int.down;
                 for (int r = 0; r <= 3; r++)
                     for (int dx = -r; dx <= r; dx++)
                         for (int dz = -r; dz <= r; dz++)
@@ -121,7 +121,7 @@ namespace LethalMinecraft
                             if (Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dz)) != r) continue;
                             for (int axis = 0; axis < 2; axis++)
                             {
-                                var o = go + new Vector3Int(dx, 1, dz);
+                                var o = cell + new Vector3Int(dx, 1, dz);
                                 if (!Fits(o, axis, out var front)) continue;
                                 var plane = axis == 0 ? Vector3.right : Vector3.forward;
                                 var ground = o + new Vector3Int(front.x, -1, front.z);
