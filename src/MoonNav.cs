@@ -488,7 +488,7 @@ namespace LethalMinecraft
                     }
                     top_bi = next;
                 }
-                Vector3 outward = w.FrameDirToWorld(bi.Key.Frame, (Vector3)Faces.Dir[facing]);
+                Vector3 outward = w.FrameDirToWorld(bi.Key.Frame, Faces.Dir[facing]);
                 Vector3 up = w.FrameDirToWorld(bi.Key.Frame, Vector3.up);
                 Vector3 foot = w.WorldCenter(bi.Key);
                 Vector3 top = w.WorldCenter(top_bi.Key);
