@@ -615,11 +615,11 @@ namespace LethalMinecraft
                 {
                     continue;
                 }
-                BlockInstance above = w.Get(bi.Key.Offset(0));
-                bool lit = above != null && Ours(above);
+                BlockInstance below = w.Get(bi.Key.Offset(0));
+                bool onOurs = below != null && Ours(below);
                 // A block whose Offset(0) neighbour is one of ours loses its obstacle while baked;
                 // the others keep it.
-                bi.Obstacle.enabled = !(low && lit);
+                bi.Obstacle.enabled = !(low && onOurs);
                 // Low form shrinks the obstacle to 0.65 high with its centre 0.425 down, clearing
                 // the top for the baked surface; full form is a 1.02 cube.
                 bi.Obstacle.center = low ? new Vector3(0f, -0.425f, 0f) : Vector3.zero;
