@@ -278,10 +278,10 @@ public abstract class PetAI : MinecraftMobAI
         TamedHealth();
         // "1/14": it had a collar. A bare "0" or "1" is every save since this mod began, and reads red.
         string flags = comma >= 0 ? s[..comma] : s;
-        int app = flags.IndexOf('/');
+        int slash = flags.IndexOf('/');
         // "1/3" gives collar 3; no slash, an unparsable number or anything from 16 up falls back
         // to red, so a bad save never puts a colour outside the 16 dyes.
-        Collar = app >= 0 && byte.TryParse(flags[(app + 1)..], out var c) && c < 16 ? c : (byte)RedCollar;
+        Collar = slash >= 0 && byte.TryParse(flags[(slash + 1)..], out var c) && c < 16 ? c : (byte)RedCollar;
         OwnerIdentity = comma >= 0 && comma + 1 < s.Length ? s[(comma + 1)..] : null;
         ServerFindOwner();
         BlockNet.ServerPet(this);
