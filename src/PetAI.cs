@@ -281,7 +281,7 @@ public abstract class PetAI : MinecraftMobAI
         int slash = flags.IndexOf('/');
         // "1/3" gives collar 3; no slash, an unparsable number or anything from 16 up falls back
         // to red, so a bad save never puts a colour outside the 16 dyes.
-        Collar = slash >= 0 && byte.TryParse(flags[(slash + 1)..], out var c) && c < 16 ? c : (byte)RedCollar;
+        Collar = slash >= 0 && byte.TryParse(flags[(slash + 1)..], out var c) && c < 16 ? c : RedCollar;
         OwnerIdentity = comma >= 0 && comma + 1 < s.Length ? s[(comma + 1)..] : null;
         ServerFindOwner();
         BlockNet.ServerPet(this);
