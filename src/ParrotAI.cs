@@ -131,7 +131,7 @@ namespace LethalMinecraft
                     // When it leaves the shoulder it is snapped to the nearest navmesh point
                     // within 4 units, because the agent can't re-enable off the mesh. If none is
                     // found it stays where it is.
-                    if (need && IsOwner && NavMesh.SamplePosition(transform.position, out NavMeshHit lh, 4f, -1)) agent.Warp(lh.position);
+                    if (need && IsOwner && NavMesh.SamplePosition(transform.position, out NavMeshHit hit, 4f, -1)) agent.Warp(hit.position);
                 }
             }
             // Only the server picks imitations; clients get them through
