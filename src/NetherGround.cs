@@ -130,8 +130,8 @@ namespace LethalMinecraft
                     for (int k = -1; k <= 1 && hit == null; k++)
                     {
                         var o = r + new Vector3Int(i, j, k);
-                        if (!cache.TryGetValue(o, out var dd)) cache[o] = dd = Veins(o);
-                        if (dd.TryGetValue(c, out var b)) hit = b;
+                        if (!cache.TryGetValue(o, out var veins)) cache[o] = veins = Veins(o);
+                        if (veins.TryGetValue(c, out var b)) hit = b;
                     }
             // Debris is replaced, not skipped, so another vein covering the same cell does not
             // show through.
