@@ -49,7 +49,7 @@ namespace LethalMinecraft
             }
             // Areas 28 and 29 are added for every enemy; ladder area 27 is removed below for
             // foreign enemies only.
-            int bit = (1 << Area) | (1 << 29);
+            int bit = (1 << Area) | (1 << ShipNav.Area);
             __instance.agentMask |= bit;
             __instance.agent.areaMask |= bit;
             // Only this mod's own agents walk the ladder links (area 27).
@@ -313,7 +313,7 @@ namespace LethalMinecraft
                 // Area 28 is the block surface and 29 is kept out, so this filter finds only the
                 // game's own mesh; a link joins the two only where they are within 0.35 and under
                 // 0.3 apart in height.
-                NavMeshQueryFilter filter = new NavMeshQueryFilter { agentTypeID = type, areaMask = ~((1 << Area) | (1 << 29)) };
+                NavMeshQueryFilter filter = new NavMeshQueryFilter { agentTypeID = type, areaMask = ~((1 << Area) | (1 << ShipNav.Area)) };
                 for (float x = area.min.x + 0.5f; x <= area.max.x - 0.5f; x += LinkStep)
                 {
                     for (float z = area.min.z + 0.5f; z <= area.max.z - 0.5f; z += LinkStep)
