@@ -49,7 +49,7 @@ namespace LethalMinecraft
             }
             // Areas 28 and 29 are added for every enemy; ladder area 27 is removed below for
             // foreign enemies only.
-            int bit = (1 << Area) | (1 << 29);
+            int bit = (1 << Area) | (1 << ShipNav.Area);
             __instance.agentMask |= bit;
             __instance.agent.areaMask |= bit;
             // Only this mod's own agents walk the ladder links (area 27).
@@ -313,7 +313,7 @@ namespace LethalMinecraft
                 // Area 28 is the block surface and 29 is kept out, so this filter finds only the
                 // game's own mesh; a link joins the two only where they are within 0.35 and under
                 // 0.3 apart in height.
-                NavMeshQueryFilter filter = new NavMeshQueryFilter { agentTypeID = type, areaMask = ~((1 << Area) | (1 << 29)) };
+                NavMeshQueryFilter filter = new NavMeshQueryFilter { agentTypeID = type, areaMask = ~((1 << Area) | (1 << ShipNav.Area)) };
                 for (float x = area.min.x + 0.5f; x <= area.max.x - 0.5f; x += LinkStep)
                 {
                     for (float z = area.min.z + 0.5f; z <= area.max.z - 0.5f; z += LinkStep)
@@ -488,7 +488,7 @@ namespace LethalMinecraft
                     }
                     top_bi = next;
                 }
-                Vector3 outward = w.FrameDirToWorld(bi.Key.Frame, (Vector3)Faces.Dir[facing]);
+                Vector3 outward = w.FrameDirToWorld(bi.Key.Frame, Faces.Dir[facing]);
                 Vector3 up = w.FrameDirToWorld(bi.Key.Frame, Vector3.up);
                 Vector3 foot = w.WorldCenter(bi.Key);
                 Vector3 top = w.WorldCenter(top_bi.Key);
@@ -615,11 +615,11 @@ namespace LethalMinecraft
                 {
                     continue;
                 }
-                BlockInstance above = w.Get(bi.Key.Offset(0));
-                bool lit = above != null && Ours(above);
+                BlockInstance below = w.Get(bi.Key.Offset(0));
+                bool onOurs = below != null && Ours(below);
                 // A block whose Offset(0) neighbour is one of ours loses its obstacle while baked;
                 // the others keep it.
-                bi.Obstacle.enabled = !(low && lit);
+                bi.Obstacle.enabled = !(low && onOurs);
                 // Low form shrinks the obstacle to 0.65 high with its centre 0.425 down, clearing
                 // the top for the baked surface; full form is a 1.02 cube.
                 bi.Obstacle.center = low ? new Vector3(0f, -0.425f, 0f) : Vector3.zero;

@@ -350,8 +350,8 @@ public static class Obtainable
         var levels = StartOfRound.Instance != null ? StartOfRound.Instance.levels : new SelectableLevel[0];
         // the mod's own enemy types, by name
         var present = Resources.FindObjectsOfTypeAll<EnemyType>()
-            .Where(t => t != null && ((UnityEngine.Object)t).name.StartsWith("LMC_"))
-            .OrderBy(t => ((UnityEngine.Object)t).name).ToList();
+            .Where(t => t != null && t.name.StartsWith("LMC_"))
+            .OrderBy(t => t.name).ToList();
         var lines = new List<string>();
         foreach (var t in present)
         {
@@ -362,17 +362,17 @@ public static class Obtainable
                 levels.Count(l => l != null && f(l) != null && f(l).Any(e => e.enemyType == t && e.rarity > 0));
             // The three pools are counted separately, so a moon that has the mob both inside and
             // outside adds to both counts.
-            var swarm = In(l => l.Enemies); var out_ = In(l => l.OutsideEnemies); var day = In(l => l.DaytimeEnemies);
+            var inside = In(l => l.Enemies); var outside = In(l => l.OutsideEnemies); var day = In(l => l.DaytimeEnemies);
             var places = new List<string>();
-            if (swarm > 0) places.Add($"inside on {swarm} moons");
-            if (out_ > 0) places.Add($"outside on {out_}");
+            if (inside > 0) places.Add($"inside on {inside} moons");
+            if (outside > 0) places.Add($"outside on {outside}");
             if (day > 0) places.Add($"by day on {day}");
             if (nether.Contains(t)) places.Add("the Nether");
             if (how.TryGetValue(t, out var h)) places.Add(h);
             // Asset names containing "Outside" get " (outside)", since the enemyName shown may be
             // shared. The line reads "NOTHING SPAWNS IT" only when no pool, Nether tag or "how"
             // text applies.
-            lines.Add(t.enemyName + (((UnityEngine.Object)t).name.Contains("Outside") ? " (outside)" : "") +
+            lines.Add(t.enemyName + (t.name.Contains("Outside") ? " (outside)" : "") +
                 ": " + (places.Count > 0 ? string.Join(", ", places) : "NOTHING SPAWNS IT"));
         }
         return string.Join("; ", lines);

@@ -62,7 +62,7 @@ namespace LethalMinecraft
         {
             base.Start();
             crossbow = transform.Find("Model/ArmR/Crossbow");
-            crossbowMesh = (Object)crossbow != (Object)null ? crossbow.GetComponentInChildren<MeshFilter>() : null;
+            crossbowMesh = crossbow != null ? crossbow.GetComponentInChildren<MeshFilter>() : null;
             if (agent != null) agent.stoppingDistance = 0.5f;
             // Only the server rolls captaincy; clients learn it through state kind 1. Restored
             // mobs don't roll a new patrol.
@@ -151,7 +151,7 @@ namespace LethalMinecraft
                 // bx * 0.9 matches the model's pixel size p, so the banner fits the head.
                 float bx = 0.0625f * BlockWorld.S;
                 var head = transform.Find("Model/Head");
-                if ((Object)head != (Object)null)
+                if (head != null)
                     banner = Banners.BuildOnHead(head, bx * 0.9f);
             }
 
@@ -169,7 +169,7 @@ namespace LethalMinecraft
 
         private bool Sees(PlayerControllerB p)
         {
-            if ((Object)p == (Object)null) return false;
+            if (p == null) return false;
             // Eye against the player's camera.
             return !Physics.Linecast(eye.position, p.gameplayCamera.transform.position,
                 StartOfRound.Instance.collidersAndRoomMaskAndDefault | (1 << BlockWorld.SolidLayer),
@@ -250,9 +250,9 @@ namespace LethalMinecraft
             // The path bends sideways toward a point beside the target, offset by 0.4 of the
             // remaining distance. At 100 blocks out that is 40 blocks aside. Each 10-block step
             // leans that way, and the lean shrinks as the patrol closes in.
-            Vector3 away = patrolTarget.Value, here = transform.position;
-            Vector3 back = here - away;
-            Vector3 strafe = away + (Quaternion.Euler(0f, -90f, 0f) * back * 0.4f);
+            Vector3 goal = patrolTarget.Value, here = transform.position;
+            Vector3 back = here - goal;
+            Vector3 strafe = goal + (Quaternion.Euler(0f, -90f, 0f) * back * 0.4f);
             if (NavMesh.SamplePosition(here + (strafe - here).normalized * 10f * BlockWorld.S,
                 out NavMeshHit hit, 4f * BlockWorld.S, agent.areaMask)
                 && SetDestinationToPosition(hit.position, true))
@@ -391,9 +391,9 @@ namespace LethalMinecraft
         private static float Gauss()
         {
             // Box–Muller: each call returns one standard normal sample.
-            float u = 1f - Random.value, v = Random.value, n = Mathf.Sqrt(-2 * Mathf.Log(u))
+            float u = 1f - Random.value, v = Random.value;
+            return Mathf.Sqrt(-2 * Mathf.Log(u))
                 * Mathf.Cos(6.2831855f * v);
-            return n;
         }
 
         public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null,
@@ -441,7 +441,7 @@ namespace LethalMinecraft
         {
             // The mesh is rebuilt only when the frame changes. shownFrame starts at -2, so even
             // the -1 standby frame gets built once.
-            if ((Object)crossbowMesh == (Object)null || f == shownFrame) return;
+            if (crossbowMesh == null || f == shownFrame) return;
             shownFrame = f;
             string tile = f == 3 ? "item_crossbow_arrow"
                 : f >= 0 ? "item_crossbow_pulling_" + f : "item_crossbow_standby";
