@@ -262,8 +262,8 @@ namespace LethalMinecraft
                                 ('d', gem), ('t', ArmorTrims.TemplateKey(tplKey)), ('c', ak));
             S("Building", "smithing_table", 1, new[] { "ii", "pp", "pp" }, ('i', "iron_ingot"), ('p', "oak_planks"));
             L("Tools", "firework_rocket", 3, "paper", "gunpowder");
-            ThoroughDRecipes();
-            ThoroughERecipes();
+            BlockAndSmeltingRecipes();
+            CakePieAndFireChargeRecipes();
             FamilyRecipes();
             WoodRecipes();
         }
@@ -558,7 +558,7 @@ namespace LethalMinecraft
             return r;
         }
 
-        static void ThoroughDRecipes()
+        static void BlockAndSmeltingRecipes()
         {
             var b3 = new[] { "###", "###", "###" };
             // block <-> 9 nugget pairs
@@ -637,7 +637,7 @@ namespace LethalMinecraft
             foreach (var w in Blocks.Woods) if (w.Sapling != null) FuelSeconds[w.Sapling.Key] = 2f;
         }
 
-        static void ThoroughERecipes()
+        static void CakePieAndFireChargeRecipes()
         {
             S("Food", "cake", 1, new[] { "MMM", "SES", "WWW" }, ('M', "milk_bucket"), ('S', "sugar"), ('E', "egg"), ('W', "wheat"));
             L("Food", "pumpkin_pie", 1, "pumpkin", "sugar", "egg");
