@@ -317,11 +317,11 @@ namespace LethalMinecraft
                 return $"{so.itemName} (${ItemData.Of(key)})";
             // Enchantments are parentheticals on whatever it is, so crafting output like a fishing rod
             // shows its nature; the armor trim likewise.
-            var enAnyEn = Enchants.EnchOf(ItemData.Of(key));
-            var tEn = ArmorTrims.Describe(key);
+            var enchBits = Enchants.EnchOf(ItemData.Of(key));
+            var trim = ArmorTrims.Describe(key);
             if (ModItems.ByKey.TryGetValue(key, out var gi))
             {
-                var ench = string.Join("; ", new[] { Enchants.Any(enAnyEn) ? Enchants.Describe(enAnyEn) : null, tEn, Fireworks.Describe(key) }.Where(x => x != null));
+                var ench = string.Join("; ", new[] { Enchants.Any(enchBits) ? Enchants.Describe(enchBits) : null, trim, Fireworks.Describe(key) }.Where(x => x != null));
                 return ench.Length > 0 ? $"{gi.itemName} ({ench})" : gi.itemName;
             }
             var bd = Blocks.Get(ItemData.TypeOf(key)); // recipes refer to blocks by plain id
@@ -475,7 +475,7 @@ namespace LethalMinecraft
                 return ItemData.WithName(ItemData.With(st.ItemKey, StackData.Of(g)), ItemNames.IdOf(g));
             var name = g.itemProperties.name;
             if (name == null || !name.StartsWith("LMC_")) return null;
-            int appliedTo = g is OreScrapItem os ? os.scrapValue
+            int data = g is OreScrapItem os ? os.scrapValue
                 : g is ToolItem tl ? tl.GetItemDataToSave()
                 : g is ArmorItem ai ? ai.GetItemDataToSave()
                 : g is DiscItem di ? di.GetItemDataToSave()
@@ -483,7 +483,7 @@ namespace LethalMinecraft
                 : g is BookItem bk ? bk.GetItemDataToSave()
                 : g is BannerItem bn ? bn.GetItemDataToSave()
                 : 0;
-            return ItemData.WithName(appliedTo > 0 ? ItemData.With(name.Substring(4), appliedTo) : name.Substring(4), ItemNames.IdOf(g));
+            return ItemData.WithName(data > 0 ? ItemData.With(name.Substring(4), data) : name.Substring(4), ItemNames.IdOf(g));
         }
 
         /// <summary>How many of a held stack actually exist (an unspawned stackable has Count 0).</summary>
