@@ -274,7 +274,7 @@ namespace LethalMinecraft
             {
                 Vector3 d = (Quaternion.AngleAxis(angles[i], up) * dir).normalized;
                 // Small Gaussian jitter.
-                d = (d + new Vector3(Gauss(), Gauss(), Gauss()) * 0.0172275f).normalized;
+                d = (d + new Vector3(Gauss(), Gauss(), Gauss()) * Bow.Spread).normalized;
                 BlockNet.ServerArrow(from, d * Speed, sender, variant, Arrow.Flags(pierce, i > 0, true));
                 // The first arrow plays at pitch 1. Later ones play at 0.435-0.556 plus 0.63 for
                 // odd i (1.065-1.186) or 0.43 for even i (0.865-0.986).

@@ -162,7 +162,7 @@ public class CrossbowPiglinAI : PiglinAI
         var v = Arrow.Aim(from, to);
         var dir = (v.normalized + new Vector3(
             UnityEngine.Random.Range(-1f, 1f), UnityEngine.Random.Range(-1f, 1f),
-            UnityEngine.Random.Range(-1f, 1f)) * 0.0172275f * 6f).normalized;
+            UnityEngine.Random.Range(-1f, 1f)) * LethalMinecraft.Bow.Spread * 6f).normalized;
         BlockNet.ServerArrow(from, dir * v.magnitude, NoLeash, 0, Arrow.Flags(0, true, true));
         BlockNet.ServerSound(from, "crossbow.shoot", 1f, 1f);
         Shots++;
