@@ -15,7 +15,7 @@ namespace LethalMinecraft
                 if (!Balance.ToolDurability) return 0;
                 // The base of 465 is scaled and then clamped to 1..1023. A multiplier of 2 gives
                 // 930, 3 is clamped to 1023, and 0 gives 1.
-                return Mathf.Clamp(Mathf.RoundToInt(465f * Balance.DurabilityMultiplier), 1, 1023);
+                return Mathf.Clamp(Mathf.RoundToInt(465f * Balance.DurabilityMultiplier), 1, CrossbowData.MaxWear);
             }
         }
 
