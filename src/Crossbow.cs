@@ -22,7 +22,7 @@ namespace LethalMinecraft
         private static bool waitRelease;
         public const float MobSpeed = 26f;
         public static float Speed => 47.25f;
-        public static bool On => Bow.On; // shared bowGame setting (challenge.json override)
+        public static bool On => Bow.On; // shared PlayerBows setting (host override)
 
         /// <summary>Quick Charge enchantment level of the item.</summary>
         public static int QuickCharge(ToolItem t) => Enchants.Level(t.Ench, EnchKind.QuickCharge);
