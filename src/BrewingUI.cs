@@ -17,7 +17,7 @@ public class BrewingUI : SlotScreen
     Image arrowFill;
     Image bubbles;
     static Sprite fuelSprite;
-    static Sprite arrowSprite3;
+    static Sprite arrowSprite;
     static Sprite bubbleSprite;
 
     protected override void Awake()
@@ -74,7 +74,7 @@ public class BrewingUI : SlotScreen
     {
         // The sprites are shared statics; one that failed to load is retried on the next layout.
         if (fuelSprite == null) { fuelSprite = McSprite("gui/sprites/container/brewing_stand/fuel_length"); }
-        if (arrowSprite3 == null) { arrowSprite3 = McSprite("gui/sprites/container/brewing_stand/brew_progress"); }
+        if (arrowSprite == null) { arrowSprite = McSprite("gui/sprites/container/brewing_stand/brew_progress"); }
         if (bubbleSprite == null) { bubbleSprite = McSprite("gui/sprites/container/brewing_stand/bubbles"); }
         views[0] = MakeSlot(panel, new Vector2(55, -50), AreaStand, 0, false);
         views[1] = MakeSlot(panel, new Vector2(78, -57), AreaStand, 1, false);
@@ -85,7 +85,7 @@ public class BrewingUI : SlotScreen
         // Track and fill are separate widgets.
         fuelFill = Bar("fuel", fuelSprite, new Vector2(59, -43), new Vector2(18, 4), new Color(1f, 0.6f, 0.1f), Image.FillMethod.Horizontal, 0);
         // The brew arrow is 9x28 and fills from the top as the brew progresses.
-        arrowFill = Bar("brew", arrowSprite3, new Vector2(96, -15), new Vector2(9, 28), Color.white, Image.FillMethod.Vertical, 1);
+        arrowFill = Bar("brew", arrowSprite, new Vector2(96, -15), new Vector2(9, 28), Color.white, Image.FillMethod.Vertical, 1);
         // Origin 0 makes the bubbles rise from the bottom.
         bubbles = Bar("bubbles", bubbleSprite, new Vector2(62, -13), new Vector2(12, 29), new Color(1f, 1f, 1f, .8f), Image.FillMethod.Vertical, 0);
     }
