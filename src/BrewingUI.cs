@@ -232,16 +232,16 @@ public class BrewingUI : SlotScreen
     protected override string DevContent()
     {
         Brewing.Stand s;
-        string Cc(int i)
+        string CellText(int i)
         {
             var a = Cell(s, i);
             string k = a.Item1;
             int n = a.Item2;
             return k == null ? "." : $"{k}x{n}";
         }
-        // This must run before the first Cc call, because the local function reads s.
+        // This must run before the first CellText call, because the local function reads s.
         Brewing.Stands.TryGetValue(stand, out s);
-        return $"stand={stand.Pos} b0={Cc(0)} b1={Cc(1)} b2={Cc(2)} ing={Cc(3)} fuel={Cc(4)} fuelLeft={(s != null ? s.FuelLeft : 0)} progress={(s != null ? s.Progress : 0f):F1}";
+        return $"stand={stand.Pos} b0={CellText(0)} b1={CellText(1)} b2={CellText(2)} ing={CellText(3)} fuel={CellText(4)} fuelLeft={(s != null ? s.FuelLeft : 0)} progress={(s != null ? s.Progress : 0f):F1}";
     }
 
     protected override int DevArea(string name)
