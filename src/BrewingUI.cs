@@ -119,7 +119,7 @@ public class BrewingUI : SlotScreen
         Brewing.Stands.TryGetValue(stand, out s);
         // Twenty units of FuelLeft fill the bar: 5 shows a quarter, and anything over 20 stays
         // full.
-        if (fuelFill != null) { fuelFill.fillAmount = s != null ? Mathf.Clamp01(s.FuelLeft / 20f) : 0f; }
+        if (fuelFill != null) { fuelFill.fillAmount = s != null ? Mathf.Clamp01(s.FuelLeft / (float)Brewing.BrewsPerPowder) : 0f; }
         // Half of BrewSeconds gives a half-filled arrow; an idle or missing stand shows empty.
         float p = s != null && s.Brewing ? Mathf.Clamp01(s.Progress / Brewing.BrewSeconds) : 0f;
         if (arrowFill != null) { arrowFill.fillAmount = p; }
