@@ -13,7 +13,7 @@ public static class Brewing {
     public const int Bottles = 3, Ingredient = 3, Fuel = 4, Slots = 5;
     public const int BrewsPerPowder = 20;
     public static float BrewSeconds = 20f;
-    public class Stand { public string[] Bottle = new string[3]; public string IngKey; public int IngCount, Powder; public int FuelLeft; public float Progress; public string BrewWith;
+    public class Stand { public string[] Bottle = new string[Bottles]; public string IngKey; public int IngCount, Powder; public int FuelLeft; public float Progress; public string BrewWith;
                          public bool Brewing => Progress > 0; }
     public static readonly Dictionary<BlockKey, Stand> Stands = new();
     static float syncTimer;
@@ -94,7 +94,7 @@ public static class Brewing {
             }
             s.Progress += dt;
             if (s.Progress >= BrewSeconds) {
-                for (int i = 0; i < 3; i++) { string r = Potions.BrewOf(s.Bottle[i], s.IngKey); if (r != null) s.Bottle[i] = r; }
+                for (int i = 0; i < Bottles; i++) { string r = Potions.BrewOf(s.Bottle[i], s.IngKey); if (r != null) s.Bottle[i] = r; }
                 s.IngCount--; if (s.IngCount == 0) s.IngKey = null;
                 s.Progress = 0;
                 BlockNet.ServerSound(w.WorldCenter(k), "brew", 1f, 0.6f);
@@ -107,7 +107,7 @@ public static class Brewing {
     static void Changed(BlockKey k, Stand s) {
         var b = BlockWorld.Instance != null ? BlockWorld.Instance.Get(k) : null;
         if (b != null) {
-            int mask = 0; for (int i = 0; i < 3; i++) if (s.Bottle[i] != null) mask |= 1 << i;
+            int mask = 0; for (int i = 0; i < Bottles; i++) if (s.Bottle[i] != null) mask |= 1 << i;
             if ((b.Data.State & 7) != mask) { var d = b.Data; d.State = (byte)((d.State & ~7) | mask); BlockNet.ServerBroadcastOp(Op.State(k, d)); }
         }
         Sync(k, s);

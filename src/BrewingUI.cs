@@ -10,7 +10,7 @@ public class BrewingUI : SlotScreen
 
     const int AreaStand = 11;
 
-    View[] views = new View[5];
+    View[] views = new View[Brewing.Slots];
 
     BlockKey stand;
     Image fuelFill;
@@ -134,15 +134,15 @@ public class BrewingUI : SlotScreen
     static (string, int) Cell(Brewing.Stand s, int i)
     {
         if (s == null) { return (null, 0); }
-        if (i < 3)
+        if (i < Brewing.Bottles)
         {
             return s.Bottle[i] == null ? (null, 0) : (s.Bottle[i], 1);
         }
-        if (i == 3)
+        if (i == Brewing.Ingredient)
         {
             return s.IngCount <= 0 ? (null, 0) : (s.IngKey, s.IngCount);
         }
-        if (i == 4)
+        if (i == Brewing.Fuel)
         {
             return s.Powder <= 0 ? (null, 0) : ("blaze_powder", s.Powder);
         }
@@ -151,7 +151,7 @@ public class BrewingUI : SlotScreen
 
     protected override void ClickContent(int area, int index, bool right, bool shift)
     {
-        if (area != AreaStand || index < 0 || index >= 5) { return; }
+        if (area != AreaStand || index < 0 || index >= Brewing.Slots) { return; }
         Brewing.Stand s;
         Brewing.Stands.TryGetValue(stand, out s);
         var c = Cell(s, index);
@@ -170,19 +170,19 @@ public class BrewingUI : SlotScreen
         }
         if (!Brewing.CanGo(index, cursorKey)) { return; }
         // Bottle slots and right clicks take one at a time; ingredient and fuel take the lot.
-        int want = right || index < 3 ? 1 : cursorCount;
+        int want = right || index < Brewing.Bottles ? 1 : cursorCount;
         // Left click on a different item swaps; a filled bottle slot only takes a single bottle.
         bool swap = !right && key != null && key != cursorKey;
         // A filled bottle slot only swaps with exactly one bottle on the cursor; a larger stack
         // does nothing.
-        if (index < 3 && key != null && cursorCount != 1) { return; }
+        if (index < Brewing.Bottles && key != null && cursorCount != 1) { return; }
         // The key is copied before TakeCursor so the request still names the item even if the
         // cursor empties.
         string k = cursorKey;
         TakeCursor(want);
         // Any put into an occupied bottle slot is flagged as a swap, even a right click with the
         // same potion.
-        BlockNet.RequestBrewPut(stand, index, k, want, swap || (index < 3 && key != null));
+        BlockNet.RequestBrewPut(stand, index, k, want, swap || (index < Brewing.Bottles && key != null));
     }
 
     protected override int QuickMoveIn(string key, int n)
@@ -206,7 +206,7 @@ public class BrewingUI : SlotScreen
     {
         Brewing.Stand s;
         Brewing.Stands.TryGetValue(stand, out s);
-        for (int i = 0; i < 5; i++)
+        for (int i = 0; i < Brewing.Slots; i++)
         {
             var c = Cell(s, i);
             string key = c.Item1;
@@ -222,9 +222,9 @@ public class BrewingUI : SlotScreen
         Brewing.Stands.TryGetValue(stand, out s);
         string key = Cell(s, index).Item1;
         if (key != null) { return Crafting.NameOf(key); }
-        if (index >= 3)
+        if (index >= Brewing.Ingredient)
         {
-            return index == 3 ? "Ingredient: nether wart, then sugar, blaze powder, magma cream, golden carrot, spider eye, ghast tear, rabbit's foot, phantom membrane; redstone or glowstone" : "Fuel: blaze powder";
+            return index == Brewing.Ingredient ? "Ingredient: nether wart, then sugar, blaze powder, magma cream, golden carrot, spider eye, ghast tear, rabbit's foot, phantom membrane; redstone or glowstone" : "Fuel: blaze powder";
         }
         return "Water bottles and potions";
     }
