@@ -115,7 +115,7 @@ namespace LethalMinecraft
                 o.transform.localScale = Vector3.one * size;
                 puffs.Add((o.transform, new Vector3(Random.Range(-.3f, .3f), Random.Range(.4f, .9f), Random.Range(-.3f, .3f)), size));
             }
-            Sounds.Play("pop", b.center, 0.5f, Random.Range(PuffLife, 1f));
+            Sounds.Play("pop", b.center, 0.5f, Random.Range(0.8f, 1f));
         }
 
         private void OnDestroy()
