@@ -137,7 +137,7 @@ namespace LethalMinecraft
             Redstone.MarkDirty();
             // The copper that gets scraped is the block the rod is mounted on, opposite its
             // facing.
-            ServerScrapeByLightning(key.Offset((int)Faces.Opposite(bi.Data.Facing)));
+            ServerScrapeByLightning(key.Offset(Faces.Opposite(bi.Data.Facing)));
             Redstone.Schedule(8, () => {             // the bolt passes
                 // The block is fetched again because the rod may have been broken or replaced
                 // during the 8 ticks.
