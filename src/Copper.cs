@@ -34,21 +34,21 @@ namespace LethalMinecraft
         public static void ServerScrapeByLightning(BlockKey k)
         {
             BlockWorld w = BlockWorld.Instance;
-            BlockInstance cl = w?.Get(k);
+            BlockInstance b = w?.Get(k);
             // Only a block registered in a copper line is reset. Any other block, or an empty
             // position, returns before any strand runs.
-            if (cl == null || !stageOf.TryGetValue(cl.Data.Def.Key, out var cp)) return;
+            if (b == null || !stageOf.TryGetValue(b.Data.Def.Key, out var entry)) return;
             // This resets the block to stage 0 of its own line, whatever stage it was at.
-            BlockDef bd = Blocks.Get(cp.L[0]);                                           // back to Copper
-            if (bd != null && bd != cl.Data.Def)
+            BlockDef bd = Blocks.Get(entry.L[0]);                                        // back to Copper
+            if (bd != null && bd != b.Data.Def)
             {
-                var d = cl.Data;
+                var d = b.Data;
                 d.Type = bd.Id;
                 BlockNet.ServerBroadcastOp(Op.Set(k, d));
                 LightningScrapes++;
             }
             // Electric conductivity: neighbouring blocks that are oxidised step back one stage
-            for (int n0 = Random.Range(3, 6), n1 = 0; n1 < n0; n1++)
+            for (int strands = Random.Range(3, 6), s = 0; s < strands; s++)
             {
                 BlockKey cur = k;                                            // each strand walks its own path
                 for (int n = 0, hops = Random.Range(1, 9); n < hops; n++) {
@@ -58,9 +58,9 @@ namespace LethalMinecraft
                     // gives nothing for it. If no copper is found in those tries, the strand ends.
                     for (int tries = 0; tries < 10 && next == null; tries++) {
                         BlockKey q = new(cur.Frame, cur.YOff, cur.Pos + new Vector3Int(Random.Range(-1, 2), Random.Range(-1, 2), Random.Range(-1, 2)));
-                        BlockInstance q2 = w.Get(q);
-                        if (q2 != null && stageOf.ContainsKey(q2.Data.Def.Key)) {
-                            if (Step(q2.Data.Def, -1) is BlockDef bd2) { var d = q2.Data; d.Type = bd2.Id; BlockNet.ServerBroadcastOp(Op.Set(q, d)); LightningScrapes++; }
+                        BlockInstance neighbour = w.Get(q);
+                        if (neighbour != null && stageOf.ContainsKey(neighbour.Data.Def.Key)) {
+                            if (Step(neighbour.Data.Def, -1) is BlockDef bd2) { var d = neighbour.Data; d.Type = bd2.Id; BlockNet.ServerBroadcastOp(Op.Set(q, d)); LightningScrapes++; }
                             next = q;
                         }
                     }
