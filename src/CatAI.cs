@@ -541,32 +541,32 @@ public class CatAI : PetAI
     private static void BuildModel(Transform parent)
     {
         float k = 0.0625f * BlockWorld.S * 0.8f; // MC pixels, cat-scaled
-        Material body = EntityModels.Material("LMC_Cat_tabby", "entity/cat/tabby",
+        Material mat = EntityModels.Material("LMC_Cat_tabby", "entity/cat/tabby",
             new Color(0.6f, 0.45f, 0.3f));
         // cat.json: head 5×4×5 → Unity y = 24-15 = 9
         EntityModels.Part(parent, "Head", new Vector3(0f, 9f, 9.5f), new Vector3(5, 4, 5),
-            0, 0, k, body);
+            0, 0, k, mat);
         EntityModels.Part(parent, "Nose", new Vector3(0f, 8f, 12f), new Vector3(3, 2, 2),
-            0, 24, k, body);
+            0, 24, k, mat);
         EntityModels.Part(parent, "EarL", new Vector3(1.5f, 11.5f, 8f), new Vector3(1, 1, 2),
-            6, 10, k, body);
+            6, 10, k, mat);
         EntityModels.Part(parent, "EarR", new Vector3(-1.5f, 11.5f, 8f), new Vector3(1, 1, 2),
-            0, 10, k, body);
-        var body2 = EntityModels.Part(parent, "Body", new Vector3(0f, 7f, -1f), new Vector3(4, 16, 6),
-            20, 0, k, body);
+            0, 10, k, mat);
+        var body = EntityModels.Part(parent, "Body", new Vector3(0f, 7f, -1f), new Vector3(4, 16, 6),
+            20, 0, k, mat);
         // The body is rotated 90° so its 16-pixel length runs along z.
-        body2.transform.localRotation = Quaternion.Euler(90, 0, 0);
+        body.transform.localRotation = Quaternion.Euler(90, 0, 0);
         // tail: two 1×8 segments pointing back and up, jointed at the middle
         var tail = new GameObject("Tail").transform;
         tail.SetParent(parent, false);
         tail.localPosition = new Vector3(0, 9, -8) * k;
         tail.localRotation = Quaternion.Euler(52, 0, 0);
-        EntityModels.Part(tail, "Tail1", new Vector3(0, -4, 0), new Vector3(1, 8, 1), 0, 15, k, body);
+        EntityModels.Part(tail, "Tail1", new Vector3(0, -4, 0), new Vector3(1, 8, 1), 0, 15, k, mat);
         var tail2 = new GameObject("Tail2").transform;
         tail2.SetParent(tail, false);
         tail2.localPosition = new Vector3(0, -8, 0) * k;
         tail2.localRotation = Quaternion.Euler(45, 0, 0);
-        EntityModels.Part(tail2, "Tail2", new Vector3(0, -4, 0), new Vector3(1, 8, 1), 4, 15, k, body);
+        EntityModels.Part(tail2, "Tail2", new Vector3(0, -4, 0), new Vector3(1, 8, 1), 4, 15, k, mat);
         foreach ((string n, float x, float y, float z, float len, int u, int v) in new[]
         {
             ("LegL", 1.2f, 10f - 0.1f, 5f, 10f, 40, 0),
@@ -580,7 +580,7 @@ public class CatAI : PetAI
             p.localPosition = new Vector3(x, y, z) * k;
             // Front legs sit 1 pixel back of their pivot and hind legs 2.
             EntityModels.Part(p, "Leg", new Vector3(0, -len / 2f, n.StartsWith("LegB") ? -2 : -1) - Vector3.zero,
-                new Vector3(2, len, 2), u, v, k, body);
+                new Vector3(2, len, 2), u, v, k, mat);
         }
     }
 }
