@@ -579,7 +579,7 @@ public class CatAI : PetAI
             p.SetParent(parent, false);
             p.localPosition = new Vector3(x, y, z) * k;
             // Front legs sit 1 pixel back of their pivot and hind legs 2.
-            EntityModels.Part(p, "Leg", new Vector3(0, -len / 2f, n.StartsWith("LegB") ? -2 : -1) - Vector3.zero,
+            EntityModels.Part(p, "Leg", new Vector3(0, -len / 2f, n.StartsWith("LegB") ? -2 : -1),
                 new Vector3(2, len, 2), u, v, k, mat);
         }
     }
