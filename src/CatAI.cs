@@ -30,7 +30,7 @@ public class CatAI : PetAI
     private static readonly string[] Coats =
         { "tabby", "black", "red", "siamese", "british_shorthair", "calico", "persian", "ragdoll", "white", "jellie", "all_black" };
 
-    private static readonly Dictionary<string, Material> coats = new();
+    private static readonly Dictionary<string, Material> coatMaterials = new();
 
     protected override string Sound => "cat";
     protected override bool Passive => true;
@@ -479,7 +479,7 @@ public class CatAI : PetAI
         // Each coat or coat-and-collar combination is built once and shared by every cat with that
         // key.
         string key = Tamed ? coat + "_tame" + Collar : coat;
-        if (!coats.TryGetValue(key, out Material mat))
+        if (!coatMaterials.TryGetValue(key, out Material mat))
         {
             mat = Tamed
                 ? EntityModels.Material("LMC_Cat_" + key,
@@ -487,7 +487,7 @@ public class CatAI : PetAI
                         EntityModels.DyeColor(Collar)),
                     new Color(0.6f, 0.45f, 0.3f))
                 : EntityModels.Material("LMC_Cat_" + coat, "entity/cat/" + coat, new Color(0.6f, 0.45f, 0.3f));
-            coats[key] = mat;
+            coatMaterials[key] = mat;
         }
         Transform model = transform.Find("Model");
         if (model != null)
