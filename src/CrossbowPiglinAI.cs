@@ -123,11 +123,11 @@ public class CrossbowPiglinAI : PiglinAI
             seeTicks += s ? 1 : -1;
             // Same test as the approach branch in DoAIInterval: charging starts only in range,
             // after 5 seen ticks, with no delay pending.
-            bool flee = (Vector3.Distance(transform.position, targetPlayer.transform.position) > PillagerAI.AttackRadius || seeTicks < 5) && attackDelay == 0;
+            bool closingIn = (Vector3.Distance(transform.position, targetPlayer.transform.position) > PillagerAI.AttackRadius || seeTicks < 5) && attackDelay == 0;
             switch (bow)
             {
                 case Bow.Uncharged:
-                    if (flee) break;
+                    if (closingIn) break;
                     bow = Bow.Charging; chargeTicks = 0;
                     SetPose(1);
                     break;
