@@ -10,14 +10,14 @@ public class BrewingUI : SlotScreen
 
     const int AreaStand = 11;
 
-    View[] views = new View[5];
+    View[] views = new View[Brewing.Slots];
 
     BlockKey stand;
     Image fuelFill;
     Image arrowFill;
     Image bubbles;
     static Sprite fuelSprite;
-    static Sprite arrowSprite3;
+    static Sprite arrowSprite;
     static Sprite bubbleSprite;
 
     protected override void Awake()
@@ -74,7 +74,7 @@ public class BrewingUI : SlotScreen
     {
         // The sprites are shared statics; one that failed to load is retried on the next layout.
         if (fuelSprite == null) { fuelSprite = McSprite("gui/sprites/container/brewing_stand/fuel_length"); }
-        if (arrowSprite3 == null) { arrowSprite3 = McSprite("gui/sprites/container/brewing_stand/brew_progress"); }
+        if (arrowSprite == null) { arrowSprite = McSprite("gui/sprites/container/brewing_stand/brew_progress"); }
         if (bubbleSprite == null) { bubbleSprite = McSprite("gui/sprites/container/brewing_stand/bubbles"); }
         views[0] = MakeSlot(panel, new Vector2(55, -50), AreaStand, 0, false);
         views[1] = MakeSlot(panel, new Vector2(78, -57), AreaStand, 1, false);
@@ -85,7 +85,7 @@ public class BrewingUI : SlotScreen
         // Track and fill are separate widgets.
         fuelFill = Bar("fuel", fuelSprite, new Vector2(59, -43), new Vector2(18, 4), new Color(1f, 0.6f, 0.1f), Image.FillMethod.Horizontal, 0);
         // The brew arrow is 9x28 and fills from the top as the brew progresses.
-        arrowFill = Bar("brew", arrowSprite3, new Vector2(96, -15), new Vector2(9, 28), Color.white, Image.FillMethod.Vertical, 1);
+        arrowFill = Bar("brew", arrowSprite, new Vector2(96, -15), new Vector2(9, 28), Color.white, Image.FillMethod.Vertical, 1);
         // Origin 0 makes the bubbles rise from the bottom.
         bubbles = Bar("bubbles", bubbleSprite, new Vector2(62, -13), new Vector2(12, 29), new Color(1f, 1f, 1f, .8f), Image.FillMethod.Vertical, 0);
     }
@@ -119,7 +119,7 @@ public class BrewingUI : SlotScreen
         Brewing.Stands.TryGetValue(stand, out s);
         // Twenty units of FuelLeft fill the bar: 5 shows a quarter, and anything over 20 stays
         // full.
-        if (fuelFill != null) { fuelFill.fillAmount = s != null ? Mathf.Clamp01(s.FuelLeft / 20f) : 0f; }
+        if (fuelFill != null) { fuelFill.fillAmount = s != null ? Mathf.Clamp01(s.FuelLeft / (float)Brewing.BrewsPerPowder) : 0f; }
         // Half of BrewSeconds gives a half-filled arrow; an idle or missing stand shows empty.
         float p = s != null && s.Brewing ? Mathf.Clamp01(s.Progress / Brewing.BrewSeconds) : 0f;
         if (arrowFill != null) { arrowFill.fillAmount = p; }
@@ -134,15 +134,15 @@ public class BrewingUI : SlotScreen
     static (string, int) Cell(Brewing.Stand s, int i)
     {
         if (s == null) { return (null, 0); }
-        if (i < 3)
+        if (i < Brewing.Bottles)
         {
             return s.Bottle[i] == null ? (null, 0) : (s.Bottle[i], 1);
         }
-        if (i == 3)
+        if (i == Brewing.Ingredient)
         {
             return s.IngCount <= 0 ? (null, 0) : (s.IngKey, s.IngCount);
         }
-        if (i == 4)
+        if (i == Brewing.Fuel)
         {
             return s.Powder <= 0 ? (null, 0) : ("blaze_powder", s.Powder);
         }
@@ -151,7 +151,7 @@ public class BrewingUI : SlotScreen
 
     protected override void ClickContent(int area, int index, bool right, bool shift)
     {
-        if (area != AreaStand || index < 0 || index >= 5) { return; }
+        if (area != AreaStand || index < 0 || index >= Brewing.Slots) { return; }
         Brewing.Stand s;
         Brewing.Stands.TryGetValue(stand, out s);
         var c = Cell(s, index);
@@ -170,19 +170,19 @@ public class BrewingUI : SlotScreen
         }
         if (!Brewing.CanGo(index, cursorKey)) { return; }
         // Bottle slots and right clicks take one at a time; ingredient and fuel take the lot.
-        int want = right || index < 3 ? 1 : cursorCount;
+        int want = right || index < Brewing.Bottles ? 1 : cursorCount;
         // Left click on a different item swaps; a filled bottle slot only takes a single bottle.
         bool swap = !right && key != null && key != cursorKey;
         // A filled bottle slot only swaps with exactly one bottle on the cursor; a larger stack
         // does nothing.
-        if (index < 3 && key != null && cursorCount != 1) { return; }
+        if (index < Brewing.Bottles && key != null && cursorCount != 1) { return; }
         // The key is copied before TakeCursor so the request still names the item even if the
         // cursor empties.
         string k = cursorKey;
         TakeCursor(want);
         // Any put into an occupied bottle slot is flagged as a swap, even a right click with the
         // same potion.
-        BlockNet.RequestBrewPut(stand, index, k, want, swap || (index < 3 && key != null));
+        BlockNet.RequestBrewPut(stand, index, k, want, swap || (index < Brewing.Bottles && key != null));
     }
 
     protected override int QuickMoveIn(string key, int n)
@@ -206,7 +206,7 @@ public class BrewingUI : SlotScreen
     {
         Brewing.Stand s;
         Brewing.Stands.TryGetValue(stand, out s);
-        for (int i = 0; i < 5; i++)
+        for (int i = 0; i < Brewing.Slots; i++)
         {
             var c = Cell(s, i);
             string key = c.Item1;
@@ -222,9 +222,9 @@ public class BrewingUI : SlotScreen
         Brewing.Stands.TryGetValue(stand, out s);
         string key = Cell(s, index).Item1;
         if (key != null) { return Crafting.NameOf(key); }
-        if (index >= 3)
+        if (index >= Brewing.Ingredient)
         {
-            return index == 3 ? "Ingredient: nether wart, then sugar, blaze powder, magma cream, golden carrot, spider eye, ghast tear, rabbit's foot, phantom membrane; redstone or glowstone" : "Fuel: blaze powder";
+            return index == Brewing.Ingredient ? "Ingredient: nether wart, then sugar, blaze powder, magma cream, golden carrot, spider eye, ghast tear, rabbit's foot, phantom membrane; redstone or glowstone" : "Fuel: blaze powder";
         }
         return "Water bottles and potions";
     }
@@ -232,16 +232,16 @@ public class BrewingUI : SlotScreen
     protected override string DevContent()
     {
         Brewing.Stand s;
-        string Cc(int i)
+        string CellText(int i)
         {
             var a = Cell(s, i);
             string k = a.Item1;
             int n = a.Item2;
             return k == null ? "." : $"{k}x{n}";
         }
-        // This must run before the first Cc call, because the local function reads s.
+        // This must run before the first CellText call, because the local function reads s.
         Brewing.Stands.TryGetValue(stand, out s);
-        return $"stand={stand.Pos} b0={Cc(0)} b1={Cc(1)} b2={Cc(2)} ing={Cc(3)} fuel={Cc(4)} fuelLeft={(s != null ? s.FuelLeft : 0)} progress={(s != null ? s.Progress : 0f):F1}";
+        return $"stand={stand.Pos} b0={CellText(0)} b1={CellText(1)} b2={CellText(2)} ing={CellText(3)} fuel={CellText(4)} fuelLeft={(s != null ? s.FuelLeft : 0)} progress={(s != null ? s.Progress : 0f):F1}";
     }
 
     protected override int DevArea(string name)

@@ -123,11 +123,11 @@ public class CrossbowPiglinAI : PiglinAI
             seeTicks += s ? 1 : -1;
             // Same test as the approach branch in DoAIInterval: charging starts only in range,
             // after 5 seen ticks, with no delay pending.
-            bool flee = (Vector3.Distance(transform.position, targetPlayer.transform.position) > PillagerAI.AttackRadius || seeTicks < 5) && attackDelay == 0;
+            bool closingIn = (Vector3.Distance(transform.position, targetPlayer.transform.position) > PillagerAI.AttackRadius || seeTicks < 5) && attackDelay == 0;
             switch (bow)
             {
                 case Bow.Uncharged:
-                    if (flee) break;
+                    if (closingIn) break;
                     bow = Bow.Charging; chargeTicks = 0;
                     SetPose(1);
                     break;
@@ -162,7 +162,7 @@ public class CrossbowPiglinAI : PiglinAI
         var v = Arrow.Aim(from, to);
         var dir = (v.normalized + new Vector3(
             UnityEngine.Random.Range(-1f, 1f), UnityEngine.Random.Range(-1f, 1f),
-            UnityEngine.Random.Range(-1f, 1f)) * 0.0172275f * 6f).normalized;
+            UnityEngine.Random.Range(-1f, 1f)) * LethalMinecraft.Bow.Spread * 6f).normalized;
         BlockNet.ServerArrow(from, dir * v.magnitude, NoLeash, 0, Arrow.Flags(0, true, true));
         BlockNet.ServerSound(from, "crossbow.shoot", 1f, 1f);
         Shots++;
