@@ -27,16 +27,16 @@ public static class Pots
         var cx = Chests.Ensure(k);
         var held = player.currentlyHeldObjectServer as StackItem;
         // An empty hand or an empty stack gives no key, which goes straight to the fail sound.
-        string kkey = held != null && held.Count > 0 ? Crafting.KeyOf(held) : null;
+        string heldKey = held != null && held.Count > 0 ? Crafting.KeyOf(held) : null;
 
         // One item is put into slot 0 per use. The held stack is spent only when the second value
         // of the result is 0. Any other result leaves the hand unchanged.
-        if (kkey != null && Chests.PutInto(cx, 0, kkey, 1, false).Item2 == 0)
+        if (heldKey != null && Chests.PutInto(cx, 0, heldKey, 1, false).Item2 == 0)
         {
             held.ServerUseUp(player, 1);
             BlockNet.ServerChest(k, cx);
             // 0.7-1.2x pitch keyed to fill ratio (fuller -> higher pitch)
-            float fill = (float)cx.Count[0] / Mathf.Max(1, Inventory.MaxStackOf(kkey));
+            float fill = (float)cx.Count[0] / Mathf.Max(1, Inventory.MaxStackOf(heldKey));
             BlockNet.ServerSound(at, "pot.insert", 1f, 0.7f + 0.5f * fill);
             Redstone.MarkDirty();
             Inserted++;
