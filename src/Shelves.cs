@@ -95,11 +95,11 @@ namespace LethalMinecraft
             // (1,0,0).
             Vector3Int along = new Vector3Int(f.z, 0, -f.x);           // sideways along the shelf's face
             // Walk up to two matching shelves along +along to find where the row starts.
-            var west = k; for (int i = 0; i < 2 && Same(new BlockKey(k.Frame, k.YOff, west.Pos + along)); i++) west = new BlockKey(k.Frame, k.YOff, west.Pos + along);
+            var start = k; for (int i = 0; i < 2 && Same(new BlockKey(k.Frame, k.YOff, start.Pos + along)); i++) start = new BlockKey(k.Frame, k.YOff, start.Pos + along);
             var row = new List<BlockKey>();
             // Collect up to three shelves back along -along. The used shelf is at most two steps
             // from the start, so it is always in the row.
-            for (var q = west; row.Count < 3 && Same(q); q = new BlockKey(k.Frame, k.YOff, q.Pos - along)) row.Add(q);
+            for (var q = start; row.Count < 3 && Same(q); q = new BlockKey(k.Frame, k.YOff, q.Pos - along)) row.Add(q);
             return row;
         }
 
@@ -141,10 +141,10 @@ namespace LethalMinecraft
                 if (key == shownKey[s]) continue;
                 shownKey[s] = key;
                 if (shown[s] != null) Destroy(shown[s]);
-                if (key != null) BuildFoot(s, key);
+                if (key != null) BuildItem(s, key);
             }
         }
-        void BuildFoot(int s, string key)
+        void BuildItem(int s, string key)
         {
             // The item model takes the shelf's own layer.
             var holder = new GameObject("LMC_ShelfItem" + s) { layer = gameObject.layer };
