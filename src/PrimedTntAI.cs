@@ -49,15 +49,15 @@ public class PrimedTntAI : MinecraftMobAI
         BlockNet.ServerBroadcastOp(Op.Remove(k, false));
         MobSpawns.DevSpawnUntil = Time.time + 1f;
         var o = RoundManager.Instance.SpawnEnemyGameObject(c, 0f, -1, Type);
-        if (!o.TryGet(out var no) || no.GetComponent<PrimedTntAI>() is not { } sm) return false;
+        if (!o.TryGet(out var no) || no.GetComponent<PrimedTntAI>() is not { } tnt) return false;
         float a = Random.value * Mathf.PI * 2f;
         // Velocity is in blocks per tick: 0.2 up and 0.02 outward on a random heading.
-        sm.Vel = new Vector3(-Mathf.Sin(a) * 0.02f, 0.2f, -Mathf.Cos(a) * 0.02f); // pops up and out
-        sm.Fuse = fuse;
-        sm.Frame = k.Frame;
+        tnt.Vel = new Vector3(-Mathf.Sin(a) * 0.02f, 0.2f, -Mathf.Cos(a) * 0.02f); // pops up and out
+        tnt.Fuse = fuse;
+        tnt.Frame = k.Frame;
         // Clients get the fuse clamped into a byte. A fuse above 255 shows as 255 there while the
         // host counts the real value.
-        BlockNet.ServerMobState(sm.NetworkObjectId, StLit, (byte)Mathf.Clamp(fuse, 0, 255));
+        BlockNet.ServerMobState(tnt.NetworkObjectId, StLit, (byte)Mathf.Clamp(fuse, 0, 255));
         BlockNet.ServerSound(c, "fuse", 1f, 1f);
         ServerLogic.Noise(c, 12f, 0.6f);
         Spawned++;
@@ -165,14 +165,14 @@ public class PrimedTntAI : MinecraftMobAI
         if (RoundManager.Instance == null) return;
         foreach (var e in RoundManager.Instance.SpawnedEnemies)
         {
-            if (e is not PrimedTntAI sm || sm.isEnemyDead || sm.done) continue;
-            var delta = sm.transform.position + Vector3.up * 0.5f * BlockWorld.S - at;
+            if (e is not PrimedTntAI tnt || tnt.isEnemyDead || tnt.done) continue;
+            var delta = tnt.transform.position + Vector3.up * 0.5f * BlockWorld.S - at;
             float dist = delta.magnitude / BlockWorld.S;
             // Skips TNT sitting on the blast point, where the direction is undefined. For example,
             // power 4 at 2 blocks adds 0.75 blocks per tick.
             if (dist > power * 2f || dist < 0.01f) continue;
             float scale = 1f - dist / (power * 2f);
-            sm.Vel += delta.normalized * scale;
+            tnt.Vel += delta.normalized * scale;
             Flung++;
         }
     }
