@@ -192,11 +192,11 @@ namespace LethalMinecraft
 
             // True when the horse was in the air before this move, including a jump started this
             // frame. It gates the landing sound.
-            bool wasGrounded = !grounded;
+            bool wasAirborne = !grounded;
             body.Move(vel * S * 20f * Time.deltaTime); // 0.5 per tick is 10 blocks/s
             if (!body.isGrounded)
                 LastJumpTop = Mathf.Max(LastJumpTop, h.transform.position.y - jumpFrom);
-            else if (wasGrounded && vel.y < -0.2f)
+            else if (wasAirborne && vel.y < -0.2f)
                 Sounds.Play("horse.land", h.transform.position, 0.4f, 1f, 16f);
             // Cancels upward speed on hitting a ceiling so the horse does not hang there.
             if ((body.collisionFlags & CollisionFlags.Above) != 0 && vel.y > 0f)
