@@ -388,14 +388,14 @@ public class Potions : MonoBehaviour
             hidden.Remove(h.Key);
         }
 
-        bool since = Level(Effect.Invisibility) > 0;
+        bool invisible = Level(Effect.Invisibility) > 0;
         uint swirl = SwirlColor(Active().Select(a => (a.effect, a.level)));
         // Only when the local view changes, and again after a while so a
         // late arrival still picks it up
-        if (since != toldInvisible || swirl != toldSwirl || ((since || swirl != 0) && Time.time > toldAt + 5f))
+        if (invisible != toldInvisible || swirl != toldSwirl || ((invisible || swirl != 0) && Time.time > toldAt + 5f))
         {
-            toldInvisible = since; toldSwirl = swirl; toldAt = Time.time;
-            BlockNet.RequestShown(since, swirl);
+            toldInvisible = invisible; toldSwirl = swirl; toldAt = Time.time;
+            BlockNet.RequestShown(invisible, swirl);
         }
         Swirls.Ensure();
         float target = 1f + 0.2f * Level(Effect.Swiftness);
