@@ -148,11 +148,11 @@ namespace LethalMinecraft
 
             // Starts from whatever the chosen side already says.
             var existing = Signs.Of(key);
-            var prompt = existing == null ? null : (front ? existing.Front : existing.Back);
+            var sideLines = existing == null ? null : (front ? existing.Front : existing.Back);
             for (int i = 0; i < 4; i++)
             {
                 // This expects the stored side to have at least four entries.
-                lines[i].text = prompt != null ? prompt[i] : "";
+                lines[i].text = sideLines != null ? sideLines[i] : "";
             }
 
             canvas.gameObject.SetActive(true);
@@ -304,8 +304,8 @@ namespace LethalMinecraft
             drawn = state;
 
             McGui.Clear(text);
-            var wood = Signs.Of(key);
-            var col = Signs.TextColor(wood == null ? (byte)0 : (front ? wood.FrontColor : wood.BackColor));
+            var sign = Signs.Of(key);
+            var col = Signs.TextColor(sign == null ? (byte)0 : (front ? sign.FrontColor : sign.BackColor));
             float hw = McGui.Width / 2f;
             float top = hanging ? 125 : 90;
             float glyphScale = hanging ? 1f : 0.9765628f;
