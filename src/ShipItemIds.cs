@@ -89,8 +89,8 @@ public static class ShipItemIds
     {
         try
         {
-            var old = List;
-            if (old == null)
+            var current = List;
+            if (current == null)
             {
                 return;
             }
@@ -107,7 +107,7 @@ public static class ShipItemIds
             var ids = ES3.Load<int[]>(IdsKey, file);
             // Ids with no item in the list get an empty name, which Remap skips, so that slot
             // keeps its saved id.
-            ES3.Save(NamesKey, ids.Select(i => i >= 0 && i < old.Count && old[i] != null ? old[i].name : "").ToArray(), file);
+            ES3.Save(NamesKey, ids.Select(i => i >= 0 && i < current.Count && current[i] != null ? current[i].name : "").ToArray(), file);
         }
         catch (System.Exception e)
         {
@@ -127,9 +127,9 @@ public static class ShipItemIds
         // Any failure is logged and the file keeps its saved ids.
         try
         {
-            var old = List;
+            var current = List;
             var gm = GameNetworkManager.Instance;
-            if (old == null || gm == null)
+            if (current == null || gm == null)
             {
                 return;
             }
@@ -143,14 +143,14 @@ public static class ShipItemIds
             // Layout(true) is the current list without the items added after 1.53.0; Layout(false)
             // also drops the New153 items. Null entries are kept so they still take up a slot and
             // later indices line up.
-            List<Item> Layout(bool v1530) => old.Where(x => x == null || (!NewAfter1530.Contains(x.name) && (v1530 || !New153.Contains(x.name)))).ToList();
+            List<Item> Layout(bool v1530) => current.Where(x => x == null || (!NewAfter1530.Contains(x.name) && (v1530 || !New153.Contains(x.name)))).ToList();
             var index = new Dictionary<string, int>();
-            for (var i = 0; i < old.Count; i++)
+            for (var i = 0; i < current.Count; i++)
             {
                 // With duplicate names, the first index wins.
-                if (old[i] != null && !index.ContainsKey(old[i].name))
+                if (current[i] != null && !index.ContainsKey(current[i].name))
                 {
-                    index[old[i].name] = i;
+                    index[current[i].name] = i;
                 }
             }
             // Works on a copy so ids keeps the saved values for counting changes. Slots that find
@@ -208,16 +208,16 @@ public static class ShipItemIds
             }
             // The presence of this key makes the 1.53.0 layout the first guess; without it, 1.52
             // is.
-            var oldNew = ES3.KeyExists("LMC_EnchSets_v1", file);
-            var a = Layout(oldNew);
-            var b = Layout(!oldNew);
+            var guess1530 = ES3.KeyExists("LMC_EnchSets_v1", file);
+            var a = Layout(guess1530);
+            var b = Layout(!guess1530);
             var fa = Fits(a);
             var fb = Fits(b);
             // The layout the save's key points to is kept unless it fails Fits and the other
             // layout passes; when both pass or both fail, the key decides. E.g. key absent, 1.52
-            // fails and 1.53.0 fits, so saved becomes true.
-            var saved = fa || !fb ? oldNew : !oldNew;
-            var assumed = saved == oldNew ? a : b;
+            // fails and 1.53.0 fits, so use1530 becomes true.
+            var use1530 = fa || !fb ? guess1530 : !guess1530;
+            var assumed = use1530 == guess1530 ? a : b;
             for (var i = 0; i < ids.Length; i++)
             {
                 // Example: saved id 5 names an item in the assumed layout that now sits at 8, so
@@ -227,7 +227,7 @@ public static class ShipItemIds
                     fixedIds[i] = at;
                 }
             }
-            LastLoad = (saved ? "1.53.0's list" : "1.52's list") + $" (fits: {(oldNew ? "1.53.0" : "1.52")} {fa}, the other {fb})";
+            LastLoad = (use1530 ? "1.53.0's list" : "1.52's list") + $" (fits: {(guess1530 ? "1.53.0" : "1.52")} {fa}, the other {fb})";
             }
             var changed = 0;
             for (var i = 0; i < ids.Length; i++)
