@@ -75,7 +75,7 @@ namespace LethalMinecraft
             int w = Signs.MaxWidth(def) + 6;
             int lineH = hanging ? 9 : 10;
             // There are four rows of lines, giving 36 pixels for hanging signs and 40 otherwise.
-            int h = lineH * 4;
+            int h = lineH * Signs.Lines;
 
             // On a non-hanging wall sign both quads sit on the positive z side, the back one
             // 0.0934 further out. On the other signs, front and back mirror each other across z=0.
@@ -131,7 +131,7 @@ namespace LethalMinecraft
             var pixels = new Color32[w * h];
             var col = Signs.TextColor(color);
             // This loop expects lines to have at least four entries.
-            for (int l = 0; l < 4; l++)
+            for (int l = 0; l < Signs.Lines; l++)
             {
                 string line = lines[l] ?? "";
                 if (line.Length == 0)

@@ -16,7 +16,7 @@ namespace LethalMinecraft
 
         Canvas canvas;
         RectTransform root, view, text;
-        readonly TMPro.TMP_InputField[] lines = new TMPro.TMP_InputField[4];
+        readonly TMPro.TMP_InputField[] lines = new TMPro.TMP_InputField[Signs.Lines];
         BlockKey key;
         bool   front, hanging;
         int    line = -1, shownW, shownH;
@@ -49,7 +49,7 @@ namespace LethalMinecraft
 
             // Copies of the chat field act as hidden input fields, one per
             // line. The text itself is drawn separately in Draw.
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Signs.Lines; i++)
             {
                 var it = Object.Instantiate(HUDManager.Instance.chatTextField.gameObject, root)
                                 .GetComponent<TMPro.TMP_InputField>();
@@ -149,7 +149,7 @@ namespace LethalMinecraft
             // Starts from whatever the chosen side already says.
             var existing = Signs.Of(key);
             var sideLines = existing == null ? null : (front ? existing.Front : existing.Back);
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Signs.Lines; i++)
             {
                 // This expects the stored side to have at least four entries.
                 lines[i].text = sideLines != null ? sideLines[i] : "";
@@ -312,8 +312,8 @@ namespace LethalMinecraft
             int cell = hanging ? 9 : 10;
             // This is half the four-line block, 20 for cell 10. Lines sit at -20, -10, 0 and 10
             // from top, so the block is centred there.
-            int firstY = 4 * cell / 2;
-            for (int i = 0; i < 4; i++)
+            int firstY = Signs.Lines * cell / 2;
+            for (int i = 0; i < Signs.Lines; i++)
             {
                 string l = lines[i].text;
                 float x0 = -Mathf.Floor(McFont.Width(l) / 2f);
@@ -346,7 +346,7 @@ namespace LethalMinecraft
             {
                 return;
             }
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Signs.Lines; i++)
             {
                 // Missing entries become empty lines, and the result is always saved.
                 Instance.lines[i].text = i < text.Length ? text[i] : "";
