@@ -155,17 +155,17 @@ namespace LethalMinecraft
             if (p.currentItemSlot == target || p.timeSinceSwitchingSlots < 0.05f) return;
             int n = p.ItemSlots.Length;
             // Slot 50 is treated as the start point for the math; a real first step follows below.
-            int cur = p.currentItemSlot == 50 ? 0 : p.currentItemSlot;
+            int cur = p.currentItemSlot == SlotSync.BeltSlot ? 0 : p.currentItemSlot;
             // Takes the shorter way round: for 4 slots going from 0 to 3, down=3 and up=1, so it
             // moves one step left.
             int down = ((target - cur) % n + n) % n;
             int up = n - down;
             bool right = down <= up;
             int steps = right ? down : up;
-            if (p.currentItemSlot == 50) steps = 0;
+            if (p.currentItemSlot == SlotSync.BeltSlot) steps = 0;
             ShipBuildModeManager.Instance?.CancelBuildMode(true);
             p.playerBodyAnimator.SetBool("GrabValidated", false);
-            if (p.currentItemSlot == 50)
+            if (p.currentItemSlot == SlotSync.BeltSlot)
             {
                 // From slot 50 it first steps into a normal slot, then works out the route again
                 // from there.

@@ -20,7 +20,7 @@ namespace LethalMinecraft
         /// A currentItemSlot of this value means the hand shows ItemOnlySlot, not an ItemSlots
         /// entry; any other value outside the array's range selects nothing.
         /// </summary>
-        const int BeltSlot = 50;
+        internal const int BeltSlot = 50;
 
         static bool inGrab;
 
