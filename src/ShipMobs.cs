@@ -163,13 +163,13 @@ public static class ShipMobs
                 // Position and yaw are stored relative to the ship anchor, so they come back
                 // correct wherever the ship sits when loading.
                 var local = anchor.InverseTransformPoint(e.transform.position);
-                float ySeen = (Quaternion.Inverse(anchor.rotation) * e.transform.rotation).eulerAngles.y;
+                float yaw = (Quaternion.Inverse(anchor.rotation) * e.transform.rotation).eulerAngles.y;
                 // Field order here must match Load exactly: type, outside flag, x, y, z, yaw,
                 // look, name, state, stash flag, stash.
                 w.Write(e.enemyType.enemyName);
                 w.Write(e.enemyType.isOutsideEnemy);
                 w.Write(local.x); w.Write(local.y); w.Write(local.z);
-                w.Write(ySeen);
+                w.Write(yaw);
                 // Zero means no look, and Load skips SetLook for it.
                 w.Write(mc != null ? mc.LookId : 0UL);
                 w.Write(NameOf(e) ?? "");
