@@ -35,15 +35,15 @@ namespace LethalMinecraft
         {
             switch (shape)
             {
-                case 1: return new[] { (E, 0), (W, 0) };
-                case 2: return new[] { (E, 1), (W, 0) };
-                case 3: return new[] { (W, 1), (E, 0) };
-                case 4: return new[] { (N, 1), (S, 0) };
-                case 5: return new[] { (S, 1), (N, 0) };
-                case 6: return new[] { (S, 0), (E, 0) };
-                case 7: return new[] { (S, 0), (W, 0) };
-                case 8: return new[] { (N, 0), (W, 0) };
-                case 9: return new[] { (N, 0), (E, 0) };
+                case EW: return new[] { (E, 0), (W, 0) };
+                case AscE: return new[] { (E, 1), (W, 0) };
+                case AscW: return new[] { (W, 1), (E, 0) };
+                case AscN: return new[] { (N, 1), (S, 0) };
+                case AscS: return new[] { (S, 1), (N, 0) };
+                case SE: return new[] { (S, 0), (E, 0) };
+                case SW: return new[] { (S, 0), (W, 0) };
+                case NW: return new[] { (N, 0), (W, 0) };
+                case NE: return new[] { (N, 0), (E, 0) };
                 // NS and any unknown shape run north-south. An exit with climb 1 leads one block
                 // up.
                 default: return new[] { (N, 0), (S, 0) };
