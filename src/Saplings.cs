@@ -57,7 +57,7 @@ public static class Saplings
             // advanced after the loop, so growth does not change the world while w.Blocks is being
             // enumerated. At 50 ticks a second, dt = 0.02 gives a 0.02/240 chance per tick, about
             // 240 s per stage and about 480 s from planting to tree.
-            if (!IsSapling(d.Def) || (d.State & 2) != 0) continue; // not growth-enabled
+            if (!IsSapling(d.Def) || (d.State & Hanging) != 0) continue; // not growth-enabled
             if (UnityEngine.Random.value < dt / StageSeconds) growing.Add(kv.Key);
         }
         foreach (var k in growing) Advance(k);
@@ -71,14 +71,14 @@ public static class Saplings
             var b = w.Get(p);
             // Leaf state bit 1 marks natural leaves. Only leaves a tree grew carry it, so
             // player-placed leaves never decay.
-            if (b == null || !IsLeaves(b.Data.Def) || (b.Data.State & 1) == 0) continue; // already changed/player-placed
+            if (b == null || !IsLeaves(b.Data.Def) || (b.Data.State & Natural) == 0) continue; // already changed/player-placed
             if (NearLog(p)) continue; // a log reconnected → keep
             var opsD = new List<Op> { Op.Remove(p, true) };
             var below = p.Offset(0);
             var bI = w.Get(below);
             // A non-growing sapling hanging under decaying leaves loses its support and drops as
             // an item in the same broadcast.
-            if (bI != null && IsSapling(bI.Data.Def) && (bI.Data.State & 2) != 0)
+            if (bI != null && IsSapling(bI.Data.Def) && (bI.Data.State & Hanging) != 0)
                 ServerLogic.PopOff(below, bI.Data, opsD, dropItem: true);
             BlockNet.ServerBroadcastOps(opsD);
             // With no breaker the shears branch never applies, so decayed leaves only roll the
@@ -107,7 +107,7 @@ public static class Saplings
     public static bool ServerBoneMeal(BlockKey k)
     {
         var inst = W?.Get(k);
-        if (inst == null || !IsSapling(inst.Data.Def) || (inst.Data.State & 2) != 0) return false;
+        if (inst == null || !IsSapling(inst.Data.Def) || (inst.Data.State & Hanging) != 0) return false;
         BlockNet.ServerSound(W.WorldCenter(k), "bonemeal", 1f, 0.8f);
         // Returns true even when the 45% roll fails.
         if (UnityEngine.Random.value < 0.45f) Advance(k);
@@ -176,12 +176,12 @@ public static class Saplings
                 case TreeGen.Part.LogX: data = new BlockData(pal.Log.Id, 5, 0); break;
                 case TreeGen.Part.LogZ: data = new BlockData(pal.Log.Id, 2, 0); break;
                 // Leaves are created with state 1 so they count as natural and can decay.
-                case TreeGen.Part.Leaves: data = new BlockData(pal.Leaves.Id, 1, 1); break;
+                case TreeGen.Part.Leaves: data = new BlockData(pal.Leaves.Id, 1, Natural); break;
                 case TreeGen.Part.Roots: data = new BlockData(Blocks.MangroveRoots.Id, 1, 0); break;
                 case TreeGen.Part.MuddyRoots: data = new BlockData(Blocks.MuddyMangroveRoots.Id, 1, 0); break;
                 case TreeGen.Part.Vine: data = new BlockData(Blocks.Vine.Id, pl.Facing, 0); break;
                 // Any other part becomes a mangrove sapling with state 2, which never grows.
-                default: data = new BlockData(Blocks.Mangrove.Sapling.Id, 1, 2); break;
+                default: data = new BlockData(Blocks.Mangrove.Sapling.Id, 1, Hanging); break;
             }
             ops.Add(Op.Set(k2, data));
         }
@@ -214,7 +214,7 @@ public static class Saplings
         {
             var p = new BlockKey(k.Frame, k.YOff, k.Pos + new Vector3Int(dx, dy, dz));
             var b = w.Get(p);
-            if (b != null && IsLeaves(b.Data.Def) && (b.Data.State & 1) != 0 && !queued.Contains(p) && !NearLog(p))
+            if (b != null && IsLeaves(b.Data.Def) && (b.Data.State & Natural) != 0 && !queued.Contains(p) && !NearLog(p))
             { decayQueue.Add((p, Time.time + UnityEngine.Random.Range(0.5f, 8f))); queued.Add(p); }
         }
     }
