@@ -316,7 +316,7 @@ namespace LethalMinecraft
             bool forward = Plugin.MinecraftScroll != null && Plugin.MinecraftScroll.Value ? scroll < 0f : scroll > 0f;
             // The raw wheel delta is 120 per notch, so 240 gives 2 slots. It is clamped to 1..9 so
             // small deltas still move one slot.
-            int clicks = Mathf.Clamp(Mathf.RoundToInt(Mathf.Abs(Mouse.current != null ? (float)Mouse.current.scroll.y.ReadValue() : 0f) / 120f), 1, 9);
+            int clicks = Mathf.Clamp(Mathf.RoundToInt(Mathf.Abs(Mouse.current != null ? Mouse.current.scroll.y.ReadValue() : 0f) / 120f), 1, 9);
             int size = p.ItemSlots.Length;
             for (int i = 0; i < clicks; i++)
             {

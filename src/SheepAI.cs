@@ -108,7 +108,7 @@ namespace LethalMinecraft
                 // No wool renderers were found, so there is nothing to tint.
                 if (jebMat == null) return;
             }
-            jebMat.SetColor("_BaseColor", (Color)Color32.Lerp(Tint(phase % 16), Tint((phase + 1) % 16), f));
+            jebMat.SetColor("_BaseColor", Color32.Lerp(Tint(phase % 16), Tint((phase + 1) % 16), f));
         }
 
         /// <summary>

@@ -90,7 +90,7 @@ namespace LethalMinecraft
             var first = w.Get(k);
             // Row members must be powered shelves facing the same way as the one used.
             bool Same(BlockKey q) { var o = w.Get(q); return o != null && o.Data.Def != null && Is(o.Data.Def) && o.Data.Facing == first.Data.Facing && (o.Data.State & Powered) != 0; }
-            var f = Faces.Dir[(int)first.Data.Facing];
+            var f = Faces.Dir[first.Data.Facing];
             // The facing turned a quarter around the vertical: a facing of (0,0,1) gives along =
             // (1,0,0).
             Vector3Int along = new Vector3Int(f.z, 0, -f.x);           // sideways along the shelf's face
