@@ -192,11 +192,11 @@ namespace LethalMinecraft
 
             // True when the horse was in the air before this move, including a jump started this
             // frame. It gates the landing sound.
-            bool wasGrounded = !grounded;
+            bool wasAirborne = !grounded;
             body.Move(vel * S * 20f * Time.deltaTime); // 0.5 per tick is 10 blocks/s
             if (!body.isGrounded)
                 LastJumpTop = Mathf.Max(LastJumpTop, h.transform.position.y - jumpFrom);
-            else if (wasGrounded && vel.y < -0.2f)
+            else if (wasAirborne && vel.y < -0.2f)
                 Sounds.Play("horse.land", h.transform.position, 0.4f, 1f, 16f);
             // Cancels upward speed on hitting a ceiling so the horse does not hang there.
             if ((body.collisionFlags & CollisionFlags.Above) != 0 && vel.y > 0f)
@@ -316,7 +316,7 @@ namespace LethalMinecraft
             bool forward = Plugin.MinecraftScroll != null && Plugin.MinecraftScroll.Value ? scroll < 0f : scroll > 0f;
             // The raw wheel delta is 120 per notch, so 240 gives 2 slots. It is clamped to 1..9 so
             // small deltas still move one slot.
-            int clicks = Mathf.Clamp(Mathf.RoundToInt(Mathf.Abs(Mouse.current != null ? (float)Mouse.current.scroll.y.ReadValue() : 0f) / 120f), 1, 9);
+            int clicks = Mathf.Clamp(Mathf.RoundToInt(Mathf.Abs(Mouse.current != null ? Mouse.current.scroll.y.ReadValue() : 0f) / 120f), 1, 9);
             int size = p.ItemSlots.Length;
             for (int i = 0; i < clicks; i++)
             {
