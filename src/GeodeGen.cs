@@ -198,7 +198,7 @@ namespace LethalMinecraft
                     {
                         // The noise is added once per point in the sum below, so its effect grows
                         // with Points.
-                        double nz = Noise(x, y, z, salt) * 0.05;
+                        double nz = Noise(x, y, z, salt) * NoiseMultiplier;
                         double ballBefore = 0;
                         foreach (var p in pts)
                             ballBefore += 1.0 / Math.Sqrt(Sq(x - p.x) + Sq(y - p.y) + Sq(z - p.z) + p.r) + nz;
