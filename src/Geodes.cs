@@ -68,7 +68,7 @@ public static class Geodes
             return "the Nether";
         }
         // The cell 13 below the center must not be the world's boundary.
-        if (Ground.IsBoundary(new Vector3Int(g.CX, g.CY - 12 - 1, g.CZ)))
+        if (Ground.IsBoundary(new Vector3Int(g.CX, g.CY - GeodeGen.Reach - 1, g.CZ)))
         {
             return "below the world's floor";
         }
@@ -84,7 +84,7 @@ public static class Geodes
         }
         // d is in world units. The geode needs at least 24 blocks of original geometry above its
         // center.
-        if (d / BlockWorld.S < 24f)
+        if (d / BlockWorld.S < GeodeGen.MinBelow)
         {
             return $"only {d / BlockWorld.S:F0} blocks down";
         }
