@@ -243,7 +243,7 @@ namespace LethalMinecraft
             {
                 var (x, y, z) = b;
                 //按方向顺序找第一个空的相邻格放芽
-                byte dir = (byte)rng.Next(4);
+                byte stage = (byte)rng.Next(4);
                 // Faces are tried down, up, -z, +z, -x, +x, and the first Air neighbour wins.
                 // Neighbours outside the grid read None and are skipped. occupied keeps one bud
                 // per cell.
@@ -254,7 +254,7 @@ namespace LethalMinecraft
                     {
                         // Stage takes the random 0 to 3 drawn above, so a bud can start at the
                         // stage Grow no longer advances.
-                        geo.Buds.Add(new Bud { X = tx, Y = ty, Z = tz, Face = f, Stage = dir });
+                        geo.Buds.Add(new Bud { X = tx, Y = ty, Z = tz, Face = f, Stage = stage });
                         break;
                     }
                 }
