@@ -185,7 +185,7 @@ namespace LethalMinecraft
 
         /// <summary>A low record of 56 (kind 0, level 7) is never a real record — it marks
         /// a list id above it.</summary>
-        static bool IsSet(int ench) => (ench & 63) == 56;
+        static bool IsSet(int ench) => (ench & 63) == EnchSets.Marker;
 
         /// <summary>Packs a ladder (plus anvil work penalty and shell colour) inline when it
         /// fits, otherwise registers the list with <see cref="EnchSets"/> and returns its
