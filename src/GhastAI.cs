@@ -288,7 +288,7 @@ namespace LethalMinecraft
             Vector3 up = eye.position - transform.position;
             // Set when a fortress exists and contains the ghast; every candidate must then lie in
             // the nether ground's region.
-            bool outside = NetherFortress.Root != null && NetherFortress.Contains(transform.position);
+            bool inFortress = NetherFortress.Root != null && NetherFortress.Contains(transform.position);
             Vector3 from = transform.position;
             int skip_outside = 0, skip_near = 0, skip_fit = 0, skip_line = 0, skip_way = 0;
             string sample_block = "";
@@ -305,7 +305,7 @@ namespace LethalMinecraft
                 else                                   // sideways from where it is now
                     at = from + dir * UnityEngine.Random.Range(3f, 10f) + Vector3.up * UnityEngine.Random.Range(-1f, 5f);
 
-                if (outside && !NetherGround.InRegion(at)) { skip_outside++; continue; }
+                if (inFortress && !NetherGround.InRegion(at)) { skip_outside++; continue; }
                 // Distance is from where its eye would be at the candidate, not from its feet.
                 if (Vector3.Distance(at + up, head) < 7f) { skip_near++; continue; }      // outside melee range
                 if (!Fits(at)) { skip_fit++; continue; }
