@@ -267,7 +267,6 @@ namespace LethalMinecraft
                 return;
             }
             int armor = key != null ? System.Array.IndexOf(ArmorKeys, key) : -1;
-            var heldArmor = armored;
             if (armor > 0)
             {
                 if (!Tamed)
@@ -277,9 +276,9 @@ namespace LethalMinecraft
                 // ArmorItemKey.
                 if (HorseArmor > 0) ModItems.ServerSpawnPlainKeyedOrStack(
                     ArmorItemKey, transform.position + Vector3.up);
-                int color = heldArmor != null ? LeatherDye.ColorOf(Crafting.KeyOf(heldArmor)) : -1;
+                int color = armored != null ? LeatherDye.ColorOf(Crafting.KeyOf(armored)) : -1;
                 if (held != null) held.ServerUseUp(p, 1);
-                else if (!GameModes.IsCreative(p)) BlockNet.ServerTakeHeld(heldArmor);
+                else if (!GameModes.IsCreative(p)) BlockNet.ServerTakeHeld(armored);
                 BlockNet.ServerSound(transform.position + Vector3.up * 1.5f,
                     "horse.armor", .9f, 1);
                 // Receive applies the armor and its health change on the server before the
