@@ -580,10 +580,10 @@ namespace LethalMinecraft
             string heldKey = held?.ItemKey;
             if (heldKey == "lead" || h.LeashedTo != NoRider) return;
             // Checks follow ServerInteract, so the tip names what E will do.
-            int heldArmor_ = heldKey != null ? System.Array.IndexOf(ArmorKeys, heldKey) : -1;
+            int armor = heldKey != null ? System.Array.IndexOf(ArmorKeys, heldKey) : -1;
             bool foodTip = heldKey != null && System.Array.IndexOf(HorseFoods, heldKey) >= 0;
             p.cursorTip.text = h.IsBaby ? (foodTip ? "Feed : [E]" : "")
-                : heldArmor_ > 0 && h.Tamed ? "Put on armor : [E]"
+                : armor > 0 && h.Tamed ? "Put on armor : [E]"
                 : heldKey == "saddle" && h.Tamed && !h.Saddled ? "Saddle : [E]"
                 : foodTip ? "Feed : [E]"
                 : h.Rider == NoRider ? "Ride : [E]" : "";
