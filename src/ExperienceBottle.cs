@@ -43,7 +43,7 @@ namespace LethalMinecraft
             model.transform.localScale = Vector3.one * 0.4f;
             model.AddComponent<MeshFilter>().sharedMesh = MeshBuilder.ExtrudedSprite(
                 Atlas.Tiles.ContainsKey("item_experience_bottle") ? "item_experience_bottle" : "item_glass_bottle");
-            var rd = (Renderer)model.AddComponent<MeshRenderer>();
+            var rd = model.AddComponent<MeshRenderer>();
             rd.sharedMaterial = Atlas.Cutout;
             Atlas.NoDecals(rd);
             Sounds.Play("snowball.throw", from, 0.6f, Random.Range(0.9f, 1.1f), 16f);
