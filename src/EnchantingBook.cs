@@ -183,7 +183,7 @@ namespace LethalMinecraft
                     float f3 = flipT;
                     // The loop repeats until the page target actually changes. Each step moves it
                     // by -3 to +3.
-                    do { flipT += (float)Rng.Next(4) - (float)Rng.Next(4); } while (f3 == flipT);
+                    do { flipT += Rng.Next(4) - Rng.Next(4); } while (f3 == flipT);
                 }
             }
             else { tRot += 0.02f; open -= 0.1f; }
