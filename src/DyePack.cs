@@ -61,9 +61,9 @@ public class DyePack : MonoBehaviour
     /// the game.</summary>
     public static bool ServerOpen(Vector3 at)
     {
-        var canItem = StartOfRound.Instance?.allItemsList?.itemsList?.FirstOrDefault(i =>
+        var bagItem = StartOfRound.Instance?.allItemsList?.itemsList?.FirstOrDefault(i =>
             i != null && i.spawnPrefab != null && i.spawnPrefab.GetComponent<BeltBagItem>() != null);
-        if (canItem == null)
+        if (bagItem == null)
         {
             Plugin.Log.LogWarning("[dye pack] no belt bag item in the game");
             return false;
@@ -73,7 +73,7 @@ public class DyePack : MonoBehaviour
         {
             // Bags sit 0.6 apart on x and 0.2 up, so they don't spawn inside each other.
             var pos = at + new Vector3(half == 0 ? -0.3f : 0.3f, 0.2f, 0f);
-            var bag = ModItems.ServerSpawnPlain(canItem, pos) as BeltBagItem;
+            var bag = ModItems.ServerSpawnPlain(bagItem, pos) as BeltBagItem;
             if (bag == null)
             {
                 continue;
