@@ -25,10 +25,10 @@ namespace LethalMinecraft
         public static int Moved, Fired;
 
         private const int Dropped = 0, Used = 1, Kept = 2; // DispenseUse's tri-state contract.
-        public static int Kept244; // dispensers that KEPT an unusable item (MC behaviour).
+        public static int KeptItems; // dispensers that KEPT an unusable item (MC behaviour).
 
-        public static int Equipped244; // dispenser equips (armor, saddles, horse armor, llama chests).
-        public static int Placed244; // dispenser places (boats, minecarts, snow golem pumpkins).
+        public static int Equipped; // dispenser equips (armor, saddles, horse armor, llama chests).
+        public static int Placed; // dispenser places (boats, minecarts, snow golem pumpkins).
 
         private const byte Down = 0; // facing index of the cell below
         private const int PickupMask = 64; // layer mask of loose item stacks
@@ -375,7 +375,7 @@ namespace LethalMinecraft
                 if (r == Kept) // an unusable item — MC KEEPS the item (no eject, no copies).
                 {
                     BlockNet.ServerSound(at, "click", 0.5f, 1.2f);
-                    Kept244++;
+                    KeptItems++;
                     return;
                 }
             }
@@ -505,7 +505,7 @@ namespace LethalMinecraft
             // A pumpkin that builds no golem falls on to the armor branch below.
             if (t == "carved_pumpkin" && world.Get(front) == null && Golems.ServerTryBuild(front, Blocks.CarvedPumpkin))
             {
-                Placed244++;
+                Placed++;
                 return Used; // snow golem head cell → carved pumpkin
             }
             if (Armor.Get(t) is Armor.Def wear)
@@ -519,7 +519,7 @@ namespace LethalMinecraft
                     if (cur[wear.Slot] != null) continue; // occupied: don't swap the hat off them
                     cur[wear.Slot] = key;
                     Armor.ServerSet(p.actualClientId, cur, false, p.transform.position);
-                    Equipped244++;
+                    Equipped++;
                     return Used;
                 }
                 // A carved pumpkin nobody can wear is kept, while other armor is ejected.
@@ -533,7 +533,7 @@ namespace LethalMinecraft
                     h.Saddled = true;
                     BlockNet.ServerSound(h.transform.position + Vector3.up * 1.5f, "horse.saddle", 0.9f, 1f);
                     BlockNet.ServerHorse(h, false); // a plain state push — no ride-dismount side effect
-                    Equipped244++;
+                    Equipped++;
                     return Used;
                 }
             }
@@ -549,7 +549,7 @@ namespace LethalMinecraft
                     h.Receive(h.Tamed, h.Saddled, h.Rider, false, (byte)ai, ai == 1 ? LeatherDye.ColorOf(key) : -1);
                     BlockNet.ServerHorse(h, false); // a plain state push — no ride-dismount side effect
                     BlockNet.ServerSound(h.transform.position + Vector3.up * 1.5f, "horse.armor", 0.9f, 1f);
-                    Equipped244++;
+                    Equipped++;
                     return Used;
                 }
             }
@@ -560,7 +560,7 @@ namespace LethalMinecraft
                 {
                     L.HasChest = true;
                     BlockNet.ServerMobState(L.NetworkObjectId, 241, 1);
-                    Equipped244++;
+                    Equipped++;
                     return Used;
                 }
             }
@@ -577,7 +577,7 @@ namespace LethalMinecraft
                     // This is set before the spawn call so the one-second window covers it.
                     MobSpawns.DevSpawnUntil = Time.time + 1f; // authorized wire burst
                     RoundManager.Instance.SpawnEnemyGameObject(fc, Quaternion.LookRotation(dir).eulerAngles.y, -1, bt);
-                    Placed244++;
+                    Placed++;
                     return Used;
                 }
                 return Dropped;
@@ -592,7 +592,7 @@ namespace LethalMinecraft
                 var rail = Rails.IsRail(world.DefAt(front)) ? front : front.Offset(Down);
                 if (!Rails.IsRail(world.DefAt(rail))) return Dropped;
                 MinecartAI.ServerSpawnOn(0, rail, (byte)cart);
-                Placed244++;
+                Placed++;
                 return Used;
             }
             if (t == "firework_rocket") // MC dispenser: the rocket launches FORWARD
