@@ -52,8 +52,8 @@ namespace LethalMinecraft
             int h = key.IndexOf(NameSep);
             // Only the old name part is dropped and the count is kept. A nameId ≤ 0 removes the
             // name.
-            string befoer = h < 0 ? key : key.Substring(0, h);
-            return nameId <= 0 ? befoer : befoer + NameSep + nameId;
+            string before = h < 0 ? key : key.Substring(0, h);
+            return nameId <= 0 ? before : before + NameSep + nameId;
         }
 
         public static string Unnamed(string key) => WithName(key, 0);
