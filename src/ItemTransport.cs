@@ -313,11 +313,11 @@ namespace LethalMinecraft
             {
                 var s = col.GetComponentInParent<StackItem>();
                 if (s == null || s.isHeld || s.isPocketed || s.Count <= 0 || s.ItemKey == null) continue;
-                var (tk, stored) = Chests.PutInto(c, -1, Crafting.KeyOf(s), s.Count);
+                var (accepted, remaining) = Chests.PutInto(c, -1, Crafting.KeyOf(s), s.Count);
                 // A stack of which nothing fit is left untouched.
-                if (stored == s.Count) continue;
+                if (remaining == s.Count) continue;
                 // The stack keeps only what did not fit: a stack of 10 with 6 stored is left at 4.
-                s.ServerSetCount(stored, true);
+                s.ServerSetCount(remaining, true);
                 changed = true;
                 Moved++;
             }
@@ -334,9 +334,9 @@ namespace LethalMinecraft
             {
                 var s = col.GetComponentInParent<StackItem>();
                 if (s == null || s.isHeld || s.isPocketed || s.Count <= 0 || s.ItemKey == null) continue;
-                var (tk, stored) = Chests.PutInto(c, -1, Crafting.KeyOf(s), s.Count);
-                if (stored == s.Count) continue;
-                s.ServerSetCount(stored, true); // MC: a FULL hopper LEAVES non-fitting loot
+                var (accepted, remaining) = Chests.PutInto(c, -1, Crafting.KeyOf(s), s.Count);
+                if (remaining == s.Count) continue;
+                s.ServerSetCount(remaining, true); // MC: a FULL hopper LEAVES non-fitting loot
                 changed = true; // on the ground, not destroyed
                 Moved++;
             }
