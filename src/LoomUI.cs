@@ -262,8 +262,8 @@ namespace LethalMinecraft
         public static void ServerWove(ulong sender, string spec, int nameId = 0)
         {
             var (basel, layers) = BannerDesigns.Parse(spec);
-            if (basel < 0 || basel > AreaScroll || layers.Count == 0 || layers.Count > 6 ||
-                layers.Any(l => l.Item2 < 0 || l.Item2 > AreaScroll || !Plain.Contains(l.Item1) && !PatternItems.ContainsValue(l.Item1))) return;
+            if (basel < 0 || basel > 15 || layers.Count == 0 || layers.Count > 6 ||
+                layers.Any(l => l.Item2 < 0 || l.Item2 > 15 || !Plain.Contains(l.Item1) && !PatternItems.ContainsValue(l.Item1))) return;
             int id = BannerDesigns.ServerRegister(spec);
             Inventory.ServerSpawnFor(sender, ItemData.WithName(ItemData.With("patterned_banner", id), ItemNames.Text(nameId) != null ? nameId : 0), 1, true, -1);
         }
