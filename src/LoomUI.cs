@@ -80,10 +80,10 @@ namespace LethalMinecraft
             string spec = SpecOf(bannerKey);
             List<string> list = Choices;
             if (spec == null || dyeKey == null || dyeCount <= 0 || picked < 0 || picked >= list.Count) return null;
-            var (basel, layers) = BannerDesigns.Parse(spec);
+            var (baseColor, layers) = BannerDesigns.Parse(spec);
             if (layers.Count >= 6) return null;         // vanilla MAX_PATTERNS
             layers.Add((list[picked], Dyes.IndexOf(dyeKey)));
-            return BannerDesigns.Spec(basel, layers);
+            return BannerDesigns.Spec(baseColor, layers);
         }
 
         protected override void LayoutContent()
@@ -261,8 +261,8 @@ namespace LethalMinecraft
         }
         public static void ServerWove(ulong sender, string spec, int nameId = 0)
         {
-            var (basel, layers) = BannerDesigns.Parse(spec);
-            if (basel < 0 || basel > 15 || layers.Count == 0 || layers.Count > 6 ||
+            var (baseColor, layers) = BannerDesigns.Parse(spec);
+            if (baseColor < 0 || baseColor > 15 || layers.Count == 0 || layers.Count > 6 ||
                 layers.Any(l => l.Item2 < 0 || l.Item2 > 15 || !Plain.Contains(l.Item1) && !PatternItems.ContainsValue(l.Item1))) return;
             int id = BannerDesigns.ServerRegister(spec);
             Inventory.ServerSpawnFor(sender, ItemData.WithName(ItemData.With("patterned_banner", id), ItemNames.Text(nameId) != null ? nameId : 0), 1, true, -1);
