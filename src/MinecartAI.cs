@@ -522,8 +522,7 @@ namespace LethalMinecraft
 
         static void BuildModel(Transform parent)
         {
-            // Parts are sized in sixteenths of a block. The Floor and side lengths use Brake (20),
-            // so changing Brake also changes the model.
+            // Parts are sized in sixteenths of a block.
             float p = BlockWorld.S / 16f;
             // One material is built on first use and shared by every cart.
             if (sharedMat == null)
@@ -531,11 +530,11 @@ namespace LethalMinecraft
                     new Color(0.45f, 0.45f, 0.5f));
             // the open-top tray: a floor, two long sides and the two ends
             EntityModels.Part(parent, "Floor",
-                new Vector3(0f, 2, 0f), new Vector3(16, 2, Brake), 0, 10, p, sharedMat, layer: 19);
+                new Vector3(0f, 2, 0f), new Vector3(16, 2, 20), 0, 10, p, sharedMat, layer: 19);
             EntityModels.Part(parent, "SideL",
-                new Vector3(7, 6, 0), new Vector3(2, 8, Brake), 0, 0, p, sharedMat, layer: 19);
+                new Vector3(7, 6, 0), new Vector3(2, 8, 20), 0, 0, p, sharedMat, layer: 19);
             EntityModels.Part(parent, "SideR",
-                new Vector3(-7, 6, 0), new Vector3(2, 8, Brake), 0, 0, p, sharedMat, layer: 19);
+                new Vector3(-7, 6, 0), new Vector3(2, 8, 20), 0, 0, p, sharedMat, layer: 19);
             EntityModels.Part(parent, "Front",
                 new Vector3(0, 6, 9), new Vector3(12, 8, 2), 0, 0, p, sharedMat, layer: 19);
             EntityModels.Part(parent, "Back",
