@@ -194,7 +194,7 @@ namespace LethalMinecraft
         {
             // Bit 16 of the rail state is its powered flag. The low four bits are the shape, as in
             // FindNext.
-            bool powered = rail.Data.Def == Blocks.ActivatorRail && (rail.Data.State & 16) != 0;
+            bool powered = rail.Data.Def == Blocks.ActivatorRail && (rail.Data.State & Rails.Powered) != 0;
             if (powered && Rider != ulong.MaxValue) { Rider = ulong.MaxValue;
                 BlockNet.ServerMobState(NetworkObjectId, CartState, 255); Ejected++; }   // off it goes
             if (powered && MobRider != null) ServerDropMob();   // and any mob it carries steps off
@@ -279,7 +279,7 @@ namespace LethalMinecraft
             var r = w.Get(cell);
             // Bit 16 is the rail's on flag. A detector already on is held by an earlier trip, and
             // its check keeps it on, so it isn't switched or counted twice.
-            if (r == null || r.Data.Def != Blocks.DetectorRail || (r.Data.State & 16) != 0) return;
+            if (r == null || r.Data.Def != Blocks.DetectorRail || (r.Data.State & Rails.Powered) != 0) return;
             SetDetector(w, cell, true);
             DetectorTrips++;
             var k = cell;
@@ -306,7 +306,7 @@ namespace LethalMinecraft
             // The rail may have been broken or replaced during the 20-tick wait.
             if (r == null || r.Data.Def != Blocks.DetectorRail) return;   // whatever rail was placed since
             // Only bit 16 changes. The low four bits hold the rail shape and must be kept.
-            var d = r.Data; d.State = (byte)(on ? d.State | 16 : d.State & ~16);
+            var d = r.Data; d.State = (byte)(on ? d.State | Rails.Powered : d.State & ~Rails.Powered);
             BlockNet.ServerBroadcastOp(Op.State(k, d));
             Redstone.MarkDirty();
         }
