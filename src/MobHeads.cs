@@ -74,14 +74,14 @@ namespace LethalMinecraft
             go.transform.localPosition = center;
             // S turns model units into world units: a size of 0.4 gives 0.05 per unit, so an
             // 8-unit head is 0.4 wide.
-            float S = size / 8f, L = 1f;
-            EntityModels.Part(go.transform, "Head", Vector3.zero, new Vector3(h.W, 8, 8), h.U, h.V, S, m, 19, L);
+            float S = size / 8f;
+            EntityModels.Part(go.transform, "Head", Vector3.zero, new Vector3(h.W, 8, 8), h.U, h.V, S, m, 19, 1f);
             if (key == "piglin_head")
             {
                 // The piglin head's own snout, ears and tusks
-                EntityModels.Part(go.transform, "Snout", new Vector3(0, -2, 4.5f), new Vector3(4, 4, 1), 31, 1, S, m, 19, L);
-                EntityModels.Part(go.transform, "TuskR", new Vector3(-2.5f, -3, 4.5f), new Vector3(1, 2, 1), 2, 0, S, m, 19, L);
-                EntityModels.Part(go.transform, "TuskL", new Vector3(2.5f, -3, 4.5f), new Vector3(1, 2, 1), 2, 4, S, m, 19, L);
+                EntityModels.Part(go.transform, "Snout", new Vector3(0, -2, 4.5f), new Vector3(4, 4, 1), 31, 1, S, m, 19, 1f);
+                EntityModels.Part(go.transform, "TuskR", new Vector3(-2.5f, -3, 4.5f), new Vector3(1, 2, 1), 2, 0, S, m, 19, 1f);
+                EntityModels.Part(go.transform, "TuskL", new Vector3(2.5f, -3, 4.5f), new Vector3(1, 2, 1), 2, 4, S, m, 19, 1f);
                 foreach ((string nm, float sx, int u, float zrot) in new[] { ("EarL", 4.5f, 51, 30f), ("EarR", -4.5f, 39, -30f) })
                 {
                     // Each ear gets its own pivot so its rotation turns about the top of the ear,
@@ -90,7 +90,7 @@ namespace LethalMinecraft
                     ear.SetParent(go.transform, false);
                     ear.localPosition = new Vector3(sx, 2, 0) * S;
                     ear.localRotation = Quaternion.Euler(0, 0, zrot);
-                    EntityModels.Part(ear, "Ear", new Vector3(Mathf.Sign(sx) * 0.5f, -2.5f, 0), new Vector3(1, 5, 4), u, 6, S, m, 19, L);
+                    EntityModels.Part(ear, "Ear", new Vector3(Mathf.Sign(sx) * 0.5f, -2.5f, 0), new Vector3(1, 5, 4), u, 6, S, m, 19, 1f);
                 }
             }
             return go;
