@@ -404,11 +404,11 @@ public class LlamaAI : MinecraftMobAI
     public static void Register()
     {
         Type = Register<LlamaAI>("TraderLlama", "Trader Llama", "A wandering trader's llama",
-            spawnWeight: 0, maxGroup: 4, speed: 1.9f, hp: 4, healthSeconds: 1.4f, BuildModel);
+            rarity: 0, hp: 4, height: 1.9f, maxCount: 4, speed: 1.4f, BuildModel);
         PlainType = Register<PlainLlamaAI>("Llama", "Llama", "A llama: hay breeds it",
-            spawnWeight: 0, maxGroup: 4, speed: 1.9f, hp: 4, healthSeconds: 1.4f, BuildModel);
+            rarity: 0, hp: 4, height: 1.9f, maxCount: 4, speed: 1.4f, BuildModel);
         BabyType = RegisterBaby<PlainLlamaAI>(PlainType, "BabyLlama", "Young Llama", hp: 4,
-            speed: 1f, healthSeconds: 1.4f, b =>
+            height: 1f, speed: 1.4f, b =>
             {
                 BuildModel(b);
                 // Babies are built at half scale.

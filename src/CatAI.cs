@@ -533,9 +533,9 @@ public class CatAI : PetAI
             return;
         }
         Type = MinecraftMobAI.Register<CatAI>(Name, Name, "Tame it with raw meat. Creepers fear it",
-            Plugin.CatRarity.Value, 2, 0.8f, 3, 1.4f, BuildModel, tamable: true);
+            Plugin.CatRarity.Value, 2, 0.8f, 3, 1.4f, BuildModel, outside: true);
         KittenType = MinecraftMobAI.RegisterBaby<CatAI>(Type, "Kitten", "Kitten", 2, 0.5f, 1.4f,
-            b => { BuildModel(b); b.localScale = Vector3.one * 0.5f; }, tamable: true, landScale: 0.5f);
+            b => { BuildModel(b); b.localScale = Vector3.one * 0.5f; }, outside: true, size: 0.5f);
     }
 
     private static void BuildModel(Transform parent)

@@ -492,16 +492,16 @@ namespace LethalMinecraft
         static Material sharedMat;
         public static void Register()
         {
-            Type = Register<MinecartAI>("Minecart", "Minecart", "A cart for the rails", 0, animalFlags: 2,
-                healthMul: 0.8f, legHeight: 0.9f, model: BuildModel);   // the empty cart IS rideable
+            Type = Register<MinecartAI>("Minecart", "Minecart", "A cart for the rails", 0, hp: 2,
+                height: 0.8f, size: 0.9f, build: BuildModel);   // the empty cart IS rideable
             ChestType = Register<MinecartAI>("ChestMinecart", "Minecart with Chest", "A cart that carries a chest",
-                0, animalFlags: 2, healthMul: 0.8f, legHeight: 0.9f, model: t => { BuildModel(t); Load(t, Blocks.Chest); });
+                0, hp: 2, height: 0.8f, size: 0.9f, build: t => { BuildModel(t); Load(t, Blocks.Chest); });
             HopperType = Register<MinecartAI>("HopperMinecart", "Minecart with Hopper", "Picks up items along the rails",
-                0, animalFlags: 2, healthMul: 0.8f, legHeight: 0.9f, model: t => { BuildModel(t); Load(t, Blocks.Hopper); });
+                0, hp: 2, height: 0.8f, size: 0.9f, build: t => { BuildModel(t); Load(t, Blocks.Hopper); });
             TntType = Register<MinecartAI>("TntMinecart", "Minecart with TNT", "Goes off on a powered activator rail",
-                0, animalFlags: 2, healthMul: 0.8f, legHeight: 0.9f, model: t => { BuildModel(t); Load(t, Blocks.TNT); });
+                0, hp: 2, height: 0.8f, size: 0.9f, build: t => { BuildModel(t); Load(t, Blocks.TNT); });
             FurnaceType = Register<MinecartAI>("FurnaceMinecart", "Minecart with Furnace", "Fed coal, it pushes itself",
-                0, animalFlags: 2, healthMul: 0.8f, legHeight: 0.9f, model: t => { BuildModel(t); Load(t, Blocks.Furnace); });
+                0, hp: 2, height: 0.8f, size: 0.9f, build: t => { BuildModel(t); Load(t, Blocks.Furnace); });
         }
 
         // the cargo, made out of cube entries like the held blocks are - at chest size, off the floor

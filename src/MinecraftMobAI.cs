@@ -800,9 +800,9 @@ public abstract class MinecraftMobAI : EnemyAI
         float extent, int maxHealth, float scale, Action<Transform> customize) where T : MinecraftMobAI
         => Register<T>(id, name, description, minSpawnCount ?? 0, maxSpawnCount ?? 1, extent, maxHealth, scale, customize);
 
-    public static EnemyType Register<T>(string id, string name, string description, int rarity, int animalFlags,
-        float healthMul, float legHeight, Action<Transform> model) where T : MinecraftMobAI
-        => Register<T>(id, name, description, rarity, animalFlags, healthMul, 1, 0f, model, false, legHeight);
+    public static EnemyType Register<T>(string id, string name, string description, int rarity, int hp,
+        float height, float size, Action<Transform> build) where T : MinecraftMobAI
+        => Register<T>(id, name, description, rarity, hp, height, 1, 0f, build, false, size);
 
     public static EnemyType Register<T>(string id, string name, string description, int maxInside, int maxOutside,
         float weight, int power, float maxTotal, Action<Transform> build, bool? spawnInside, float scale) where T : MinecraftMobAI

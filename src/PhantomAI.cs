@@ -329,8 +329,8 @@ public class PhantomAI : MinecraftMobAI
     {
         if (!Plugin.Phantoms.Value) return;
         Type = Register<PhantomAI>("Phantom", "Phantom", "Circles over you at night, then dives. Hates bright light",
-            maxInside: 0, maxOutside: 4, weight: 0.8f, power: 6, maxTotal: 7f,
-            build: BuildModel, spawnInside: false, scale: 1.5f);
+            rarity: 0, hp: 4, height: 0.8f, maxCount: 6, speed: 7f,
+            build: BuildModel, outside: false, size: 1.5f);
     }
 
     // -- Model: built on the entity/phantom skin layout. All parts share one material; each

@@ -40,16 +40,16 @@ public class SlimeAI : MagmaCubeAI
         if (Plugin.SlimeRarity.Value <= 0) return;
         Big = MinecraftMobAI.Register<SlimeAI>("Slime", "Slime", "Splits when killed",
             Plugin.SlimeRarity.Value, 4, 2.8f, 3, 1.4f, b => BuildModel(b, 4), false,
-            walkSpeed: 2.8f, acceleration: true);
+            size: 2.8f, anywhere: true);
         MoonSpawns.Boost(Big, "March", Plugin.SlimeMarchMultiplier.Value);
         // Rarity 0 keeps the medium and small sizes out of natural spawns, so they appear only
         // from splits.
         Medium = MinecraftMobAI.Register<SlimeMediumAI>("SlimeMedium", "Slime", "Splits when killed",
             0, 2, 1.4f, 8, 1.4f, b => BuildModel(b, 2), false,
-            walkSpeed: 1.4f, acceleration: true);
+            size: 1.4f, anywhere: true);
         Small = MinecraftMobAI.Register<SlimeSmallAI>("SlimeSmall", "Slime", "Small",
             0, 1, 0.7f, 16, 1.4f, b => BuildModel(b, 1), false,
-            walkSpeed: 0.7f, acceleration: true);
+            size: 0.7f, anywhere: true);
     }
 
     // entity/slime/slime.png: the inner core, the eyes and the mouth, and a

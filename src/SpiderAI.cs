@@ -306,7 +306,7 @@ namespace LethalMinecraft
             // A rarity of zero or less also skips registering the jockey.
             if (Plugin.SpiderRarity.Value <= 0) return;
             Type = Register<SpiderAI>(Name, Name, "Fast; drops string", Plugin.SpiderRarity.Value,
-                3, 1.1f, 3, 2.2f, BuildModel, singleSpawn: false, pathArea: 0.8f, lowLight: false);
+                3, 1.1f, 3, 2.2f, BuildModel, outside: false, size: 0.8f, anywhere: false);
             SpiderJockeyAI.Register();
         }
 

@@ -56,8 +56,8 @@ namespace LethalMinecraft
             if (Plugin.SpiderRarity.Value <= 0 || Plugin.SkeletonRarity.Value <= 0) return;
             Type = MinecraftMobAI.Register<SpiderJockeyAI>("SpiderJockey", "Spider Jockey",
                 "A skeleton riding a spider",
-                minSpawnCount: 0, maxSpawnCount: 4, extent: 2.4f, maxHealth: 2, scale: 2.2f,
-                customize: BuildJockey);
+                rarity: 0, hp: 4, height: 2.4f, maxCount: 2, speed: 2.2f,
+                build: BuildJockey);
         }
 
         /// <summary>

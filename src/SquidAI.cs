@@ -107,9 +107,9 @@ public class SquidAI : MinecraftMobAI
         // When disabled, Type stays null and Landed spawns nothing.
         if (!Plugin.Squid.Value) return;
         Type = Register<SquidAI>(
-            mob: "Squid", prefab: "Squid", info: "Lives in the water. Drops ink sacs",
-            power: 0, threat: 2, density: 1.2f, maxCount: 12, radius: 0.7f,
-            build: BuildModel, swims: true);
+            id: "Squid", name: "Squid", description: "Lives in the water. Drops ink sacs",
+            rarity: 0, hp: 2, height: 1.2f, maxCount: 12, speed: 0.7f,
+            build: BuildModel, outside: true);
     }
 
     // ----- spawning: squids in every natural water body ------------

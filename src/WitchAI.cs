@@ -225,8 +225,8 @@ namespace LethalMinecraft
             if (Plugin.WitchRarity.Value <= 0) return;
             Type = MinecraftMobAI.Register<WitchAI>(
                 "Witch", "Witch", "Throws potions",
-                Plugin.WitchRarity.Value, MaxHp, 2.6f, 2, DrinkTime, BuildModel, taunting: false,
-                footstepVolume: 0.8f, heel: true);
+                Plugin.WitchRarity.Value, MaxHp, 2.6f, 2, DrinkTime, BuildModel, outside: false,
+                size: 0.8f, anywhere: true);
         }
 
         public static string DevWhy = "-";
