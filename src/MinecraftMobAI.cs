@@ -790,49 +790,7 @@ public abstract class MinecraftMobAI : EnemyAI
         return baby;
     }
 
-    // The mob files name these arguments each in their own words; these take those names and pass
-    // the values on in order.
-    public static EnemyType Register<T>(string id, string name, string description, int? spawnWeight, int maxGroup, float speed,
-        int hp, float healthSeconds, Action<Transform> build) where T : MinecraftMobAI
-        => Register<T>(id, name, description, spawnWeight ?? 0, maxGroup, speed, hp, healthSeconds, build);
-
-    public static EnemyType Register<T>(string id, string name, string description, int? minSpawnCount, int? maxSpawnCount,
-        float extent, int maxHealth, float scale, Action<Transform> customize) where T : MinecraftMobAI
-        => Register<T>(id, name, description, minSpawnCount ?? 0, maxSpawnCount ?? 1, extent, maxHealth, scale, customize);
-
     public static EnemyType Register<T>(string id, string name, string description, int rarity, int hp,
         float height, float size, Action<Transform> build) where T : MinecraftMobAI
         => Register<T>(id, name, description, rarity, hp, height, 1, 0f, build, false, size);
-
-    public static EnemyType Register<T>(string id, string name, string description, int maxInside, int maxOutside,
-        float weight, int power, float maxTotal, Action<Transform> build, bool? spawnInside, float scale) where T : MinecraftMobAI
-        => Register<T>(id, name, description, maxInside, maxOutside, weight, power, maxTotal, build, spawnInside ?? false, scale);
-
-    public static EnemyType Register<T>(string mob, string prefab, string info, int? power, int threat, float density,
-        int maxCount, float radius, Action<Transform> build, bool? swims) where T : MinecraftMobAI
-        => Register<T>(mob, prefab, info, power ?? 0, threat, density, maxCount, radius, build, swims ?? false);
-
-    public static EnemyType Register<T>(string id, string name, string description, int rarity, int hp, float height,
-        int maxCount, float speed, Action<Transform> build, bool? tamable) where T : MinecraftMobAI
-        => Register<T>(id, name, description, rarity, hp, height, maxCount, speed, build, tamable ?? false);
-
-    public static EnemyType Register<T>(string id, string name, string description, int rarity, int hp, float height,
-        int maxCount, float speed, Action<Transform> build, bool? singleSpawn, float pathArea, bool lowLight) where T : MinecraftMobAI
-        => Register<T>(id, name, description, rarity, hp, height, maxCount, speed, build, singleSpawn ?? false, pathArea, lowLight);
-
-    public static EnemyType Register<T>(string id, string name, string description, int rarity, int hp, float height,
-        int maxCount, float speed, Action<Transform> build, bool taunting, float? footstepVolume, bool heel) where T : MinecraftMobAI
-        => Register<T>(id, name, description, rarity, hp, height, maxCount, speed, build, taunting, footstepVolume ?? 0.8f, heel);
-
-    public static EnemyType Register<T>(string id, string name, string description, int rarity, int hp, float height,
-        int maxCount, float speed, Action<Transform> build, bool outside, float? walkSpeed, bool? acceleration) where T : MinecraftMobAI
-        => Register<T>(id, name, description, rarity, hp, height, maxCount, speed, build, outside, walkSpeed ?? 0.8f, acceleration ?? false);
-
-    public static EnemyType RegisterBaby<T>(EnemyType adult, string id, string name, int? hp, float speed, float healthSeconds,
-        Action<Transform> build) where T : MinecraftMobAI
-        => RegisterBaby<T>(adult, id, name, hp ?? 1, speed, healthSeconds, build);
-
-    public static EnemyType RegisterBaby<T>(EnemyType adult, string id, string name, int hp, float height, float speed,
-        Action<Transform> build, bool? tamable, float landScale) where T : MinecraftMobAI
-        => RegisterBaby<T>(adult, id, name, hp, height, speed, build, tamable ?? true, landScale);
 }
