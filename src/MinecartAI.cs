@@ -34,10 +34,10 @@ namespace LethalMinecraft
         /// The x coordinate takes the low 24 bits of the network id, so id 0x1000005 gives x = 5.
         /// The y coordinate is 5 for the hopper cart and 27 for the chest cart.
         /// </summary>
-        public BlockKey StorageKey => new BlockKey((byte)250,
-            (short)0, new Vector3Int((int)(NetworkObjectId & 0xFFFFFF), enemyType == HopperType ? 5 : 27, 0));
+        public BlockKey StorageKey => new BlockKey(250,
+            0, new Vector3Int((int)(NetworkObjectId & 0xFFFFFF), enemyType == HopperType ? 5 : 27, 0));
         public override BlockKey? Storage => (enemyType == ChestType || enemyType == HopperType)
-            ? (BlockKey?)StorageKey : null;
+            ? StorageKey : null;
 
         public const float MaxSpeed = 8f;
         static BlockDef PoweredRail => Blocks.Get("powered_rail");
