@@ -154,8 +154,8 @@ namespace LethalMinecraft
                     break;
                 case AreaPick:
                     {
-                        int pi2 = scroll * 4 + index;
-                        if (pi2 < Choices.Count && SpecOf(bannerKey) != null) { picked = pi2; Sounds.Play2D("loom.select", 0.6f, 1f); }
+                        int pi = scroll * 4 + index;
+                        if (pi < Choices.Count && SpecOf(bannerKey) != null) { picked = pi; Sounds.Play2D("loom.select", 0.6f, 1f); }
                         break;
                     }
                 case AreaScroll:
@@ -228,9 +228,9 @@ namespace LethalMinecraft
                     pick[i].color = pi == picked ? new Color(0.6f, 0.9f, 0.6f) : Color.white;
                 }
             }
-            string t2 = spec ?? SpecOf(bannerKey);
-            preview.texture = t2 != null ? Banners.TextureFor(t2) : null; preview.uvRect = Cloth;
-            preview.enabled = t2 != null;
+            string previewSpec = spec ?? SpecOf(bannerKey);
+            preview.texture = previewSpec != null ? Banners.TextureFor(previewSpec) : null; preview.uvRect = Cloth;
+            preview.enabled = previewSpec != null;
         }
         protected override string HoverContent(int area, int index)
         {
