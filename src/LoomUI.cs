@@ -80,10 +80,10 @@ namespace LethalMinecraft
             string spec = SpecOf(bannerKey);
             List<string> list = Choices;
             if (spec == null || dyeKey == null || dyeCount <= 0 || picked < 0 || picked >= list.Count) return null;
-            var (basel, layers) = BannerDesigns.Parse(spec);
+            var (baseColor, layers) = BannerDesigns.Parse(spec);
             if (layers.Count >= 6) return null;         // vanilla MAX_PATTERNS
             layers.Add((list[picked], Dyes.IndexOf(dyeKey)));
-            return BannerDesigns.Spec(basel, layers);
+            return BannerDesigns.Spec(baseColor, layers);
         }
 
         protected override void LayoutContent()
@@ -154,8 +154,8 @@ namespace LethalMinecraft
                     break;
                 case AreaPick:
                     {
-                        int pi2 = scroll * 4 + index;
-                        if (pi2 < Choices.Count && SpecOf(bannerKey) != null) { picked = pi2; Sounds.Play2D("loom.select", 0.6f, 1f); }
+                        int pi = scroll * 4 + index;
+                        if (pi < Choices.Count && SpecOf(bannerKey) != null) { picked = pi; Sounds.Play2D("loom.select", 0.6f, 1f); }
                         break;
                     }
                 case AreaScroll:
@@ -228,9 +228,9 @@ namespace LethalMinecraft
                     pick[i].color = pi == picked ? new Color(0.6f, 0.9f, 0.6f) : Color.white;
                 }
             }
-            string t2 = spec ?? SpecOf(bannerKey);
-            preview.texture = t2 != null ? Banners.TextureFor(t2) : null; preview.uvRect = Cloth;
-            preview.enabled = t2 != null;
+            string previewSpec = spec ?? SpecOf(bannerKey);
+            preview.texture = previewSpec != null ? Banners.TextureFor(previewSpec) : null; preview.uvRect = Cloth;
+            preview.enabled = previewSpec != null;
         }
         protected override string HoverContent(int area, int index)
         {
@@ -261,9 +261,9 @@ namespace LethalMinecraft
         }
         public static void ServerWove(ulong sender, string spec, int nameId = 0)
         {
-            var (basel, layers) = BannerDesigns.Parse(spec);
-            if (basel < 0 || basel > AreaScroll || layers.Count == 0 || layers.Count > 6 ||
-                layers.Any(l => l.Item2 < 0 || l.Item2 > AreaScroll || !Plain.Contains(l.Item1) && !PatternItems.ContainsValue(l.Item1))) return;
+            var (baseColor, layers) = BannerDesigns.Parse(spec);
+            if (baseColor < 0 || baseColor > 15 || layers.Count == 0 || layers.Count > 6 ||
+                layers.Any(l => l.Item2 < 0 || l.Item2 > 15 || !Plain.Contains(l.Item1) && !PatternItems.ContainsValue(l.Item1))) return;
             int id = BannerDesigns.ServerRegister(spec);
             Inventory.ServerSpawnFor(sender, ItemData.WithName(ItemData.With("patterned_banner", id), ItemNames.Text(nameId) != null ? nameId : 0), 1, true, -1);
         }

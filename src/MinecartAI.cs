@@ -34,10 +34,10 @@ namespace LethalMinecraft
         /// The x coordinate takes the low 24 bits of the network id, so id 0x1000005 gives x = 5.
         /// The y coordinate is 5 for the hopper cart and 27 for the chest cart.
         /// </summary>
-        public BlockKey StorageKey => new BlockKey((byte)250,
-            (short)0, new Vector3Int((int)(NetworkObjectId & 0xFFFFFF), enemyType == HopperType ? 5 : 27, 0));
+        public BlockKey StorageKey => new BlockKey(250,
+            0, new Vector3Int((int)(NetworkObjectId & 0xFFFFFF), enemyType == HopperType ? 5 : 27, 0));
         public override BlockKey? Storage => (enemyType == ChestType || enemyType == HopperType)
-            ? (BlockKey?)StorageKey : null;
+            ? StorageKey : null;
 
         public const float MaxSpeed = 8f;
         static BlockDef PoweredRail => Blocks.Get("powered_rail");
@@ -194,7 +194,7 @@ namespace LethalMinecraft
         {
             // Bit 16 of the rail state is its powered flag. The low four bits are the shape, as in
             // FindNext.
-            bool powered = rail.Data.Def == Blocks.ActivatorRail && (rail.Data.State & 16) != 0;
+            bool powered = rail.Data.Def == Blocks.ActivatorRail && (rail.Data.State & Rails.Powered) != 0;
             if (powered && Rider != ulong.MaxValue) { Rider = ulong.MaxValue;
                 BlockNet.ServerMobState(NetworkObjectId, CartState, 255); Ejected++; }   // off it goes
             if (powered && MobRider != null) ServerDropMob();   // and any mob it carries steps off
@@ -279,7 +279,7 @@ namespace LethalMinecraft
             var r = w.Get(cell);
             // Bit 16 is the rail's on flag. A detector already on is held by an earlier trip, and
             // its check keeps it on, so it isn't switched or counted twice.
-            if (r == null || r.Data.Def != Blocks.DetectorRail || (r.Data.State & 16) != 0) return;
+            if (r == null || r.Data.Def != Blocks.DetectorRail || (r.Data.State & Rails.Powered) != 0) return;
             SetDetector(w, cell, true);
             DetectorTrips++;
             var k = cell;
@@ -306,7 +306,7 @@ namespace LethalMinecraft
             // The rail may have been broken or replaced during the 20-tick wait.
             if (r == null || r.Data.Def != Blocks.DetectorRail) return;   // whatever rail was placed since
             // Only bit 16 changes. The low four bits hold the rail shape and must be kept.
-            var d = r.Data; d.State = (byte)(on ? d.State | 16 : d.State & ~16);
+            var d = r.Data; d.State = (byte)(on ? d.State | Rails.Powered : d.State & ~Rails.Powered);
             BlockNet.ServerBroadcastOp(Op.State(k, d));
             Redstone.MarkDirty();
         }
@@ -492,16 +492,16 @@ namespace LethalMinecraft
         static Material sharedMat;
         public static void Register()
         {
-            Type = Register<MinecartAI>("Minecart", "Minecart", "A cart for the rails", 0, animalFlags: 2,
-                healthMul: 0.8f, legHeight: 0.9f, model: BuildModel);   // the empty cart IS rideable
+            Type = Register<MinecartAI>("Minecart", "Minecart", "A cart for the rails", 0, hp: 2,
+                height: 0.8f, size: 0.9f, build: BuildModel);   // the empty cart IS rideable
             ChestType = Register<MinecartAI>("ChestMinecart", "Minecart with Chest", "A cart that carries a chest",
-                0, animalFlags: 2, healthMul: 0.8f, legHeight: 0.9f, model: t => { BuildModel(t); Load(t, Blocks.Chest); });
+                0, hp: 2, height: 0.8f, size: 0.9f, build: t => { BuildModel(t); Load(t, Blocks.Chest); });
             HopperType = Register<MinecartAI>("HopperMinecart", "Minecart with Hopper", "Picks up items along the rails",
-                0, animalFlags: 2, healthMul: 0.8f, legHeight: 0.9f, model: t => { BuildModel(t); Load(t, Blocks.Hopper); });
+                0, hp: 2, height: 0.8f, size: 0.9f, build: t => { BuildModel(t); Load(t, Blocks.Hopper); });
             TntType = Register<MinecartAI>("TntMinecart", "Minecart with TNT", "Goes off on a powered activator rail",
-                0, animalFlags: 2, healthMul: 0.8f, legHeight: 0.9f, model: t => { BuildModel(t); Load(t, Blocks.TNT); });
+                0, hp: 2, height: 0.8f, size: 0.9f, build: t => { BuildModel(t); Load(t, Blocks.TNT); });
             FurnaceType = Register<MinecartAI>("FurnaceMinecart", "Minecart with Furnace", "Fed coal, it pushes itself",
-                0, animalFlags: 2, healthMul: 0.8f, legHeight: 0.9f, model: t => { BuildModel(t); Load(t, Blocks.Furnace); });
+                0, hp: 2, height: 0.8f, size: 0.9f, build: t => { BuildModel(t); Load(t, Blocks.Furnace); });
         }
 
         // the cargo, made out of cube entries like the held blocks are - at chest size, off the floor
@@ -522,8 +522,7 @@ namespace LethalMinecraft
 
         static void BuildModel(Transform parent)
         {
-            // Parts are sized in sixteenths of a block. The Floor and side lengths use Brake (20),
-            // so changing Brake also changes the model.
+            // Parts are sized in sixteenths of a block.
             float p = BlockWorld.S / 16f;
             // One material is built on first use and shared by every cart.
             if (sharedMat == null)
@@ -531,11 +530,11 @@ namespace LethalMinecraft
                     new Color(0.45f, 0.45f, 0.5f));
             // the open-top tray: a floor, two long sides and the two ends
             EntityModels.Part(parent, "Floor",
-                new Vector3(0f, 2, 0f), new Vector3(16, 2, Brake), 0, 10, p, sharedMat, layer: 19);
+                new Vector3(0f, 2, 0f), new Vector3(16, 2, 20), 0, 10, p, sharedMat, layer: 19);
             EntityModels.Part(parent, "SideL",
-                new Vector3(7, 6, 0), new Vector3(2, 8, Brake), 0, 0, p, sharedMat, layer: 19);
+                new Vector3(7, 6, 0), new Vector3(2, 8, 20), 0, 0, p, sharedMat, layer: 19);
             EntityModels.Part(parent, "SideR",
-                new Vector3(-7, 6, 0), new Vector3(2, 8, Brake), 0, 0, p, sharedMat, layer: 19);
+                new Vector3(-7, 6, 0), new Vector3(2, 8, 20), 0, 0, p, sharedMat, layer: 19);
             EntityModels.Part(parent, "Front",
                 new Vector3(0, 6, 9), new Vector3(12, 8, 2), 0, 0, p, sharedMat, layer: 19);
             EntityModels.Part(parent, "Back",
