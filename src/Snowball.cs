@@ -26,7 +26,7 @@ public class Snowball : MonoBehaviour
         Vector3 v = (to - from) / t;
         // This adds the lift that cancels the drop 0.5·g·t² over t, using g = 9, the same as
         // Gravity. In the 9 m case it adds 2.25 m/s of upward speed.
-        v.y += 0.5f * 9f * t;
+        v.y += 0.5f * Gravity * t;
         return v;
     }
 
