@@ -144,7 +144,7 @@ public class Snowball : MonoBehaviour
 
     private static void Hatch(Vector3 at, int n)
     {
-        if (!ChickenAI.Type || !AnimalCare.BabyOf.TryGetValue(ChickenAI.Type, out EnemyType adult) || !RoundManager.Instance) return;
+        if (!ChickenAI.Type || !AnimalCare.BabyOf.TryGetValue(ChickenAI.Type, out EnemyType baby) || !RoundManager.Instance) return;
         Vector3 pos = at;   // ground the spawn point below the hit
         // Starting 0.3 above the impact lets the ray find ground even when the impact lies just
         // inside a surface. If nothing is found, the chickens spawn at the impact point.
@@ -152,7 +152,7 @@ public class Snowball : MonoBehaviour
         for (int i = 0; i < n; i++)
         {
             MobSpawns.DevSpawnUntil = Time.time + 1f;
-            RoundManager.Instance.SpawnEnemyGameObject(pos, Random.Range(0f, 360f), -1, adult);
+            RoundManager.Instance.SpawnEnemyGameObject(pos, Random.Range(0f, 360f), -1, baby);
             Hatched++;
         }
     }
