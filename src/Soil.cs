@@ -350,20 +350,20 @@ namespace LethalMinecraft
             // zero.
             if (!s.Flipped || s.Offset == Vector3.zero)
             {
-                float low = 0f;
+                float height = 0f;
                 foreach (Renderer r in t.GetComponentsInChildren<Renderer>(true))
                 {
                     if (r.enabled)
                     {
-                        // Despite its name, low ends up as the highest renderer top above the
-                        // mob's root. It never drops below 0.
-                        low = Mathf.Max(low, r.bounds.max.y - e.transform.position.y);
+                        // height ends up as the highest renderer top above the mob's root. It
+                        // never drops below 0.
+                        height = Mathf.Max(height, r.bounds.max.y - e.transform.position.y);
                     }
                 }
                 // The world height is divided by the parent's scale to get local units. A top 1.8
                 // above the mob under a parent scaled 0.5 gives (1.8 + 0.1·S) / 0.5. The .001
                 // floor guards against a zero scale.
-                s.Offset = Vector3.up * ((low + .1f * BlockWorld.S)
+                s.Offset = Vector3.up * ((height + .1f * BlockWorld.S)
                     / Mathf.Max(.001f, t.parent != null ? t.parent.lossyScale.y : 1f));
             }
             t.localPosition = ty + s.Offset;
