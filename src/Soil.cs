@@ -333,15 +333,15 @@ namespace LethalMinecraft
             // If the model's pose is still the one last set here, the base pose is recovered by
             // undoing the offset and the 180° turn. Otherwise something else moved it, and the
             // current pose becomes the base.
-            Vector3 ty = t.localPosition == s.SetPos && s.Flipped ? s.SetPos - s.Offset : t.localPosition;
-            Quaternion tr = t.localRotation == s.SetRot && s.Flipped
+            Vector3 basePos = t.localPosition == s.SetPos && s.Flipped ? s.SetPos - s.Offset : t.localPosition;
+            Quaternion baseRot = t.localRotation == s.SetRot && s.Flipped
                 ? s.SetRot * Quaternion.Euler(0f, 0f, -180f) : t.localRotation;
             if (!on)
             {
                 if (s.Flipped)
                 {
-                    t.localPosition = ty;
-                    t.localRotation = tr;
+                    t.localPosition = basePos;
+                    t.localRotation = baseRot;
                     s.Flipped = false;
                 }
                 return false;
@@ -366,8 +366,8 @@ namespace LethalMinecraft
                 s.Offset = Vector3.up * ((height + .1f * BlockWorld.S)
                     / Mathf.Max(.001f, t.parent != null ? t.parent.lossyScale.y : 1f));
             }
-            t.localPosition = ty + s.Offset;
-            t.localRotation = tr * Quaternion.Euler(0f, 0f, 180f);
+            t.localPosition = basePos + s.Offset;
+            t.localRotation = baseRot * Quaternion.Euler(0f, 0f, 180f);
             s.SetPos = t.localPosition;
             s.SetRot = t.localRotation;
             s.Flipped = true;
