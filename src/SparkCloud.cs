@@ -111,7 +111,7 @@ public class SparkCloud : MonoBehaviour
         Add(origin, v, color, fade, e.Trail, e.Twinkle);
     }
 
-    void Go(Fireworks.Explosion e, Vector3 rv)
+    void Explode(Fireworks.Explosion e, Vector3 rv)
     {
         switch (e.Shape)
         {
@@ -209,7 +209,7 @@ public class SparkCloud : MonoBehaviour
             tick++;
             // Runs backward so RemoveAt does not skip the next entry.
             for (int i = pending.Count - 1; i >= 0; i--)
-                if (tick >= pending[i].due) { Go(pending[i].e, pending[i].vel); pending.RemoveAt(i); }
+                if (tick >= pending[i].due) { Explode(pending[i].e, pending[i].vel); pending.RemoveAt(i); }
             // Runs backward for removal. Trail sparks appended during the loop sit past the start
             // index and are first stepped on the next tick.
             for (int i = sparks.Count - 1; i >= 0; i--)
