@@ -191,32 +191,32 @@ namespace LethalMinecraft
 
         [HarmonyLib.HarmonyPatch(typeof(PlayerControllerB), "ActivateItem_performed")]
         [HarmonyLib.HarmonyPrefix]
-        static bool A(PlayerControllerB __instance) { return Hands(__instance); }
+        static bool NoActivateItem(PlayerControllerB __instance) { return Hands(__instance); }
         [HarmonyLib.HarmonyPatch(typeof(PlayerControllerB), "ItemSecondaryUse_performed")]
         [HarmonyLib.HarmonyPrefix]
-        static bool B(PlayerControllerB __instance) { return Hands(__instance); }
+        static bool NoSecondaryUse(PlayerControllerB __instance) { return Hands(__instance); }
         [HarmonyLib.HarmonyPatch(typeof(PlayerControllerB), "ItemTertiaryUse_performed")]
         [HarmonyLib.HarmonyPrefix]
-        static bool C(PlayerControllerB __instance) { return Hands(__instance); }
+        static bool NoTertiaryUse(PlayerControllerB __instance) { return Hands(__instance); }
         [HarmonyLib.HarmonyPatch(typeof(PlayerControllerB), "Interact_performed")]
         [HarmonyLib.HarmonyPrefix]
-        static bool D(PlayerControllerB __instance) { return Hands(__instance); }
+        static bool NoInteract(PlayerControllerB __instance) { return Hands(__instance); }
         [HarmonyLib.HarmonyPatch(typeof(PlayerControllerB), "Discard_performed")]
         [HarmonyLib.HarmonyPrefix]
-        static bool E(PlayerControllerB __instance) { return Hands(__instance); }
+        static bool NoDiscard(PlayerControllerB __instance) { return Hands(__instance); }
         [HarmonyLib.HarmonyPatch(typeof(PlayerControllerB), "QEItemInteract_performed")]
         [HarmonyLib.HarmonyPrefix]
-        static bool F(PlayerControllerB __instance) { return Hands(__instance); }
+        static bool NoQEInteract(PlayerControllerB __instance) { return Hands(__instance); }
         [HarmonyLib.HarmonyPatch(typeof(PlayerControllerB), "UseUtilitySlot_performed")]
         [HarmonyLib.HarmonyPrefix]
-        static bool G(PlayerControllerB __instance) { return Hands(__instance); }
+        static bool NoUtilitySlot(PlayerControllerB __instance) { return Hands(__instance); }
         /// <summary>
         /// This runs ahead of other prefixes on this method.
         /// </summary>
         [HarmonyLib.HarmonyPatch(typeof(PlayerControllerB), "BeginGrabObject")]
         [HarmonyLib.HarmonyPrefix]
         [HarmonyLib.HarmonyPriority(Priority.First)]
-        static bool H(PlayerControllerB __instance) { return Hands(__instance); }
+        static bool NoGrab(PlayerControllerB __instance) { return Hands(__instance); }
 
         // Spectators take no damage and can't be killed on their own client.
         [HarmonyLib.HarmonyPatch(typeof(PlayerControllerB), nameof(PlayerControllerB.DamagePlayer))]
