@@ -193,13 +193,13 @@ namespace LethalMinecraft
                 else stuckFor += Time.deltaTime;
                 // The target must be at least 0.9 blocks up, within 1.8 blocks across, and
                 // standing on a block no more than about 1.3 blocks below its feet.
-                bool above1 = above > 0.9f * BlockWorld.S && d.magnitude < 1.8f * BlockWorld.S
+                bool targetOnBlockAbove = above > 0.9f * BlockWorld.S && d.magnitude < 1.8f * BlockWorld.S
                            && Physics.Raycast(chaseTarget.transform.position + Vector3.up * 0.2f, Vector3.down, 1.5f * BlockWorld.S, Blocks, QueryTriggerInteraction.Ignore);
                 // The spider must be stuck for 0.8 s and find a block within 0.8 blocks ahead at
                 // 0.35 blocks height.
                 bool blocked = stuckFor > 0.8f && d.magnitude > 1.2f
                               && Physics.SphereCast(pos + Vector3.up * 0.35f * BlockWorld.S, 0.25f * BlockWorld.S, d.normalized, out RaycastHit _, 0.8f * BlockWorld.S, Blocks, QueryTriggerInteraction.Ignore);
-                if (!above1 && !blocked) return;
+                if (!targetOnBlockAbove && !blocked) return;
                 Climbing = true; Climbs++;
                 climbVy = 0f; climbSince = Time.time;
                 // The agent stops moving the transform while the code below does it by hand. Warp
