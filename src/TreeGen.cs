@@ -148,7 +148,7 @@ namespace LethalMinecraft
             int trunkEnd = o.y + heightLimit;
             int leafSpaceBottom = heightSize - 5;
 
-            var limbs = new List<(Vector3Int toPos, int topY)>
+            var limbs = new List<(Vector3Int toPos, int baseY)>
                 { (o + new Vector3Int(0, leafSpaceBottom, 0), trunkEnd) };
             for (; leafSpaceBottom >= 0; leafSpaceBottom--)
             {
@@ -171,33 +171,33 @@ namespace LethalMinecraft
                     // already spent.
                     if (!Limb(c, toPos, topPos, false)) continue;
 
-                    int horizDist = o.x - toPos.x, horizPos = o.z - toPos.z;
+                    int dx = o.x - toPos.x, dz = o.z - toPos.z;
                     // The branch base sits 0.381 per block of horizontal reach below the tip,
                     // capped at trunkEnd. Example: o at 0, tip y 6, reach 3 gives (int)4.857 = 4.
-                    int ciTop = Math.Min((int)(toPos.y - Math.Sqrt(horizDist * horizDist +
-                        horizPos * horizPos) * 0.381), trunkEnd);
-                    var branchBase = new Vector3Int(o.x, ciTop, o.z);
-                    if (Limb(c, branchBase, toPos, false)) limbs.Add((toPos, ciTop));
+                    int baseY = Math.Min((int)(toPos.y - Math.Sqrt(dx * dx +
+                        dz * dz) * 0.381), trunkEnd);
+                    var branchBase = new Vector3Int(o.x, baseY, o.z);
+                    if (Limb(c, branchBase, toPos, false)) limbs.Add((toPos, baseY));
                 }
             }
 
             // The trunk is placed before the branches so that shared cells keep the vertical Log
             // part.
             Limb(c, o, o + new Vector3Int(0, heightLimit, 0), place: true);
-            foreach (var (toPos, topY) in limbs)
+            foreach (var (toPos, baseY) in limbs)
             {
-                var baseY = new Vector3Int(o.x, topY, o.z);
+                var branchBase = new Vector3Int(o.x, baseY, o.z);
                 // The test is made on the absolute base y less o.y, so branches whose base stays
                 // below 20% of heightSize get no log.
-                if (baseY != toPos && topY - o.y >= heightSize * 0.2)
-                    Limb(c, baseY, toPos, place: true);
+                if (branchBase != toPos && baseY - o.y >= heightSize * 0.2)
+                    Limb(c, branchBase, toPos, place: true);
             }
 
             // A leaf cluster around each branch end.
-            foreach (var (toPos, topY) in limbs)
+            foreach (var (toPos, baseY) in limbs)
             {
                 // Branches starting below 20% of the height get no cluster.
-                if (topY - o.y < heightSize * 0.2) continue;
+                if (baseY - o.y < heightSize * 0.2) continue;
                 for (int y = 4; y >= 0; y--)
                 {
                     // Radius 2 on layers 0 and 4, otherwise 3, clipped to the
