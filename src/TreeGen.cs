@@ -375,11 +375,11 @@ namespace LethalMinecraft
                 var cell = origin + new Vector3Int(0, i, 0);
 
                 // Mud counts as trunk for branching, though no log replaces it.
-                bool notXZOrigin = c.ValidTreePos(cell) || c.Get(cell) == Cell.Mud;
-                if (notXZOrigin) c.Log(cell);
+                bool isTrunk = c.ValidTreePos(cell) || c.Get(cell) == Cell.Mud;
+                if (isTrunk) c.Log(cell);
 
                 // The F draw happens only on layers that pass the first two tests.
-                if (notXZOrigin && i < treeHeight - 1 && c.F() < 0.5f)
+                if (isTrunk && i < treeHeight - 1 && c.F() < 0.5f)
                 {
                     var dir = new[]
                     {
@@ -387,10 +387,10 @@ namespace LethalMinecraft
                         new Vector3Int(-1, 0, 0), new Vector3Int(1, 0, 0),
                     }[c.Next(4)];
 
-                    int byte1 = c.Next(2);
-                    // byte1 - Next(2) - 1 lies in -2..0, so start comes out 0. Both draws still
+                    int extraLength = c.Next(2);
+                    // extraLength - Next(2) - 1 lies in -2..0, so start comes out 0. Both draws still
                     // advance the random sequence.
-                    int start = Math.Max(0, byte1 - c.Next(2) - 1);
+                    int start = Math.Max(0, extraLength - c.Next(2) - 1);
                     int horizontalDepth = 1 + c.Next(verticalMax);
                     int heightPos = origin.y + i + start;
                     int posX = cell.x, posZ = cell.z;
