@@ -202,8 +202,7 @@ namespace LethalMinecraft
                 {
                     // Radius 2 on layers 0 and 4, otherwise 3, clipped to the
                     // x*x + z*z > r*r circle.
-                    int i = 2, j = (y == 4 || y == 0) ? 0 : 1;
-                    int r = i + j;
+                    int r = (y == 4 || y == 0) ? 2 : 3;
                     // The +0.5 offsets give a radius-2 layer of five cells (a plus) and a radius-3
                     // layer of 3x3 plus the edge midpoints.
                     Row(c, toPos, r, y, false, (dx, _, dz, cr) =>
