@@ -189,17 +189,17 @@ public class WanderingTraderAI : MinecraftMobAI
                      .Concat(Common.Where(s => Known(s.Item1) && Known(s.Item3)).OrderBy(_ => rng.Next()).Take(5))
                      .Concat(Uncommon.Where(s => Known(s.Item1) && Known(s.Item3)).OrderBy(_ => rng.Next()).Take(2)))
         {
-            var give = d.Item3;
-            if (give == EnchantedPickaxe)
+            var get = d.Item3;
+            if (get == EnchantedPickaxe)
             {
                 // Enchant level is 5 + Next(15), so 5 to 19. A pack of 0 means nothing was picked,
                 // and then a plain pickaxe is offered.
                 var packed = Enchants.Pack(Enchants.Select(new System.Random(rng.Next()), EnchTarget.Tool, 14,
                     5 + rng.Next(15)));
-                give = packed > 0 ? ItemData.With("iron_pickaxe", Enchants.Data(0, packed)) : "iron_pickaxe";
+                get = packed > 0 ? ItemData.With("iron_pickaxe", Enchants.Data(0, packed)) : "iron_pickaxe";
             }
 
-            Offers.Add(new Offer { Give = d.Item1, GiveN = d.Item2, Get = give, GetN = d.Item4, Uses = d.Item5 });
+            Offers.Add(new Offer { Give = d.Item1, GiveN = d.Item2, Get = get, GetN = d.Item4, Uses = d.Item5 });
         }
     }
 
