@@ -384,11 +384,11 @@ public class WanderingTraderAI : MinecraftMobAI
         BlockNet.ServerSound(transform.position + Vector3.up * 1.6f, "trader.haggle", 0.7f);
     }
 
-    public override void ReceiveState(byte a, byte b)
+    public override void ReceiveState(byte kind, byte value)
     {
-        if (a == 230)
+        if (kind == 230)
         {
-            if (GameNetworkManager.Instance?.localPlayerController is { } me && b == me.playerClientId)
+            if (GameNetworkManager.Instance?.localPlayerController is { } me && value == me.playerClientId)
             {
                 TradeUI.Open(this);
             }
@@ -398,22 +398,22 @@ public class WanderingTraderAI : MinecraftMobAI
 
         // Codes 231..246 carry the remaining uses of offers 0..15, so only the first 16 offers can
         // be updated. Code 230 opens the trade screen, and 247 is invisibility.
-        if (a >= 231 && a < 247)
+        if (kind >= 231 && kind < 247)
         {
             // A client may hold fewer offers than the code names, so out-of-range codes are
             // ignored.
-            if (a - 231 < Offers.Count)
+            if (kind - 231 < Offers.Count)
             {
-                Offers[a - 231].Uses = b;
+                Offers[kind - 231].Uses = value;
                 TradeUI.Changed(this);
             }
 
             return;
         }
 
-        if (a == 247)
+        if (kind == 247)
         {
-            Invisible = b != 0;
+            Invisible = value != 0;
             ShowInvisible();
         }
     }

@@ -163,10 +163,10 @@ namespace LethalMinecraft
         /// </summary>
         const byte WitchDrinkState = 240;
 
-        public override void ReceiveState(byte id, byte b)
+        public override void ReceiveState(byte id, byte value)
         {
-            if (id != WitchDrinkState || isEnemyDead) { base.ReceiveState(id, b); return; }
-            drinking = b;
+            if (id != WitchDrinkState || isEnemyDead) { base.ReceiveState(id, value); return; }
+            drinking = value;
             // The effect resolves in Update once this time passes.
             drinkUntil = Time.time + DrinkTime;
             Sounds.Play("witch.drink", transform.position + Vector3.up * DrinkTime, 0.8f, Random.Range(0.9f, 1.1f), 16f);
