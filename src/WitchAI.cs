@@ -21,7 +21,7 @@ namespace LethalMinecraft
         {
             base.Start();
             // Matches Keep; DoAIInterval resets this each interval depending on sight.
-            if (agent != null) agent.stoppingDistance = 7f;
+            if (agent != null) agent.stoppingDistance = Keep;
             bottle = transform.Find("Model/Arms/Bottle");
             if (bottle != null) bottle.gameObject.SetActive(false);
         }
