@@ -169,7 +169,7 @@ namespace LethalMinecraft
             drinking = value;
             // The effect resolves in Update once this time passes.
             drinkUntil = Time.time + DrinkTime;
-            Sounds.Play("witch.drink", transform.position + Vector3.up * DrinkTime, 0.8f, Random.Range(0.9f, 1.1f), 16f);
+            Sounds.Play("witch.drink", transform.position + Vector3.up * 1.6f, 0.8f, Random.Range(0.9f, 1.1f), 16f);
         }
 
         protected override void ServerDrops(Vector3 at)
@@ -225,7 +225,7 @@ namespace LethalMinecraft
             if (Plugin.WitchRarity.Value <= 0) return;
             Type = MinecraftMobAI.Register<WitchAI>(
                 "Witch", "Witch", "Throws potions",
-                Plugin.WitchRarity.Value, MaxHp, 2.6f, 2, DrinkTime, BuildModel, taunting: false,
+                Plugin.WitchRarity.Value, MaxHp, 2.6f, 2, 1.6f, BuildModel, taunting: false,
                 footstepVolume: 0.8f, heel: true);
         }
 
