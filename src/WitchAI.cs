@@ -261,9 +261,9 @@ namespace LethalMinecraft
 
             H = parent;
             EntityModels.Part(H, "Body", new Vector3(0, 18, 0), new Vector3(8, 12, 6), 16, 20, k, mat);
-            var epart = EntityModels.Part(H, "Robe", new Vector3(0, 14, 0), new Vector3(8, 20, 6), 0, 38, k, mat);
+            var robe = EntityModels.Part(H, "Robe", new Vector3(0, 14, 0), new Vector3(8, 20, 6), 0, 38, k, mat);
             // The robe sits a little wider and deeper than the body.
-            epart.transform.localScale = new Vector3(1.125f, 1.05f, 7f / 6f);
+            robe.transform.localScale = new Vector3(1.125f, 1.05f, 7f / 6f);
 
             // The name "Arms" and the child "Bottle" must match the path Start looks up.
             H = Pivot(parent, new Vector3(0, 21, 1), k, -43f);
