@@ -110,7 +110,7 @@ public class WolfAI : PetAI
         // A tamed wolf loses 18° of tail per missing point. At 8 HP it is at 99°, at 4 HP 27°, at
         // 1 HP -27°. A wild wolf's 36 matches the angle set when the model is built.
         if (tail != null) tail.localRotation = Quaternion.Euler(
-            Tamed ? (0.55f - (8 - enemyHP) * 5f * 0.02f) * 180f : currentBehaviourStateIndex == 1 ? 88.2f : 36, 0, 0);
+            Tamed ? (0.55f - (TamedMaxHp - enemyHP) * 5f * 0.02f) * 180f : currentBehaviourStateIndex == 1 ? 88.2f : 36, 0, 0);
     }
 
     Material shownSkin;
