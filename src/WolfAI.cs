@@ -278,27 +278,27 @@ public class WolfAI : PetAI
         // One texture pixel in world units: 1/16 of a block.
         var u = 0.0625f * BlockWorld.S;
         wildMat ??= EntityModels.Material("LMC_Wolf", "entity/wolf/wolf", new Color(0.75f, 0.72f, 0.7f), false);
-        var skin = wildMat; const int TH = 19;
+        var skin = wildMat; const int Layer = 19;
         // head 6×6×4, ears 2×2×1 on top of the head, nose 3×3×4 in front
-        EntityModels.Part(parent, "Head", new Vector3(0, 10.5f, 7), new Vector3(6, 6, 4), 0, 0, u, skin, TH, 1f);
-        EntityModels.Part(parent, "EarL", new Vector3(2, 14.5f, 6.5f), new Vector3(2, 2, 1), 16, 14, u, skin, TH, 1f);
-        EntityModels.Part(parent, "EarR", new Vector3(-2, 14.5f, 6.5f), new Vector3(2, 2, 1), 16, 14, u, skin, TH, 1f);
-        EntityModels.Part(parent, "Nose", new Vector3(0, 9, 10), new Vector3(3, 3, 4), 0, 10, u, skin, TH, 1f);
-        EntityModels.Part(parent, "Body", new Vector3(0, 10, -4.5f), new Vector3(6, 9, 6), 18, 14, u, skin, TH, 1f).transform.localRotation = Quaternion.Euler(90, 0, 0);
+        EntityModels.Part(parent, "Head", new Vector3(0, 10.5f, 7), new Vector3(6, 6, 4), 0, 0, u, skin, Layer, 1f);
+        EntityModels.Part(parent, "EarL", new Vector3(2, 14.5f, 6.5f), new Vector3(2, 2, 1), 16, 14, u, skin, Layer, 1f);
+        EntityModels.Part(parent, "EarR", new Vector3(-2, 14.5f, 6.5f), new Vector3(2, 2, 1), 16, 14, u, skin, Layer, 1f);
+        EntityModels.Part(parent, "Nose", new Vector3(0, 9, 10), new Vector3(3, 3, 4), 0, 10, u, skin, Layer, 1f);
+        EntityModels.Part(parent, "Body", new Vector3(0, 10, -4.5f), new Vector3(6, 9, 6), 18, 14, u, skin, Layer, 1f).transform.localRotation = Quaternion.Euler(90, 0, 0);
         // the mane, 8 wide, laid along the body
-        EntityModels.Part(parent, "Mane", new Vector3(0, 10.5f, 3), new Vector3(8, 6, 7), 21, 0, u, skin, TH, 1f)
+        EntityModels.Part(parent, "Mane", new Vector3(0, 10.5f, 3), new Vector3(8, 6, 7), 21, 0, u, skin, Layer, 1f)
             .transform.localRotation = Quaternion.Euler(90, 0, 0);
         // tail 2×8×2 AT (9,18), tilted up
         var tail = new GameObject("Tail").transform; tail.SetParent(parent, false); tail.localPosition = new Vector3(0, 12, -8) * u;
         // The tail pivots at its base. The part hangs 4 below, half its length of 8.
         tail.localRotation = Quaternion.Euler(36, 0, 0);
-        EntityModels.Part(tail, "Tail", new Vector3(0, -4, 0), new Vector3(2, 8, 2), 9, 18, u, skin, TH, 1f);
+        EntityModels.Part(tail, "Tail", new Vector3(0, -4, 0), new Vector3(2, 8, 2), 9, 18, u, skin, Layer, 1f);
         // legs 2×8×2, pivot at the top of the leg
         foreach (var (n, lx, lz) in new[] { ("LegL", 1.5f, 4f), ("LegR", -1.5f, 4f), ("LegBL", 1.5f, -7f), ("LegBR", -1.5f, -7f) })
         {
             // The leg pivots at the hip, so rotating it swings the whole leg.
             var leg = new GameObject(n).transform; leg.SetParent(parent, false); leg.localPosition = new Vector3(lx, 8, lz) * u;
-            EntityModels.Part(leg, "Leg", new Vector3(0, -4, 0), new Vector3(2, 8, 2), 0, 18, u, skin, TH, 1f);
+            EntityModels.Part(leg, "Leg", new Vector3(0, -4, 0), new Vector3(2, 8, 2), 0, 18, u, skin, Layer, 1f);
         }
     }
 }
