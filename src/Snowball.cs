@@ -26,7 +26,7 @@ public class Snowball : MonoBehaviour
         Vector3 v = (to - from) / t;
         // This adds the lift that cancels the drop 0.5·g·t² over t, using g = 9, the same as
         // Gravity. In the 9 m case it adds 2.25 m/s of upward speed.
-        v.y += 0.5f * 9f * t;
+        v.y += 0.5f * Gravity * t;
         return v;
     }
 
@@ -144,7 +144,7 @@ public class Snowball : MonoBehaviour
 
     private static void Hatch(Vector3 at, int n)
     {
-        if (!ChickenAI.Type || !AnimalCare.BabyOf.TryGetValue(ChickenAI.Type, out EnemyType adult) || !RoundManager.Instance) return;
+        if (!ChickenAI.Type || !AnimalCare.BabyOf.TryGetValue(ChickenAI.Type, out EnemyType baby) || !RoundManager.Instance) return;
         Vector3 pos = at;   // ground the spawn point below the hit
         // Starting 0.3 above the impact lets the ray find ground even when the impact lies just
         // inside a surface. If nothing is found, the chickens spawn at the impact point.
@@ -152,7 +152,7 @@ public class Snowball : MonoBehaviour
         for (int i = 0; i < n; i++)
         {
             MobSpawns.DevSpawnUntil = Time.time + 1f;
-            RoundManager.Instance.SpawnEnemyGameObject(pos, Random.Range(0f, 360f), -1, adult);
+            RoundManager.Instance.SpawnEnemyGameObject(pos, Random.Range(0f, 360f), -1, baby);
             Hatched++;
         }
     }

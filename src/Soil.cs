@@ -333,15 +333,15 @@ namespace LethalMinecraft
             // If the model's pose is still the one last set here, the base pose is recovered by
             // undoing the offset and the 180° turn. Otherwise something else moved it, and the
             // current pose becomes the base.
-            Vector3 ty = t.localPosition == s.SetPos && s.Flipped ? s.SetPos - s.Offset : t.localPosition;
-            Quaternion tr = t.localRotation == s.SetRot && s.Flipped
+            Vector3 basePos = t.localPosition == s.SetPos && s.Flipped ? s.SetPos - s.Offset : t.localPosition;
+            Quaternion baseRot = t.localRotation == s.SetRot && s.Flipped
                 ? s.SetRot * Quaternion.Euler(0f, 0f, -180f) : t.localRotation;
             if (!on)
             {
                 if (s.Flipped)
                 {
-                    t.localPosition = ty;
-                    t.localRotation = tr;
+                    t.localPosition = basePos;
+                    t.localRotation = baseRot;
                     s.Flipped = false;
                 }
                 return false;
@@ -350,24 +350,24 @@ namespace LethalMinecraft
             // zero.
             if (!s.Flipped || s.Offset == Vector3.zero)
             {
-                float low = 0f;
+                float height = 0f;
                 foreach (Renderer r in t.GetComponentsInChildren<Renderer>(true))
                 {
                     if (r.enabled)
                     {
-                        // Despite its name, low ends up as the highest renderer top above the
-                        // mob's root. It never drops below 0.
-                        low = Mathf.Max(low, r.bounds.max.y - e.transform.position.y);
+                        // height ends up as the highest renderer top above the mob's root. It
+                        // never drops below 0.
+                        height = Mathf.Max(height, r.bounds.max.y - e.transform.position.y);
                     }
                 }
                 // The world height is divided by the parent's scale to get local units. A top 1.8
                 // above the mob under a parent scaled 0.5 gives (1.8 + 0.1·S) / 0.5. The .001
                 // floor guards against a zero scale.
-                s.Offset = Vector3.up * ((low + .1f * BlockWorld.S)
+                s.Offset = Vector3.up * ((height + .1f * BlockWorld.S)
                     / Mathf.Max(.001f, t.parent != null ? t.parent.lossyScale.y : 1f));
             }
-            t.localPosition = ty + s.Offset;
-            t.localRotation = tr * Quaternion.Euler(0f, 0f, 180f);
+            t.localPosition = basePos + s.Offset;
+            t.localRotation = baseRot * Quaternion.Euler(0f, 0f, 180f);
             s.SetPos = t.localPosition;
             s.SetRot = t.localRotation;
             s.Flipped = true;

@@ -148,7 +148,7 @@ namespace LethalMinecraft
             int trunkEnd = o.y + heightLimit;
             int leafSpaceBottom = heightSize - 5;
 
-            var limbs = new List<(Vector3Int toPos, int topY)>
+            var limbs = new List<(Vector3Int toPos, int baseY)>
                 { (o + new Vector3Int(0, leafSpaceBottom, 0), trunkEnd) };
             for (; leafSpaceBottom >= 0; leafSpaceBottom--)
             {
@@ -171,39 +171,38 @@ namespace LethalMinecraft
                     // already spent.
                     if (!Limb(c, toPos, topPos, false)) continue;
 
-                    int horizDist = o.x - toPos.x, horizPos = o.z - toPos.z;
+                    int dx = o.x - toPos.x, dz = o.z - toPos.z;
                     // The branch base sits 0.381 per block of horizontal reach below the tip,
                     // capped at trunkEnd. Example: o at 0, tip y 6, reach 3 gives (int)4.857 = 4.
-                    int ciTop = Math.Min((int)(toPos.y - Math.Sqrt(horizDist * horizDist +
-                        horizPos * horizPos) * 0.381), trunkEnd);
-                    var branchBase = new Vector3Int(o.x, ciTop, o.z);
-                    if (Limb(c, branchBase, toPos, false)) limbs.Add((toPos, ciTop));
+                    int baseY = Math.Min((int)(toPos.y - Math.Sqrt(dx * dx +
+                        dz * dz) * 0.381), trunkEnd);
+                    var branchBase = new Vector3Int(o.x, baseY, o.z);
+                    if (Limb(c, branchBase, toPos, false)) limbs.Add((toPos, baseY));
                 }
             }
 
             // The trunk is placed before the branches so that shared cells keep the vertical Log
             // part.
             Limb(c, o, o + new Vector3Int(0, heightLimit, 0), place: true);
-            foreach (var (toPos, topY) in limbs)
+            foreach (var (toPos, baseY) in limbs)
             {
-                var baseY = new Vector3Int(o.x, topY, o.z);
+                var branchBase = new Vector3Int(o.x, baseY, o.z);
                 // The test is made on the absolute base y less o.y, so branches whose base stays
                 // below 20% of heightSize get no log.
-                if (baseY != toPos && topY - o.y >= heightSize * 0.2)
-                    Limb(c, baseY, toPos, place: true);
+                if (branchBase != toPos && baseY - o.y >= heightSize * 0.2)
+                    Limb(c, branchBase, toPos, place: true);
             }
 
             // A leaf cluster around each branch end.
-            foreach (var (toPos, topY) in limbs)
+            foreach (var (toPos, baseY) in limbs)
             {
                 // Branches starting below 20% of the height get no cluster.
-                if (topY - o.y < heightSize * 0.2) continue;
+                if (baseY - o.y < heightSize * 0.2) continue;
                 for (int y = 4; y >= 0; y--)
                 {
                     // Radius 2 on layers 0 and 4, otherwise 3, clipped to the
                     // x*x + z*z > r*r circle.
-                    int i = 2, j = (y == 4 || y == 0) ? 0 : 1;
-                    int r = i + j;
+                    int r = (y == 4 || y == 0) ? 2 : 3;
                     // The +0.5 offsets give a radius-2 layer of five cells (a plus) and a radius-3
                     // layer of 3x3 plus the edge midpoints.
                     Row(c, toPos, r, y, false, (dx, _, dz, cr) =>
@@ -375,11 +374,11 @@ namespace LethalMinecraft
                 var cell = origin + new Vector3Int(0, i, 0);
 
                 // Mud counts as trunk for branching, though no log replaces it.
-                bool notXZOrigin = c.ValidTreePos(cell) || c.Get(cell) == Cell.Mud;
-                if (notXZOrigin) c.Log(cell);
+                bool isTrunk = c.ValidTreePos(cell) || c.Get(cell) == Cell.Mud;
+                if (isTrunk) c.Log(cell);
 
                 // The F draw happens only on layers that pass the first two tests.
-                if (notXZOrigin && i < treeHeight - 1 && c.F() < 0.5f)
+                if (isTrunk && i < treeHeight - 1 && c.F() < 0.5f)
                 {
                     var dir = new[]
                     {
@@ -387,10 +386,10 @@ namespace LethalMinecraft
                         new Vector3Int(-1, 0, 0), new Vector3Int(1, 0, 0),
                     }[c.Next(4)];
 
-                    int byte1 = c.Next(2);
-                    // byte1 - Next(2) - 1 lies in -2..0, so start comes out 0. Both draws still
+                    int extraLength = c.Next(2);
+                    // extraLength - Next(2) - 1 lies in -2..0, so start comes out 0. Both draws still
                     // advance the random sequence.
-                    int start = Math.Max(0, byte1 - c.Next(2) - 1);
+                    int start = Math.Max(0, extraLength - c.Next(2) - 1);
                     int horizontalDepth = 1 + c.Next(verticalMax);
                     int heightPos = origin.y + i + start;
                     int posX = cell.x, posZ = cell.z;

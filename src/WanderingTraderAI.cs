@@ -189,17 +189,17 @@ public class WanderingTraderAI : MinecraftMobAI
                      .Concat(Common.Where(s => Known(s.Item1) && Known(s.Item3)).OrderBy(_ => rng.Next()).Take(5))
                      .Concat(Uncommon.Where(s => Known(s.Item1) && Known(s.Item3)).OrderBy(_ => rng.Next()).Take(2)))
         {
-            var give = d.Item3;
-            if (give == EnchantedPickaxe)
+            var get = d.Item3;
+            if (get == EnchantedPickaxe)
             {
                 // Enchant level is 5 + Next(15), so 5 to 19. A pack of 0 means nothing was picked,
                 // and then a plain pickaxe is offered.
                 var packed = Enchants.Pack(Enchants.Select(new System.Random(rng.Next()), EnchTarget.Tool, 14,
                     5 + rng.Next(15)));
-                give = packed > 0 ? ItemData.With("iron_pickaxe", Enchants.Data(0, packed)) : "iron_pickaxe";
+                get = packed > 0 ? ItemData.With("iron_pickaxe", Enchants.Data(0, packed)) : "iron_pickaxe";
             }
 
-            Offers.Add(new Offer { Give = d.Item1, GiveN = d.Item2, Get = give, GetN = d.Item4, Uses = d.Item5 });
+            Offers.Add(new Offer { Give = d.Item1, GiveN = d.Item2, Get = get, GetN = d.Item4, Uses = d.Item5 });
         }
     }
 
@@ -384,11 +384,11 @@ public class WanderingTraderAI : MinecraftMobAI
         BlockNet.ServerSound(transform.position + Vector3.up * 1.6f, "trader.haggle", 0.7f);
     }
 
-    public override void ReceiveState(byte a, byte b)
+    public override void ReceiveState(byte kind, byte value)
     {
-        if (a == 230)
+        if (kind == 230)
         {
-            if (GameNetworkManager.Instance?.localPlayerController is { } me && b == me.playerClientId)
+            if (GameNetworkManager.Instance?.localPlayerController is { } me && value == me.playerClientId)
             {
                 TradeUI.Open(this);
             }
@@ -398,22 +398,22 @@ public class WanderingTraderAI : MinecraftMobAI
 
         // Codes 231..246 carry the remaining uses of offers 0..15, so only the first 16 offers can
         // be updated. Code 230 opens the trade screen, and 247 is invisibility.
-        if (a >= 231 && a < 247)
+        if (kind >= 231 && kind < 247)
         {
             // A client may hold fewer offers than the code names, so out-of-range codes are
             // ignored.
-            if (a - 231 < Offers.Count)
+            if (kind - 231 < Offers.Count)
             {
-                Offers[a - 231].Uses = b;
+                Offers[kind - 231].Uses = value;
                 TradeUI.Changed(this);
             }
 
             return;
         }
 
-        if (a == 247)
+        if (kind == 247)
         {
-            Invisible = b != 0;
+            Invisible = value != 0;
             ShowInvisible();
         }
     }

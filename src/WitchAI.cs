@@ -21,7 +21,7 @@ namespace LethalMinecraft
         {
             base.Start();
             // Matches Keep; DoAIInterval resets this each interval depending on sight.
-            if (agent != null) agent.stoppingDistance = 7f;
+            if (agent != null) agent.stoppingDistance = Keep;
             bottle = transform.Find("Model/Arms/Bottle");
             if (bottle != null) bottle.gameObject.SetActive(false);
         }
@@ -163,13 +163,13 @@ namespace LethalMinecraft
         /// </summary>
         const byte WitchDrinkState = 240;
 
-        public override void ReceiveState(byte id, byte b)
+        public override void ReceiveState(byte id, byte value)
         {
-            if (id != WitchDrinkState || isEnemyDead) { base.ReceiveState(id, b); return; }
-            drinking = b;
+            if (id != WitchDrinkState || isEnemyDead) { base.ReceiveState(id, value); return; }
+            drinking = value;
             // The effect resolves in Update once this time passes.
             drinkUntil = Time.time + DrinkTime;
-            Sounds.Play("witch.drink", transform.position + Vector3.up * DrinkTime, 0.8f, Random.Range(0.9f, 1.1f), 16f);
+            Sounds.Play("witch.drink", transform.position + Vector3.up * 1.6f, 0.8f, Random.Range(0.9f, 1.1f), 16f);
         }
 
         protected override void ServerDrops(Vector3 at)
@@ -225,7 +225,7 @@ namespace LethalMinecraft
             if (Plugin.WitchRarity.Value <= 0) return;
             Type = MinecraftMobAI.Register<WitchAI>(
                 "Witch", "Witch", "Throws potions",
-                Plugin.WitchRarity.Value, MaxHp, 2.6f, 2, DrinkTime, BuildModel, outside: false,
+                Plugin.WitchRarity.Value, MaxHp, 2.6f, 2, 1.6f, BuildModel, outside: false,
                 size: 0.8f, anywhere: true);
         }
 
@@ -261,9 +261,9 @@ namespace LethalMinecraft
 
             H = parent;
             EntityModels.Part(H, "Body", new Vector3(0, 18, 0), new Vector3(8, 12, 6), 16, 20, k, mat);
-            var epart = EntityModels.Part(H, "Robe", new Vector3(0, 14, 0), new Vector3(8, 20, 6), 0, 38, k, mat);
+            var robe = EntityModels.Part(H, "Robe", new Vector3(0, 14, 0), new Vector3(8, 20, 6), 0, 38, k, mat);
             // The robe sits a little wider and deeper than the body.
-            epart.transform.localScale = new Vector3(1.125f, 1.05f, 7f / 6f);
+            robe.transform.localScale = new Vector3(1.125f, 1.05f, 7f / 6f);
 
             // The name "Arms" and the child "Bottle" must match the path Start looks up.
             H = Pivot(parent, new Vector3(0, 21, 1), k, -43f);
