@@ -3,7 +3,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Jobs 39 and 40: a goat horn blown with the use button sounds at the blower's head, with a shared
+// A goat horn blown with the use button sounds at the blower's head, with a shared
 // cooldown; the spyglass zooms and slows the look while use is held, for up to a minute.
 public class HornAndSpyglassTests
 {

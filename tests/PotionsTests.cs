@@ -4,7 +4,7 @@ using UnityEngine.InputSystem;
 using Xunit;
 using Effect = LethalMinecraft.Potions.Effect;
 
-// Jobs 36 and 37: potions drunk by holding use or thrown as splash potions, their effects on the player,
+// Potions drunk by holding use or thrown as splash potions, their effects on the player,
 // and effects on mobs (a splash, a Fire Aspect sword's hit).
 public class PotionsTests
 {

@@ -2,7 +2,7 @@ using LethalMinecraft;
 using UnityEngine;
 using Xunit;
 
-// Jobs 35 and 38: snowballs and eggs, and the bottle o' enchanting, thrown with the use button.
+// Snowballs and eggs, and the bottle o' enchanting, thrown with the use button.
 public class ThrowablesTests
 {
     [Fact]
