@@ -1657,7 +1657,7 @@ namespace UnityEngine
                 foreach (var f in c.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                 {
                     if (c == typeof(Component) || c == typeof(MonoBehaviour) || c == typeof(Transform)) continue;
-                    if (((int)f.Attributes & 0x80) != 0 || !Serializable(f.FieldType)) continue;
+                    if ((f.Attributes & FieldAttributes.NotSerialized) != 0 || !Serializable(f.FieldType)) continue;
                     // Engine types keep all their state; scripts keep their serialized fields.
                     if (engine || (!f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField), false))))
                         list.Add(f);
@@ -1675,7 +1675,7 @@ namespace UnityEngine
             if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t) || t.IsValueType) return true;
             if (t.IsArray) return t.GetArrayRank() == 1 && Serializable(t.GetElementType());
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
-            return t.IsClass && ((int)t.Attributes & 0x2000) != 0 && !typeof(Delegate).IsAssignableFrom(t);
+            return t.IsClass && (t.Attributes & TypeAttributes.Serializable) != 0 && !typeof(Delegate).IsAssignableFrom(t);
         }
         static void CopyFields(object from, object to, Dictionary<object, object> map)
         {
@@ -1700,13 +1700,13 @@ namespace UnityEngine
                 foreach (var e in src) nl.Add(CopyValue(e, map, depth + 1));
                 return nl;
             }
-            if (t.IsValueType || depth > 6 || ((int)t.Attributes & 0x2000) == 0 || v is Delegate) return v;
+            if (t.IsValueType || depth > 6 || (t.Attributes & TypeAttributes.Serializable) == 0 || v is Delegate) return v;
             object copy;
             try { copy = Activator.CreateInstance(t, true); }
             catch { copy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(v, null); }
             for (Type c = t; c != null && c != typeof(object); c = c.BaseType)
                 foreach (var f in c.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                    if (((int)f.Attributes & 0x80) == 0 && Serializable(f.FieldType)) f.SetValue(copy, CopyValue(f.GetValue(v), map, depth + 1));
+                    if ((f.Attributes & FieldAttributes.NotSerialized) == 0 && Serializable(f.FieldType)) f.SetValue(copy, CopyValue(f.GetValue(v), map, depth + 1));
             return copy;
         }
 
