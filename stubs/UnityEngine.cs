@@ -2510,7 +2510,7 @@ namespace UnityEngine
             using (var o = new System.IO.MemoryStream()) { z.CopyTo(o); raw = o.ToArray(); }
             var pixels = new Color32[w * h];
             px = pixels;
-            int W = w, H = h, pos2 = 0;
+            int W = w, H = h, rawPos = 0;
             // Adam7 passes for interlaced images; one full pass otherwise.
             int[][] passes = interlace == 0 ? new[] { new[] { 0, 0, 1, 1 } }
                 : new[] { new[] { 0, 0, 8, 8 }, new[] { 4, 0, 8, 8 }, new[] { 0, 4, 4, 8 }, new[] { 2, 0, 4, 4 }, new[] { 0, 2, 2, 4 }, new[] { 1, 0, 2, 2 }, new[] { 0, 1, 1, 2 } };
@@ -2518,7 +2518,7 @@ namespace UnityEngine
             {
                 int pw = (w - ps[0] + ps[2] - 1) / ps[2], ph = (h - ps[1] + ps[3] - 1) / ps[3];
                 if (pw <= 0 || ph <= 0) continue;
-                if (!Unfilter(raw, ref pos2, pw, ph, bitsPerPixel, (rowBytes, y) =>
+                if (!Unfilter(raw, ref rawPos, pw, ph, bitsPerPixel, (rowBytes, y) =>
                 {
                     int iy = ps[1] + y * ps[3];
                     // PNG rows go top-down; texture rows go bottom-up.
