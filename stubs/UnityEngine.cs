@@ -1416,7 +1416,7 @@ namespace UnityEngine
                 System.Linq.Expressions.Expression call = System.Linq.Expressions.Expression.Call(System.Linq.Expressions.Expression.Convert(p, t), m);
                 call = m.ReturnType == typeof(void)
                     ? System.Linq.Expressions.Expression.Block(call, System.Linq.Expressions.Expression.Constant(null))
-                    : (System.Linq.Expressions.Expression)System.Linq.Expressions.Expression.Convert(call, typeof(object));
+                    : System.Linq.Expressions.Expression.Convert(call, typeof(object));
                 f = System.Linq.Expressions.Expression.Lambda<Func<object, object>>(call, p).Compile();
             }
             return s_Methods[(t, name)] = f;
