@@ -2562,8 +2562,7 @@ namespace UnityEngine
             if (depth == 8) return row[index];
             if (depth == 16) return row[index * 2];
             int perByte = 8 / depth, b = row[index / perByte], shift = 8 - depth * (index % perByte + 1);
-            int v = (b >> shift) & ((1 << depth) - 1);
-            return v;
+            return (b >> shift) & ((1 << depth) - 1);
         }
         static Color32 Pixel(byte[] row, int x, int depth, int ct, byte[] pal, byte[] trns)
         {
