@@ -1416,7 +1416,7 @@ namespace UnityEngine
                 System.Linq.Expressions.Expression call = System.Linq.Expressions.Expression.Call(System.Linq.Expressions.Expression.Convert(p, t), m);
                 call = m.ReturnType == typeof(void)
                     ? System.Linq.Expressions.Expression.Block(call, System.Linq.Expressions.Expression.Constant(null))
-                    : (System.Linq.Expressions.Expression)System.Linq.Expressions.Expression.Convert(call, typeof(object));
+                    : System.Linq.Expressions.Expression.Convert(call, typeof(object));
                 f = System.Linq.Expressions.Expression.Lambda<Func<object, object>>(call, p).Compile();
             }
             return s_Methods[(t, name)] = f;
@@ -1657,7 +1657,7 @@ namespace UnityEngine
                 foreach (var f in c.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                 {
                     if (c == typeof(Component) || c == typeof(MonoBehaviour) || c == typeof(Transform)) continue;
-                    if (((int)f.Attributes & 0x80) != 0 || !Serializable(f.FieldType)) continue;
+                    if ((f.Attributes & FieldAttributes.NotSerialized) != 0 || !Serializable(f.FieldType)) continue;
                     // Engine types keep all their state; scripts keep their serialized fields.
                     if (engine || (!f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField), false))))
                         list.Add(f);
@@ -1675,7 +1675,7 @@ namespace UnityEngine
             if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t) || t.IsValueType) return true;
             if (t.IsArray) return t.GetArrayRank() == 1 && Serializable(t.GetElementType());
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
-            return t.IsClass && ((int)t.Attributes & 0x2000) != 0 && !typeof(Delegate).IsAssignableFrom(t);
+            return t.IsClass && (t.Attributes & TypeAttributes.Serializable) != 0 && !typeof(Delegate).IsAssignableFrom(t);
         }
         static void CopyFields(object from, object to, Dictionary<object, object> map)
         {
@@ -1700,13 +1700,13 @@ namespace UnityEngine
                 foreach (var e in src) nl.Add(CopyValue(e, map, depth + 1));
                 return nl;
             }
-            if (t.IsValueType || depth > 6 || ((int)t.Attributes & 0x2000) == 0 || v is Delegate) return v;
+            if (t.IsValueType || depth > 6 || (t.Attributes & TypeAttributes.Serializable) == 0 || v is Delegate) return v;
             object copy;
             try { copy = Activator.CreateInstance(t, true); }
             catch { copy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(v, null); }
             for (Type c = t; c != null && c != typeof(object); c = c.BaseType)
                 foreach (var f in c.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                    if (((int)f.Attributes & 0x80) == 0 && Serializable(f.FieldType)) f.SetValue(copy, CopyValue(f.GetValue(v), map, depth + 1));
+                    if ((f.Attributes & FieldAttributes.NotSerialized) == 0 && Serializable(f.FieldType)) f.SetValue(copy, CopyValue(f.GetValue(v), map, depth + 1));
             return copy;
         }
 
@@ -2510,7 +2510,7 @@ namespace UnityEngine
             using (var o = new System.IO.MemoryStream()) { z.CopyTo(o); raw = o.ToArray(); }
             var pixels = new Color32[w * h];
             px = pixels;
-            int W = w, H = h, pos2 = 0;
+            int W = w, H = h, rawPos = 0;
             // Adam7 passes for interlaced images; one full pass otherwise.
             int[][] passes = interlace == 0 ? new[] { new[] { 0, 0, 1, 1 } }
                 : new[] { new[] { 0, 0, 8, 8 }, new[] { 4, 0, 8, 8 }, new[] { 0, 4, 4, 8 }, new[] { 2, 0, 4, 4 }, new[] { 0, 2, 2, 4 }, new[] { 1, 0, 2, 2 }, new[] { 0, 1, 1, 2 } };
@@ -2518,7 +2518,7 @@ namespace UnityEngine
             {
                 int pw = (w - ps[0] + ps[2] - 1) / ps[2], ph = (h - ps[1] + ps[3] - 1) / ps[3];
                 if (pw <= 0 || ph <= 0) continue;
-                if (!Unfilter(raw, ref pos2, pw, ph, bitsPerPixel, (rowBytes, y) =>
+                if (!Unfilter(raw, ref rawPos, pw, ph, bitsPerPixel, (rowBytes, y) =>
                 {
                     int iy = ps[1] + y * ps[3];
                     // PNG rows go top-down; texture rows go bottom-up.
@@ -2562,8 +2562,7 @@ namespace UnityEngine
             if (depth == 8) return row[index];
             if (depth == 16) return row[index * 2];
             int perByte = 8 / depth, b = row[index / perByte], shift = 8 - depth * (index % perByte + 1);
-            int v = (b >> shift) & ((1 << depth) - 1);
-            return v;
+            return (b >> shift) & ((1 << depth) - 1);
         }
         static Color32 Pixel(byte[] row, int x, int depth, int ct, byte[] pal, byte[] trns)
         {
