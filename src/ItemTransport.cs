@@ -71,12 +71,8 @@ namespace LethalMinecraft
                     // PutInto's second value is what did not fit. Anything above zero means the
                     // pulled item is offered back to its source with putBack set.
                     if (Chests.PutInto(here, -1, key, 1).Item2 > 0)
-                    {
-                        // MC: an item the hopper couldn't SWALLOW goes back where it was taken,
-                        // and is dropped on that cell only when the source refuses it; never destroyed.
-                        if (!Insert(world, above, key, Down, true))
-                            ModItems.ServerSpawnPlainKeyedOrStack(key, world.WorldCenter(above));
-                    }
+                        // MC: an item the hopper couldn't SWALLOW goes back where it was taken.
+                        PutBack(world, above, key);
                     else
                     {
                         changed = true;
@@ -93,6 +89,13 @@ namespace LethalMinecraft
         }
 
         // Puts a single item into the container at the cell; dir is the pusher's facing.
+        // A pulled item that did not fit goes back to its source; one the source refuses (a composter,
+        // a cart gone) is dropped on that cell, never destroyed.
+        private static void PutBack(BlockWorld world, BlockKey k, string key)
+        {
+            if (!Insert(world, k, key, Down, true)) ModItems.ServerSpawnPlainKeyedOrStack(key, world.WorldCenter(k));
+        }
+
         private static bool Insert(BlockWorld world, BlockKey k, string key, byte dir, bool putBack = false)
         {
             var def = world.DefAt(k);
@@ -300,11 +303,7 @@ namespace LethalMinecraft
             var key = Extract(w, above);
             if (key != null)
             {
-                if (Chests.PutInto(c, -1, key, 1).Item2 > 0)
-                {
-                    // no drop-eat: what the source refuses back lands on its cell
-                    if (!Insert(w, above, key, Down, true)) ModItems.ServerSpawnPlainKeyedOrStack(key, w.WorldCenter(above));
-                }
+                if (Chests.PutInto(c, -1, key, 1).Item2 > 0) PutBack(w, above, key); // no drop-eat
                 else return true; // one pass per call; dirty flows out through the caller's net push
             }
             var changed = false;
